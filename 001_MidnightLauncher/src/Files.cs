@@ -1,0 +1,30 @@
+namespace MidnightLauncher;
+
+using System;
+using System.Diagnostics;
+using System.IO;
+
+using Midnight.Launcher;
+using Resources;
+
+/// <summary>Opens file-system targets with the platform's default handler.</summary>
+public static class Files
+{
+    /// <summary>Opens a file, directory or URI with the OS's default app — directories if they do not exist yet.</summary>
+    public static void Open(string path)
+    {
+        try
+        {
+            // && binds tighter than ||, so anything that is not an absolute file or https URI is
+            // treated as a local path, and a path that names nothing yet is created as a folder
+            // first.
+            if (!Uri.TryCreate(path, UriKind.Absolute, out var uri) || uri.Scheme != Uri.UriSchemeFile && uri.Scheme != Uri.UriSchemeHttps)
+                if (!Directory.Exists(path) && !File.Exists(path))
+                    Directory.CreateDirectory(path);
+            // UseShellExecute hands the target to the OS's default handler; without it
+            // Process.Start would try to run a document, folder or URL as an executable.
+            _ = Process.Start(new ProcessStartInfo(path) { UseShellExecute = true });
+        }
+        catch (Exception) { App.State.Toast(StringTable.OpenFailed, Toast.Verdict.Bad); }
+    }
+}
