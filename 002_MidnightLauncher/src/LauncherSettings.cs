@@ -46,7 +46,7 @@ public sealed class LauncherSettings
     public double Roundness { get; set; } = 1.0;
     public MenuStyle MenuStyle { get; set; } = MenuStyle.Classic;
     public LookOffer LookOffer { get; set; } = LookOffer.Waiting;
-    public OfferAnswer LyricsOffer { get; set; } = OfferAnswer.Undecided;
+    public OfferAnswer LyricsOffer { get; set; } = OfferAnswer.Waiting;
     public double PanelOpacity { get; set; } = 0.62d;
     public long AppearanceRevision { get; set; }
     public BackgroundMode Background { get; set; } = BackgroundMode.Off;
@@ -282,4 +282,15 @@ public static class Together
     /// </summary>
     public static void Run<T>(IReadOnlyList<T> items, Action<T> work, CancellationToken ct)
         => RunAsync(items, (i, _) => { work(i); return ValueTask.CompletedTask; }, ct).GetAwaiter().GetResult();
+
+    /// <summary>Takes one item from each list in turn, so work drawn from the result spreads across all of them.</summary>
+    public static List<T> Interleave<T>(params IReadOnlyList<T>[] lists)
+    {
+        int total = lists.Sum(static l => l.Count);
+        var result = new List<T>(total);
+        for (int i = 0; result.Count < total; i++)
+            foreach (var list in lists)
+                if (i < list.Count) result.Add(list[i]);
+        return result;
+    }
 }

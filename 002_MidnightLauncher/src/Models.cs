@@ -1,6 +1,6 @@
 namespace Midnight.Launcher;
 
-public enum CloseBehavior { Quit, Tray }
+public enum CloseBehavior { Quit, Tray, Ask }
 
 public enum AfterLaunch { KeepOpen, Minimize, Close }
 

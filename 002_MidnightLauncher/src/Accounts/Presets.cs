@@ -241,7 +241,7 @@ public sealed class PresetLibrary(MidnightPaths paths)
     /// </summary>
     /// <param name="owned">Whether the account owns a cosmetic. A wanted one it does not own gets no step and is counted in the second value instead.</param>
     public static (List<PresetStep> Steps, int Missing) Steps(
-        Midnight.Launcher.Services.Equipped now, Midnight.Launcher.Services.Equipped want, Func<string, bool> owned)
+        global::Midnight.Launcher.Services.Equipped now, global::Midnight.Launcher.Services.Equipped want, Func<string, bool> owned)
     {
         List<PresetStep> steps = [];
         int missing = 0;
@@ -302,7 +302,7 @@ public sealed class PresetLibrary(MidnightPaths paths)
     /// Whether the equipped set reads a preset - its dress matches, wholly, and its skin
     /// is the one being worn. A preset that kept no dress does not check the equipped set.
     /// </summary>
-    public static bool Wearing(Preset preset, Midnight.Launcher.Services.Equipped now, string minecraftCape, string skinHash)
+    public static bool Wearing(Preset preset, global::Midnight.Launcher.Services.Equipped now, string minecraftCape, string skinHash)
     {
         // Ownership is ignored here, so an unowned item still makes the preset not worn. The cape
         // is only compared when both sides know one.
@@ -314,7 +314,7 @@ public sealed class PresetLibrary(MidnightPaths paths)
     }
 
     /// <summary>A copy of a dress, without empty model slots or lifts for them.</summary>
-    public static Midnight.Launcher.Services.Equipped Copy(Midnight.Launcher.Services.Equipped e) => new()
+    public static global::Midnight.Launcher.Services.Equipped Copy(global::Midnight.Launcher.Services.Equipped e) => new()
     {
         Cape = e.Cape, Effect = e.Effect, Trim = e.Trim, Elytra = e.Elytra, Shield = e.Shield,
         Models = e.Models.Where(m => m.Value != null).ToDictionary(m => m.Key, m => m.Value),

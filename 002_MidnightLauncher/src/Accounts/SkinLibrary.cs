@@ -194,7 +194,7 @@ public sealed class SkinLibrary
             || name.Any(c => !char.IsAsciiLetterOrDigit(c) && c != '_'))
             return null;
         JsonNode? profile;
-        try { profile = await Midnight.Launcher.Net.Http.GetJsonAsync(LauncherApi.SkinServer + Uri.EscapeDataString(name), "player lookup", ct); }
+        try { profile = await global::Midnight.Launcher.Net.Http.GetJsonAsync(LauncherApi.SkinServer + Uri.EscapeDataString(name), "player lookup", ct); }
         catch (LauncherException) { return null; } // no such player, or the lookup failed
         if (profile?["id"]?.GetValue<string>() is not { } id) return null;
         var (url, slim, version) = await Skins.LookupAsync(id, ct);

@@ -109,7 +109,7 @@ public sealed partial class Skins
     public static async Task<(string? Url, bool Slim, string? Cape)> LookupAsync(string uuid, CancellationToken ct)
     {
         var o = await Http.GetJsonAsync(
-            "sessionserver.mojang.com/session/minecraft/profile/" + uuid.Replace("-", ""),
+            "https://sessionserver.mojang.com/session/minecraft/profile/" + uuid.Replace("-", ""),
             "skin profile", ct);
         string? encoded = o["properties"]?.AsArray().OfType<JsonObject>()
             .FirstOrDefault(p => p["name"]?.GetValue<string>() == "textures")?["value"]?.GetValue<string>();

@@ -64,7 +64,7 @@ public static class Boost
             try
             {
                 status?.Report(string.Concat("Скачиваю буст ", boost.Name));
-                await manager.InstallAsync(boost.ProjectId, ContentType.Mod, ct: ct);
+                await manager.InstallAsync(boost.ProjectId, ContentType.Mod, null, null, ct);
                 manager.MarkBoost(boost.ProjectId, true);
                 state.Added.Add(boost.ProjectId);
                 result.Installed.Add(boost.Name);
@@ -93,7 +93,7 @@ public static class Boost
                 if (item.Info?.ProjectId is not { } projectId || !ours.Contains(projectId)) continue;
                 if (!item.Info.Boost || !item.Enabled) continue;
                 status?.Report(string.Concat("Обновляю бустов ", item.Title));
-                await manager.UpdateAsync(item, ct: ct);
+                await manager.UpdateAsync(item, null, ct);
                 manager.MarkBoost(projectId, true);
                 result.Updated.Add(item.Title);
             }

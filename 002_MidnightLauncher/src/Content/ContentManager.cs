@@ -375,8 +375,8 @@ public sealed class ContentManager(Instance instance)
     /// </summary>
     public static IReadOnlyList<(string ProjectId, string Name)> ShaderModsFor(string loaderKind) => loaderKind switch
     {
-        Launcher.Paths.Forge => [(IrisId, "Iris")],
-        Launcher.Paths.Fabric => [("AANobbMI", "Sodium"), (IrisId, "Iris")],
+        Minecraft.ModLoaders.Forge => [(IrisId, "Iris")],
+        Minecraft.ModLoaders.Fabric => [("AANobbMI", "Sodium"), (IrisId, "Iris")],
         _ => [("AANobbMI", "Sodium")],
     };
 

@@ -1,5 +1,5 @@
 using System.IO;
-using Midnight.Launcher.Net.Http;
+using static Midnight.Launcher.Net.Http;
 
 namespace Midnight.Launcher.Content;
 
@@ -68,7 +68,7 @@ public static class JarIcons
         Directory.CreateDirectory(dir);
         try
         {
-            var versions = await Modrinth.GetAllVersionsAsync(projectId);
+            var versions = await Modrinth.GetAllVersionsAsync(projectId, CancellationToken.None);
             // Only the primary file of the first listed version counts, and only when it is a jar
             // whose size is known and at most 8 MiB.
             if (versions.FirstOrDefault()?.PrimaryFile is { } file && file.Size > 0 && file.Size <= MaxIconPackBytes

@@ -123,7 +123,7 @@ public static class ModFix
         }
         catch (LauncherException) { }
         // Only the first ten release hits for this game version and loader are searched.
-        var hit = (await Modrinth.SearchAsync(modId, ContentType.Mod, instance.GameVersion, instance.LoaderKind, ContentVariant.Release, 0, 10, null, ct))
+        var hit = (await Modrinth.SearchAsync(modId, ContentType.Mod, instance.GameVersion, instance.LoaderKind, "relevance", 0, 10, null, ct))
             .Hits.FirstOrDefault(h => MatchKey(h.Slug) == MatchKey(modId) || MatchKey(h.Title) == MatchKey(modId));
         return hit is null ? null : await Modrinth.GetProjectAsync(hit.ProjectId, ct);
     }

@@ -92,7 +92,7 @@ public static class ServerAddons
     }
 
     /// <summary>The file the launcher keeps its remembered identities in, outside the addons' own folder.</summary>
-    private static string IndexOf(string folder) => Path.Combine(Path.GetDirectoryName(Path.GetDirectoryName(folder.TrimEnd('\\', '/')))!, ya.aeh.LA());
+    private static string IndexOf(string folder) => Path.Combine(Path.GetDirectoryName(folder.TrimEnd('\\', '/'))!, ya.aeh.LA());
 
     /// <summary>The remembered identities - empty when there are none, or the file won't deserialize.</summary>
     private static Dictionary<string, Served> Read(string folder)

@@ -3,7 +3,6 @@ using System.Diagnostics.CodeAnalysis;
 using System.Net;
 using System.Net.Sockets;
 using System.Text.RegularExpressions;
-using Midnight.Launcher.Auth;
 using Midnight.Launcher.Minecraft;
 
 namespace Midnight.Launcher.Hosting;
@@ -25,7 +24,7 @@ public sealed partial class ServerHost
     private readonly Dictionary<string, HostedServer> servers = new(StringComparer.OrdinalIgnoreCase);
     private readonly Dictionary<string, ServerRunner> runners = new(StringComparer.OrdinalIgnoreCase);
 
-    public Func<(string Token, Func<string> PublicUrl)?>? Relay { get; set; }
+    public Func<(string BaseUrl, Func<string> Token)?>? Relay { get; set; }
 
     public Func<CancellationToken, Task<byte[]>>? Icon { get; set; }
 

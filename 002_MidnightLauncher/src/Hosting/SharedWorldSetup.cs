@@ -77,7 +77,7 @@ public static class SharedWorldSetup
         Instance? i = instances.List().FirstOrDefault(x => x.SharedWorldHost == world.OwnerUuid
             && world.OwnerUuid.Length > 0);
         i ??= instances.Create(InstanceName(world.OwnerName), world.Version,
-            world.LoaderVersion, isolated: true, "shared-world", note: null);
+            world.LoaderVersion, true, "shared-world", null);
         i.SharedWorldHost = world.OwnerUuid;
         i.GameVersion = world.Version;
         // A world without a loader leaves the instance's existing loader as it was.
@@ -92,14 +92,10 @@ public static class SharedWorldSetup
     public static async Task<Result> PrepareAsync(InstanceManager instances, Instance instance,
         World world, bool mine, IProgress<Step>? progress, CancellationToken ct)
     {
-        // The loader before the mods land in mods/.
-        if (world.LoaderVersion != null)
-            await Modloader.InstallIfMissingAsync(instance.Path,
-                $"{world.Version}-{world.LoaderVersion}", progress, ct).ConfigureAwait(false);
-
-        string modsDir = Path.Combine(instance.Path, "mods");
+        // The loader itself is installed by the launch that follows (LauncherCore.PlayAsync).
+        string modsDir = Path.Combine(instance.GameDir, "mods");
         Directory.CreateDirectory(modsDir);
-        string listPath = Path.Combine(instance.Path, ListFile);
+        string listPath = Path.Combine(instance.GameDir, ListFile);
         // Case-insensitive so that a jar listed as Foo.jar protects an earlier foo.jar from
         // removal.
         HashSet<string> needed = new(StringComparer.OrdinalIgnoreCase);
@@ -147,7 +143,7 @@ public static class SharedWorldSetup
         if (add.Count > 0)
         {
             // The mods are named by sha1, so each file is found by its hash, not its name.
-            Dictionary<string, ModrinthVersion> versions = await Modrinth.VersionsByHashesAsync(
+            Dictionary<string, ModrinthVersion> versions = await Modrinth.IdentifyAsync(
                 [.. add.Select(m => m.Sha1)], ct).ConfigureAwait(false);
             int done = 0;
             foreach (Mod m in add)

@@ -8,6 +8,9 @@ public sealed record ImportSource(
     string Name, string Folder, string GameVersion,
     string? Loader, string? LoaderVersion, string Origin)
 {
+    /// <summary>The origin of folders brought over from outside any known launcher.</summary>
+    public const string External = "external";
+
     /// <summary>The <c>Kind</c> key (<see cref="ModLoaders"/>) when the loader
     /// is one of <see cref="ModLoaders.All"/>, or null for vanilla / an
     /// unsupported loader.</summary>

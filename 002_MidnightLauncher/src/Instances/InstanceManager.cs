@@ -46,7 +46,7 @@ public sealed partial class InstanceManager(MidnightPaths paths)
         var all = List();
         if (all.Count > 0) return all[0];
 
-        var inst = Create(Branding.Current.DefaultInstanceName, MinecraftVersions.Release, LoaderIds.Vanilla, midnight: true, icon: Branding.Current.DefaultIconId);
+        var inst = Create(Branding.Current.DefaultInstanceName, global::Midnight.Launcher.Midnight.ClientMod.GameVersion, LoaderIds.Vanilla, midnight: true, icon: Branding.Current.DefaultIconId);
 
         // Migrate an existing .minecraft layout, if any, so the user keeps their mods/saves.
         if (Directory.Exists(Path.Combine(paths.Root, Branding.Current.LegacyDirName))

@@ -10,7 +10,6 @@ using System.Text.Json.Serialization;
 using System.Threading;
 using System.Threading.Tasks;
 using Midnight.Launcher.Minecraft;
-using Midnight.Launcher.ModLoaders.Fabric;
 
 namespace Midnight.Launcher.Instances
 {
@@ -85,7 +84,7 @@ namespace Midnight.Launcher.Instances
             // created with no loader and no loader version.
             string kind = loaderVersion != null ? source.Kind : null;
             var created = manager.Create(source.Name, source.GameVersion, kind != null ? loaderVersion : null,
-                midnight && kind == Fabric.LoaderKey, midnight ? Download.MidnightClientUrl : Instance.DefaultIcon, kind);
+                midnight && kind == ModLoaders.Fabric, midnight ? Download.MidnightClientUrl : Instance.DefaultIcon, kind);
 
             // Mods only come along when the source supports them and keeps its loader.
             var roots = new List<IReadOnlyList<string>>();
@@ -233,7 +232,7 @@ namespace Midnight.Launcher.Instances
             // The Midnight client is enabled only for Fabric or no loader, and only when the
             // archive says so; a missing flag counts as false.
             var created = manager.Create(name, gameVersion,
-                json?["loader"]?.GetValue<string>(), (mod_loader == null || mod_loader == Fabric.LoaderKey) && (json?["midnight"]?.GetValue<bool>() ?? false),
+                json?["loader"]?.GetValue<string>(), (mod_loader == null || mod_loader == ModLoaders.Fabric) && (json?["midnight"]?.GetValue<bool>() ?? false),
                 json?["icon"]?.GetValue<string>() ?? Instance.DefaultIcon, mod_loader);
             // Optional settings stay null when absent, and are saved before extraction so they
             // persist even if extraction is cancelled.

@@ -1,6 +1,5 @@
 using System.Text.Json;
 using Midnight.Launcher.Launch;
-using Midnight.Launcher.Mods;
 
 namespace Midnight.Launcher.Instances;
 
@@ -26,5 +25,3 @@ public sealed record OtherLauncher(string Name, IReadOnlyList<OtherInstance> Ins
 	public IReadOnlyList<OtherInstance> For(string gameVersion) =>
 		Instances.Where(instance => instance.GameVersion == gameVersion && instance.Loader == "fabric").ToList();
 }
-
-public sealed record OtherCopy(int Mods, int ResourcePacks, int Shaders, int Settings, int AlreadyThere, int NotFabric);

@@ -14,4 +14,6 @@ public enum CrashKind
     Memory,
     Java,
     Graphics,
+    /// <summary>A mod's mixin could not be applied to the game.</summary>
+    Mixin,
 }

@@ -6,7 +6,6 @@ using Midnight.Launcher.Content;
 using Midnight.Launcher.Instances;
 using Midnight.Launcher.Minecraft;
 using Midnight.Launcher.Net;
-using Midnight.Launcher.Utilities;
 
 namespace Midnight.Launcher.Launch
 {

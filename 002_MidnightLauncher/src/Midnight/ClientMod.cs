@@ -215,7 +215,7 @@ public sealed class ClientMod(MidnightPaths paths)
                         Accept = release.Bearer is null ? "application/octet-stream" : null,
                         Bearer = release.Bearer,
                     },
-                ], ct: ct);
+                ], null, ct);
                 // The file is read again only when the build is loaded, not at this point.
                 best = new ClientBuild(release.Version, _ => File.ReadAllBytesAsync(file, _));
             }
@@ -397,21 +397,23 @@ public sealed class ClientMod(MidnightPaths paths)
         // Once the cache file exists it is reused as it stands; nothing here checks it again.
         if (!File.Exists(cache))
         {
+            // Fabric API's builds for this game, newest first, as its Modrinth project lists them.
             JsonNode versions = (await global::Midnight.Launcher.Net.Http.GetJsonAsync(
-                $"https://meta.fabricmc.net/v2/versions/loader/{instance.GameVersion}", ct: ct))!;
+                $"{Content.Modrinth.Api}/project/fabric-api/version?loaders=%5B%22fabric%22%5D&game_versions=%5B%22{Uri.EscapeDataString(instance.GameVersion)}%22%5D",
+                "Fabric API versions", ct))!;
 
             var entries = versions.AsArray().OfType<JsonObject>().ToList();
             JsonObject entry = (pinned is null ? entries.FirstOrDefault()
-                                               : entries.FirstOrDefault(e => e["build"]?.GetValue<string>() == pinned))
+                                               : entries.FirstOrDefault(e => e["version_number"]?.GetValue<string>() == pinned))
                             ?? throw new LauncherException(
                                    $"Fabric API {pinned ?? $"for {instance.GameVersion}"} " +
-                                   $"is not in Fabric's meta repository.");
-            // The universal artifact is preferred; otherwise the first listed is taken, which
-            // throws when the list is empty.
-            JsonObject artifacts = entry["maven"]!
+                                   $"is not among Fabric API's published builds.");
+            // The primary file is preferred; otherwise the first listed is taken, which throws
+            // when the list is empty.
+            JsonObject artifacts = entry["files"]!
                                          .AsArray().OfType<JsonObject>()
-                                         .FirstOrDefault(a => a["universal"]?.GetValue<bool>() ?? false)
-                                ?? entry["maven"]!.AsArray().OfType<JsonObject>().First();
+                                         .FirstOrDefault(a => a["primary"]?.GetValue<bool>() ?? false)
+                                ?? entry["files"]!.AsArray().OfType<JsonObject>().First();
 
             Directory.CreateDirectory(Path.GetDirectoryName(cache)!);
             await new Downloader().RunAsync(
@@ -421,7 +423,7 @@ public sealed class ClientMod(MidnightPaths paths)
                     cache,
                     artifacts["size"]?.GetValue<long>() ?? 0,
                     Sha1: artifacts["hashes"]?["sha1"]?.GetValue<string>()),
-            ], ct: ct);
+            ], null, ct);
         }
 
         string expected = pinned is not null ? $"fabric-api-{pinned}.jar" : $"fabric-api-{instance.GameVersion}.jar";

@@ -25,7 +25,7 @@ public static class GameOffers
         var lyrics = s.LyricsOffer;
         // An unanswered offer writes nothing, so the game never sees a "no" the player did not
         // give.
-        if (!instance.MidnightClient || lyrics is OfferAnswer.Unset) return;
+        if (!instance.MidnightClient || lyrics is OfferAnswer.Waiting) return;
 
         var body = new JsonObject
         { [Keys.LyricsApi] = lyrics == OfferAnswer.Yes ? FileEndpoints.True : FileEndpoints.False }

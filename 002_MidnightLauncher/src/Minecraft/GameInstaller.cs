@@ -19,7 +19,7 @@ public sealed class GameInstaller(MidnightPaths paths)
     /// When the version has no logging entry, a fixed default file name is used.
     /// </summary>
     public string LoggingConfig(VersionInfo v) => Path.Combine(paths.Assets, "log_configs",
-        v.Logging?["client"]?["file"]?.GetValue<string>() ?? "client-1.12.xml");
+        v.Logging?["file"]?["id"]?.GetValue<string>() ?? "client-1.12.xml");
 
     /// <summary>Libraries this version needs, including legacy native classifiers.</summary>
     public List<DownloadItem> Libraries(VersionInfo v)
@@ -118,7 +118,7 @@ public sealed class GameInstaller(MidnightPaths paths)
         // left out of the download.
         files.AddRange(Libraries(v).Where(l => !l.Url.Length.Equals(0)));
 
-        var logging = v.Logging?["client"] as JsonObject;
+        var logging = v.Logging?["file"] as JsonObject;
         if (logging != null)
             files.Add(new DownloadItem(logging["url"].GetValue<string>(), LoggingConfig(v),
                 logging["size"]?.GetValue<long>() ?? 0, logging["sha1"]?.GetValue<string>()));

@@ -9,3 +9,9 @@ public sealed record GameVersionEntry(
     DateTime ReleaseTime,
     string   Url,
     string   Sha1);
+
+/// <summary>The key of an asset index entry that holds the object's hash.</summary>
+public static class AssetIndexEntry
+{
+    public const string Hash = "hash";
+}

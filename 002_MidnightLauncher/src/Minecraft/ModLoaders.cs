@@ -10,6 +10,7 @@ public static class ModLoaders
     public const string Forge = "forge";
     public const string NeoForge = "neoforge";
     public const string Quilt = "quilt";
+    public const string Vanilla = "vanilla";
 
     /// <summary>The order the launcher offers them in.</summary>
     public static readonly string[] All = [ya.aeh.fD(), ya.aeh.ez(), ya.aeh.fd(), ya.aeh.fE()];

@@ -12,8 +12,8 @@ using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Threading;
 using System.Threading.Tasks;
-using Midnight.Launcher.Instances;
-using Midnight.Launcher.Net;
+using global::Midnight.Launcher.Instances;
+using global::Midnight.Launcher.Net;
 
 /// <summary>
 /// Mojang's version manifest, the per-version game json downloads and the mod loaders'

@@ -15,7 +15,7 @@ public static partial class Http
 
     private static string ResolveVersion(System.Reflection.Assembly? entry)
     {
-        if (entry?.GetName().Version is not { } v) return $"{global::ya.aeh.ek()}";
+        if (entry?.GetName().Version is not { } v) return $"{(global::ya.aeh.ek())}";
         string numeric = v.ToString(v.Build > 0 ? 3 : 2);
         string? af = entry.GetCustomAttribute<System.Reflection.AssemblyInformationalVersionAttribute>()?.InformationalVersion;
         // Anything from the first plus sign on is dropped before comparing.
@@ -30,7 +30,7 @@ public static partial class Http
             : numeric;
     }
 
-    public static readonly string UserAgent = $"{global::ya.aeh.el()}{Version}{global::ya.aeh.eM()}";
+    public static readonly string UserAgent = $"{(global::ya.aeh.el())}{Version}{(global::ya.aeh.eM())}";
 
     private static HttpClient CreateClient()
     {
@@ -85,7 +85,7 @@ public static partial class Http
 
     public static AuthenticationHeaderValue Bearer(string token)
     {
-        return new AuthenticationHeaderValue($"{global::ya.aeh.eL()}", token);
+        return new AuthenticationHeaderValue($"{(global::ya.aeh.eL())}", token);
     }
 
     private static string Capitalize(string c)

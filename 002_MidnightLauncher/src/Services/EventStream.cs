@@ -90,7 +90,7 @@ public sealed class EventStream : IAsyncDisposable
                 try
                 {
                     _socket = new ClientWebSocket();
-                    _socket.Options.SetRequestHeader("User-Agent", Midnight.Launcher.Net.Http.UserAgent);
+                    _socket.Options.SetRequestHeader("User-Agent", global::Midnight.Launcher.Net.Http.UserAgent);
                     // The 15-second limit bounds only the dial; stopping still cancels it at once.
                     using (CancellationTokenSource dial = CancellationTokenSource.CreateLinkedTokenSource(_stopping.Token))
                     {
