@@ -21,7 +21,7 @@ public sealed partial class CosmeticsPage : Page, IArgumentPage, IBackPage
         var moved = modelFiles;
         // Kinds already covered by a model file or the pending model are collected here, so the
         // equipped model of the same kind is skipped below.
-        var hats = moved.Select(static t => t.Item1[Localization.StringTable.Lz()]?.ToString()).Append(extra?.Item1[Localization.StringTable.Lz()]?.ToString()).ToHashSet();
+        var hats = moved.Select(static t => t.Item1[Resources.StringTable.Lz()]?.ToString()).Append(extra?.Item1[Resources.StringTable.Lz()]?.ToString()).ToHashSet();
         if (library != null)
             foreach (var (kind, id) in library.Equipped.Models.ToList())
             {
@@ -48,8 +48,8 @@ public sealed partial class CosmeticsPage : Page, IArgumentPage, IBackPage
         // Not awaited: the worn models refresh alongside the texture loads below.
         UpdateEquipButtons();
 
-        var elytra = Page.State.Core.Settings.HideElytraInPreview ? null : profile.Cosmetics.FirstOrDefault(c => c.Kind == Localization.StringTable.Lz());
-        var shield = Page.State.Core.Settings.HideShieldInPreview ? null : profile.Cosmetics.FirstOrDefault(c => c.Kind == Localization.StringTable.Vj());
+        var elytra = Page.State.Core.Settings.HideElytraInPreview ? null : profile.Cosmetics.FirstOrDefault(c => c.Kind == Resources.StringTable.Lz());
+        var shield = Page.State.Core.Settings.HideShieldInPreview ? null : profile.Cosmetics.FirstOrDefault(c => c.Kind == Resources.StringTable.Vj());
         var el = elytra == null ? null : await LoadSkinBytesAsync(elytra);
         var sh = shield == null ? null : await LoadSkinBytesAsync(shield);
         // Both texture loads are awaited, so the profile may have been swapped or the cape editor
@@ -86,13 +86,13 @@ public sealed partial class CosmeticsPage : Page, IArgumentPage, IBackPage
         var (cropRect, _, faceName, previousUrl) = PaintKinds.Faces(editor.Kind);
         if (editor.IsSlimModel)
         {
-            previousUrl = Localization.StringTable.aPV();
-            faceName = Localization.StringTable.aPv();
+            previousUrl = Resources.StringTable.aPV();
+            faceName = Resources.StringTable.aPv();
             cropRect = (36, 2, 20, 20);
         }
         // When the open editor has unsaved changes, importing needs the user's confirmation;
         // declining returns false with nothing changed.
-        if ((capeEditor?.Dirty ?? false) && !await Page.Overlay.Confirm(Localization.StringTable.aPW(), editor.SkipResize ? Localization.StringTable.aPY() : Localization.StringTable.aPw() + faceName + Localization.StringTable.aPX() + kindLabel + Localization.StringTable.aPx(), Localization.StringTable.aFg(), true)) return false;
+        if ((capeEditor?.Dirty ?? false) && !await Page.Overlay.Confirm(Resources.StringTable.aPW(), editor.SkipResize ? Resources.StringTable.aPY() : Resources.StringTable.aPw() + faceName + Resources.StringTable.aPX() + kindLabel + Resources.StringTable.aPx(), Resources.StringTable.aFg(), true)) return false;
 
         var imageBytes = await File.ReadAllBytesAsync(bytePath);
         editor.SkinBytes = imageBytes;
@@ -118,10 +118,10 @@ public sealed partial class CosmeticsPage : Page, IArgumentPage, IBackPage
             SelectedIndex = Math.Max(0, Array.IndexOf(editor.Indices, editor.MaxIndex)),
             Width = 270,
         };
-        var capeRadio = new RadioButton { Content = Localization.StringTable.aPy() + faceName + Localization.StringTable.aPZ(), GroupName = Localization.StringTable.aPz(), IsChecked = true };
-        editor.FitRadio = new RadioButton { Content = Localization.StringTable.apA(), GroupName = Localization.StringTable.aPz() };
+        var capeRadio = new RadioButton { Content = Resources.StringTable.aPy() + faceName + Resources.StringTable.aPZ(), GroupName = Resources.StringTable.aPz(), IsChecked = true };
+        editor.FitRadio = new RadioButton { Content = Resources.StringTable.apA(), GroupName = Resources.StringTable.aPz() };
         editor.ScaleSlider = new Slider { Minimum = -1, Maximum = 1, Value = 0, Width = 200 };
-        editor.MirrorCheck = new CheckBox { Content = Localization.StringTable.apa() + previousUrl + Localization.StringTable.apB(), IsChecked = false };
+        editor.MirrorCheck = new CheckBox { Content = Resources.StringTable.apa() + previousUrl + Resources.StringTable.apB(), IsChecked = false };
         // Shield and slim layouts get a square preview; a plain cape gets a 2:1 one.
         editor.PreviewImage = new Image { Width = 256, Height = editor.Kind == PaintKind.Shield | editor.IsSlimModel ? 256 : 128, Stretch = Stretch.Uniform };
         // Nearest-neighbour scaling keeps texture pixels sharp in the enlarged preview.
@@ -137,34 +137,34 @@ public sealed partial class CosmeticsPage : Page, IArgumentPage, IBackPage
         // The first preview is rendered before the dialog is shown, once all handlers are
         // attached.
         await editor.ApplyCapeAsync();
-        var previewBorder = Ui.Ui.Classes(new Border { Child = editor.PreviewImage, Padding = new Thickness(8), HorizontalAlignment = HorizontalAlignment.Center }, Localization.StringTable.BF());
+        var previewBorder = Ui.Ui.Classes(new Border { Child = editor.PreviewImage, Padding = new Thickness(8), HorizontalAlignment = HorizontalAlignment.Center }, Resources.StringTable.BF());
         string description;
         if (!editor.SkipResize)
         {
             if (!editor.IsSlimModel)
             {
-                description = Localization.StringTable.apb() + capeSize.Item1 + Localization.StringTable.f() + capeSize.Item2 + Localization.StringTable.apC() + faceName + Localization.StringTable.apc() + kindLabel + Localization.StringTable.TH() + cropRect.Item3 + Localization.StringTable.f() + cropRect.Item4 + Localization.StringTable.S() + kindLabel + Localization.StringTable.apD() + kindLabel + Localization.StringTable.apd();
+                description = Resources.StringTable.apb() + capeSize.Item1 + Resources.StringTable.f() + capeSize.Item2 + Resources.StringTable.apC() + faceName + Resources.StringTable.apc() + kindLabel + Resources.StringTable.TH() + cropRect.Item3 + Resources.StringTable.f() + cropRect.Item4 + Resources.StringTable.S() + kindLabel + Resources.StringTable.apD() + kindLabel + Resources.StringTable.apd();
             }
             else
             {
-                description = Localization.StringTable.apb() + capeSize.Item1 + Localization.StringTable.f() + capeSize.Item2 + Localization.StringTable.apE() + faceName + Localization.StringTable.TH() + cropRect.Item3 + Localization.StringTable.f() + cropRect.Item4 + Localization.StringTable.S() + kindLabel + Localization.StringTable.ape() + kindLabel + Localization.StringTable.apd();
+                description = Resources.StringTable.apb() + capeSize.Item1 + Resources.StringTable.f() + capeSize.Item2 + Resources.StringTable.apE() + faceName + Resources.StringTable.TH() + cropRect.Item3 + Resources.StringTable.f() + cropRect.Item4 + Resources.StringTable.S() + kindLabel + Resources.StringTable.ape() + kindLabel + Resources.StringTable.apd();
             }
         }
         else
         {
-            description = Localization.StringTable.apb() + capeSize.Item1 + Localization.StringTable.f() + capeSize.Item2 + Localization.StringTable.apF();
+            description = Resources.StringTable.apb() + capeSize.Item1 + Resources.StringTable.f() + capeSize.Item2 + Resources.StringTable.apF();
         }
         var col = Ui.Ui.Col(12,
-            Ui.Ui.Paragraph(description, Localization.StringTable.K(), Localization.StringTable.F()),
+            Ui.Ui.Paragraph(description, Resources.StringTable.K(), Resources.StringTable.F()),
             previewBorder,
-            Ui.Ui.SettingRow(Localization.StringTable.agb(), null, editor.ItemCombo),
+            Ui.Ui.SettingRow(Resources.StringTable.agb(), null, editor.ItemCombo),
             Ui.Ui.Col(4, capeRadio, editor.FitRadio),
-            Ui.Ui.SettingRow(Localization.StringTable.apf(), Localization.StringTable.apG(), editor.ScaleSlider),
+            Ui.Ui.SettingRow(Resources.StringTable.apf(), Resources.StringTable.apG(), editor.ScaleSlider),
             editor.MirrorCheck);
         // The overlay appears to read this tag as the dialog width.
         col.Tag = 520.0;
         // Anything but the apply button, or no result from the editor, counts as a cancel.
-        if (await Page.Overlay.Show(Localization.StringTable.aPW(), col, new[] { (Localization.StringTable.pM(), Localization.StringTable.zI(), Localization.StringTable.O()), (Localization.StringTable.pN() + kindName, Localization.StringTable.aCl(), Localization.StringTable.bF()) }) != Localization.StringTable.aCl() || editor.ResultDocument == null)
+        if (await Page.Overlay.Show(Resources.StringTable.aPW(), col, new[] { (Resources.StringTable.pM(), Resources.StringTable.zI(), Resources.StringTable.O()), (Resources.StringTable.pN() + kindName, Resources.StringTable.aCl(), Resources.StringTable.bF()) }) != Resources.StringTable.aCl() || editor.ResultDocument == null)
         {
             // On cancel, an edited document gets its original paint restored; with no document and
             // no open editor, the cosmetic preview is reset.

@@ -279,9 +279,9 @@ public sealed partial class CosmeticsPage : Page, IArgumentPage, IBackPage
                 // A saved entry whose PNG cannot be read is skipped rather than shown as an empty
                 // tile.
                 if (png == null) continue;
-                var rename = new MenuItem { Header = StringTable.Rename };
+                var rename = new MenuItem { Header = StringTable.Rename() };
                 rename.Click += menu.OnRename;
-                var delete = new MenuItem { Header = StringTable.Delete };
+                var delete = new MenuItem { Header = StringTable.Delete() };
                 delete.Click += menu.OnDelete;
                 wrap.Children.Add(BuildSkinTile(skin.Name, png, skin.Slim, new[] { rename, delete }));
             }
@@ -293,7 +293,7 @@ public sealed partial class CosmeticsPage : Page, IArgumentPage, IBackPage
 
     void ResetMintForm()
     {
-        searchBox2.Text = StringTable.Default;
+        searchBox2.Text = StringTable.Default();
         loadedSkin = default;
         errorMessage = null;
         isLoading2 = false;
@@ -304,7 +304,7 @@ public sealed partial class CosmeticsPage : Page, IArgumentPage, IBackPage
         // Any pending debounced lookup is cancelled first, so the only one that can fire is for
         // the latest text.
         refreshSubscription?.Dispose(); refreshSubscription = null;
-        string name = searchBox2.Text?.Trim() ?? StringTable.Default;
+        string name = searchBox2.Text?.Trim() ?? StringTable.Default();
         // Names shorter than three characters never trigger a lookup, and each keystroke restarts
         // the 400 ms debounce, so only a pause in typing fires it.
         if (name.Length >= 3) refreshSubscription = DispatcherTimer.RunOnce(ReloadCosmetics, TimeSpan.FromMilliseconds(400));

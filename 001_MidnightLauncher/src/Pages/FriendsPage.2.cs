@@ -31,7 +31,7 @@ public sealed partial class FriendsPage : Page, IArgumentPage {
         var last = c.LastMessage is { } m ? $"{(m.Sender.Uuid == State.ServicesUser?.Uuid ? Strings.You() : m.Sender.Name + Strings.SenderSeparator())}{(m.Kind == Strings.ImageKind() ? Strings.Image() : m.Body)}" : Strings.NoMessages();
         var info = Ui.Ui.Col(2,
             new TextBlock { Text = title, FontWeight = FontWeight.SemiBold, TextTrimming = TextTrimming.CharacterEllipsis },
-            Ui.Ui.Classes(new TextBlock { Text = last, FontSize = 12, TextTrimming = TextTrimming.CharacterEllipsis }, Strings.Muted()));
+            Ui.Ui.Classes(new TextBlock { Text = last, FontSize = 12, TextTrimming = TextTrimming.CharacterEllipsis }, Strings.Muted));
         info.VerticalAlignment = VerticalAlignment.Center;
         var kebab = Ui.Ui.IconBtn(Strings.EllipsisVertical(), Strings.Actions(), null, [Strings.Sm(), Strings.Ghost()]);
         // Marking the click handled keeps it from reaching the row button, so opening the menu
@@ -153,7 +153,7 @@ public sealed partial class FriendsPage : Page, IArgumentPage {
                     stack.Children.Add(ActionExtensions.Apply(joinBtn, b => b.HorizontalAlignment = HorizontalAlignment.Stretch));
                 }
             }
-            stack.Children.Add(Ui.Ui.Paragraph(Strings.AlreadyDownloadedTheServersYouPartyMembersAre(), Strings.Muted(), Strings.Sm()));
+            stack.Children.Add(Ui.Ui.Paragraph(Strings.AlreadyDownloadedTheServersYouPartyMembersAre(), Strings.Muted, Strings.Sm()));
         }
         // Returning null when there are no invites and no party lets the caller omit the whole
         // card.
@@ -225,7 +225,7 @@ public sealed partial class FriendsPage : Page, IArgumentPage {
     static Control BuildFriendRow(Control avatar, string name, string? line, Control actions) {
         var title = new TextBlock { Text = name, FontWeight = FontWeight.SemiBold, TextTrimming = TextTrimming.CharacterEllipsis };
         var info = Ui.Ui.Col(2, title,
-            line != null ? Ui.Ui.Classes(new TextBlock { Text = line, TextTrimming = TextTrimming.CharacterEllipsis }, Strings.Muted(), Strings.Sm()) : null);
+            line != null ? Ui.Ui.Classes(new TextBlock { Text = line, TextTrimming = TextTrimming.CharacterEllipsis }, Strings.Muted, Strings.Sm()) : null);
         info.VerticalAlignment = VerticalAlignment.Center;
         var content = Ui.Ui.Cols(Strings.RowColumns(), avatar, info, actions);
         content.ColumnSpacing = 12;
@@ -234,7 +234,7 @@ public sealed partial class FriendsPage : Page, IArgumentPage {
         return content;
     }
 
-    static Control BuildSectionHeader(string text) => Ui.Ui.Margin(Ui.Ui.Text(text, Strings.Muted(), Strings.Sm()), 8, 8, 8, 2);
+    static Control BuildSectionHeader(string text) => Ui.Ui.Margin(Ui.Ui.Text(text, Strings.Muted, Strings.Sm()), 8, 8, 8, 2);
 
     // --- Requests
 

@@ -79,11 +79,11 @@ public sealed partial class HomePage : Page
                 status = play.Status.Length > 0 ? play.Status : Play.ActionOf(inst).Item1;
                 dot = L.Live; break;
             case Play.Phase.Running:
-                status = L.Running;
-                dot = L.Ok; break;
+                status = L.Running();
+                dot = L.Ok(); break;
             default:
                 status = L.Ready;
-                dot = L.Ok; break;
+                dot = L.Ok(); break;
         }
         var statusText = new TextBlock { Text = status, FontSize = 13, TextTrimming = TextTrimming.CharacterEllipsis };
         var statusRow = new CardSlot { Spacing = 8, Margin = new Thickness(0, 14, 0, 0) };
@@ -212,7 +212,7 @@ public sealed partial class HomePage : Page
             var ver = T(DescribeInstance(i), S.Caption, S.Footnote);
             var text = Col(3, name, ver);
             text.VerticalAlignment = VerticalAlignment.Center;
-            var cur = i.Id == current ? Icons.Themed(Icons.Check, L.Accent, 15, 2) : null;
+            var cur = i.Id == current ? Icons.Themed(Icons.Check, L.Accent(), 15, 2) : null;
             var menuRow = Cols("38,*,Auto", thumb, text, cur);
             menuRow.ColumnSpacing = 10;
             menuRow.Margin = new Thickness(6, 5, 10, 5);
@@ -380,8 +380,8 @@ public sealed partial class HomePage : Page
         var copy = Col(8, title, meta);
         copy.VerticalAlignment = VerticalAlignment.Center;
 
-        var join = Tip(Btn(L.Join, null, delegate { ConnectToFavoriteAsync(server); }, S.Footnote), L.JoinTo + server.Address);
-        var quickJoin = IconBtn(NativeIcons.Play, L.Play, null, S.Footnote, S.Ghost);
+        var join = Tip(Btn(L.Join(), null, delegate { ConnectToFavoriteAsync(server); }, S.Footnote), L.JoinTo + server.Address);
+        var quickJoin = IconBtn(NativeIcons.Play, L.Play(), null, S.Footnote, S.Ghost);
         quickJoin.Click += delegate { ConnectToFavoriteAsync(server); };
         // The quick-join button starts hidden and fades in over 120 ms while the pointer is over
         // the card.
@@ -419,7 +419,7 @@ public sealed partial class HomePage : Page
     {
         var host = new CardSlot { Spacing = 6 };
 
-        var dotName = !probed ? L.FavoriteCheckWait : status != null ? L.Ok : L.ServerOffline;
+        var dotName = !probed ? L.FavoriteCheckWait : status != null ? L.Ok() : L.ServerOffline;
         string count;
         if (probed)
         {

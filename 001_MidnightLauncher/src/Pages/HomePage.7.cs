@@ -34,10 +34,10 @@ public sealed partial class HomePage : Page
             var label = new TextBlock { Text = fs.Name, FontWeight = FontWeight.SemiBold, TextTrimming = TextTrimming.CharacterEllipsis };
             var nameStack = Ui.Ui.Col(6, [label, BuildServerStatus(hasst, st.Item1)]);
             nameStack.VerticalAlignment = VerticalAlignment.Center;
-            var b = Ui.Ui.Btn(Localization.StringTable.@if(), null, context.JoinServer, [Localization.StringTable.F()]);
-            handler.JoinButton = Ui.Ui.IconBtn(Localization.StringTable.Eq(), Localization.StringTable.nZ(), null, [Localization.StringTable.F(), Localization.StringTable.g()]);
+            var b = Ui.Ui.Btn(Resources.StringTable.@if(), null, context.JoinServer, [Resources.StringTable.F()]);
+            handler.JoinButton = Ui.Ui.IconBtn(Resources.StringTable.Eq(), Resources.StringTable.nZ(), null, [Resources.StringTable.F(), Resources.StringTable.g()]);
             handler.JoinButton.Click += handler.OnClick;
-            var grid = Ui.Ui.Cols(Localization.StringTable.I(), [icon, nameStack, b, handler.JoinButton]);
+            var grid = Ui.Ui.Cols(Resources.StringTable.I(), [icon, nameStack, b, handler.JoinButton]);
             grid.ColumnSpacing = 12;
             foreach (var element in new Control[] { icon, b, handler.JoinButton })
                 element.VerticalAlignment = VerticalAlignment.Center;
@@ -50,7 +50,7 @@ public sealed partial class HomePage : Page
         bp.Tag = 480d;
         // True only when the dialog returned the second action's key; closing or the other action
         // leaves the server list unreloaded.
-        bool choseServer = await Ui.Overlay.Current.Show(Localization.StringTable.ahr(), bp, (Localization.StringTable.ahS(), Localization.StringTable.aqJ(), Localization.StringTable.O()), (Localization.StringTable.gj(), Localization.StringTable.gS(), Localization.StringTable.bF())) == Localization.StringTable.aqJ();
+        bool choseServer = await Ui.Overlay.Current.Show(Resources.StringTable.ahr(), bp, (Resources.StringTable.ahS(), Resources.StringTable.aqJ(), Resources.StringTable.O()), (Resources.StringTable.gj(), Resources.StringTable.gS(), Resources.StringTable.bF())) == Resources.StringTable.aqJ();
 
         if (choseServer)
             await LoadServersAsync();
@@ -84,7 +84,7 @@ public sealed partial class HomePage : Page
 
     private async Task LoadNewsAsync()
     {
-        newsLabel.Content = BuildLinkRow(Localization.StringTable.Hy(), [State.CanPublishNews && State.Services is not null ? BuildActionButton(Localization.StringTable.aBV(), Localization.StringTable.Cv(), OnComposeCommunity, true) : null, State.Services is not null ? BuildActionButton(Localization.StringTable.aqj(), Localization.StringTable.Gl(), OnRefreshDataRequested, false) : null]);
+        newsLabel.Content = BuildLinkRow(Resources.StringTable.Hy(), [State.CanPublishNews && State.Services is not null ? BuildActionButton(Resources.StringTable.aBV(), Resources.StringTable.Cv(), OnComposeCommunity, true) : null, State.Services is not null ? BuildActionButton(Resources.StringTable.aqj(), Resources.StringTable.Gl(), OnRefreshDataRequested, false) : null]);
         var s = State.Services;
         // Without services the news state is reset so no stale items or error remain.
         if (s is null) { newsItems = null; pendingNewsId = null; BuildServersPanel(); return; }
@@ -93,8 +93,8 @@ public sealed partial class HomePage : Page
         if (newsItems is null) BuildServersPanel();
         // A response without an array under that key yields an empty list rather than null, so the
         // panel shows no news instead of the loading state.
-        try { newsItems = (await s.CommunityAsync(Localization.StringTable.aBW(), new EmptyBody()))[Localization.StringTable.aBw()] as JN.JsonArray ?? new JN.JsonArray(); pendingNewsId = null; }
-        catch (Exception ex) { pendingNewsId = ex is ServicesException ? ex.Message : Localization.StringTable.aqK(); }
+        try { newsItems = (await s.CommunityAsync(Resources.StringTable.aBW(), new EmptyBody()))[Resources.StringTable.aBw()] as JN.JsonArray ?? new JN.JsonArray(); pendingNewsId = null; }
+        catch (Exception ex) { pendingNewsId = ex is ServicesException ? ex.Message : Resources.StringTable.aqK(); }
         BuildServersPanel();
     }
 
@@ -104,9 +104,9 @@ public sealed partial class HomePage : Page
         try
         {
             var claimed = await s.ClaimDailyAsync(CancellationToken.None);
-            State.Toast($"{Localization.StringTable.hc()}{claimed.Day}{Localization.StringTable.Bz()}{claimed.Crystals}{Localization.StringTable.aqk()}{claimed.Balance.ToString(Localization.StringTable.BP())}{Localization.StringTable.fj()}", Localization.StringTable.aQ(), null);
+            State.Toast($"{Resources.StringTable.hc()}{claimed.Day}{Resources.StringTable.Bz()}{claimed.Crystals}{Resources.StringTable.aqk()}{claimed.Balance.ToString(Resources.StringTable.BP())}{Resources.StringTable.fj()}", Resources.StringTable.aQ(), null);
         }
-        catch (ServicesException ex) { State.Toast(ex.Message, Localization.StringTable.Bl(), null); }
+        catch (ServicesException ex) { State.Toast(ex.Message, Resources.StringTable.Bl(), null); }
         // Reloaded after both success and a service failure, so the reward panel reflects the
         // server's current claim state either way.
         await LoadDailyAsync();
@@ -142,10 +142,10 @@ public sealed partial class HomePage : Page
         try
         {
             var lookup = new AvatarLookup();
-            var rsp = await s.CommunityAsync(Localization.StringTable.aOr(), new PostIdRequest<string>(uploadFile));
+            var rsp = await s.CommunityAsync(Resources.StringTable.aOr(), new PostIdRequest<string>(uploadFile));
             // Null is returned unless the first item is a string value, which becomes the address
             // to load.
-            if (rsp[Localization.StringTable.mg()] is not JN.JsonArray items || items.Count == 0 || items[0] is not JN.JsonValue img || !img.TryGetValue<string>(out lookup.Address))
+            if (rsp[Resources.StringTable.mg()] is not JN.JsonArray items || items.Count == 0 || items[0] is not JN.JsonValue img || !img.TryGetValue<string>(out lookup.Address))
                 return null;
             return await Task.Run<Bitmap>(lookup.LoadIcon);
         }

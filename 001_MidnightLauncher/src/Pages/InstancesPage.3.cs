@@ -13,7 +13,7 @@ using Midnight.Launcher.Minecraft;
 using MidnightLauncher.Pages;
 using MidnightLauncher.Ui;
 using Button = Avalonia.Controls.Button;
-using StringTable = Localization.StringTable;
+using StringTable = Resources.StringTable;
 namespace MidnightLauncher.Pages;
 
 public sealed partial class InstancesPage : Page, IArgumentPage

@@ -18,8 +18,8 @@ public static class ArmorPictures
 
     public static readonly string[] Armors =
     [
-        Localization.StringTable.GW(), Localization.StringTable.Gy(), Localization.StringTable.GZ(), Localization.StringTable.Gz(),
-        Localization.StringTable.Gt(), Localization.StringTable.gA(), Localization.StringTable.ga(),
+        Resources.StringTable.GW(), Resources.StringTable.Gy(), Resources.StringTable.GZ(), Resources.StringTable.Gz(),
+        Resources.StringTable.Gt(), Resources.StringTable.gA(), Resources.StringTable.ga(),
     ];
 
     public static ArmorLook Of(string armor)
@@ -28,23 +28,23 @@ public static class ArmorPictures
         // retried.
         if (Cache.TryGetValue(armor, out var hit)) return hit;
 
-        var lower = armor == Localization.StringTable.Gt() ? Localization.StringTable.GU() : armor.ToLowerInvariant();
-        var visor = PixelImage.Decode(GamePictures.ReadAny(Localization.StringTable.Gu() + lower + Localization.StringTable.GV()));
-        var trim  = PixelImage.Decode(GamePictures.ReadAny(Localization.StringTable.Gv() + lower + Localization.StringTable.GV()));
+        var lower = armor == Resources.StringTable.Gt() ? Resources.StringTable.GU() : armor.ToLowerInvariant();
+        var visor = PixelImage.Decode(GamePictures.ReadAny(Resources.StringTable.Gu() + lower + Resources.StringTable.GV()));
+        var trim  = PixelImage.Decode(GamePictures.ReadAny(Resources.StringTable.Gv() + lower + Resources.StringTable.GV()));
         // Both textures must decode; without either the set has no look, and the null is cached
         // under the name as given.
         if (visor == null || trim == null) return Cache[armor] = null;
 
         // Only this set is tinted and then has an overlay laid on each texture.
-        if (armor == Localization.StringTable.GW())
+        if (armor == Resources.StringTable.GW())
         {
-            visor = Over(Tint(visor, TintColor), PixelImage.Decode(GamePictures.ReadAny(Localization.StringTable.Gw())));
-            trim  = Over(Tint(trim, TintColor),  PixelImage.Decode(GamePictures.ReadAny(Localization.StringTable.GX())));
+            visor = Over(Tint(visor, TintColor), PixelImage.Decode(GamePictures.ReadAny(Resources.StringTable.Gw())));
+            trim  = Over(Tint(trim, TintColor),  PixelImage.Decode(GamePictures.ReadAny(Resources.StringTable.GX())));
         }
 
         return Cache[armor] = new ArmorLook(visor, trim,
-            PixelImage.Decode(GamePictures.ReadAny(Localization.StringTable.Gx())),
-            PixelImage.Decode(GamePictures.ReadAny(Localization.StringTable.GY())));
+            PixelImage.Decode(GamePictures.ReadAny(Resources.StringTable.Gx())),
+            PixelImage.Decode(GamePictures.ReadAny(Resources.StringTable.GY())));
     }
 
     static PixelImage Tint(PixelImage tex, uint rgb)

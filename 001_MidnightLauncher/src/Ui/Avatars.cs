@@ -30,10 +30,10 @@ public static class Avatars
     /// </summary>
     public static Control Head(string uuid, double size, double radius = 5)
     {
-        var steve = Icons.Themed(Localization.StringTable.Cb(), Localization.StringTable.BW(), size * 0.55, 2);
+        var steve = Icons.Themed(Resources.StringTable.Cb(), Resources.StringTable.BW(), size * 0.55, 2);
         var fallback = new Border { Width = size, Height = size, CornerRadius = new(radius),
                                     ClipToBounds = true, Child = steve };
-        var frame = Ui.Classes(fallback, Localization.StringTable.bU());
+        var frame = Ui.Classes(fallback, Resources.StringTable.bU());
         frame.CornerRadius = new(radius);
 
         if (!string.IsNullOrEmpty(uuid)) _ = Load(frame, uuid);

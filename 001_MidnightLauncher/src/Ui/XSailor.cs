@@ -9,7 +9,7 @@ namespace MidnightLauncher.Ui;
 /// </summary>
 public sealed class InstanceBackgroundChoice
 {
-    public string Kind { get; set; } = Localization.StringTable.gH();
+    public string Kind { get; set; } = Resources.StringTable.gH();
     public string Id { get; set; }
     public string File { get; set; }
     public double? FocusX { get; set; }
