@@ -487,7 +487,7 @@ public sealed class AppState
             eventStream.ConnectionChanged += connected =>
             {
                 if (token.IsCancellationRequested || Services != services) return;
-                SetStatus(connected ? ServicesStatus.Connected : ServicesStatus.Offline);
+                SetStatus(connected ? ServicesStatus.Online : ServicesStatus.Offline);
                 if (connected)
                 {
                     RefreshSocialAsync();
@@ -832,3 +832,8 @@ public sealed class AppState
         return icon;
     }
 }
+
+/// <summary>
+/// Where the services session stands. Connecting comes first, so a status not yet set reads as connecting.
+/// </summary>
+public enum ServicesStatus { Connecting, NotConfigured, SignedOut, Online, Offline, Banned }

@@ -9,7 +9,6 @@ using Avalonia.Layout;
 using Avalonia.Media;
 using Midnight.Launcher.Services;
 using MidnightLauncher.Ui;
-using MidnightLauncher.Utils;
 using S = Resources.StringTable;
 
 namespace MidnightLauncher {

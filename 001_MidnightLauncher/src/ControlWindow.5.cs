@@ -10,7 +10,6 @@ using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Media;
 using Avalonia.Threading;
-using Midnight.Launcher.Core;
 using Midnight.Launcher.Services;
 using MidnightLauncher.Ui;
 using Resources;

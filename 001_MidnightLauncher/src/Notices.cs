@@ -10,7 +10,6 @@ using Midnight.Launcher.Launch;
 using Midnight.Launcher.Midnight;
 using Midnight.Launcher.Minecraft;
 using Midnight.Launcher.Services;
-using Midnight.Launcher.Ui.Design;
 using Ui = MidnightLauncher.Ui.Ui;
 
 namespace MidnightLauncher;

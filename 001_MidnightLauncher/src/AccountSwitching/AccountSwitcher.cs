@@ -6,7 +6,7 @@ using Avalonia.Threading;
 using Midnight.Bedrock;
 using Midnight.Launcher.Accounts;
 using MidnightLauncher;
-using MidnightLauncher.App;
+using static MidnightLauncher.App;
 using MidnightLauncher.Pages;
 using MidnightLauncher.Ui;
 

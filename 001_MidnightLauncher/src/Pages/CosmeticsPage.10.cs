@@ -10,9 +10,7 @@ using Avalonia.Media;
 using Avalonia.Media.Imaging;
 using Midnight.Launcher;
 using Midnight.Launcher.Accounts;
-using Midnight.Launcher.Logging;
 using Midnight.Launcher.Services;
-using MidnightLauncher.Rendering;
 using MidnightLauncher.Ui;
 
 namespace MidnightLauncher.Pages;

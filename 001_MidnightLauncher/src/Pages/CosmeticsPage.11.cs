@@ -1,7 +1,6 @@
 using Avalonia.Controls;
 using Midnight.Launcher.Accounts;
 using MidnightLauncher.Ui;
-using MidnightLauncher.Utils;
 using Midnight.Launcher.Services;
 using Resources;
 using System;

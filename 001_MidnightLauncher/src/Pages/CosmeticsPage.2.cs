@@ -58,7 +58,7 @@ public sealed partial class CosmeticsPage : Page, IArgumentPage, IBackPage
 	{
 		// The order matters: service outage, ban and signed-out states win over a loaded library,
 		// and a stored load error wins over starting a new load.
-		if (Page.State.Status == ServicesStatus.Unavailable)
+		if (Page.State.Status == ServicesStatus.Offline)
 		{
 			return Ui.Ui.State(icon, StringTable.aFS(), StringTable.aFs() + subject + StringTable.aFT(), null, false);
 		}

@@ -71,43 +71,27 @@ using Midnight.Launcher;
 
 using Midnight.Launcher.Accounts;
 
-using Midnight.Launcher.Auth;
 
-using Midnight.Launcher.Bedrock;
 
-using Midnight.Launcher.Cli;
 
-using Midnight.Launcher.Core;
 
-using Midnight.Launcher.Export;
 
 using Midnight.Launcher.Instances;
 
-using Midnight.Launcher.Java;
 
-using Midnight.Launcher.Mods;
 
-using Midnight.Launcher.Mods.Loaders;
 
-using Midnight.Launcher.Mods.Providers;
 
-using Midnight.Launcher.Mojang;
 
-using Midnight.Launcher.Music;
 
 using Midnight.Launcher.Net;
 
-using Midnight.Launcher.Processes;
 
 using Midnight.Launcher.Services;
 
-using Midnight.Launcher.Setup;
 
-using Midnight.Launcher.Skins;
 
-using Midnight.Launcher.Updates;
 
-using Midnight.Launcher.Worlds;
 
 using MidnightLauncher.Ui;
 

@@ -6,7 +6,6 @@ using Avalonia.Media;
 using Avalonia.Threading;
 using Midnight.Launcher.Content;
 using Midnight.Launcher.Instances;
-using Midnight.Launcher.Modpacks;
 using MidnightLauncher.Ui;
 
 namespace MidnightLauncher.Pages;

@@ -8,7 +8,7 @@ using Avalonia.Controls.Primitives;
 using Avalonia.Layout;
 using Midnight.Launcher;
 using Midnight.Launcher.Content;
-using Midnight.Launcher.Content.Boost;
+using static Midnight.Launcher.Content.Boost;
 using Midnight.Launcher.Instances;
 using MidnightLauncher;
 using MidnightLauncher.Ui;

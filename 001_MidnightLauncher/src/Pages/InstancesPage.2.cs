@@ -8,7 +8,6 @@ using Avalonia.Threading;
 using Midnight.Bedrock;
 using Midnight.Launcher;
 using Midnight.Launcher.Accounts;
-using Midnight.Launcher.Locale;
 using MidnightLauncher.Design;
 using MidnightLauncher.Ui;
 using System;

@@ -8,7 +8,6 @@ using Avalonia.Threading;
 using Midnight.Launcher;
 using Midnight.Launcher.Instances;
 using Midnight.Launcher.Minecraft;
-using Midnight.Launcher.Updates;
 using MidnightLauncher.Ui;
 using SkiaSharp;
 using System;

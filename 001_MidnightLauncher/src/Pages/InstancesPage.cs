@@ -9,7 +9,6 @@ using Midnight.Launcher;
 using Midnight.Launcher.Instances;
 using Midnight.Launcher.Content;
 using MidnightLauncher.Design;
-using MidnightLauncher.Platform;
 using MidnightLauncher.Ui;
 using System;
 using System.Collections.Generic;

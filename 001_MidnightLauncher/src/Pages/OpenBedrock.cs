@@ -6,7 +6,6 @@ using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Media.Imaging;
 using Avalonia.Threading;
-using Midnight.Launcher.Core;
 using Midnight.Bedrock;
 using SkiaSharp;
 

@@ -11,6 +11,18 @@ public sealed record BrowseRequest(
 	Midnight.Launcher.Instances.Instance Instance
 );
 
+/// <summary>A page that is handed what to show when navigated to (an instance, a player, a request).</summary>
+public interface IArgumentPage
+{
+    void Open(object argument);
+}
+
+/// <summary>A page with a back step of its own (a detail over a list); true when it took the step.</summary>
+public interface IBackPage
+{
+    bool GoBack();
+}
+
 public abstract class Page : UserControl
 {
     public virtual void Shown() { }

@@ -12,7 +12,7 @@ using Avalonia.Media;
 using Avalonia.Media.Imaging;
 using Avalonia.Threading;
 using Midnight.Launcher.Content;
-using Midnight.Launcher.Net.Http;
+using static Midnight.Launcher.Net.Http;
 using SkiaSharp;
 
 namespace MidnightLauncher.Ui;
