@@ -383,7 +383,7 @@ public static class AccountMenu
             {
                 Uuid = uuid,
                 Name = poll.User.Name,
-                Kind = AccountKind.Offline,
+                Kind = AccountKind.Linked,
                 SkinUrl = skin,
                 SlimSkin = slim,
             };

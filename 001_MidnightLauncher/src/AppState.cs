@@ -469,7 +469,7 @@ public sealed class AppState
             var services = await Core.ServicesForAsync(account, token);
             if (services is null)
             {
-                SetStatus(ServicesStatus.SignedOut, account.Kind == Midnight.Launcher.Accounts.AccountKind.Offline ? StringTable.Vy() : null);
+                SetStatus(ServicesStatus.SignedOut, account.Kind == Midnight.Launcher.Accounts.AccountKind.Linked ? StringTable.Vy() : null);
                 return;
             }
             var me = await services.MeAsync(token);

@@ -1167,7 +1167,7 @@ public sealed class MainWindow : Window
             return;
         }
         // An explicit Quit always exits and never hides to the tray.
-        var toTray = !_quitting && App.State.Core.Settings.CloseBehavior == CloseBehavior.MinimizeToTray;
+        var toTray = !_quitting && App.State.Core.Settings.CloseBehavior == CloseBehavior.Tray;
         if (!toTray && !_serversStopped && App.State.Core.Servers.Running().Any())
         {
             e.Cancel = true;

@@ -35,7 +35,7 @@ public static class NightSkyOffer
         // The offer only shows while the setting is still Offered and an overlay exists with no
         // dialog open, so it never stacks on another dialog.
         var awaitingChoice =
-            settings.LookOffer == LookOffer.Offered &&
+            settings.LookOffer == LookOffer.Waiting &&
             Overlay.Current != null && !Overlay.Current.HasDialog;
 
         if (!awaitingChoice)
@@ -57,7 +57,7 @@ public static class NightSkyOffer
 
             if (choice == StringTable.zZ())
             {
-                Offer(LookOffer.Classic);
+                Offer(LookOffer.Kept);
                 return;
             }
 
@@ -78,7 +78,7 @@ public static class NightSkyOffer
 
             if (picked == StringTable.aAB())
             {
-                Offer(LookOffer.Accepted);
+                Offer(LookOffer.Switched);
                 return;
             }
 
@@ -100,9 +100,9 @@ public static class NightSkyOffer
         // Once this is no longer Offered, later calls return early and the player is never asked
         // again.
         settings.LookOffer = offer;
-        settings.MenuStyle = offer == LookOffer.Classic
-            ? MenuStyle.Boost
-            : MenuStyle.Cloud;
+        settings.MenuStyle = offer == LookOffer.Kept
+            ? MenuStyle.Classic
+            : MenuStyle.NightSky;
 
         // Settings are saved before the style is published to the instances, so what is stored
         // matches what they are sent.

@@ -112,7 +112,7 @@ public sealed partial class InstanceView : UserControl
         state.AfterLaunchBox = new ComboBox
         {
             ItemsSource = items,
-            SelectedIndex = (int)(state.EditedInstance.AfterLaunch ?? AfterLaunch.Keep),
+            SelectedIndex = (int)(state.EditedInstance.AfterLaunch ?? AfterLaunch.KeepOpen),
             Width = 180.0
         };
         state.AfterLaunchBox.SelectionChanged += state.OnAfterLaunchChanged;

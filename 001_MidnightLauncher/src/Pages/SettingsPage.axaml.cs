@@ -376,10 +376,10 @@ public sealed class SettingsPage : Page
     ComboBox CloseBehaviorCombo()
     {
         var options = new string[] { StringTable.CloseBehaviorClose(), StringTable.CloseBehaviorHide() };
-        var value = new ComboBox { Width = 206, ItemsSource = options, SelectedIndex = S.CloseBehavior == CloseBehavior.Close ? 0 : 1 };
+        var value = new ComboBox { Width = 206, ItemsSource = options, SelectedIndex = S.CloseBehavior == CloseBehavior.Quit ? 0 : 1 };
         value.SelectionChanged += (_, _) =>
         {
-            S.CloseBehavior = value.SelectedIndex == 0 ? CloseBehavior.Close : CloseBehavior.Hide;
+            S.CloseBehavior = value.SelectedIndex == 0 ? CloseBehavior.Quit : CloseBehavior.Tray;
             Save();
         };
         return value;
@@ -472,7 +472,7 @@ public sealed class SettingsPage : Page
         };
 
         var menuStyle = Ui.Segmented(new[] { (StringTable.MenuStyleDefaultLabel(), StringTable.MenuStyleDefault()), (StringTable.MenuStyleMemphis(), StringTable.MenuStyleMemphis()) }, S.MenuStyle.ToString(),
-            v => { var style = Enum.Parse<MenuStyle>(v); if (style == S.MenuStyle) return; S.MenuStyle = style; if (S.LookOffer == LookOffer.Memphis) S.LookOffer = LookOffer.None; Save(true); });
+            v => { var style = Enum.Parse<MenuStyle>(v); if (style == S.MenuStyle) return; S.MenuStyle = style; if (S.LookOffer == LookOffer.Switched) S.LookOffer = LookOffer.None; Save(true); });
 
         return Block(StringTable.AppearanceTitle(), null,
             Ui.SettingRow(StringTable.MenuStyleTitle(), StringTable.MenuStyleDescription(), menuStyle),
@@ -530,7 +530,7 @@ public sealed class SettingsPage : Page
             {
                 // Picking the image tile with no stored image, or one whose file is gone, opens
                 // the picker instead of switching modes.
-                if (mode == BackgroundMode.Image && (S.BackgroundImage == null || !File.Exists(S.BackgroundImage)))
+                if (mode == BackgroundMode.Custom && (S.BackgroundImage == null || !File.Exists(S.BackgroundImage)))
                     await ImportarFondo();
                 else
                 {
@@ -543,14 +543,14 @@ public sealed class SettingsPage : Page
             options.Children.Add(btn);
         }
 
-        Tile(BackgroundMode.Artwork, StringTable.PhotosIcon(), StringTable.ArtworkTitle(), StringTable.ArtworkDescription(), true);
-        Tile(BackgroundMode.Default, StringTable.BackgroundIcon(), StringTable.DefaultBackground(),
+        Tile(BackgroundMode.Off, StringTable.PhotosIcon(), StringTable.ArtworkTitle(), StringTable.ArtworkDescription(), true);
+        Tile(BackgroundMode.Scene, StringTable.BackgroundIcon(), StringTable.DefaultBackground(),
             Shell.Background.Halloween(S) ? StringTable.HalloweenDescription() : Winter.Themed(S) ? StringTable.WinterDescription() : StringTable.DefaultDescription(), true);
-        Tile(BackgroundMode.Gradient, StringTable.PaintIcon(), StringTable.GradientTitle(), StringTable.GradientDescription(), true);
+        Tile(BackgroundMode.Solid, StringTable.PaintIcon(), StringTable.GradientTitle(), StringTable.GradientDescription(), true);
         // The image tile is only shown when custom backgrounds are unlocked; the grid keeps four
         // columns, so the slot stays empty otherwise.
         if (unlocked)
-            Tile(BackgroundMode.Image, StringTable.ImageIcon(), StringTable.CustomPicture(), StringTable.Empty(), true);
+            Tile(BackgroundMode.Custom, StringTable.ImageIcon(), StringTable.CustomPicture(), StringTable.Empty(), true);
 
         // Dim runs 0 to 0.85 in steps of 0.01, so the background is never fully darkened; 0.4
         // shows as 40.
@@ -598,7 +598,7 @@ public sealed class SettingsPage : Page
         };
 
         // Dim and blur rows appear only for the default and image backgrounds.
-        var showsPicture = S.Background is BackgroundMode.Default or BackgroundMode.Image;
+        var showsPicture = S.Background is BackgroundMode.Scene or BackgroundMode.Custom;
 
         var pastColors = new WrapPanel { ItemSpacing = 8, LineSpacing = 8 };
         foreach (var cor in new[] { StringTable.GradientColor1(), StringTable.GradientColor2(), StringTable.GradientColor3(), StringTable.GradientColor4(), StringTable.GradientColor5(), StringTable.GradientColor6(), StringTable.GradientColor7(), StringTable.GradientColor8() })
@@ -622,7 +622,7 @@ public sealed class SettingsPage : Page
                 // Picking a colour also switches to gradient mode, since the colour is only used
                 // there.
                 S.BackgroundColor = cor;
-                S.Background = BackgroundMode.Gradient;
+                S.Background = BackgroundMode.Solid;
                 Save(); Appearance.Apply(S); RenderBody();
             };
             pastColors.Children.Add(btn);
@@ -642,7 +642,7 @@ public sealed class SettingsPage : Page
             options,
             Ui.SettingRow(StringTable.TransparentHome(), null, Ui.Toggle(S.HomeTransparent, v => { S.HomeTransparent = v; Save(); Appearance.Apply(S); })),
             pictureRow,
-            S.Background == BackgroundMode.Gradient ? Ui.SettingRow(StringTable.BackgroundColor(), null, pastColors) : null,
+            S.Background == BackgroundMode.Solid ? Ui.SettingRow(StringTable.BackgroundColor(), null, pastColors) : null,
             showsPicture ? Ui.SettingRow(StringTable.BackgroundDim(), StringTable.BackgroundDimDescription(), Ui.Row(10, dim, dimText)) : null,
             showsPicture ? Ui.SettingRow(StringTable.BackgroundBlur(), StringTable.BackgroundBlurDescription(), Ui.Row(10, blur, blurText)) : null,
             Ui.SettingRow(StringTable.ResetBackground(), StringTable.ResetBackgroundDescription(),
@@ -691,7 +691,7 @@ public sealed class SettingsPage : Page
             // file does not affect the background.
             File.Copy(path, saved, true);
             S.BackgroundImage = saved;
-            S.Background = BackgroundMode.Image;
+            S.Background = BackgroundMode.Custom;
             Save();
             Appearance.Apply(S);
             RenderBody();

@@ -34,7 +34,7 @@ public sealed class Background : Panel
     private readonly Border _grain;
     private readonly HalloweenSky _sky;
     private readonly WinterSky _snow;
-    private readonly NightSky _stars;
+    private readonly AccountSwitching.StarfieldBackground _stars;
     private string _renderKey = "";
     private readonly TaskCompletionSource<bool> _firstFrame = new();
     private CancellationTokenSource? _animation;
@@ -54,7 +54,7 @@ public sealed class Background : Panel
         _grain = new Border { IsHitTestVisible = false };
         _sky = new HalloweenSky { IsVisible = false };
         _snow = new WinterSky { IsVisible = false };
-        _stars = new NightSky();
+        _stars = new AccountSwitching.StarfieldBackground();
         ClipToBounds = true;
         IsHitTestVisible = false;
         base.Background = new SolidColorBrush(Tokens.Night);
@@ -95,9 +95,9 @@ public sealed class Background : Panel
     /// degrades to the sky rather than a flat void.
     /// </summary>
     public static BackgroundMode Effective(LauncherSettings s, bool allowed)
-        => (s.Background == BackgroundMode.Image &&
+        => (s.Background == BackgroundMode.Custom &&
             (s.BackgroundImage == null || !File.Exists(s.BackgroundImage)))
-            ? BackgroundMode.Sky
+            ? BackgroundMode.Off
             : s.Background;
 
     public static bool Halloween(LauncherSettings s) => false;
@@ -105,13 +105,13 @@ public sealed class Background : Panel
     public void Apply(LauncherSettings s, string? cacheFolder, bool customAllowed)
     {
         BackgroundMode mode = Effective(s, customAllowed);
-        bool halloween = Halloween(s) && mode == BackgroundMode.Default;
+        bool halloween = Halloween(s) && mode == BackgroundMode.Scene;
         bool winter = !halloween && Winter.Themed(s) &&
-                      mode is BackgroundMode.Default or BackgroundMode.Sky;
+                      mode is BackgroundMode.Scene or BackgroundMode.Off;
         if (winter)
         {
             // Winter uses the bundled winter scene, so a Sky choice is turned into Default here.
-            mode = BackgroundMode.Default;
+            mode = BackgroundMode.Scene;
         }
         string scene = halloween ? StringTable.mo() : winter ? StringTable.mO() : StringTable.mn();
         _sky.IsVisible = halloween;
@@ -122,10 +122,10 @@ public sealed class Background : Panel
         // so that a theme change causes a re-render.
         string key = $"{mode}|{s.BackgroundImage}|{s.BackgroundColor}|{s.BackgroundBlur:0.###}|{s.ReduceMotion}|{scene}|{Tokens.Style}";
 
-        _dim.Opacity = mode is BackgroundMode.Default or BackgroundMode.Image
+        _dim.Opacity = mode is BackgroundMode.Scene or BackgroundMode.Custom
             ? Math.Clamp(s.BackgroundDim, 0, 0.85)
             : 0;
-        _stars.IsVisible = mode == BackgroundMode.Sky && Tokens.DrawSky;
+        _stars.IsVisible = mode == BackgroundMode.Off && Tokens.DrawSky;
         // Dim, star and sky-overlay settings are applied before this check, so they update every
         // call, even when nothing else has changed.
         if (key == _renderKey)
@@ -142,7 +142,7 @@ public sealed class Background : Panel
 
         switch (mode)
         {
-            case BackgroundMode.Color:
+            case BackgroundMode.Solid:
                 _image.Source = null;
                 _grain.IsVisible = false;
                 _firstFrame.TrySetResult(true);
@@ -151,7 +151,7 @@ public sealed class Background : Panel
                     : new SolidColorBrush(Tokens.Sidebar);
                 break;
 
-            case BackgroundMode.Sky:
+            case BackgroundMode.Off:
                 _image.Source = null;
                 _grain.IsVisible = false;
                 _firstFrame.TrySetResult(true);
@@ -161,7 +161,7 @@ public sealed class Background : Panel
             default:
                 _grain.IsVisible = true;
                 base.Background = new SolidColorBrush(Tokens.Night);
-                string? path = mode == BackgroundMode.Image ? s.BackgroundImage : null;
+                string? path = mode == BackgroundMode.Custom ? s.BackgroundImage : null;
                 double blur = s.BackgroundBlur;
 
                 // An image with more than one frame plays as an animation.
