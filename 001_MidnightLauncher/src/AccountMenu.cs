@@ -375,7 +375,7 @@ public static class AccountMenu
         {
             // A failed skin lookup falls back to no skin and a classic model, so a missing profile
             // does not stop the link.
-            var (skin, slim, _) = await Skins.LookupAsync(poll.User.Uuid)
+            var (skin, slim, _) = await Skins.LookupAsync(poll.User.Uuid, CancellationToken.None)
                 .ContinueWith(t => t.IsCompletedSuccessfully ? t.Result : (null, false, null));
             // A linked user without a stored account is saved as an Offline account carrying only
             // the services token.

@@ -84,6 +84,12 @@ public partial class App : Application
         }]
     };
 
+    /// <summary>Text for a key, through the one lookup (<see cref="Tr.Say"/>).</summary>
+    public static string T(string key) => Tr.Say(key);
+
+    /// <summary>Puts text on the clipboard of the main window.</summary>
+    public static void Copy(string text) => _ = Avalonia.Controls.TopLevel.GetTopLevel(MainWindow.Instance)?.Clipboard?.SetTextAsync(text);
+
     /// <summary>Per-platform colour emoji family name.</summary>
     public static string EmojiFamily => OperatingSystem.IsWindows() ? "Segoe UI Emoji"
         : OperatingSystem.IsMacOS() ? "Apple Color Emoji" : "Noto Color Emoji";

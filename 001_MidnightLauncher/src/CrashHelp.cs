@@ -48,7 +48,7 @@ public static class CrashHelp
             list.Add((StringTable.Ea(), StringTable.EB(), StringTable.bF(), () => MainWindow.Instance.Navigate(StringTable.ET(), instance)));
 
         if (cause.Kind is CrashKind.Forge or CrashKind.ServerVersion or CrashKind.StartupTimeout)
-            list.Add((StringTable.Eb(), StringTable.dX(), StringTable.bF(), () => InstancesPage.RepairAsync(instance)));
+            list.Add((StringTable.Eb(), StringTable.dX(), StringTable.bF(), () => { _ = InstancesPage.RepairAsync(instance); }));
 
         // Only a crash report from this session's start time onward is offered, so an old report
         // is never opened for a new crash.
@@ -77,7 +77,7 @@ public static class CrashHelp
 
         try
         {
-            var x = await ModFix.InstallNeededAsync(instance, cause.Needs, cause.NeedsVersion);
+            var x = await ModFix.InstallNeededAsync(instance, cause.Needs, cause.NeedsVersion, new Progress<string>(), CancellationToken.None);
             App.State.Toast(x + StringTable.zf() + instance.Name + StringTable.Ed(), StringTable.aQ());
         }
         catch (LauncherException ex)
@@ -111,7 +111,7 @@ public static class CrashHelp
         {
             try
             {
-                var better = await FabricNeeds.BetterLoaderAsync(instance, core.Versions, needed: wanted);
+                var better = await FabricNeeds.BetterLoaderAsync(instance, core.Versions, CancellationToken.None, alsoAsked: wanted);
                 // A null result means no better loader is found, so the instance is left unchanged
                 // and nothing is reported for it.
                 if (better is not null)
@@ -134,7 +134,7 @@ public static class CrashHelp
         {
             try
             {
-                fixed_.Add(await ModFix.InstallNeededAsync(instance, mod.DepId, mod.Requirement));
+                fixed_.Add(await ModFix.InstallNeededAsync(instance, mod.DepId, mod.Requirement, new Progress<string>(), CancellationToken.None));
             }
             catch (LauncherException ex)
             {

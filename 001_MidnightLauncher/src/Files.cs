@@ -10,6 +10,15 @@ using Resources;
 /// <summary>Opens file-system targets with the platform's default handler.</summary>
 public static class Files
 {
+    /// <summary>A file-name-safe timestamp format for logs and reports.</summary>
+    public const string Stamp = "yyyyMMdd-HHmmss";
+
+    /// <summary>The program's name where files and messages need one.</summary>
+    public const string AppName = "Midnight Launcher";
+
+    /// <summary>The word for a folder, where a dialog names one.</summary>
+    public static string Folder() => "Folder";
+
     /// <summary>Opens a file, directory or URI with the OS's default app — directories if they do not exist yet.</summary>
     public static void Open(string path)
     {

@@ -24,6 +24,14 @@ namespace MidnightLauncher;
 /// </summary>
 public static class Notices
 {
+    /// <summary>Toast kinds of the notices, as the overlay tells them apart.</summary>
+    private static class Text
+    {
+        public static readonly string Warning = Resources.StringTable.Bl();
+        public static readonly string Default = Resources.StringTable.ao();
+        public static readonly string Data = Resources.StringTable.ao();
+    }
+
     private static readonly List<Notice> server = new();
     private static readonly Dictionary<string, string> dismissed = Json.Read<Dictionary<string, string>>(
         Path.Combine(App.Paths.Root, "notices-dismissed.json")) ?? new();
@@ -66,6 +74,12 @@ public static class Notices
         {
             App.State.Toast(ex.Message, Text.Warning);
         }
+    }
+
+    /// <summary>Dismiss every notice in the panel for good, the same way one is dismissed.</summary>
+    public static async Task ClearAsync()
+    {
+        foreach (var notice in All) await DismissAsync(notice);
     }
 
     /// <summary>
@@ -277,8 +291,8 @@ public static class Notices
                     // One build is fetched per game version and reused for every instance on that
                     // version.
                     if (!installed.TryGetValue(instance.GameVersion, out var build))
-                        installed[instance.GameVersion] = build = await core.Client.GetBestAsync(instance.GameVersion, true);
-                    await core.Client.InstallAsync(instance, build, new Progress<Step>());
+                        installed[instance.GameVersion] = build = await core.Client.GetBestAsync(instance.GameVersion, true, null, CancellationToken.None);
+                    await core.Client.InstallAsync(instance, build, new Progress<Step>(), CancellationToken.None);
                 }
                 catch (Exception ex) when (ex is LauncherException or IOException or HttpRequestException or UnauthorizedAccessException
                     or TaskCanceledException or InvalidOperationException or JsonException)
@@ -428,7 +442,7 @@ public static class Notices
 
         try
         {
-            var version = await ClientMod.LatestReleaseAsync();
+            var version = await ClientMod.LatestReleaseAsync(ClientMod.GameVersion, CancellationToken.None);
 
             // Instances that carry the client, and the oldest build any of them runs — the
             // bundled one when none has it installed.
@@ -479,7 +493,7 @@ public static class Notices
                         Icon = Glyphs.Star,
                         Title = "Version " + version.Version + " is available",
                         Text = instances.Count == 0 ? "To apply it: open the updates page and click Update now."
-                            : "Update now to bring " + Ui.Plural(instances.Count, "instance", "instances") + " up to date.",
+                            : "Update now to bring " + Ui.Ui.Plural(instances.Count, "instance", "instances") + " up to date.",
                         ActionLabel = instances.Count == 0 ? null : "Update now",
                         Important = true,
                         Action = async () =>
@@ -498,8 +512,8 @@ public static class Notices
                                     continue;
                                 }
                                 if (!builds.TryGetValue(instance.GameVersion, out var build))
-                                    builds[instance.GameVersion] = build = await core.Client.GetBestAsync(instance.GameVersion, true);
-                                await core.Client.InstallAsync(instance, build, new Progress<Step>());
+                                    builds[instance.GameVersion] = build = await core.Client.GetBestAsync(instance.GameVersion, true, null, CancellationToken.None);
+                                await core.Client.InstallAsync(instance, build, new Progress<Step>(), CancellationToken.None);
                                 updated++;
                             }
                             Remove("client");
@@ -589,7 +603,7 @@ public static class Notices
     {
         // The name comes from the top-level username field first, then a nested sender object's,
         // then Ui.Name.
-        var name = Read(data, Names.Username) ?? Sender(data) ?? Ui.Name;
+        var name = Read(data, Names.Username) ?? Sender(data) ?? Ui.Ui.Name;
         return kind switch
         {
             "friend_request" => (Glyphs.Friends, name + " wants to be friends"),
@@ -613,7 +627,7 @@ public static class Notices
             "transfer" => (Glyphs.Game, data?["outgoing"] as JsonValue is { } outgoing && outgoing.TryGetValue<bool>(out var sent) && sent
                 ? name + " received " + Number(data, "coins") + " coins from you"
                 : Number(data, "coins") + " coins from " + name),
-            _ => (Glyphs.Update, Ui.Title(kind))
+            _ => (Glyphs.Update, Ui.Ui.Title(kind))
         };
     }
 
@@ -652,7 +666,7 @@ public static class Notices
             var reward = item?.GetValue<string>();
             if (reward != null) rewards.Add(reward);
         }
-        return $"{season} level {level}" + (rewards.Count > 0 ? ": " + Ui.List(rewards) : "");
+        return $"{season} level {level}" + (rewards.Count > 0 ? ": " + Ui.Ui.List(rewards) : "");
     }
 
     /// <summary>The sender's name when it comes as a nested object, or null when missing or blank.</summary>

@@ -760,7 +760,7 @@ public static class Play
         {
             // If the log cannot be analysed, a generic cause is shown so the user still gets an
             // explanation.
-            cause = new CrashCause(default, StringTable.aAs(), StringTable.aAT());
+            cause = new CrashCause(default, StringTable.aAs(), StringTable.aAT(), "", null);
         }
 
         LogWindow.Ended(session, exitCode, cause);

@@ -231,7 +231,7 @@ public sealed partial class HomePage : Page
                 flyout.Hide();
                 State.Core.Instances.Select(id);
                 State.Save();
-                Nav.To(PageKey.Home);
+                Nav.Go(PageKey.Home);
             };
             rows.Children.Add(item);
         }

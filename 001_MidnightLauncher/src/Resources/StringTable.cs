@@ -9,6 +9,12 @@ namespace Resources;
 /// </summary>
 public static class StringTable
 {
+    public static string @and() => "and";
+    public static string @as() => "as";
+    public static string @do() => "do";
+    public static string @if() => "if";
+    public static string @in() => "in";
+    public static string @is() => "is";
     public static string AboutIcon() => "AboutIcon";
     public static string AboutText1() => "About text1";
     public static string AboutText2() => "About text2";

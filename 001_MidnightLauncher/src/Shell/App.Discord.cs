@@ -15,6 +15,16 @@ namespace MidnightLauncher.Shell;
 /// </summary>
 public static class Discord
 {
+    /// <summary>The names Discord's local connection uses: its pipe or socket, and where Unix keeps it.</summary>
+    private static class Text
+    {
+        public static string IpcPipePrefix() => "discord-ipc-";
+        public static string XdgRuntimeDir() => "XDG_RUNTIME_DIR";
+        public static string Tmpdir() => "TMPDIR";
+        public static string TmpFallback() => "/tmp";
+        public static string InvalidDiscordFrame() => "The Discord connection sent a frame that is too large.";
+    }
+
     public const string ApplicationId = "YOUR_DISCORD_APPLICATION_ID";
 
     private static readonly SemaphoreSlim Gate = new(1, 1);

@@ -19,7 +19,7 @@ public static class Brand
         // The bite circle has radius 0.82r and its centre sits 0.42r right of and 0.34r above the
         // disc's centre, which leaves a crescent on the lower left.
         var bite = new EllipseGeometry(new Rect(r + r * 0.42 - cut, r - r * 0.34 - cut, cut * 2, cut * 2));
-        var moon = new Path { Data = new CombinedGeometry(GeometryCombineMode.Exclude, disc, bite) };
+        var moon = new Avalonia.Controls.Shapes.Path { Data = new CombinedGeometry(GeometryCombineMode.Exclude, disc, bite) };
         // The fill is bound to a resource so it follows theme changes at runtime.
         moon.Bind(Shape.FillProperty, moon.GetResourceObservable(StringTable.h()));
 

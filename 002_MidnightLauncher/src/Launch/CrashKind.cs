@@ -16,4 +16,8 @@ public enum CrashKind
     Graphics,
     /// <summary>A mod's mixin could not be applied to the game.</summary>
     Mixin,
+    Forge,
+    ServerVersion,
+    StartupTimeout,
+    LauncherTelemetry,
 }
