@@ -27,7 +27,7 @@ public static class SharedWorldSetup
 
     public const string ListFile = ".midnight-shared-world.json";
 
-    private static readonly HttpClient Http = new();
+    private static readonly HttpClient Http = global::Midnight.Launcher.Net.Http.Client;
 
     public static World Read(JsonObject o)
     {

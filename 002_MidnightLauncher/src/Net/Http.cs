@@ -32,15 +32,33 @@ public static partial class Http
 
     public static readonly string UserAgent = $"{(global::ya.aeh.el())}{Version}{(global::ya.aeh.eM())}";
 
+    /// <summary>
+    /// The environment variable that, holding a base address (e.g. <c>http://127.0.0.1:5079</c>), sends every
+    /// request for a host other than this machine to <c>{base}/{host}{path}{query}</c> instead: the outside
+    /// services' stand-ins. Read on each request.
+    /// </summary>
+    public const string OutsideVariable = "MIDNIGHT_OUTSIDE";
+
+    /// <summary>Rewrites the address of a request for an outside host when <see cref="OutsideVariable"/> is set; its headers stay as they are.</summary>
+    private sealed class OutsideRedirect(HttpMessageHandler inner) : DelegatingHandler(inner)
+    {
+        protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken ct)
+        {
+            if (Environment.GetEnvironmentVariable(OutsideVariable) is { Length: > 0 } root && request.RequestUri is { IsLoopback: false } uri)
+                request.RequestUri = new Uri(root.TrimEnd('/') + "/" + uri.Host + uri.PathAndQuery);
+            return base.SendAsync(request, ct);
+        }
+    }
+
     private static HttpClient CreateClient()
     {
-        var client = new HttpClient(new SocketsHttpHandler
+        var client = new HttpClient(new OutsideRedirect(new SocketsHttpHandler
         {
             AutomaticDecompression = System.Net.DecompressionMethods.GZip | System.Net.DecompressionMethods.Deflate | System.Net.DecompressionMethods.Brotli,
             PooledConnectionLifetime = TimeSpan.FromMinutes(5),
             MaxConnectionsPerServer = 16,
             ConnectTimeout = TimeSpan.FromSeconds(20)
-        })
+        }))
         {
             // No overall timeout, so long downloads are bounded only by cancellation tokens;
             // connecting still times out after 20 seconds.

@@ -1,0 +1,403 @@
+// Stand-in for the outside web APIs the core reaches, which the MIDNIGHT_OUTSIDE redirect (Net/Http.cs) sends here as
+// /{host}/{path}: Mojang's version manifest, version jsons, assets, Java runtimes, session server and textures; Fabric,
+// Quilt, Forge and NeoForge metadata and installers; Modrinth's API and files; Paper, Purpur and Fabric server
+// downloads; the launcher's player lookup. Every answer comes from the small catalogue below: its files are made at
+// start (the game and server jars from stubs/Game and stubs/Server with the machine's javac), Modrinth's search,
+// filters and hash look-ups are worked out per request. Hidden keys and addresses come from the core's own
+// placeholder tables, so both sides agree without the hidden text.
+// Start: dotnet run --project stubs/Outside -- --urls http://127.0.0.1:5079
+using System.Diagnostics;
+using System.IO.Compression;
+using System.Security.Cryptography;
+using System.Text;
+using System.Text.Json;
+using System.Text.Json.Nodes;
+using Microsoft.AspNetCore.WebUtilities;
+using Midnight.Launcher.Content;
+using Midnight.Launcher.Hosting;
+using Midnight.Launcher.Instances;
+using Midnight.Launcher.Minecraft;
+using L = Midnight.Launcher.Content.ModrinthLexicon;
+using Y = ya.aeh;
+
+OutsideStandIn.Build(args).Run();
+
+public static class OutsideStandIn
+{
+    /// <summary>The stand-in as a web app on the addresses given with --urls.</summary>
+    public static WebApplication Build(string[] args)
+    {
+        var builder = WebApplication.CreateBuilder(args);
+        builder.Logging.SetMinimumLevel(LogLevel.Warning);
+        var app = builder.Build();
+        ((IApplicationBuilder)app).Run(new Catalogue().ServeAsync);
+        return app;
+    }
+}
+
+sealed class Catalogue
+{
+    const string Main = "Game", Component = "java-runtime-delta", AssetId = "17", FabricInstaller = "1.0.1";
+    static readonly string[] Neo = ["21.1.77", "21.1.80"];
+    /// <summary>The game versions; the last is the one the NeoForge builds are for, as the core names it.</summary>
+    static readonly string[] Games = ["1.21.1", "1.20.1", ModLoaders.NeoForgeGame(Neo[0])!];
+    static readonly string[] Fabric = ["0.17.0-beta.1", "0.16.10"], Quilt = ["0.28.0-beta.2", "0.27.1"];
+    static readonly string[] Players = ["Nova", "Quill", "Ember"];
+    static readonly string Lexicon = new Uri(L.Api).Host;
+    /// <summary>The host of the launcher's player look-up (LauncherApi.SkinServer's placeholder address; the class is internal).</summary>
+    const string PlayerLookup = "launcherapi.invalid";
+    static readonly JsonSerializerOptions Plain = new();
+
+    readonly Dictionary<string, byte[]> files = [];
+    readonly List<Project> projects = [];
+    readonly Dictionary<string, JsonObject> profiles = [];
+
+    sealed record Project(ModrinthProject P, string Author, string[] Categories, List<ModrinthVersion> Versions)
+    {
+        /// <summary>Every facet the project answers to: its type, id, game versions, loaders and categories.</summary>
+        public HashSet<string> Facets => [L.AdmiForSearch + P.ProjectType, L.Admv + P.Id,
+            .. Versions.SelectMany(v => v.GameVersions).Select(g => L.Admn + g),
+            .. Versions.SelectMany(v => v.Loaders).Concat(Categories).Select(l => L.Admo + l)];
+    }
+
+    IEnumerable<ModrinthVersion> Versions => projects.SelectMany(p => p.Versions);
+
+    public Catalogue()
+    {
+        var classes = BuildJava();
+        var server = Jar("Server", classes.Where(c => c.Key.StartsWith("Server")));
+        var game = Jar(Main, classes.Where(c => c.Key.StartsWith(Main)));
+
+        // The Java runtime: one script that runs this machine's java.
+        var script = Encoding.UTF8.GetBytes($"#!/bin/sh\nexec {Which("java")} \"$@\"\n");
+        var runtime = Json(new JsonObject { [Y.Sw()] = new JsonObject
+        {
+            [Y.Fy()] = new JsonObject { [Y.bq()] = Y.tn() },
+            [Y.Fy() + "/" + Y.fA()] = new JsonObject { [Y.bq()] = Y.Fp(), [Y.tP()] = true,
+                [Y.FG()] = new JsonObject { [Y.to()] = Blob(Data(script, "java"), script, Y.ab(), Y.Fh(), Y.FI()) } },
+        } });
+        Put(Y.tL(), Json(new JsonObject { [Platform.JavaRuntimeKey] = new JsonObject
+            { [Component] = new JsonArray(new JsonObject { [Y.tM()] = Blob(Meta(runtime, "manifest.json"), runtime, Y.ab(), Y.Fh(), Y.FI()) }) } }));
+
+        var objects = new JsonObject();
+        foreach (var name in new[] { "minecraft/sounds.json", "minecraft/lang/en_us.json", "icons/icon_16x16.png" })
+        {
+            var data = name.EndsWith(".png") ? Png(16, name) : Json(new JsonObject { ["asset"] = name });
+            var hash = Sha1(data);
+            Put(GameInstaller.ResourcesUrl + hash[..2] + "/" + hash, data);
+            objects[name] = new JsonObject { [AssetIndexEntry.Hash] = hash, ["size"] = data.Length };
+        }
+        var index = Json(new JsonObject { ["objects"] = objects });
+        var assetIndex = Blob(Meta(index, AssetId + ".json"), index);
+        assetIndex["id"] = AssetId;
+
+        var manifest = new JsonArray();
+        JsonObject forgeIndex = [], promos = [];
+        for (var i = 0; i < Games.Length; i++)
+        {
+            var g = Games[i];
+            var time = new DateTime(2024, 8, 8, 0, 0, 0, DateTimeKind.Utc).AddDays(-60 * i).ToString("O");
+            var json = Json(new JsonObject
+            {
+                ["id"] = g, ["type"] = "release", ["mainClass"] = Main, ["releaseTime"] = time, ["assets"] = AssetId,
+                ["assetIndex"] = assetIndex.DeepClone(),
+                ["downloads"] = new JsonObject { ["client"] = Blob(Data(game, "client.jar"), game), ["server"] = Blob(Data(server, "server.jar"), server) },
+                ["javaVersion"] = new JsonObject { ["component"] = Component, ["majorVersion"] = 21 },
+                ["libraries"] = new JsonArray(),
+                ["arguments"] = new JsonObject { ["game"] = Strings(["--username", "${auth_player_name}", "--version", "${version_name}",
+                    "--gameDir", "${game_directory}", "--assetsDir", "${assets_root}", "--assetIndex", "${assets_index_name}",
+                    "--uuid", "${auth_uuid}", "--accessToken", "${auth_access_token}", "--crashReport", LO.F(21831) + "/" + LO.F(21852)]) },
+            });
+            manifest.Add(new JsonObject { [Y.I()] = g, [Y.bq()] = "release", [Y.tQ()] = time, [Y.ab()] = Put(Meta(json, g + ".json"), json), [Y.FI()] = Sha1(json) });
+
+            foreach (var l in Fabric) Put($"{Y.tS()}{Y.ts()}{g}{Y.FS()}{l}{Y.tT()}", Profile(VersionStore.FabricId(g, l), g));
+            foreach (var l in Quilt) Put($"{Y.UF()}{Y.ts()}{g}{Y.FS()}{l}{Y.tT()}", Profile(VersionStore.QuiltId(g, l), g));
+            Put(Y.tu() + g, Json(new JsonArray([.. Fabric.Select(Loader)])));
+            Put(Y.tY() + g, Json(new JsonArray([.. Quilt.Select(Loader)])));
+            string[] forge = [g + "-52.0.1", g + "-52.0.2"];
+            forgeIndex[g] = Strings(forge);
+            promos[g + Y.UB()] = ModLoaders.Short(Y.ez(), g, forge[^1]);
+            foreach (var b in forge) Installer(Y.ez(), g, b, classes);
+
+            var paper = $"paper-{g}-1.jar";
+            Put($"{ServerSoftware.PaperApi}/versions/{g}/builds/1/downloads/{paper}", server);
+            Put($"{ServerSoftware.PaperApi}/versions/{g}/builds", Json(new JsonObject { ["builds"] = new JsonArray(new JsonObject { ["build"] = 1,
+                ["downloads"] = new JsonObject { ["application"] = new JsonObject { ["name"] = paper, ["sha256"] = Convert.ToHexStringLower(SHA256.HashData(server)) } } }) }));
+            Put($"{ServerSoftware.PurpurApi}/{g}/latest/download", server);
+            foreach (var l in Fabric) Put($"{ServerSoftware.FabricMeta}/loader/{g}/{l}/{FabricInstaller}/server/jar", server);
+        }
+        foreach (var b in Neo) Installer(Y.fd(), ModLoaders.NeoForgeGame(b)!, b, classes);
+        Put(Y.UE(), Json(new JsonObject { ["latest"] = new JsonObject { ["release"] = Games[0] }, [Y.BA()] = manifest }));
+        Put(Y.tR(), Json(new JsonArray([.. Games.Select(g => new JsonObject { [Y.eV()] = g, [Y.tq()] = true })])));
+        Put(Y.tX(), Json(new JsonArray([.. Games.Select(g => new JsonObject { [Y.eV()] = g })])));
+        Put(Y.tZ(), Json(forgeIndex));
+        Put(Y.UA(), Json(new JsonObject { [Y.Ua()] = promos }));
+        Put(Y.UC(), Json(new JsonObject { [Y.BA()] = Strings(Neo) }));
+        Put(Y.UD(), Json(new JsonObject { [Y.BA()] = Strings(Neo) }));
+        var versionList = Json(new JsonObject { ["versions"] = Strings(Games) });
+        Put(ServerSoftware.PaperApi, versionList);
+        Put(ServerSoftware.PurpurApi, versionList);
+        Put(ServerSoftware.FabricMeta + "/installer", Json(new JsonArray(new JsonObject { ["version"] = FabricInstaller, ["stable"] = true })));
+
+        var fabricApi = AddProject("fabric-api", "Fabric API", "Core hooks that Fabric mods build on.", "fabric-team", ["library"], 9000, L.Admh, []);
+        AddProject("quickmap", "Quick Map", "A small map in the corner of the screen.", "nova", ["utility", "adventure"], 500, L.Admh, [fabricApi]);
+        AddProject("lumen", "Lumen", "Smoother light at no cost.", "quill", ["optimization"], 800, L.Admh, []);
+        AddProject("soft-light", "Soft Light", "Warm, soft textures.", "ember", ["realistic"], 200, L.Admc, []);
+
+        for (var i = 0; i < Players.Length; i++)
+        {
+            var skin = Png(64, Players[i]);
+            var id = Convert.ToHexStringLower(MD5.HashData(Encoding.UTF8.GetBytes(Players[i])));
+            var textures = new JsonObject { ["timestamp"] = 0, ["profileId"] = id, ["profileName"] = Players[i], ["textures"] = new JsonObject { ["SKIN"] = new JsonObject
+            {
+                ["url"] = Put($"http://textures.minecraft.net/texture/{Convert.ToHexStringLower(SHA256.HashData(skin))}", skin),
+                ["metadata"] = new JsonObject { ["model"] = i % 2 == 1 ? "slim" : "default" },
+            } } };
+            profiles[id] = new JsonObject { ["id"] = id, ["name"] = Players[i], ["properties"] = new JsonArray(new JsonObject
+                { ["name"] = "textures", ["value"] = Convert.ToBase64String(Json(textures)) }) };
+        }
+    }
+
+    /// <summary>A project with a version for each game version (the newest also with a beta), each file a real jar or pack.</summary>
+    string AddProject(string slug, string title, string about, string author, string[] categories, long downloads, string type, string[] requires)
+    {
+        var id = Sha1(Encoding.UTF8.GetBytes(slug))[..8];
+        var icon = Png(64, slug);
+        var iconUrl = Put($"https://cdn.modrinth.com/data/{id}/icon.png", icon);
+        var mod = type == L.Admh;
+        var versions = new List<ModrinthVersion>();
+        foreach (var g in Games)
+            foreach (var number in g == Games[0] ? ["1.1.0-beta.1", "1.0.0"] : new[] { "1.0.0" })
+            {
+                var vid = Sha1(Encoding.UTF8.GetBytes(slug + number + g))[..8];
+                var file = $"{slug}-{number}-{g}.{(mod ? "jar" : "zip")}";
+                var modId = slug.Replace('-', '_');
+                var data = mod
+                    ? Zip([new("fabric.mod.json", Json(new JsonObject { ["schemaVersion"] = 1, ["id"] = modId, ["name"] = title, ["version"] = number,
+                        ["description"] = about, ["authors"] = Strings([author]), ["icon"] = $"assets/{modId}/icon.png" })), new($"assets/{modId}/icon.png", icon)])
+                    : Zip([new("pack.mcmeta", Json(new JsonObject { ["pack"] = new JsonObject { ["pack_format"] = 34, ["description"] = about } })), new("pack.png", icon)]);
+                versions.Add(new ModrinthVersion
+                {
+                    Id = vid, ProjectId = id, Name = $"{title} {number}", VersionNumber = number, VersionType = number.Contains('-') ? "beta" : "release",
+                    Loaders = mod ? [LoaderIds.Fabric, ModLoaders.Fabric] : [L.Admd], GameVersions = [g], Downloads = downloads / 4,
+                    Published = new DateTime(2024, 9, 1, 0, 0, 0, DateTimeKind.Utc).AddDays(-7 * versions.Count),
+                    Files = [new ModrinthFile { Url = Put($"https://cdn.modrinth.com/data/{id}/versions/{vid}/{file}", data), FileName = file, Primary = true,
+                        Size = data.Length, Hashes = new() { ["sha1"] = Sha1(data), ["sha512"] = Convert.ToHexStringLower(SHA512.HashData(data)) } }],
+                    Dependencies = [.. requires.Select(r => new ModrinthDependency { ProjectId = r, Type = "required" })],
+                });
+            }
+        projects.Add(new(new ModrinthProject { Id = id, Slug = slug, Title = title, Description = about, Body = about, IconUrl = iconUrl,
+            Downloads = downloads, Followers = downloads / 10, Updated = versions[0].Published, ProjectType = type }, author, categories, versions));
+        return id;
+    }
+
+    /// <summary>A Forge or NeoForge installer where the core looks for it: the server stand-in (which installs itself
+    /// with --installServer) carrying the loader's version json and an install profile with no processors.</summary>
+    void Installer(string kind, string game, string build, Dictionary<string, byte[]> classes)
+    {
+        var (coordinates, repository) = ForgeInstall.InstallerOf(kind, game, build);
+        Put(repository + Maven.PathOf(coordinates), Jar("Server", [.. classes.Where(c => c.Key.StartsWith("Server")),
+            new("version.json", Json(new JsonObject { ["id"] = VersionStore.LoaderId(kind, game, build), ["inheritsFrom"] = game, ["mainClass"] = Main, ["libraries"] = new JsonArray() })),
+            new("install_profile.json", Json(new JsonObject { ["data"] = new JsonObject(), ["processors"] = new JsonArray(), ["libraries"] = new JsonArray() }))]));
+    }
+
+    static byte[] Profile(string id, string game) => Json(new JsonObject
+        { [Y.I()] = id, ["id"] = id, [Y.jm()] = game, ["inheritsFrom"] = game, ["mainClass"] = Main, ["type"] = "release", ["libraries"] = new JsonArray() });
+
+    static JsonObject Loader(string version) => new() { [Y.Gs()] = new JsonObject { [Y.eV()] = version, [Y.tq()] = !version.Contains('-') } };
+
+    public async Task ServeAsync(HttpContext c)
+    {
+        var path = c.Request.Path.Value ?? "/";
+        var cut = path.IndexOf('/', 1) is >= 0 and var i ? i : path.Length;
+        var host = path[1..cut].ToLowerInvariant();
+        path = cut < path.Length ? path[cut..] : "/";
+        IResult answer;
+        if (c.Request.Method == "GET" && files.TryGetValue(host + path, out var data))
+            answer = Results.File(data, "application/octet-stream", enableRangeProcessing: true);
+        else
+        {
+            var body = c.Request.Method == "POST" ? Post(host, path, (await JsonNode.ParseAsync(c.Request.Body))!) : Get(host, path, c.Request.QueryString.Value ?? "");
+            answer = body is null ? Results.NotFound() : Results.Json(body, Plain);
+        }
+        await answer.ExecuteAsync(c);
+    }
+
+    object? Get(string host, string path, string query)
+    {
+        var q = QueryHelpers.ParseQuery(query);
+        string[]? List(string key) => q.TryGetValue(key, out var v) ? JsonSerializer.Deserialize<string[]>(v.ToString()) : null;
+        if (host == "api.modrinth.com" && path.StartsWith("/v2/"))
+            return path[4..].Split('/') switch
+            {
+                ["search"] => SearchFrom(query),
+                ["project", var id] => Find(id)?.P,
+                ["project", var id, "version"] => Find(id) is { } p ? Fit(p, List("loaders"), List("game_versions")).ToList() : null,
+                ["projects"] => List("ids")?.Select(Find).OfType<Project>().Select(p => p.P).ToList(),
+                ["version", var id] => Versions.FirstOrDefault(v => v.Id == id),
+                ["versions"] => List("ids") is { } ids ? Versions.Where(v => ids.Contains(v.Id)).ToList() : null,
+                _ => null,
+            };
+        if (host == Lexicon && path.StartsWith(Prefix(L.Admu)))
+            return Search("", "", 0, 100, path[Prefix(L.Admu).Length..]);
+        if (host == Lexicon && path.StartsWith(Prefix(L.Api)))
+        {
+            // The project, then the loaders after the table's loaders word and the game versions after its versions word.
+            var s = path + Uri.UnescapeDataString(query);
+            int a = s.IndexOf(L.Add + "["), y = s.LastIndexOf(L.Ady + "[");
+            return a < 0 || y < a || Find(s[Prefix(L.Api).Length..a]) is not { } p ? null
+                : Fit(p, JsonSerializer.Deserialize<string[]>(s[(a + L.Add.Length)..y]), JsonSerializer.Deserialize<string[]>(s[(y + L.Ady.Length)..])).ToList();
+        }
+        if (host == "sessionserver.mojang.com" && path.StartsWith("/session/minecraft/profile/"))
+            return profiles.GetValueOrDefault(path.Split('/')[^1].Replace("-", "").ToLowerInvariant());
+        if (host == PlayerLookup)
+            return profiles.Values.FirstOrDefault(p => p["name"]!.GetValue<string>().Equals(path.Split('/')[^1], StringComparison.OrdinalIgnoreCase)) is { } profile
+                ? new JsonObject { ["id"] = profile["id"]!.GetValue<string>(), ["name"] = profile["name"]!.GetValue<string>() } : null;
+        return null;
+    }
+
+    /// <summary>Modrinth's hash look-ups: the version each file belongs to, or (latest) the newest version of its project that fits.</summary>
+    object? Post(string host, string path, JsonNode body)
+    {
+        var latest = path == Prefix(L.Adr);
+        if (host != Lexicon || !latest && path != Prefix(L.Adp)) return null;
+        var algorithm = body["algorithm"]?.GetValue<string>() is { } named && named != L.Adq ? named : "sha1";
+        var (loaders, games) = (body["loaders"]?.Deserialize<string[]>(), body["game_versions"]?.Deserialize<string[]>());
+        var answer = new Dictionary<string, ModrinthVersion>();
+        foreach (var hash in body["hashes"]?.Deserialize<string[]>() ?? [])
+            if (Versions.FirstOrDefault(v => v.Files.Any(f => f.Hashes.GetValueOrDefault(algorithm) == hash)) is { } found
+                && (latest ? Fit(projects.First(p => p.P.Id == found.ProjectId), loaders, games).FirstOrDefault() : found) is { } version)
+                answer[hash] = version;
+        return answer;
+    }
+
+    Project? Find(string idOrSlug) => projects.FirstOrDefault(p => p.P.Id == idOrSlug || p.P.Slug == idOrSlug);
+
+    /// <summary>A project's versions, newest first, that run on one of the loaders and one of the game versions (either filter may be absent).</summary>
+    static IEnumerable<ModrinthVersion> Fit(Project p, string[]? loaders, string[]? games) =>
+        p.Versions.Where(v => (loaders is null || v.Loaders.Intersect(loaders).Any()) && (games is null || v.GameVersions.Intersect(games).Any()))
+            .OrderByDescending(v => v.Published);
+
+    SearchResult SearchFrom(string query)
+    {
+        // The facets follow the table's facets word, which ends the limit's value.
+        var at = query.LastIndexOf(L.Admq);
+        var q = QueryHelpers.ParseQuery(at < 0 ? query : query[..at]);
+        string Value(string key) => q.TryGetValue(key, out var v) ? v.ToString() : "";
+        return Search(Value("query"), Value("index"), int.TryParse(Value("offset"), out var o) ? o : 0, int.TryParse(Value("limit"), out var l) ? l : 10,
+            at < 0 ? "[]" : Uri.UnescapeDataString(query[(at + L.Admq.Length)..]));
+    }
+
+    /// <summary>Every group of facets must have one the project answers to; the query must be in its words; then sorted and paged.</summary>
+    SearchResult Search(string query, string sort, int offset, int limit, string facets)
+    {
+        var groups = JsonSerializer.Deserialize<string[][]>(facets) ?? [];
+        var hits = projects.Where(p => groups.All(g => g.Any(p.Facets.Contains))
+                && $"{p.P.Title} {p.P.Slug} {p.P.Description} {p.Author}".Contains(query, StringComparison.OrdinalIgnoreCase))
+            .OrderByDescending(p => sort switch
+            {
+                "downloads" => p.P.Downloads, "follows" => p.P.Followers, "newest" or "updated" => p.P.Updated.Ticks,
+                _ => (p.P.Title.Contains(query, StringComparison.OrdinalIgnoreCase) ? 1L << 40 : 0) + p.P.Downloads,
+            }).ToList();
+        return new SearchResult { Total = hits.Count, Offset = offset, Hits = [.. hits.Skip(offset).Take(limit).Select(p => new SearchHit
+        {
+            ProjectId = p.P.Id, Slug = p.P.Slug, Title = p.P.Title, Description = p.P.Description, Author = p.Author, Downloads = p.P.Downloads,
+            Follows = p.P.Followers, IconUrl = p.P.IconUrl, Categories = [.. p.Categories], Modified = p.P.Updated, ProjectType = p.P.ProjectType,
+            Versions = [.. p.Versions.SelectMany(v => v.GameVersions).Distinct()],
+        })] };
+    }
+
+    string Put(string url, byte[] data)
+    {
+        var uri = new Uri(url);
+        files[uri.Host.ToLowerInvariant() + Uri.UnescapeDataString(uri.AbsolutePath)] = data;
+        return url;
+    }
+
+    JsonObject Blob(string url, byte[] data, string urlKey = "url", string sizeKey = "size", string sha1Key = "sha1") =>
+        new() { [urlKey] = Put(url, data), [sizeKey] = data.Length, [sha1Key] = Sha1(data) };
+
+    static string Data(byte[] data, string name) => $"https://piston-data.mojang.com/v1/objects/{Sha1(data)}/{name}";
+    static string Meta(byte[] data, string name) => $"https://piston-meta.mojang.com/v1/packages/{Sha1(data)}/{name}";
+    static string Prefix(string url) => new Uri(url).AbsolutePath;
+    static string Sha1(byte[] data) => Convert.ToHexStringLower(SHA1.HashData(data));
+    static byte[] Json(JsonNode node) => Encoding.UTF8.GetBytes(node.ToJsonString());
+    static JsonArray Strings(IEnumerable<string> items) => new([.. items.Select(s => (JsonNode?)s)]);
+
+    static string Which(string tool) => Environment.GetEnvironmentVariable("PATH")!.Split(Path.PathSeparator)
+        .Select(d => Path.Combine(d, tool)).FirstOrDefault(File.Exists) ?? throw new InvalidOperationException(tool + " is not on PATH");
+
+    /// <summary>The game and server stand-ins' classes, compiled from their sources with the machine's javac.</summary>
+    static Dictionary<string, byte[]> BuildJava()
+    {
+        var work = Directory.CreateTempSubdirectory("outside-java-");
+        try
+        {
+            var sources = new[] { "Game.java", "Server.java" }.Select(name =>
+            {
+                var path = Path.Combine(work.FullName, name);
+                using (var source = typeof(Catalogue).Assembly.GetManifestResourceStream(name)!)
+                using (var file = File.Create(path)) source.CopyTo(file);
+                return path;
+            }).ToList();
+            using var javac = Process.Start(new ProcessStartInfo(Which("javac"), ["-d", work.FullName, .. sources]) { RedirectStandardError = true })!;
+            var errors = javac.StandardError.ReadToEnd();
+            javac.WaitForExit();
+            if (javac.ExitCode != 0) throw new InvalidOperationException("javac failed: " + errors);
+            return Directory.GetFiles(work.FullName, "*.class").ToDictionary(f => Path.GetFileName(f), File.ReadAllBytes);
+        }
+        finally { work.Delete(true); }
+    }
+
+    static byte[] Zip(IEnumerable<KeyValuePair<string, byte[]>> entries)
+    {
+        var memory = new MemoryStream();
+        using (var zip = new ZipArchive(memory, ZipArchiveMode.Create, true))
+            foreach (var (name, data) in entries)
+                using (var entry = zip.CreateEntry(name).Open()) entry.Write(data);
+        return memory.ToArray();
+    }
+
+    static byte[] Jar(string main, IEnumerable<KeyValuePair<string, byte[]>> entries) =>
+        Zip([new("META-INF/MANIFEST.MF", Encoding.UTF8.GetBytes($"Manifest-Version: 1.0\r\nMain-Class: {main}\r\n\r\n")), .. entries]);
+
+    /// <summary>A square checkered PNG in two colours taken from the seed's hash.</summary>
+    static byte[] Png(int size, string seed)
+    {
+        var colours = SHA1.HashData(Encoding.UTF8.GetBytes(seed));
+        var raw = new MemoryStream();
+        for (var y = 0; y < size; y++)
+        {
+            raw.WriteByte(0);
+            for (var x = 0; x < size; x++) raw.Write(colours, (x / 8 + y / 8) % 2 * 3, 3);
+        }
+        var packed = new MemoryStream();
+        using (var z = new ZLibStream(packed, CompressionLevel.Optimal, true)) raw.WriteTo(z);
+        var png = new MemoryStream();
+        png.Write([137, 80, 78, 71, 13, 10, 26, 10]);
+        void Chunk(string type, byte[] data)
+        {
+            byte[] typed = [.. Encoding.ASCII.GetBytes(type), .. data];
+            png.Write(BigEndian((uint)data.Length));
+            png.Write(typed);
+            png.Write(BigEndian(Crc(typed)));
+        }
+        Chunk("IHDR", [.. BigEndian((uint)size), .. BigEndian((uint)size), 8, 2, 0, 0, 0]);
+        Chunk("IDAT", packed.ToArray());
+        Chunk("IEND", []);
+        return png.ToArray();
+    }
+
+    static byte[] BigEndian(uint v) => [(byte)(v >> 24), (byte)(v >> 16), (byte)(v >> 8), (byte)v];
+
+    static uint Crc(byte[] data)
+    {
+        var c = ~0u;
+        foreach (var b in data)
+        {
+            c ^= b;
+            for (var k = 0; k < 8; k++) c = (c >> 1) ^ (0xEDB88320u & (uint)-(int)(c & 1));
+        }
+        return ~c;
+    }
+}
