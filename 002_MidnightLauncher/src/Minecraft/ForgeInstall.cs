@@ -41,7 +41,7 @@ public static class ForgeInstall
     public static async Task<(JsonObject Json, string Installer)> VersionJsonAsync(MidnightPaths paths, string kind, string gameVersion, string loader, string id, CancellationToken ct)
     {
         var installer = await DownloadInstallerAsync(paths, kind, gameVersion, loader, ct);
-        var saved = Path.Combine(paths.Versions, id, id + ".json");
+        var saved = new VersionStore(paths).VersionJsonPath(id);
         if (File.Exists(saved) && JsonNode.Parse(await File.ReadAllTextAsync(saved, ct)) is JsonObject cached)
             return (cached, installer);
 
