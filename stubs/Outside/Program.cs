@@ -144,19 +144,31 @@ sealed class Catalogue
         AddProject("lumen", "Lumen", "Smoother light at no cost.", "quill", ["optimization"], 800, L.Admh, []);
         AddProject("soft-light", "Soft Light", "Warm, soft textures.", "ember", ["realistic"], 200, L.Admc, []);
 
-        for (var i = 0; i < Players.Length; i++)
-        {
-            var skin = Png(64, Players[i]);
-            var id = Convert.ToHexStringLower(MD5.HashData(Encoding.UTF8.GetBytes(Players[i])));
-            var textures = new JsonObject { ["timestamp"] = 0, ["profileId"] = id, ["profileName"] = Players[i], ["textures"] = new JsonObject { ["SKIN"] = new JsonObject
-            {
-                ["url"] = Put($"http://textures.minecraft.net/texture/{Convert.ToHexStringLower(SHA256.HashData(skin))}", skin),
-                ["metadata"] = new JsonObject { ["model"] = i % 2 == 1 ? "slim" : "default" },
-            } } };
-            profiles[id] = new JsonObject { ["id"] = id, ["name"] = Players[i], ["properties"] = new JsonArray(new JsonObject
-                { ["name"] = "textures", ["value"] = Convert.ToBase64String(Json(textures)) }) };
-        }
+        for (var i = 0; i < Players.Length; i++) Player(Players[i], Png(64, Players[i]), i % 2 == 1);
+        signIn = new SignIn(this);
     }
+
+    readonly SignIn signIn;
+
+    /// <summary>Publishes a player's profile and skin on the session server; returns the profile id and the skin's address.</summary>
+    public (string Id, string SkinUrl) Player(string name, byte[] skin, bool slim)
+    {
+        var id = Convert.ToHexStringLower(MD5.HashData(Encoding.UTF8.GetBytes(name.ToLowerInvariant())));
+        var url = Put($"http://textures.minecraft.net/texture/{Convert.ToHexStringLower(SHA256.HashData(skin))}", skin);
+        var textures = new JsonObject { ["timestamp"] = 0, ["profileId"] = id, ["profileName"] = name, ["textures"] = new JsonObject { ["SKIN"] = new JsonObject
+        {
+            ["url"] = url,
+            ["metadata"] = new JsonObject { ["model"] = slim ? "slim" : "default" },
+        } } };
+        profiles[id] = new JsonObject { ["id"] = id, ["name"] = name, ["properties"] = new JsonArray(new JsonObject
+            { ["name"] = "textures", ["value"] = Convert.ToBase64String(Json(textures)) }) };
+        // The cape every signed-in player owns (see SignIn).
+        Put($"http://textures.minecraft.net/texture/{id}", Png(64, id));
+        return (id, url);
+    }
+
+    /// <summary>A default skin for a player who has none yet.</summary>
+    public static byte[] SkinFor(string name) => Png(64, name);
 
     /// <summary>A project with a version for each game version (the newest also with a beta), each file a real jar or pack.</summary>
     string AddProject(string slug, string title, string about, string author, string[] categories, long downloads, string type, string[] requires)
@@ -212,6 +224,7 @@ sealed class Catalogue
         var cut = path.IndexOf('/', 1) is >= 0 and var i ? i : path.Length;
         var host = path[1..cut].ToLowerInvariant();
         path = cut < path.Length ? path[cut..] : "/";
+        if (await signIn.ServeAsync(c, host, path)) return;
         IResult answer;
         if (c.Request.Method == "GET" && files.TryGetValue(host + path, out var data))
             answer = Results.File(data, "application/octet-stream", enableRangeProcessing: true);

@@ -3,6 +3,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.Text.Json.Nodes;
 using Midnight.Launcher;
+using Midnight.Launcher.Accounts;
 using Midnight.Launcher.Content;
 using Midnight.Launcher.Hosting;
 using Midnight.Launcher.Instances;
@@ -38,35 +39,36 @@ public sealed class OutsideJobsTests : IDisposable
     }
 
     [JavaFact]
-    public async Task VanillaInstallsAndLaunches()
+    public async Task SignInThenInstallAndPlay()
     {
         await StandIn.Value;
         var core = new LauncherCore(Paths);
+        // The sign-in stand-in takes the name typed on its page as the code: one profile per code.
+        var request = core.Microsoft.CreateRequest(core.Microsoft.EmbeddedRedirect);
+        var account = await core.Microsoft.RedeemAsync(request, "Nova", new Progress<string>(), CancellationToken.None);
+        Assert.Equal(("Nova", AccountKind.Microsoft, true), (account.Name, account.Kind, account.CanLaunch));
+        core.Accounts.Put(account);
+        core.Settings.SelectedAccount = account.Uuid;
+        // The account is sealed through the keyring and opens again in a new store.
+        Assert.Equal(account.MicrosoftRefreshToken, new AccountStore(Paths).Get(account.Uuid)!.MicrosoftRefreshToken);
+
         var instance = core.Instances.Create("Plain", "1.21.1", LoaderIds.Vanilla, midnight: false, icon: Instance.DefaultIcon);
         instance.JvmArguments = "-Dstandin.seconds=0";
-        var (version, installer, java) = await core.InstallAsync(instance, new Progress<Step>(), CancellationToken.None);
+        var ended = new TaskCompletionSource<int>();
+        core.SessionEnded += (_, code) => ended.TrySetResult(code);
+        var session = (await core.PlayAsync(instance, new Progress<Step>(), CancellationToken.None, false)).Session!;
         Assert.True(core.IsInstalled(instance));
-
-        // Started as PlayAsync starts it: its sign-in check needs a saved account, which needs the keyring.
-        async Task<(int Code, string Log)> PlayAsync()
-        {
-            var start = new ProcessStartInfo(java) { WorkingDirectory = instance.GameDir, RedirectStandardOutput = true };
-            foreach (var argument in LaunchCommand.Build(version, installer, Paths, instance, new Player("Nova", Guid.NewGuid().ToString(), "token", null, "msa"),
-                         1024, null, null, false, instance.JvmArguments)) start.ArgumentList.Add(argument);
-            using var game = Process.Start(start)!;
-            var log = await game.StandardOutput.ReadToEndAsync();
-            await game.WaitForExitAsync();
-            return (game.ExitCode, log);
-        }
-        var (code, log) = await PlayAsync();
-        Assert.Equal(0, code);
-        Assert.Contains("Setting user: Nova", log);
-        Assert.Equal("1.21.1", JsonNode.Parse(File.ReadAllText(Path.Combine(instance.MidnightDir, GameSession.LoadedFile)))!["version"]!.GetValue<string>());
+        Assert.Equal(0, await ended.Task.WaitAsync(TimeSpan.FromSeconds(60)));
+        Assert.Contains("Setting user: Nova", File.ReadAllText(session.LogPath));
+        Assert.Equal("1.21.1", session.LoadedVersion());
+        Assert.NotNull(core.Instances.Get(instance.Id)!.LastPlayed);
 
         // A crash leaves the report the crash help reads.
         File.WriteAllText(Path.Combine(instance.GameDir, "crash.flag"), "");
-        Assert.NotEqual(0, (await PlayAsync()).Code);
-        Assert.NotNull(CrashAnalysis.NewestCrashReportPath(instance, DateTime.UtcNow.AddMinutes(-1)));
+        ended = new TaskCompletionSource<int>();
+        session = (await core.PlayAsync(instance, new Progress<Step>(), CancellationToken.None, false)).Session!;
+        Assert.NotEqual(0, await ended.Task.WaitAsync(TimeSpan.FromSeconds(60)));
+        Assert.NotNull(CrashAnalysis.NewestCrashReportPath(instance, session.Started));
     }
 
     [JavaFact]

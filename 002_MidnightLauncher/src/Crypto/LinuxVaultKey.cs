@@ -158,7 +158,7 @@ internal static class LinuxVaultKey
     private static extern void secret_schema_unref(IntPtr schema);
 
     [DllImport(lso, EntryPoint = "secret_password_storev_sync")]
-    [return: MarshalAs(UnmanagedType.I4)]
+    [return: MarshalAs(UnmanagedType.Bool)]
     private static extern bool secret_password_storev_sync(IntPtr schema, IntPtr attributes, [MarshalAs(UnmanagedType.LPUTF8Str)] string? collection,
         [MarshalAs(UnmanagedType.LPUTF8Str)] string label, [MarshalAs(UnmanagedType.LPUTF8Str)] string password, IntPtr cancellable, ref IntPtr error);
 
