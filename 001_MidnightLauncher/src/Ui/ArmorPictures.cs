@@ -124,3 +124,9 @@ public static class ArmorPictures
         return (uint)Math.Clamp(Math.Round(x + (y - x) * s), 0, 255);
     }
 }
+
+/// <summary>
+/// An armor set's look: the outer layer (helmet, chestplate and boots), the leggings layer, and the trim pattern
+/// drawn over each, which a trim's colours light.
+/// </summary>
+public sealed record ArmorLook(PixelImage Outer, PixelImage Legs, PixelImage? Trim, PixelImage? TrimLegs);

@@ -144,7 +144,7 @@ public static class CapeImaging
         float ratio = slot.Width / slot.Height;
 
         SKRect source, destination;
-        if (fit == CapeFit.Fill)
+        if (fit == CapeFit.Cover)
         {
             float pw = pictureData.Width, ph = pictureData.Height;
             if (pw / ph > ratio)
@@ -218,16 +218,16 @@ public static class CapeImaging
         var bgColor = new SKColor((byte)(background >> 16), (byte)(background >> 8), (byte)background, (byte)(background >> 24));
         using var backdropSurface = SKSurface.Create(new SKImageInfo(2 * wingWidth, height,
             SKColorType.Bgra8888, SKAlphaType.Premul));
-        // In Fit mode the whole backdrop starts as the background colour. In Fill mode it starts
+        // In Contain mode the whole backdrop starts as the background colour. In Cover mode it starts
         // transparent, so the blending in Paste keeps the underlying art where the picture is
         // absent.
-        backdropSurface.Canvas.Clear(fit == CapeFit.Fit ? bgColor : SKColors.Transparent);
+        backdropSurface.Canvas.Clear(fit == CapeFit.Contain ? bgColor : SKColors.Transparent);
         using (var paint = new SKPaint { FilterQuality = SKFilterQuality.High, IsAntialias = true })
         {
             float ratio = 2f * wingWidth / height;
             float sw = source.Width, sh = source.Height;
             SKRect picture, slot = new(0, 0, 2 * wingWidth, height);
-            if (fit == CapeFit.Fill)
+            if (fit == CapeFit.Cover)
             {
                 if (sw / sh > ratio)
                 {
@@ -279,12 +279,12 @@ public static class CapeImaging
         {
             int i = y * result.Width + x;
             uint b = result.Pixels[i], a = add >> 24;
-            // In Fit mode, or when the new pixel is opaque or the target is empty, the new pixel
+            // In Contain mode, or when the new pixel is opaque or the target is empty, the new pixel
             // replaces the target. A transparent new pixel over an empty target leaves it as it
             // is.
-            if (fit == CapeFit.Fit || a == 255 || (b >> 24) == 0)
+            if (fit == CapeFit.Contain || a == 255 || (b >> 24) == 0)
             {
-                result.Pixels[i] = fit == CapeFit.Fit || a > 0 ? add : b;
+                result.Pixels[i] = fit == CapeFit.Contain || a > 0 ? add : b;
                 return;
             }
             if (a == 0) return;
@@ -357,7 +357,7 @@ public static class CapeImaging
         float ratio = slot.Width / slot.Height;
 
         SKRect source, destination;
-        if (fit == CapeFit.Fill)
+        if (fit == CapeFit.Cover)
         {
             float pw = pictureData.Width, ph = pictureData.Height;
             if (pw / ph > ratio)

@@ -133,7 +133,7 @@ public sealed class EffectThumb : Control
     }
 
     // the shipped particle sheet's index for a built in particle; -1 for any other
-    private static int HuSpr(string p) => p.StartsWith(StringTable.hj(), StringComparison.Ordinal) ? Array.IndexOf(Fx, p.Substring(9)) : -1;
+    internal static int HuSpr(string p) => p.StartsWith(StringTable.hj(), StringComparison.Ordinal) ? Array.IndexOf(Fx, p.Substring(StringTable.hj().Length)) : -1;
 
     // sprite N of the shipped sheet (or its own layer), multiplied by the colour, cached
     private static WriteableBitmap? HuPart(int p, uint color, bool ground)
@@ -228,7 +228,7 @@ public sealed class EffectThumb : Control
     }
 
     // the particles of one frame at time t
-    private static List<Particle> Draw(EffectSpec e, double t)
+    internal static List<Particle> Draw(EffectSpec e, double t)
     {
         var o = new List<Particle>();
         double rd = e.Radius, s = t * (.04 + .11 * e.Speed), sz = e.Colored ? e.Size : 1;
@@ -277,9 +277,9 @@ public sealed class EffectThumb : Control
         return o;
     }
 
-    // "#rrggbb" as 0xRRGGBB, or the fallback blue
+    // "#rrggbb" or "#aarrggbb" (alpha dropped) as 0xRRGGBB, or the fallback blue
     private static uint ArgbPart(string? hex) =>
-        hex is null || hex.Length != 7 || !uint.TryParse(hex.AsSpan(1), NumberStyles.HexNumber, null, out var v) ? 0x57D9FFu : v;
+        hex is null || hex.Length is not (7 or 9) || !uint.TryParse(hex.AsSpan(hex.Length - 6), NumberStyles.HexNumber, null, out var v) ? 0x57D9FFu : v;
 
     // the particle's colour at position t (0..1) along the effect: a two colour effect blends
     // from the first to the second; an uncoloured one uses the particle's own colour
@@ -322,5 +322,5 @@ public sealed class EffectThumb : Control
         return m(0) << 16 | m(1.0 / 3) << 8 | m(2.0 / 3);
     }
 
-    private readonly record struct Particle(double OffsetX, double OffsetY, double Depth, double Size, uint Color);
+    internal readonly record struct Particle(double OffsetX, double OffsetY, double Depth, double Size, uint Color);
 }

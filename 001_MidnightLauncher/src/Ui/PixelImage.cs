@@ -1,4 +1,5 @@
 using System.Runtime.InteropServices;
+using SkiaSharp;
 
 namespace MidnightLauncher.Ui;
 
@@ -14,6 +15,19 @@ public sealed class PixelImage
 		this.Px = px;
 		this.W = w;
 		this.H = h;
+	}
+
+	/// <summary>The picture's pixels as 0xAARRGGBB with straight alpha; null when there is none or it doesn't decode.</summary>
+	public static unsafe PixelImage? Decode(byte[]? picture)
+	{
+		if (picture is null) return null;
+		using var codec = SKCodec.Create(new SKMemoryStream(picture));
+		if (codec is null) return null;
+		var info = new SKImageInfo(codec.Info.Width, codec.Info.Height, SKColorType.Bgra8888, SKAlphaType.Unpremul);
+		var px = new uint[info.Width * info.Height];
+		// Bgra8888 bytes read as a little-endian uint are 0xAARRGGBB.
+		fixed (uint* p = px)
+			return codec.GetPixels(info, (IntPtr)p) is SKCodecResult.Success or SKCodecResult.IncompleteInput ? new PixelImage(px, info.Width, info.Height) : null;
 	}
 
 	/// <summary>
