@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using Avalonia;
 using Avalonia.Animation.Easings;
 using Avalonia.Media;
@@ -533,6 +534,87 @@ public static class Tokens
         return Contrast(fill, black) >= Contrast(fill, white) ? black : white;
     }
 
+    #region Named keys
+
+    // Readable names for resource keys the Apply methods write under their hidden names; each
+    // names the palette value it is bound to there.
+    public static string Border => StringTable.EM();
+    public static string BrushBorder => StringTable.EM();
+    public static string InputBorder => StringTable.EM();
+    public static string RowBorderAlt => StringTable.TU();
+    public static string RimHot => StringTable.Ts();
+    public static string BgTile => StringTable.Ge();
+    public static string CurrentSurfaceKey => StringTable.Ge();
+    public static string InputBackground => StringTable.Fz();
+    public static string BrushTrack => StringTable.iQ();
+    public static string BrushText => StringTable.EJ();
+    public static string BrushIcon => StringTable.fx();
+    public static string BrushRing => StringTable.fA();
+    public static string BrushSuccess => StringTable.ll();
+    public static string Success => StringTable.ll();
+    public static string Green => StringTable.ll();
+    public static string Red => StringTable.dW();
+    public static string Amber => StringTable.hi();
+    public static string Cyan => StringTable.h();
+    public static string BrushEarned => StringTable.h();
+    public static string BrushHighlight => StringTable.BY();
+    public static string BrushOnAccent => StringTable.gn();
+    public static string PrimaryForeground => StringTable.gn();
+    public static string CornerRadius => StringTable.Gh();
+    public static string CardRadius => StringTable.IZ();
+    public static string Pill => StringTable.fz();
+    public static string PillRadius => StringTable.fz();
+    public static string CircleRadius => StringTable.fz();
+    public static string Shadow => StringTable.Iz();
+
+    /// <summary>The accent darkened by a fifth, a Color resource.</summary>
+    public static string Dark => StringTable.tV();
+
+    /// <summary>What a Color resource holds before any accent is applied.</summary>
+    public static readonly IReadOnlyDictionary<string, string> Defaults = new Dictionary<string, string>
+    {
+        [Dark] = Mix(Color.Parse(DefaultAccent), Colors.Black, 0.2).ToString(),
+    };
+
+    /// <summary>The accent applied last, else the default one.</summary>
+    public static Color Accent => lastAccent ?? Color.Parse(DefaultAccent);
+
+    // Palette colours as text, for code that parses them.
+    public static string TextMuted => TextDim.ToString();
+    public static string RowBorder => Rim.ToString();
+
+    /// <summary>Style class of a button that shows a focus ring.</summary>
+    public const string FocusBtn = nameof(FocusBtn);
+
+    /// <summary>Digits of equal width, as a font feature.</summary>
+    public const string TabularNumbers = "+tnum";
+
+    #endregion
+
+    #region Tag pills
+
+    // Values of a player tag (TagPill). Those its code or docs spell out hold that word; the others
+    // a placeholder made from their name.
+    public const string FrameBadge = "badge", FrameAngle = nameof(FrameAngle), FrameBadgeSq = nameof(FrameBadgeSq),
+        FrameBadgeCu = nameof(FrameBadgeCu), NowrapEnd = nameof(NowrapEnd);
+    public const string EffectNone = "none", EffectShine = "shine", EffectGradient = "gradient", EffectRainbow = "rainbow",
+        EffectPrism = "prismatic";
+    public const string IconAtBefore = "before", IconAtAfter = "after", IconAtBoth = "both";
+    public const string LettersUpper = "upper", LettersSmall = "small", LettersTitle = "title";
+    public const string AngleL = "\u2039", AngleR = "\u203A", SqL = "[", SqR = "]", CurlyL = "{", CurlyR = "}", CurlyMark = "~";
+
+    /// <summary>Keys of a tag node: the fields of the core's PlayerTag as the services send them.</summary>
+    public const string KName = "name", KColor = "color", KColor2 = "color2", KIcon = "icon", KFrame = "frame", KBold = "bold",
+        KEffect = "effect", KIconAt = "iconAt", KLetters = "letters";
+
+    /// <summary>A tag's colour when it sets none: the core's PlayerTag default.</summary>
+    public const string ColorDefault = "#FFFFFF";
+
+    /// <summary>The colour emoji family tag icons are drawn in.</summary>
+    public static string EmojiFont => App.EmojiFamily;
+
+    #endregion
+
     public static bool PixelGlass { get; set; }
 
     public static bool HalloweenButtons { get; set; }
@@ -843,16 +925,16 @@ public static class Tokens
         // Writes 21 keys, suffixed 0 to 20, each equal to the suffix times the scale. With scale
         // 0.5 the key ending in 14 holds 7.
         for (var i = 0; i <= 20; i++)
-            app.Resources[StringTable.tX() + i.ToString()] = new CornerRadius(i * roundScale);
+            app.Resources[StringTable.tX() + i.ToString()] = new Avalonia.CornerRadius(i * roundScale);
 
-        app.Resources[StringTable.tx()] = new CornerRadius(StyleRadius(RadiusXs) * roundScale);
-        app.Resources[StringTable.hD()] = new CornerRadius(StyleRadius(RadiusS) * roundScale);
-        app.Resources[StringTable.Gh()] = new CornerRadius(StyleRadius(RadiusM) * roundScale);
-        app.Resources[StringTable.IZ()] = new CornerRadius(StyleRadius(RadiusL) * roundScale);
-        app.Resources[StringTable.GO()] = new CornerRadius(StyleRadius(RadiusXl) * roundScale);
+        app.Resources[StringTable.tx()] = new Avalonia.CornerRadius(StyleRadius(RadiusXs) * roundScale);
+        app.Resources[StringTable.hD()] = new Avalonia.CornerRadius(StyleRadius(RadiusS) * roundScale);
+        app.Resources[StringTable.Gh()] = new Avalonia.CornerRadius(StyleRadius(RadiusM) * roundScale);
+        app.Resources[StringTable.IZ()] = new Avalonia.CornerRadius(StyleRadius(RadiusL) * roundScale);
+        app.Resources[StringTable.GO()] = new Avalonia.CornerRadius(StyleRadius(RadiusXl) * roundScale);
         // The pill radius ignores the scale. 999 is far beyond any control height, so rounded
         // pills stay fully round at every roundness level.
-        app.Resources[StringTable.fz()] = new CornerRadius(rounded ? 999 : 0);
+        app.Resources[StringTable.fz()] = new Avalonia.CornerRadius(rounded ? 999 : 0);
 
         RoundnessApplied?.Invoke();
     }
@@ -864,7 +946,7 @@ public static class Tokens
     /// ApplyRoundness keeps the old size, so callers that cache it should listen to
     /// RoundnessApplied or StyleApplied.
     /// </summary>
-    public static CornerRadius Radius(double r) => new(StyleRadius(r) * roundScale);
+    public static Avalonia.CornerRadius Radius(double r) => new(StyleRadius(r) * roundScale);
 
     public static double Round(double r) => StyleRadius(r) * roundScale;
 

@@ -45,8 +45,8 @@ public sealed partial class BackgroundPicker
 		var kind = InstanceBackgrounds.Get (instanceId).Kind;
 		// The opening tab follows the stored kind; kept files open on their tab only while they
 		// are allowed, else the built-ins show.
-		tab = kind == StringTable.gB() ? "shot"
-			: kind == StringTable.Ec() && CanUsePc ? "preset"
+		tab = kind == InstanceBackgroundChoice.KindScreenshot ? "shot"
+			: kind == InstanceBackgroundChoice.KindCustom && CanUsePc ? "preset"
 			: "builtin";
 		card = Ui.Classes (new Border { Child = content, Padding = new Thickness (20), Width = Width }, StringTable.gD());
 		Overlay.ClipToCorner (card, content);
@@ -138,7 +138,7 @@ public sealed partial class BackgroundPicker
 		if (kind == StringTable.gH()) return true;
 		// Built-ins match by id, screenshots and kept files by file name, ignoring case either
 		// way.
-		return string.Equals (kind == StringTable.gk() ? c.Id : c.File, key, StringComparison.OrdinalIgnoreCase);
+		return string.Equals (kind == InstanceBackgroundChoice.KindBuiltIn ? c.Id : c.File, key, StringComparison.OrdinalIgnoreCase);
 	}
 
 	List<Control> BuiltIns()
@@ -151,8 +151,8 @@ public sealed partial class BackgroundPicker
 			Ui.Tag (StringTable.gl(), null), Selected (StringTable.gH(), null), ChoseDefault, null, false) };
 		foreach (var b in InstanceBackgrounds.BuiltIns)
 			if (b.Id != kept.Id
-				 && (!b.Id.StartsWith (StringTable.gM(), StringComparison.Ordinal) || Selected (StringTable.gk(), b.Id)))
-				cards.Add (Card (InstanceBackgrounds.Picture (b), b.Name, null, Selected (StringTable.gk(), b.Id), () => Choose (new InstanceBackgroundChoice { Kind = StringTable.gk(), Id = b.Id }), null, false));
+				 && (!b.Id.StartsWith (StringTable.gM(), StringComparison.Ordinal) || Selected (InstanceBackgroundChoice.KindBuiltIn, b.Id)))
+				cards.Add (Card (InstanceBackgrounds.Picture (b), b.Name, null, Selected (InstanceBackgroundChoice.KindBuiltIn, b.Id), () => Choose (new InstanceBackgroundChoice { Kind = InstanceBackgroundChoice.KindBuiltIn, Id = b.Id }), null, false));
 		return cards;
 	}
 
@@ -241,7 +241,7 @@ public sealed partial class BackgroundPicker
 	}
 
 	Control ScreenshotCard (BackgroundFile shot) => Card (InstanceBackgrounds.Picture (shot), InstanceBackgrounds.When (shot.Time),
-		null, Selected (StringTable.gB(), shot.Name), () => Choose (new InstanceBackgroundChoice { Kind = StringTable.gB(), File = shot.Name }), null, false);
+		null, Selected (InstanceBackgroundChoice.KindScreenshot, shot.Name), () => Choose (new InstanceBackgroundChoice { Kind = InstanceBackgroundChoice.KindScreenshot, File = shot.Name }), null, false);
 
 	// The kept files: a notice about the last failure, the add tile, then one card per file with a remove button.
 	Control KeptTab()
@@ -272,7 +272,7 @@ public sealed partial class BackgroundPicker
 			btn.MinHeight = 0;
 			btn.CornerRadius = Tokens.Radius (7);
 			cards.Add (Card (InstanceBackgrounds.Picture (p), Path.GetFileNameWithoutExtension (p.Name),
-				null, Selected (StringTable.Ec(), p.Name), () => Choose (new InstanceBackgroundChoice { Kind = StringTable.Ec(), File = p.Name }), btn, p.Animated));
+				null, Selected (InstanceBackgroundChoice.KindCustom, p.Name), () => Choose (new InstanceBackgroundChoice { Kind = InstanceBackgroundChoice.KindCustom, File = p.Name }), btn, p.Animated));
 		}
 		visual.Children.Add (GridCols (cards));
 		return visual;
@@ -318,7 +318,7 @@ public sealed partial class BackgroundPicker
 			return;
 		}
 		imageName = null;
-		Choose (new InstanceBackgroundChoice { Kind = StringTable.Ec(), File = saved });
+		Choose (new InstanceBackgroundChoice { Kind = InstanceBackgroundChoice.KindCustom, File = saved });
 	}
 
 	async Task Pc_Kept (BackgroundFile p)

@@ -12,13 +12,13 @@ public static class Cards
     {
         // The subtitle line is left out entirely when there is no subtitle, so a title-only header
         // has no empty second line.
-        var text = Ui.Col(4, Ui.Classes(new TextBlock { Text = title, TextTrimming = TextTrimming.CharacterEllipsis }, Ui.Section), subtitle is not null ? Ui.Paragraph(subtitle, "muted") : null);
+        var text = Ui.Col(4, Ui.Classes(new TextBlock { Text = title, TextTrimming = TextTrimming.CharacterEllipsis }, Resources.StringTable.b()), subtitle is not null ? Ui.Paragraph(subtitle, "muted") : null);
         text.VerticalAlignment = VerticalAlignment.Center;
         var actions = Ui.Row(8, right);
         actions.VerticalAlignment = VerticalAlignment.Center;
         // The star column gives the title block the leftover width, so a long title trims with an
         // ellipsis instead of pushing the actions out of view.
-        var grid = Ui.Cols(GridLength.Star, text, actions);
+        var grid = Ui.Cols("*,Auto", text, actions);
         grid.ColumnSpacing = 16;
         return grid;
     }
@@ -39,11 +39,11 @@ public static class Cards
             ? new TextBlock { Text = title, TextTrimming = TextTrimming.CharacterEllipsis, FontWeight = FontWeight.SemiBold, FontSize = 13.5 }
             : Ui.Col(1, new TextBlock { Text = title, TextTrimming = TextTrimming.CharacterEllipsis, FontWeight = FontWeight.SemiBold, FontSize = 13.5 },
                 Ui.Classes(new TextBlock { Text = subtitle, TextTrimming = TextTrimming.CharacterEllipsis }, "badge", "muted"));
-        var content = Ui.Cols(GridLength.Star, head, topRight);
+        var content = Ui.Cols("*,Auto", head, topRight);
         content.ColumnSpacing = 8;
         icon.HorizontalAlignment = HorizontalAlignment.Center;
         icon.VerticalAlignment = VerticalAlignment.Center;
-        var bottom = Ui.Cols(GridLength.Star, bottomLeft, action);
+        var bottom = Ui.Cols("*,Auto", bottomLeft, action);
         bottom.ColumnSpacing = 7;
         // The action is stretched to fill its column of the bottom row.
         if (action is not null) action.HorizontalAlignment = HorizontalAlignment.Stretch;

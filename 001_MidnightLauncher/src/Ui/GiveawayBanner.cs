@@ -7,8 +7,7 @@ using Avalonia.Media;
 using Avalonia.Threading;
 using MidnightLauncher.Design;
 using MidnightLauncher.Pages;
-using MidnightLauncher.Services;
-using static MidnightLauncher.Services.GiveawaySlot;
+using static MidnightLauncher.Ui.GiveawaySlot;
 
 namespace MidnightLauncher.Ui;
 
@@ -284,7 +283,7 @@ public sealed class GiveawayBanner : Border
 	// Icon and text pill; the text block is handed out so a countdown can update it.
 	static Border Chip(string src, string text, out TextBlock label)
 	{
-		var gl = Icons.Themed(src, Tokens.Muted, 12, 2);
+		var gl = Icons.Themed(src, Tokens.BrushIcon, 12, 2);
 		label = new TextBlock {Text = text, TextTrimming = TextTrimming.CharacterEllipsis};
 		label.FontFeatures = new() { FontFeature.Parse(Tokens.TabularNumbers) };
 		gl.VerticalAlignment = label.VerticalAlignment = VerticalAlignment.Center;
@@ -294,7 +293,7 @@ public sealed class GiveawayBanner : Border
 	// Progress pill: count text beside a thin track filled to done/total.
 	static Border Progress(long done, long total)
 	{
-		var gl = Icons.Themed(Icons.Timer, Tokens.Muted, 12, 2);
+		var gl = Icons.Themed(Icons.Timer, Tokens.BrushIcon, 12, 2);
 		// The count is capped at the total, so an overshoot reads as "10 of 10".
 		var tb = new TextBlock {Text = $"{Math.Min(done, total):N0} of {total:N0} claims"};
 		tb.FontFeatures = new() { FontFeature.Parse(Tokens.TabularNumbers) };

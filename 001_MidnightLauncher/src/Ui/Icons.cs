@@ -15,6 +15,78 @@ public static class Icons
 {
     private const string CirclePath = "M12 2a10 10 0 1 0 0 20a10 10 0 1 0 0-20z"; // circle
 
+    // Readable names for entries of the table below, whose own names are hidden: each points at the
+    // entry the app uses for that job elsewhere (Check: the done and selected marks; Close: remove;
+    // Play: start and join; Gift: the giveaway; Cape, Feather, Sparkle, Profiles: the studio's cape,
+    // elytra, trim and wearable buttons; Home: the go-home action; ...). Where no use shows one,
+    // the closest entry stands in, and Info, Help and the glyphs nothing shows fall back to the
+    // table's fallback entry.
+    public static string Check => StringTable.H();
+    public static string Close => StringTable.Er();
+    public static string Add => StringTable.l();
+    public static string Open => StringTable.jE();
+    public static string Folder => StringTable.dH();
+    public static string Edit => StringTable.Jr();
+    public static string Play => StringTable.Fj();
+    public static string PlayLine => StringTable.Fj();
+    public static string Warning => StringTable.dv();
+    public static string Warn => StringTable.dv();
+    public static string AlertTriangle => StringTable.dv();
+    public static string Info => StringTable.ao();
+    public static string Help => StringTable.ao();
+    public static string Lock => StringTable.ao();
+    public static string Brand => StringTable.ao();
+    public static string Sun => StringTable.ao();
+    public static string Redo => StringTable.bz();
+    public static string Zoom => StringTable.jz();
+    public static string Out => StringTable.Ka();
+    public static string Filter => StringTable.iU();
+    public static string Home => StringTable.Gl();
+    public static string Chevron => StringTable.Gl();
+    public static string ToOpponent => StringTable.Gl();
+    public static string Expand => StringTable.eA();
+    public static string Gift => StringTable.aV();
+    public static string Clock => StringTable.cV();
+    public static string Timer => StringTable.cV();
+    public static string Calendar => StringTable.cV();
+    public static string Box => StringTable.BF();
+    public static string Wallet => StringTable.cQ();
+    public static string Crystal => StringTable.cQ();
+    public static string Gem => StringTable.cQ();
+    public static string Common => StringTable.cQ();
+    public static string Uncommon => StringTable.cQ();
+    public static string Epic => StringTable.cQ();
+    public static string Legendary => StringTable.cQ();
+    public static string Bolt => StringTable.fP();
+    public static string Trophy => StringTable.y();
+    public static string PictureFLine => StringTable.gf();
+    public static string Cape => StringTable.ek();
+    public static string Feather => StringTable.iP();
+    public static string Sparkle => StringTable.Hv();
+    public static string Profiles => StringTable.Fa();
+    public static string Sparks => StringTable.Cb();
+    public static string Skin => StringTable.Cb();
+    public static string Brush => StringTable.Jr();
+    public static string Eraser => StringTable.Er();
+    public static string Bucket => StringTable.ao();
+    public static string Pipette => StringTable.ao();
+
+    /// <summary>Glyphs of the cosmetics tiles and lift buttons.</summary>
+    public static class Glyph
+    {
+        public static string Plus => StringTable.l();
+        public static string Minus => StringTable.Er();
+        public static string Shield => StringTable.Be();
+        public static string Palette => StringTable.ek();
+    }
+
+    /// <summary>The theme brush each of those glyphs is drawn with.</summary>
+    public static class GlyphKey
+    {
+        public static string Shield => StringTable.fx();
+        public static string Palette => StringTable.fx();
+    }
+
     // name -> (path data, filled instead of stroked).
     private static readonly Dictionary<string, (string P, bool Fill)> IconPaths = new Dictionary<string, (string P, bool Fill)>
     {
@@ -257,6 +329,9 @@ public static class Icons
 
     // True if an icon has a named detail (fill / inner) path.
     public static bool HasDetail(string name) => DetailPaths.ContainsKey(name);
+
+    // Make in one fixed colour.
+    public static Control Themed(string name, Color color, double size = 16, double stroke = 2) => Make(name, size, new SolidColorBrush(color), stroke);
 
     // Themed Make: the path's stroke (or fill, for filled icons) tracks the `resource` brush.
     // Returns the same Viewbox as Make() so callers can swap them freely.

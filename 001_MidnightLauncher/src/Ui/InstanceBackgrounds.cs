@@ -253,6 +253,28 @@ public static partial class InstanceBackgrounds
         Zoom = c.Zoom,
     };
 
+    /// <summary>Saves an instance's choice beside its backdrops and tells every renderer of that instance.</summary>
+    public static void Set(string instanceId, InstanceBackgroundChoice choice)
+    {
+        if (Of(instanceId) is { } backgrounds)
+        {
+            try
+            {
+                Json.Write(ChoiceFile(backgrounds), choice);
+            }
+            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+            {
+                // Unsaved, the choice still holds for this session.
+            }
+        }
+
+        lock (Cache)
+        {
+            Cache[instanceId] = Clone(choice);
+        }
+        Changed?.Invoke(instanceId);
+    }
+
     /// <summary>Puts an instance back on the backdrop it would get on its own.</summary>
     public static void Reset(string instanceId) =>
         Set(instanceId, new());
@@ -311,7 +333,7 @@ public static partial class InstanceBackgrounds
     public static BackdropPicture Picture(BackgroundFile f) => Picture(f.Path, f.Name, new(), 0.5, 0.5);
 
     private static BackdropPicture Picture(BuiltInBackground b, InstanceBackgroundChoice c) => new(
-        Id: StringTable.kI() + b.Id,
+        Key: StringTable.kI() + b.Id,
         Name: b.Name,
         Bytes: () => BuiltInBytesAsync(b),
         FocusX: c.FocusX ?? b.FocusX,
@@ -338,13 +360,13 @@ public static partial class InstanceBackgrounds
         }
 
         return new BackdropPicture(
-            Id: StringTable.dJ() + path + StringTable.ki() + stamp,
+            Key: StringTable.dJ() + path + StringTable.ki() + stamp,
             Name: name,
             Bytes: () => ReadFileAsync(path),
             FocusX: c.FocusX ?? focusX,
             FocusY: c.FocusY ?? focusY,
             Zoom: c.Zoom,
-            IsGif: path.EndsWith(".gif", StringComparison.OrdinalIgnoreCase));
+            Animated: path.EndsWith(".gif", StringComparison.OrdinalIgnoreCase));
     }
 
     /// <summary>A picture file's bytes, or null where it cannot be read.</summary>
@@ -464,7 +486,7 @@ public static partial class InstanceBackgrounds
                     f.LastWriteTime,
                     // A GIF keeps playing once it has been set as the background, otherwise
                     // picking a wallpaper would reduce it to a still frame.
-                    IsGif: f.Extension.Equals(".gif", StringComparison.OrdinalIgnoreCase)
+                    Animated: f.Extension.Equals(".gif", StringComparison.OrdinalIgnoreCase)
                     )).ToList();
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
@@ -676,4 +698,7 @@ public static partial class InstanceBackgrounds
 
         await ExportingAsync(instance);
     }
+
+    /// <summary>Reads the instance's backdrop once, so a built-in one is in the shared bytes before the game's window needs it.</summary>
+    private static async Task ExportingAsync(Instance instance) => await Resolve(instance.Id).Bytes();
 }

@@ -15,6 +15,38 @@ namespace MidnightLauncher.Ui;
 
 public static class Ui
 {
+    // Style classes callers pass by these names; each holds a placeholder made from its name for
+    // the app's styles to match.
+    public const string Primary = nameof(Primary), Secondary = nameof(Secondary), Ghost = nameof(Ghost), Muted = nameof(Muted),
+        TextSmall = nameof(TextSmall), Warning = nameof(Warning), Eyebrow = nameof(Eyebrow), MenuSelected = nameof(MenuSelected),
+        Sm = nameof(Sm), Dim = nameof(Dim);
+
+    /// <summary>Grid shapes: a stretching middle between fitted ends; a filling column then a fitted one; a fitted head over a filling body.</summary>
+    public const string Auto = "Auto,*,Auto", FillAuto = "*,Auto", Trailing = "*,Auto", HeaderRows = "Auto,*";
+
+    /// <summary>The name shown for someone whose name is not known.</summary>
+    public const string Name = nameof(Name);
+
+    /// <summary>Raised after the theme's colours change, so hand-drawn parts can read them again.</summary>
+    public static event System.Action NotifyThemeChanged
+    {
+        add => MidnightLauncher.Design.Tokens.AccentApplied += value;
+        remove => MidnightLauncher.Design.Tokens.AccentApplied -= value;
+    }
+
+    /// <summary>The app's theme resource under key, else under fallbackKey, else default.</summary>
+    public static T Theme<T>(string key, string fallbackKey)
+    {
+        object Find(string k) => Application.Current is { } app && app.TryGetResource(k, app.ActualThemeVariant, out var found) ? found : null;
+        return Find(key) is T value ? value : Find(fallbackKey) is T fallback ? fallback : default;
+    }
+
+    /// <summary>Text for a dotted key ("dash.running"). No table for these keys ships, so the key itself shows, like the string table's placeholders.</summary>
+    public static string Str(string key) => key;
+
+    /// <summary>Puts text on the main window's clipboard.</summary>
+    public static void Clipboard(string text) => _ = MainWindow.Instance?.Clipboard?.SetTextAsync(text);
+
     /// <summary>
     /// Counts above 99 show a fixed overflow text from the string table, so the pill never grows
     /// past two digits.
@@ -72,7 +104,7 @@ public static class Ui
     }
 
     /// <summary>Toggle button: filters and segmented filter rows in the library.</summary>
-    public static Button Chip(string label, bool on, System.Action click, string icon = null)
+    public static Button Chip(string label, bool on, System.Action click = null, string icon = null)
     {
         var row = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 6, VerticalAlignment = VerticalAlignment.Center };
         if (icon != null) row.Children.Add(Icons.Styled(icon, 14, 2));
@@ -282,6 +314,12 @@ public static class Ui
         return t;
     }
 
+    /// <summary>Short for <see cref="Text" />.</summary>
+    public static TextBlock T(string text, params string[] classes) => Text(text, classes);
+
+    /// <summary>Short for <see cref="Paragraph" />.</summary>
+    public static TextBlock P(string text, params string[] classes) => Paragraph(text, classes);
+
     /// <summary>
     /// A wrapping paragraph: no trimming, and an explicit line height of 18.
     /// </summary>
@@ -359,6 +397,18 @@ public static class Ui
         return card.Classes(kind);
     }
 
+    /// <summary>A card headed by a section title.</summary>
+    public static Border Card(string title, Control body) => Card(Col(10, Section(title), body));
+
+    /// <summary>Page-style header: a title with a subtitle under it.</summary>
+    public static Control Header(string title, string subtitle) => Cards.Header(title, subtitle);
+
+    /// <summary>A label over the control that follows it.</summary>
+    public static Control LabelWith(string label) => Section(label);
+
+    /// <summary>Empty vertical room of the given height.</summary>
+    public static Control SpacerH(double height) => new Border { Height = height };
+
     public static Border Divider() => new Border().Classes(StringTable.ls());
 
     /// <summary>Button whose click handler shows a thrown exception's message in a modal instead of letting it go unobserved.</summary>
@@ -417,7 +467,7 @@ public static class Ui
         return button;
     }
 
-    public static Button IconBtn(string icon, string tip, System.Action onClick, params string[] classes)
+    public static Button IconBtn(string icon, string tip, System.Action onClick = null, params string[] classes)
     {
         var small = classes.Contains(StringTable.F());
         var isIcon = classes.Contains(StringTable.GL());
@@ -468,7 +518,7 @@ public static class Ui
         return toggle;
     }
 
-    public static TextBox Input(string text, string watermark, double width = double.NaN)
+    public static TextBox Input(string text, string watermark = null, double width = double.NaN)
     {
         // A null text is replaced with a string-table default rather than passed to the box.
         var box = new TextBox { Text = text ?? StringTable.O(), Watermark = watermark };
@@ -480,7 +530,7 @@ public static class Ui
     /// Search field with a magnifier pinned to the left and enough padding that typed
     /// text clears the icon. The field is returned too, so the caller wires its changed event.
     /// </summary>
-    public static (Control View, TextBox Box) Search(string watermark, double width)
+    public static (Control View, TextBox Box) Search(string watermark, double width = double.NaN)
     {
         var box = new TextBox { Watermark = watermark };
         box.Width = width;
