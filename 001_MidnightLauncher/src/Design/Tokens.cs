@@ -538,7 +538,6 @@ public static class Tokens
 
     // Readable names for resource keys the Apply methods write under their hidden names; each
     // names the palette value it is bound to there.
-    public static string Border => StringTable.EM();
     public static string BrushBorder => StringTable.EM();
     public static string InputBorder => StringTable.EM();
     public static string RowBorderAlt => StringTable.TU();

@@ -103,8 +103,8 @@ public sealed partial class BackgroundPicker
 		// Reset is hidden only when the default is chosen with no focus set and a zoom within
 		// 0.001 of 1, so a rounded zoom still counts as unchanged.
 		var resetOff = current.Kind == StringTable.gH() && !current.FocusX.HasValue && Math.Abs (current.Zoom - 1.0) < 0.001;
-		var reset = resetOff ? null : Ui.Btn (StringTable.gh(), "Reset to default image", Reset, "Ghost");
-		var move = Ui.Btn (StringTable.gi(), "Move background", Frame, "Ghost");
+		var reset = resetOff ? null : Ui.Tip (Ui.Btn (StringTable.gh(), null, Reset, "Ghost"), "Reset to default image");
+		var move = Ui.Tip (Ui.Btn (StringTable.gi(), null, Frame, "Ghost"), "Move background");
 		var done = Ui.Btn (StringTable.gj(), null, Close, "Ghost", "Accent");
 		done.Padding = new Thickness (18, 0);
 		var tools = Ui.Row (8, reset, move);
@@ -210,7 +210,7 @@ public sealed partial class BackgroundPicker
 		var name = sel ? Ui.Text (title) : Ui.Text (title, StringTable.K());
 		name.FontSize = 12.5;
 		name.FontWeight = FontWeight.SemiBold;
-		var label = tag != null ? Ui.Row (6, name, tag) : name;
+		Control label = tag != null ? Ui.Row (6, name, tag) : name;
 		return Ui.Col (0, tile, Head (label));
 	}
 
@@ -460,6 +460,19 @@ public sealed partial class BackgroundPicker
 			Moved?.Invoke (x, y, commit);
 		}
 
+		// The picture's rect on a panel of the given size: its own shape, as large as fits, centred.
+		Rect Preview (Size size)
+		{
+			var scale = Math.Min (size.Width / aspect.Width, size.Height / aspect.Height);
+			var width = Math.Floor (aspect.Width * scale);
+			var height = Math.Floor (aspect.Height * scale);
+			return new Rect (Math.Round ((size.Width - width) / 2), Math.Round ((size.Height - height) / 2), width, height);
+		}
+
+		// The preview's height for a width: the picture's shape, but never under PreviewCrop, so a
+		// wide panorama still leaves room for the outlines and their tags.
+		double Shape (double width) => Math.Max (PreviewCrop, Math.Floor (width * aspect.Height / aspect.Width));
+
 		// What a target of the given size shows of the picture, placed on the preview.
 		Rect Shown (Rect preview, Size at, BackdropPlacement where)
 		{
@@ -629,7 +642,7 @@ public sealed partial class BackgroundPicker
 		Slider zoomSlider = null;
 		TextBlock zoomLabel = null;
 		var preview = new PreviewPanel (choice, size, MoveTarget, MoveCardTarget);
-		var reset = Ui.Btn (StringTable.aBm(), "Reset to default image", ResetFrame, "Ghost");
+		var reset = Ui.Tip (Ui.Btn (StringTable.aBm(), null, ResetFrame, "Ghost"), "Reset to default image");
 		var head = Ui.Cols ("Auto,*", title, reset);
 		head.MinHeight = 30;
 		preview.Moved += OnFocusMoved;

@@ -7,6 +7,7 @@ using Avalonia.Input;
 using Avalonia.Layout;
 using Avalonia.Media;
 using MidnightLauncher.Design;
+using Localization = Resources.StringTable;
 
 namespace MidnightLauncher.Ui;
 
@@ -116,18 +117,18 @@ public static class ColorPicker
         rightCol.Margin = new Thickness(0, -4, 0, 0);
 
         var planeCol = Ui.Col(10, wheel, hueBar);
-        var grid = Ui.Cols("a a a", planeCol, rightCol);
+        var grid = Ui.Cols("Auto,*", planeCol, rightCol);
         grid.ColumnSpacing = 24;
 
         // Factory reset — back to the passed default, or the built-in accent when none was given.
         Action<string>? onResult = null;
         // Reset syncs HSV too, so the plane and strip jump to the reset colour.
-        var resetBtn = Ui.Btn(Localization.Reset, null, () => SetColor(Color.Parse(reset ?? Theme.DefaultAccent), true), "muted", "btn");
+        var resetBtn = Ui.Btn(Localization.Reset(), null, () => SetColor(Color.Parse(reset ?? Theme.DefaultAccent), true), "muted", "btn");
         // Both buttons close the overlay through the handler ShowCore supplies. The result string
         // decides what happens after the await.
-        var currentBtn = Ui.Btn(Localization.Current, null, () => onResult?.Invoke(Localization.Save), "muted", "btn");
-        var cancelBtn = Ui.Btn(Localization.Cancel, null, () => onResult?.Invoke(Localization.Cancel), "muted", "btn-primary primary-sm");
-        var bottom = Ui.Cols("a a",
+        var currentBtn = Ui.Btn(Localization.Current, null, () => onResult?.Invoke(Localization.Save()), "muted", "btn");
+        var cancelBtn = Ui.Btn(Localization.Cancel(), null, () => onResult?.Invoke(Localization.Cancel()), "muted", "btn-primary primary-sm");
+        var bottom = Ui.Cols("*,Auto",
             resetBtn,
             Ui.Row(6, currentBtn, cancelBtn));
         resetBtn.HorizontalAlignment = HorizontalAlignment.Left; // factory reset anchors left, apart from the other two buttons
@@ -140,7 +141,7 @@ public static class ColorPicker
         var result = await Overlay.Of(from).ShowCore(Localization.EditColor, name, root, handler => onResult = handler, Array.Empty<(string, string, string)>());
         // Any result except the cancel string, including the one from the current button, runs the
         // cancelled callback. If no callback was given, it restores the original colour.
-        if (result != Localization.Cancel)
+        if (result != Localization.Cancel())
         {
             if (cancelled is not null) cancelled(); else changed(ToHexString(original));
         }
@@ -150,7 +151,7 @@ public static class ColorPicker
     {
         Width = 48, Height = 24, CornerRadius = Tokens.Radius(6),
         Background = new SolidColorBrush(color),
-        BorderBrush = new SolidColorBrush(Color.Parse(Tokens.InputBorder)),
+        [!Border.BorderBrushProperty] = new Avalonia.Markup.Xaml.MarkupExtensions.DynamicResourceExtension(Tokens.InputBorder),
         BorderThickness = new Thickness(1)
     };
 
@@ -170,7 +171,7 @@ public static class ColorPicker
         text.FontWeight = FontWeight.SemiBold;
         text.VerticalAlignment = VerticalAlignment.Center;
         text.Width = 14;
-        var row = Ui.Cols("a a a", text, slider);
+        var row = Ui.Cols("Auto,*", text, slider);
         row.ColumnSpacing = 8;
         row.Height = 30;
         return row;

@@ -46,7 +46,7 @@ public static class CommunityView
 
 	/// Community API call; needs a signed-in session.
 	private static async Task<JsonObject> CallAsync(string action, object body) =>
-		await (App.State.Services ?? throw new InvalidOperationException("Sign in")).CommunityAsync(action, body, default);
+		(await (App.State.Services ?? throw new InvalidOperationException("Sign in")).CommunityAsync(action, body, default)).AsObject();
 
 	/// run a community action; on failure show its error
 	private static async Task RunSafeAsync(Func<Task> p)

@@ -80,7 +80,7 @@ public sealed class GiveawayBanner : Border
 		timerText = null;
 		timerStart = null;
 		tick = 0;
-		Child = !show ? null : active != null ? ActiveCard(active) : ReadyCard(ready!, Has(g, Notice));
+		Child = !show ? null : active != null ? ActiveCard(active) : ReadyCard(ready!, Has(g, GiveawaySlot.Notice));
 		if (IsVisible != show)
 		{
 			IsVisible = show;
@@ -287,7 +287,7 @@ public sealed class GiveawayBanner : Border
 		label = new TextBlock {Text = text, TextTrimming = TextTrimming.CharacterEllipsis};
 		label.FontFeatures = new() { FontFeature.Parse(Tokens.TabularNumbers) };
 		gl.VerticalAlignment = label.VerticalAlignment = VerticalAlignment.Center;
-		return Ui.Classes(new Border {Child = Ui.Row(6, gl, label), VerticalAlignment = VerticalAlignment.Center}, Ui.Chip);
+		return Ui.Classes(new Border {Child = Ui.Row(6, gl, label), VerticalAlignment = VerticalAlignment.Center}, global::Resources.StringTable.lP());
 	}
 
 	// Progress pill: count text beside a thin track filled to done/total.
@@ -307,7 +307,7 @@ public sealed class GiveawayBanner : Border
 		track.Bind(BackgroundProperty, track.GetResourceObservable(Tokens.Track));
 		track.Bind(CornerRadiusProperty, track.GetResourceObservable(Tokens.PillRadius));
 		gl.VerticalAlignment = tb.VerticalAlignment = track.VerticalAlignment = VerticalAlignment.Center;
-		return Ui.Classes(new Border {Child = Ui.Row(8, gl, tb, track), VerticalAlignment = VerticalAlignment.Center}, Ui.Chip);
+		return Ui.Classes(new Border {Child = Ui.Row(8, gl, tb, track), VerticalAlignment = VerticalAlignment.Center}, global::Resources.StringTable.lP());
 	}
 
 	static void Open() => MainWindow.Instance.Navigate(GiveawaySlot.Active, null);

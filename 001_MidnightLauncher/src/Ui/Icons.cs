@@ -16,11 +16,11 @@ public static class Icons
     private const string CirclePath = "M12 2a10 10 0 1 0 0 20a10 10 0 1 0 0-20z"; // circle
 
     // Readable names for entries of the table below, whose own names are hidden: each points at the
-    // entry the app uses for that job elsewhere (Check: the done and selected marks; Close: remove;
-    // Play: start and join; Gift: the giveaway; Cape, Feather, Sparkle, Profiles: the studio's cape,
-    // elytra, trim and wearable buttons; Home: the go-home action; ...). Where no use shows one,
-    // the closest entry stands in, and Info, Help and the glyphs nothing shows fall back to the
-    // table's fallback entry.
+    // entry the app uses for that job elsewhere (Check, Warning, Info: the toast's success, error and
+    // plain marks; Close: remove; Play: start and join; Gift: the giveaway; Cape, Feather, Shield,
+    // Sparkle, Profiles: the studio's cape, elytra, shield, trim and wearable buttons; Home: the
+    // go-home action; Zoom/Out: zoom in and out; ...). Where no use shows one, the closest entry
+    // stands in, and glyphs nothing shows take the table's fallback entry.
     public static string Check => StringTable.H();
     public static string Close => StringTable.Er();
     public static string Add => StringTable.l();
@@ -32,8 +32,8 @@ public static class Icons
     public static string Warning => StringTable.dv();
     public static string Warn => StringTable.dv();
     public static string AlertTriangle => StringTable.dv();
-    public static string Info => StringTable.ao();
-    public static string Help => StringTable.ao();
+    public static string Info => StringTable.cU();
+    public static string Help => StringTable.cU();
     public static string Lock => StringTable.ao();
     public static string Brand => StringTable.ao();
     public static string Sun => StringTable.ao();

@@ -27,7 +27,9 @@ public static partial class MarkdownView
     private static readonly Regex Image = new(@"!\[([^\]\n]*)\]\(([^\s)]+)\)", RegexOptions.Compiled);
     private static readonly Regex LinkedImage = new(@"\[\s*(!\[[^\]\n]*\]\([^\s)]+\))\s*\]\(([^\s)]+)\)", RegexOptions.Compiled);
     private static readonly Regex Inline = new(
-        @"(\[[^\]]*\]\([^)]*\))|(<((?:https?|mailto):[^\s>]+)>)|\*\*(.+?)\*\*|\*(.+?)\*|""(.+?)""|'(.+?)'|~~(.+?)~~|`([^`]+)`",
+        // Groups as ParseInlines reads them: 1 link text, 2 its address, 3 <autolink>, 4/5 bold,
+        // 6 strikethrough, 7/8 italic, 9 code, 10 a bare web address.
+        @"\[([^\]]*)\]\(([^)]*)\)|<((?:https?|mailto):[^\s>]+)>|\*\*(.+?)\*\*|__(.+?)__|~~(.+?)~~|\*(.+?)\*|(?<!\w)_(.+?)_(?!\w)|`([^`]+)`|(https?://[^\s<>()]+)",
         RegexOptions.Compiled | RegexOptions.Singleline);
 
     /// <summary>把 Markdown 文本渲染为一棵 Avalonia 控件树。</summary>

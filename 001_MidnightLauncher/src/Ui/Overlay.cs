@@ -520,10 +520,10 @@ public sealed class Overlay
 		return null;
 	}
 
-	public async System.Threading.Tasks.Task<bool> Confirm(string title, string text, string confirm, bool danger = false)
+	public async System.Threading.Tasks.Task<bool> Confirm(string title, string text, string confirm, bool confirmDestructive = false)
 		=> await Show(title, Ui.Paragraph(text, Resources.StringTable.K()),
 			(Resources.StringTable.pM(), Resources.StringTable.zI(), Resources.StringTable.O()),
-			(confirm, Resources.StringTable.aCl(), danger ? Resources.StringTable.bD() : Resources.StringTable.bF())) == Resources.StringTable.aCl();
+			(confirm, Resources.StringTable.aCl(), confirmDestructive ? Resources.StringTable.bD() : Resources.StringTable.bF())) == Resources.StringTable.aCl();
 
 	// A TextBox-body dialog; returns the trimmed text on confirm, null on cancel/empty. Enter confirms.
 	public async System.Threading.Tasks.Task<string> Prompt(string title, string label, string initial, string confirm,

@@ -1,6 +1,7 @@
 using System;
 using Avalonia.Controls;
 using Avalonia.Layout;
+using Strings = Resources.StringTable;
 
 namespace MidnightLauncher.Ui;
 public sealed class ShopChoice : UserControl

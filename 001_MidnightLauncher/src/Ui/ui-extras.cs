@@ -23,7 +23,7 @@ public static class VersionArtwork
         var cache = Path.Combine(App.Paths.Cache, StringTable.acH());
         try
         {
-            var remote = await Midnight.Launcher.Net.Http.GetJsonAsync(StringTable.ach(), StringTable.acI());
+            var remote = await Midnight.Launcher.Net.Http.GetJsonAsync(StringTable.ach(), StringTable.acI(), CancellationToken.None);
             Directory.CreateDirectory(App.Paths.Cache);
             await File.WriteAllTextAsync(cache, remote.ToJsonString());
             return remote;
@@ -37,12 +37,17 @@ public static class VersionArtwork
         }
     }
 
-    public static async void Apply(Border banner, string version)
+    /// <summary>Sets the version's banner; a banner wider than 1200 decodes its picture at its own width, in steps of 400.</summary>
+    public static async void Apply(Border banner, string version, double width = 0)
     {
         // The bundled banner goes up first, so the border is never empty while the manifest or
-        // image loads, or if either fails.
-        banner.Background = new ImageBrush(new Bitmap(AssetLoader.Open(new Uri(StringTable.acF()))))
-            { Stretch = Stretch.UniformToFill };
+        // image loads, or if either fails. Without the bundled picture the border stays as it is.
+        try
+        {
+            banner.Background = new ImageBrush(new Bitmap(AssetLoader.Open(new Uri(StringTable.acF()))))
+                { Stretch = Stretch.UniformToFill };
+        }
+        catch (IOException) { }
         try
         {
             // All banners share one manifest task, so it is fetched at most once; the catch below
@@ -57,7 +62,7 @@ public static class VersionArtwork
             // loaded only from one expected host.
             var source = new Uri(new Uri(StringTable.acG()), url);
             if (source.Host != StringTable.acg()) return;
-            var bitmap = await WebImages.GetAsync(source.AbsoluteUri, 1200);
+            var bitmap = await WebImages.GetAsync(source.AbsoluteUri, (int)Math.Max(1200, Math.Ceiling(width / 400) * 400));
             if (bitmap is not null)
                 banner.Background = new ImageBrush(bitmap)
                     { Stretch = Stretch.UniformToFill };
