@@ -45,8 +45,8 @@ public sealed partial class BackgroundPicker
 		var kind = InstanceBackgrounds.Get (instanceId).Kind;
 		// The opening tab follows the stored kind; kept files open on their tab only while they
 		// are allowed, else the built-ins show.
-		tab = kind == StringTable.gB() ? "shot"
-			: kind == StringTable.Ec() && CanUsePc ? "preset"
+		tab = kind == InstanceBackgroundChoice.KindScreenshot ? "shot"
+			: kind == InstanceBackgroundChoice.KindCustom && CanUsePc ? "preset"
 			: "builtin";
 		card = Ui.Classes (new Border { Child = content, Padding = new Thickness (20), Width = Width }, StringTable.gD());
 		Overlay.ClipToCorner (card, content);
@@ -103,8 +103,8 @@ public sealed partial class BackgroundPicker
 		// Reset is hidden only when the default is chosen with no focus set and a zoom within
 		// 0.001 of 1, so a rounded zoom still counts as unchanged.
 		var resetOff = current.Kind == StringTable.gH() && !current.FocusX.HasValue && Math.Abs (current.Zoom - 1.0) < 0.001;
-		var reset = resetOff ? null : Ui.Btn (StringTable.gh(), "Reset to default image", Reset, "Ghost");
-		var move = Ui.Btn (StringTable.gi(), "Move background", Frame, "Ghost");
+		var reset = resetOff ? null : Ui.Tip (Ui.Btn (StringTable.gh(), null, Reset, "Ghost"), "Reset to default image");
+		var move = Ui.Tip (Ui.Btn (StringTable.gi(), null, Frame, "Ghost"), "Move background");
 		var done = Ui.Btn (StringTable.gj(), null, Close, "Ghost", "Accent");
 		done.Padding = new Thickness (18, 0);
 		var tools = Ui.Row (8, reset, move);
@@ -138,7 +138,7 @@ public sealed partial class BackgroundPicker
 		if (kind == StringTable.gH()) return true;
 		// Built-ins match by id, screenshots and kept files by file name, ignoring case either
 		// way.
-		return string.Equals (kind == StringTable.gk() ? c.Id : c.File, key, StringComparison.OrdinalIgnoreCase);
+		return string.Equals (kind == InstanceBackgroundChoice.KindBuiltIn ? c.Id : c.File, key, StringComparison.OrdinalIgnoreCase);
 	}
 
 	List<Control> BuiltIns()
@@ -151,8 +151,8 @@ public sealed partial class BackgroundPicker
 			Ui.Tag (StringTable.gl(), null), Selected (StringTable.gH(), null), ChoseDefault, null, false) };
 		foreach (var b in InstanceBackgrounds.BuiltIns)
 			if (b.Id != kept.Id
-				 && (!b.Id.StartsWith (StringTable.gM(), StringComparison.Ordinal) || Selected (StringTable.gk(), b.Id)))
-				cards.Add (Card (InstanceBackgrounds.Picture (b), b.Name, null, Selected (StringTable.gk(), b.Id), () => Choose (new InstanceBackgroundChoice { Kind = StringTable.gk(), Id = b.Id }), null, false));
+				 && (!b.Id.StartsWith (StringTable.gM(), StringComparison.Ordinal) || Selected (InstanceBackgroundChoice.KindBuiltIn, b.Id)))
+				cards.Add (Card (InstanceBackgrounds.Picture (b), b.Name, null, Selected (InstanceBackgroundChoice.KindBuiltIn, b.Id), () => Choose (new InstanceBackgroundChoice { Kind = InstanceBackgroundChoice.KindBuiltIn, Id = b.Id }), null, false));
 		return cards;
 	}
 
@@ -210,7 +210,7 @@ public sealed partial class BackgroundPicker
 		var name = sel ? Ui.Text (title) : Ui.Text (title, StringTable.K());
 		name.FontSize = 12.5;
 		name.FontWeight = FontWeight.SemiBold;
-		var label = tag != null ? Ui.Row (6, name, tag) : name;
+		Control label = tag != null ? Ui.Row (6, name, tag) : name;
 		return Ui.Col (0, tile, Head (label));
 	}
 
@@ -241,7 +241,7 @@ public sealed partial class BackgroundPicker
 	}
 
 	Control ScreenshotCard (BackgroundFile shot) => Card (InstanceBackgrounds.Picture (shot), InstanceBackgrounds.When (shot.Time),
-		null, Selected (StringTable.gB(), shot.Name), () => Choose (new InstanceBackgroundChoice { Kind = StringTable.gB(), File = shot.Name }), null, false);
+		null, Selected (InstanceBackgroundChoice.KindScreenshot, shot.Name), () => Choose (new InstanceBackgroundChoice { Kind = InstanceBackgroundChoice.KindScreenshot, File = shot.Name }), null, false);
 
 	// The kept files: a notice about the last failure, the add tile, then one card per file with a remove button.
 	Control KeptTab()
@@ -272,7 +272,7 @@ public sealed partial class BackgroundPicker
 			btn.MinHeight = 0;
 			btn.CornerRadius = Tokens.Radius (7);
 			cards.Add (Card (InstanceBackgrounds.Picture (p), Path.GetFileNameWithoutExtension (p.Name),
-				null, Selected (StringTable.Ec(), p.Name), () => Choose (new InstanceBackgroundChoice { Kind = StringTable.Ec(), File = p.Name }), btn, p.Animated));
+				null, Selected (InstanceBackgroundChoice.KindCustom, p.Name), () => Choose (new InstanceBackgroundChoice { Kind = InstanceBackgroundChoice.KindCustom, File = p.Name }), btn, p.Animated));
 		}
 		visual.Children.Add (GridCols (cards));
 		return visual;
@@ -318,7 +318,7 @@ public sealed partial class BackgroundPicker
 			return;
 		}
 		imageName = null;
-		Choose (new InstanceBackgroundChoice { Kind = StringTable.Ec(), File = saved });
+		Choose (new InstanceBackgroundChoice { Kind = InstanceBackgroundChoice.KindCustom, File = saved });
 	}
 
 	async Task Pc_Kept (BackgroundFile p)
@@ -459,6 +459,19 @@ public sealed partial class BackgroundPicker
 			var y = Math.Clamp ((at.Y - rect.Y) / rect.Height, 0, 1);
 			Moved?.Invoke (x, y, commit);
 		}
+
+		// The picture's rect on a panel of the given size: its own shape, as large as fits, centred.
+		Rect Preview (Size size)
+		{
+			var scale = Math.Min (size.Width / aspect.Width, size.Height / aspect.Height);
+			var width = Math.Floor (aspect.Width * scale);
+			var height = Math.Floor (aspect.Height * scale);
+			return new Rect (Math.Round ((size.Width - width) / 2), Math.Round ((size.Height - height) / 2), width, height);
+		}
+
+		// The preview's height for a width: the picture's shape, but never under PreviewCrop, so a
+		// wide panorama still leaves room for the outlines and their tags.
+		double Shape (double width) => Math.Max (PreviewCrop, Math.Floor (width * aspect.Height / aspect.Width));
 
 		// What a target of the given size shows of the picture, placed on the preview.
 		Rect Shown (Rect preview, Size at, BackdropPlacement where)
@@ -629,7 +642,7 @@ public sealed partial class BackgroundPicker
 		Slider zoomSlider = null;
 		TextBlock zoomLabel = null;
 		var preview = new PreviewPanel (choice, size, MoveTarget, MoveCardTarget);
-		var reset = Ui.Btn (StringTable.aBm(), "Reset to default image", ResetFrame, "Ghost");
+		var reset = Ui.Tip (Ui.Btn (StringTable.aBm(), null, ResetFrame, "Ghost"), "Reset to default image");
 		var head = Ui.Cols ("Auto,*", title, reset);
 		head.MinHeight = 30;
 		preview.Moved += OnFocusMoved;
