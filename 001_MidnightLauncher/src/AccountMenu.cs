@@ -39,7 +39,7 @@ public static class AccountMenu
         var app = App.State;
         var panel = Col(4);
         panel.Width = 290;
-        panel.Children.Add(Margin(T(Tr.Accounts, Eyebrow), 8, 4, 8, 6));
+        panel.Children.Add(Ui.Ui.Margin(T(Tr.Accounts, Eyebrow), 8, 4, 8, 6));
 
         var current = app.Account;
         foreach (var account in app.Core.Accounts.All)
@@ -69,7 +69,7 @@ public static class AccountMenu
                 // flyout.
                 close();
                 if (!await Overlay.Current.Confirm(Tr.Remove,
-                    Tr.RemoveAccountPrompt + account.Name + Tr.RemoveAccountSuffix, Tr.Remove, danger: true)) return;
+                    Tr.RemoveAccountPrompt + account.Name + Tr.RemoveAccountSuffix, Tr.Remove, confirmDestructive: true)) return;
 
                 // Best-effort sign-out of the Services token, if we have one.
                 if (account.ServicesToken is not null && app.Core.ServicesConfigured)
@@ -98,7 +98,7 @@ public static class AccountMenu
             row.ColumnSpacing = 10;
             row.Margin = new Avalonia.Thickness(4, 4);
 
-            var button = Classes(new Button { Content = row }, MenuItem);
+            var button = Ui.Ui.Classes(new Button { Content = row }, Ui.Ui.MenuItem);
             if (selected) button.Classes.Add(MenuSelected);
             button.Click += (_, _) =>
             {
@@ -121,14 +121,14 @@ public static class AccountMenu
         }
 
         if (app.Core.Accounts.All.Count == 0)
-            panel.Children.Add(Margin(P(Tr.NoAccountsHint, Muted, TextSmall), 6, 0, 6, 6));
+            panel.Children.Add(Ui.Ui.Margin(P(Tr.NoAccountsHint, Muted, TextSmall), 6, 0, 6, 6));
 
         panel.Children.Add(Btn(app.Core.Accounts.All.Count == 0 ? Tr.AddMicrosoft : Tr.AddAnother,
             Icons.Add, () =>
         {
             close();
             _ = AddMicrosoftAsync();
-        }, MenuItem));
+        }, Ui.Ui.MenuItem));
         // Btn adds to the panel, so the last child is the add button just created.
         var add = (Button)panel.Children[^1];
         add.Padding = new Avalonia.Thickness(8, 0);

@@ -49,7 +49,7 @@ public static class K
     public const string Search = "search";
     public const string Season = "season";
     public const string Secondary = "secondary";
-    public const string Selected = "selected";
+    public static readonly string Selected = StringTable.ES();
     public const string Server = "server";
     public const string Servers = "servers";
     public const string ServersIcon = "servers-icon";

@@ -14,7 +14,6 @@ using Midnight.Launcher;
 using Midnight.Launcher.Accounts;
 using Midnight.Launcher.Services;
 using MidnightLauncher.Ui;
-using static MidnightLauncher.Ui.C;
 using static MidnightLauncher.Ui.Ui;
 using Json = System.Text.Json.Nodes;
 using StringTable = Resources.StringTable;

@@ -13,7 +13,6 @@ using Midnight.Launcher.Instances;
 using Midnight.Launcher.Midnight;
 using Midnight.Launcher.Net;
 using MidnightLauncher.Design;
-using MidnightLauncher.Services;
 using MidnightLauncher.Ui;
 using static MidnightLauncher.Ui.Ui;
 using L = Resources.StringTable;

@@ -1,6 +1,5 @@
 using Avalonia;
 using Avalonia.Controls;
-using Avalonia.Input;
 using Avalonia.Media;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
@@ -97,39 +96,6 @@ public sealed class HalloweenSky : DriftingSky
     }
 }
 
-/// <summary>Halloween decorations laid over the window: a string of lights along its top edge, shown only in the season.</summary>
-public sealed class HalloweenDecor : Control
-{
-    public enum Kind { Lights }
-
-    private readonly Kind kind;
-
-    public HalloweenDecor(Kind kind, IBrush? tint)
-    {
-        this.kind = kind;
-        IsHitTestVisible = false;
-        IsVisible = Background.Halloween(App.State.Core.Settings);
-        Appearance.Changed += () => IsVisible = Background.Halloween(App.State.Core.Settings);
-        Tint = tint;
-    }
-
-    public IBrush? Tint { get; }
-
-    public override void Render(DrawingContext context)
-    {
-        if (kind != Kind.Lights || Bounds.Width <= 0) return;
-        var wire = new Pen(new SolidColorBrush(Color.FromArgb(160, 30, 20, 10)), 1);
-        var sag = Bounds.Height * 0.35;
-        for (double x = 0; x < Bounds.Width; x += 28)
-        {
-            context.DrawLine(wire, new Point(x, 1), new Point(x + 14, sag));
-            context.DrawLine(wire, new Point(x + 14, sag), new Point(x + 28, 1));
-            var bulb = (int)(x / 28) % 2 == 0 ? Color.FromRgb(255, 138, 31) : Color.FromRgb(160, 90, 255);
-            context.DrawEllipse(Tint ?? new SolidColorBrush(bulb), null, new Point(x + 14, sag + 3), 3, 4);
-        }
-    }
-}
-
 /// <summary>The product name beside the brand mark, in the window's frame.</summary>
 public sealed class WordmarkText : TextBlock
 {
@@ -140,35 +106,5 @@ public sealed class WordmarkText : TextBlock
         FontSize = 15;
         VerticalAlignment = Avalonia.Layout.VerticalAlignment.Center;
         Classes.Add("wordmark");
-    }
-}
-
-/// <summary>
-/// Eases mouse-wheel scrolling in every scroll viewer: a wheel step moves the offset over a few frames instead of
-/// jumping. Installed once.
-/// </summary>
-public static class SmoothScroll
-{
-    private static bool installed;
-
-    public static void Install()
-    {
-        if (installed) return;
-        installed = true;
-        InputElement.PointerWheelChangedEvent.AddClassHandler<ScrollViewer>((viewer, e) =>
-        {
-            if (e.Delta.Y == 0 || App.ReduceMotion || viewer.Extent.Height <= viewer.Viewport.Height) return;
-            e.Handled = true;
-            var target = Math.Clamp(viewer.Offset.Y - e.Delta.Y * 90, 0, viewer.Extent.Height - viewer.Viewport.Height);
-            var start = viewer.Offset.Y;
-            var step = 0;
-            DispatcherTimer.Run(() =>
-            {
-                step++;
-                var t = 1 - Math.Pow(1 - step / 8.0, 3);
-                viewer.Offset = viewer.Offset.WithY(start + (target - start) * t);
-                return step < 8;
-            }, TimeSpan.FromMilliseconds(16));
-        }, Avalonia.Interactivity.RoutingStrategies.Tunnel);
     }
 }

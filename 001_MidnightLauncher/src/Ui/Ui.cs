@@ -18,7 +18,7 @@ public static class Ui
     // Style classes callers pass by these names; each holds a placeholder made from its name for
     // the app's styles to match.
     public const string Primary = nameof(Primary), Secondary = nameof(Secondary), Ghost = nameof(Ghost), Muted = nameof(Muted),
-        TextSmall = nameof(TextSmall), Warning = nameof(Warning), Eyebrow = nameof(Eyebrow), MenuSelected = nameof(MenuSelected),
+        TextSmall = nameof(TextSmall), Warning = nameof(Warning), Eyebrow = nameof(Eyebrow), MenuSelected = nameof(MenuSelected), MenuItem = "menu-item",
         Sm = nameof(Sm), Dim = nameof(Dim);
 
     /// <summary>Grid shapes: a stretching middle between fitted ends; a filling column then a fitted one; a fitted head over a filling body.</summary>

@@ -268,8 +268,8 @@ public sealed class ServicesClient
     public Task<JsonNode> CommunityAsync(string action, object body, CancellationToken ct = default) =>
         PostAsync<JsonNode>(Routes.Community + Id(action), body, ct);
     public Task<JsonNode> DiscordLinkAsync(CancellationToken ct = default) => GetAsync<JsonNode>(Routes.Discord, ct);
-    public async Task<string> DiscordLinkCodeAsync(CancellationToken ct = default) =>
-        (await PostAsync<JsonObject>(Routes.DiscordCode, new { }, ct))["code"]?.GetValue<string>() ?? "";
+    /// <summary>A fresh code for linking Discord, with the address to send it to: <c>{code, url}</c>.</summary>
+    public Task<JsonObject> DiscordLinkCodeAsync(CancellationToken ct = default) => PostAsync<JsonObject>(Routes.DiscordCode, new { }, ct);
     public Task<JsonNode> GiveawayAsync(CancellationToken ct = default) => GetAsync<JsonNode>(Routes.Giveaway, ct);
     public Task<JsonNode> GiveawayJoinAsync(CancellationToken ct = default) => PostAsync<JsonNode>(Routes.GiveawayJoin, new { }, ct);
     public Task GiveawayHereAsync(CancellationToken ct = default) => PostAsync(Routes.GiveawayHere, new { }, ct);
