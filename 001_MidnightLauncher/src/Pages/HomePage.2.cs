@@ -16,6 +16,7 @@ using MidnightLauncher.Design;
 using MidnightLauncher.Services;
 using MidnightLauncher.Ui;
 using static MidnightLauncher.Ui.Ui;
+using static MidnightLauncher.Pages.Catalogs;
 using L = Resources.StringTable;
 
 namespace MidnightLauncher.Pages;

@@ -19,7 +19,7 @@ using MidnightLauncher.Ui;
 using Ui = global::MidnightLauncher.Ui.Ui;
 using Icons = global::MidnightLauncher.Ui.Icons;
 using Avatars = global::MidnightLauncher.Ui.Avatars;
-using static Midnight.Launcher.Services.Catalogs;
+using static MidnightLauncher.Pages.Catalogs;
 using static MidnightLauncher.Design.Tokens;
 
 namespace MidnightLauncher.Pages;

@@ -8,6 +8,7 @@ using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Layout;
 using MidnightLauncher.Ui;
+using static MidnightLauncher.Pages.Catalogs;
 
 namespace MidnightLauncher.Pages;
 

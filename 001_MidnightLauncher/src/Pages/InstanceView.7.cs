@@ -291,30 +291,4 @@ public sealed partial class InstanceView : UserControl
         return await Overlay.Current.Confirm(StringTable.aJs(), string.Join(StringTable.Dy(), dependents) + StringTable.aJT(), StringTable.aJt(), true);
     }
 
-    [StructLayout(LayoutKind.Auto)]
-    private partial struct LoadDetailsMachine : IAsyncStateMachine
-    {
-        public int State;
-        public AsyncTaskMethodBuilder Builder;
-        public InstalledContent Content;
-        public ContentManager Manager;
-        private ContentActionContext2 Context;
-        public InstanceView Owner;
-        private StackPanel Body;
-        private ContentControl Header;
-        private ContentControl Footer;
-        private Task<string> Sheet;
-        private List<(string, Control)> Facts;
-        private string Description;
-        private string Authors;
-        private Control Notice;
-        private string Error;
-        private TaskAwaiter SettledAwaiter;
-        private ModrinthVersion Version;
-        private HashSet<string> InstalledIds;
-        private TaskAwaiter<ModrinthVersion> VersionAwaiter;
-        private TaskAwaiter<ModrinthProject> ProjectAwaiter;
-        private TaskAwaiter<List<ModrinthProject>> DependencyAwaiter;
-        private TaskAwaiter<string> SheetAwaiter;
-    }
 }

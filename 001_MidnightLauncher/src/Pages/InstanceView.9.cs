@@ -204,7 +204,7 @@ public sealed partial class InstanceView : UserControl
         ShowTab(CurrentTab, true);
     }
 
-    private async Task ApplyInstanceAsync(Instance target)
+    private async Task ApplyInstanceAsyncX(Instance target)
     {
         BoostEnsureHandler request = new() { TargetInstance = target };
         App.State.Toast("Checking performance mods...", "info");

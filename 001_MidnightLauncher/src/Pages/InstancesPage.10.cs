@@ -13,7 +13,7 @@ using Resources;
 namespace MidnightLauncher.Pages;
 
 public sealed partial class InstancesPage : Page, IArgumentPage
-{
+{ public void Open(object o){} 
     private async Task ImportExisting()
     {
         var core = App.State.Core;

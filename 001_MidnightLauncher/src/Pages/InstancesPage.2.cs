@@ -15,6 +15,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using static MidnightLauncher.Ui.Ui;
+using L = MidnightLauncher.Pages.InstancesText;
 
 namespace MidnightLauncher.Pages
 {

@@ -13,6 +13,7 @@ using Midnight.Launcher.Instances;
 using Midnight.Launcher.Midnight;
 using Midnight.Launcher.Minecraft;
 using Ui;
+using Strings = Resources.StringTable;
 
 public sealed partial class InstancesPage : Page, IArgumentPage
 {

@@ -12,6 +12,12 @@ using Midnight.Launcher.Minecraft;
 using Midnight.Launcher.Midnight;
 using MidnightLauncher.Ui;
 using static MidnightLauncher.Ui.Ui;
+using Msg = MidnightLauncher.Pages.InstancesText.Msg;
+using Pack = MidnightLauncher.Pages.InstancesText.Pack;
+using Miss = MidnightLauncher.Pages.InstancesText.Miss;
+using Frame = MidnightLauncher.Pages.InstancesText.Frame;
+using Active = MidnightLauncher.Pages.InstancesText.Active;
+using Format = MidnightLauncher.Pages.InstancesText.Format;
 
 namespace MidnightLauncher.Pages;
 

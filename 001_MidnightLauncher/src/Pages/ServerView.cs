@@ -14,6 +14,7 @@ using Midnight.Launcher.Services;
 using MidnightLauncher.Ui;
 using Button = Avalonia.Controls.Button;
 using TextBox = Avalonia.Controls.TextBox;
+using L = MidnightLauncher.Pages.ServerText;
 
 namespace MidnightLauncher.Pages;
 
