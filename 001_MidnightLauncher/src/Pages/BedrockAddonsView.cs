@@ -79,6 +79,9 @@ namespace MidnightLauncher.Pages
             _ = Load();
         }
 
+        /// <summary>A search still waiting to run is dropped when the view is left.</summary>
+        public void Hidden() => SearchDelay?.Dispose();
+
         private async Task Load()
         {
             Root.Children.Clear();
@@ -94,7 +97,7 @@ namespace MidnightLauncher.Pages
             JsonObject catalog;
             try
             {
-                catalog = await services.AddonsAsync(CancellationToken.None);
+                catalog = (await services.AddonsAsync(CancellationToken.None)).AsObject();
             }
             catch (Exception e) when (e is ServicesException or HttpRequestException or TaskCanceledException)
             {
@@ -135,7 +138,7 @@ namespace MidnightLauncher.Pages
         {
             // The chip is highlighted when it matches the current Type filter. When the bar is
             // rebuilt on retry, the chip for the active filter stays selected.
-            var chip = Ui.Chip(label, type == Type);
+            var chip = Ui.Chip(label, type == Type, null);
             chip.Click += (_, _) =>
             {
                 Type = type;
@@ -159,7 +162,7 @@ namespace MidnightLauncher.Pages
             {
                 // The first entry in Kinds means no filter, so index 0 sends null instead of a
                 // kind value.
-                result = await services.AddonsAsync(page, Type, Kind.SelectedIndex > 0 ? Kinds[Kind.SelectedIndex].Value : null, Search.Text?.Trim(), gen);
+                result = (await services.AddonsAsync(page, Type?.ToString() ?? "", Kind.SelectedIndex > 0 ? Kinds[Kind.SelectedIndex].Value : null, Search.Text?.Trim(), gen.ToString())).AsObject();
             }
             catch (ServicesException e)
             {

@@ -128,8 +128,8 @@ public sealed partial class HomePage : Page
             action.IsHitTestVisible = false;
             action.Focusable = false;
         }
-        Tip(action, play.Busy ? L.WaitRelaunch : actionLabel);
-        action.Click += delegate { Action(action); };
+        action.Tip(play.Busy ? L.WaitRelaunch : actionLabel);
+        action.Click += delegate { _ = Play.RunAsync(inst); };
         
         if (play.Busy)
         {
@@ -230,9 +230,9 @@ public sealed partial class HomePage : Page
             {
                 // The flyout is hidden before navigating so it does not outlive the page rebuild.
                 flyout.Hide();
-                State.Core.Instances.Select(id);
-                State.Save();
-                Nav.Go(PageKey.Home);
+                State.Core.Settings.SelectedInstance = id;
+                State.Core.SaveSettings();
+                Nav.Go(K.Home);
             };
             rows.Children.Add(item);
         }
@@ -352,16 +352,9 @@ public sealed partial class HomePage : Page
         // queried again.
         if (serverStatusCache.TryGetValue(address, out var hit) && DateTime.UtcNow - hit.Item2 < TimeSpan.FromMinutes(1)) return;
         if (!pendingPings.Add(address)) return;
-        _ = Task.Run(async () =>
-        {
-            var status = await MinecraftStatusPing.TryQueryAsync(address);
-            // A failed query is cached as null, which the row shows as offline until the minute
-            // passes.
-            serverStatusCache[address] = (status!, DateTime.UtcNow);
-            pendingPings.Remove(address);
-            // The rebuild runs on the UI thread and only while this page is still current.
-            _ = UiDispatch.Invoke(delegate { if (IsCurrent) RebuildServers(); });
-        });
+        // A failed query is cached as null, which the row shows as offline until the minute
+        // passes; the cache is written and the row rebuilt on the UI thread.
+        _ = new ServerPinger { Address = address, OwnerPage = this }.StartPing();
     }
 
     private Control BuildServerRow(FavoriteServer server)
@@ -381,9 +374,9 @@ public sealed partial class HomePage : Page
         var copy = Col(8, title, meta);
         copy.VerticalAlignment = VerticalAlignment.Center;
 
-        var join = Tip(Btn(L.Join(), null, delegate { ConnectToFavoriteAsync(server); }, S.Footnote), L.JoinTo + server.Address);
+        var join = Btn(L.Join(), null, delegate { _ = Play.JoinAsync(server.Address, false); }, S.Footnote).Tip(L.JoinTo + server.Address);
         var quickJoin = IconBtn(NativeIcons.Play, L.Play(), null, S.Footnote, S.Ghost);
-        quickJoin.Click += delegate { ConnectToFavoriteAsync(server); };
+        quickJoin.Click += delegate { _ = Play.JoinAsync(server.Address, false); };
         // The quick-join button starts hidden and fades in over 120 ms while the pointer is over
         // the card.
         quickJoin.Opacity = 0;

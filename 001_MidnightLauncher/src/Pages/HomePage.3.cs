@@ -16,13 +16,14 @@ using Midnight.Launcher;
 using Midnight.Launcher.Services;
 using MidnightLauncher.Design;
 using MidnightLauncher.Ui;
-using Ui = global::MidnightLauncher.Ui.Ui;
 using Icons = global::MidnightLauncher.Ui.Icons;
 using Avatars = global::MidnightLauncher.Ui.Avatars;
 using static MidnightLauncher.Pages.Catalogs;
 using static MidnightLauncher.Design.Tokens;
 
 namespace MidnightLauncher.Pages;
+
+using Ui = global::MidnightLauncher.Ui.Ui;
 
 public sealed partial class HomePage : Page
 {
@@ -33,10 +34,10 @@ public sealed partial class HomePage : Page
     {
         var handlers = new FavoriteMenuHandlers { OwnerPage = this, Server = server };
         var flyout = new MenuFlyout();
-        var join = new MenuItem { Header = Strings.FavoriteJoin, Icon = Icons.Make(Bedrock.Glyphs.Play, 14, ps: 2) };
+        var join = new MenuItem { Header = Strings.FavoriteJoin, Icon = Icons.Make(Bedrock.Glyphs.Play, 14, stroke: 2) };
         join.Click += handlers.OnServerSelected;
         var copy = new MenuItem { Header = Strings.FavoriteCopyAddress,
-            Icon = Icons.Make(Bedrock.Glyphs.Copy, 14, ps: 2) };
+            Icon = Icons.Make(Bedrock.Glyphs.Copy, 14, stroke: 2) };
         copy.Click += handlers.OnCopyAddressClicked;
         var remove = new MenuItem { Header = Strings.FavoriteRemove,
             Icon = Icons.Themed(Bedrock.Glyphs.Trash, Hues.Danger, 14, 2) };
@@ -200,7 +201,7 @@ public sealed partial class HomePage : Page
                     }
                     body = rows;
                     // The count in the button is the filtered list, not every friend.
-                    action = BuildActionButton($"{list.Count}{Strings.FriendsAll}", null, () => Nav.Go(Route.Friends), false);
+                    action = BuildActionButton($"{list.Count}{Strings.FriendsAll}", null, () => Nav.Go(Nav.Friends), false);
                 }
                 break;
         }

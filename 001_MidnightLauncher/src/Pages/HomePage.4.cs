@@ -180,11 +180,11 @@ public sealed partial class HomePage : Page
             ? MidnightLauncher.Ui.Ui.T(StringTable.aId(), StringTable.E(), StringTable.F())
             : global::AccountSwitching.ActionExtensions.Apply<Button>(
                 BuildActionButton(StringTable.aIE(), StringTable.iL(), OnUpdateRequested, true),
-                CardHandlers.Shared.StyleSmallButton);
+                button => button.Classes.Add(K.Small));
         StackPanel textCol = MidnightLauncher.Ui.Ui.Col(loaded ? 5 : 8, label, link);
         textCol.VerticalAlignment = VerticalAlignment.Center;
         Button info = MidnightLauncher.Ui.Ui.Tip(
-            MidnightLauncher.Ui.Ui.Btn(StringTable.@if(), null, CardHandlers.Shared.OpenFolder, StringTable.F()),
+            MidnightLauncher.Ui.Ui.Btn(StringTable.@if(), null, () => Files.Open(Page.State.Core.Paths.Root), StringTable.F()),
             StringTable.aIe());
         info.VerticalAlignment = VerticalAlignment.Center;
         Grid row = MidnightLauncher.Ui.Ui.Cols(StringTable.Bi(), dot, textCol, info);
@@ -446,7 +446,7 @@ public sealed partial class HomePage : Page
 
     private void OnLoadRequested()
     {
-        LoadServersAsync();
+        _ = LoadServersAsync();
     }
 
     private void OnReloadRequested()
@@ -526,7 +526,7 @@ public sealed partial class HomePage : Page
 
     private sealed partial class CardEntry
     {
-        private readonly MidnightLauncher.Ui.InstanceBackdrop backdrop;
+        private readonly MidnightLauncher.Ui.InstanceBackdrop inc;
         private readonly MidnightLauncher.Ui.RimBorder rim;
         private readonly TextBlock titleBlock;
         private readonly CardSlot cardSlot;

@@ -184,8 +184,8 @@ public sealed partial class HomePage : Page
             string stamp = DescribeInstance(i);
             switch (phase)
             {
-                case Play.Phase.Installing:
-                case Play.Phase.Updating:
+                case Play.Phase.Preparing:
+                case Play.Phase.Downloading:
                 case Play.Phase.Launching:
                     cardSlot.Children.Add(CreateInfoRow(Design.Tokens.Amber, label, null));
                     cardSlot.Children.Add(BuildLabeledRow(stamp, true, 12));
@@ -389,7 +389,7 @@ public sealed partial class HomePage : Page
     /// </summary>
     public sealed class Worn
     {
-        public string Uuid { get; set; } = Tx.O;
+        public string Uuid { get; set; } = global::Resources.StringTable.O();
         public string? Cape { get; set; }
         public CapeAnimation? Animation { get; set; }
         public Midnight.Launcher.Services.EffectSpec? Effect { get; set; }
@@ -408,6 +408,6 @@ public sealed partial class HomePage : Page
         /// check.
         /// </summary>
         public JsonObject Model { get; set; } = new();
-        public string Png { get; set; } = Tx.O;
+        public string Png { get; set; } = global::Resources.StringTable.O();
     }
 }

@@ -27,14 +27,16 @@ public sealed partial class HomePage : Page
 {
     private sealed partial class InstanceTileBinder
     {
+        public HomePage Owner = null!;
+
         internal void OnAttached(object sender, VisualTreeAttachmentEventArgs e)
         {
-            Play.ProgressChanged += OnStatusChanged;
+            Play.ProgressChanged += Owner.OnStatusChanged;
         }
 
         internal void OnDetached(object sender, VisualTreeAttachmentEventArgs e)
         {
-            Play.ProgressChanged -= OnStatusChanged;
+            Play.ProgressChanged -= Owner.OnStatusChanged;
         }
     }
 
@@ -132,7 +134,7 @@ public sealed partial class HomePage : Page
 
         internal void OnServerSelected(object sender, RoutedEventArgs e)
         {
-            OwnerPage.ConnectToFavoriteAsync(Server);
+            Play.JoinAsync(Server.Address, false);
         }
 
         internal async void OnCopyAddressClicked(object sender, RoutedEventArgs e)
@@ -246,6 +248,25 @@ public sealed partial class HomePage : Page
         }
     }
 
+    /// <summary>The news list dialog's callbacks: closing it, and reloading the news after a post changed.</summary>
+    private sealed class RefreshClosure
+    {
+        public HomePage Owner = null!;
+        public Action<string>? ResultCallback;
+        public Action? RefreshCallback;
+
+        internal void SetCallback(Action<string> close) => ResultCallback = close;
+
+        /// <summary>A post opened from the list may have changed or gone, so the list closes and the news reload.</summary>
+        internal void ReportEmpty()
+        {
+            ResultCallback?.Invoke(null!);
+            Refresh();
+        }
+
+        internal void Refresh() => _ = Owner.RefreshServersAsync();
+    }
+
     private sealed class AvatarLookup
     {
         public string Address;
@@ -253,7 +274,7 @@ public sealed partial class HomePage : Page
         internal Bitmap LoadIcon() => DecodePicture(Address);
     }
 
-    private async Task ManageFavoritesAsync()
+    private async Task LoadServersAsync()
     {
         var favorites = State.Core.Settings.FavoriteServers;
 
@@ -267,9 +288,9 @@ public sealed partial class HomePage : Page
         }
 
         var saved = State.Core.Instances.List()
-            .SelectMany(CardHandlers.Shared.SavedServersOf)
-            .GroupBy(CardHandlers.Shared.ServerAddress, StringComparer.OrdinalIgnoreCase)
-            .Select(CardHandlers.Shared.FirstServer)
+            .SelectMany(instance => SavedServers.Read(instance.GameDir))
+            .GroupBy(server => server.Address, StringComparer.OrdinalIgnoreCase)
+            .Select(group => group.First())
             .ToList();
 
         var panel = Ui.Col(14);
@@ -337,7 +358,7 @@ public sealed partial class HomePage : Page
         RebuildServers();
     }
 
-    private async Task ShowNewsAsync()
+    private async Task LoadStateAsync()
     {
         var refresh = new RefreshClosure { Owner = this };
         var list = Ui.Col(2);

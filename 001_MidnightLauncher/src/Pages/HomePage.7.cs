@@ -12,6 +12,7 @@ using Midnight.Launcher;
 using Midnight.Launcher.Net;
 using Midnight.Launcher.Services;
 using Avalonia.Controls;
+using Resources;
 using Ex = Midnight.Launcher.LauncherException;
 using IO = System.IO;
 using JN = System.Text.Json.Nodes;
@@ -20,7 +21,7 @@ namespace MidnightLauncher.Pages;
 
 public sealed partial class HomePage : Page
 {
-    private async Task ShowFavoritesAsync()
+    private async Task RefreshAsync()
     {
         var d = Ui.Ui.Col(4, []);
         foreach (var fs in State.Core.Settings.FavoriteServers)
@@ -34,10 +35,10 @@ public sealed partial class HomePage : Page
             var label = new TextBlock { Text = fs.Name, FontWeight = FontWeight.SemiBold, TextTrimming = TextTrimming.CharacterEllipsis };
             var nameStack = Ui.Ui.Col(6, [label, BuildServerStatus(hasst, st.Item1)]);
             nameStack.VerticalAlignment = VerticalAlignment.Center;
-            var b = Ui.Ui.Btn(Resources.StringTable.@if(), null, context.JoinServer, [Resources.StringTable.F()]);
-            handler.JoinButton = Ui.Ui.IconBtn(Resources.StringTable.Eq(), Resources.StringTable.nZ(), null, [Resources.StringTable.F(), Resources.StringTable.g()]);
+            var b = Ui.Ui.Btn(StringTable.@if(), null, context.JoinServer, [StringTable.F()]);
+            handler.JoinButton = Ui.Ui.IconBtn(StringTable.Eq(), StringTable.nZ(), null, [StringTable.F(), StringTable.g()]);
             handler.JoinButton.Click += handler.OnClick;
-            var grid = Ui.Ui.Cols(Resources.StringTable.I(), [icon, nameStack, b, handler.JoinButton]);
+            var grid = Ui.Ui.Cols(StringTable.I(), [icon, nameStack, b, handler.JoinButton]);
             grid.ColumnSpacing = 12;
             foreach (var element in new Control[] { icon, b, handler.JoinButton })
                 element.VerticalAlignment = VerticalAlignment.Center;
@@ -50,7 +51,7 @@ public sealed partial class HomePage : Page
         bp.Tag = 480d;
         // True only when the dialog returned the second action's key; closing or the other action
         // leaves the server list unreloaded.
-        bool choseServer = await Ui.Overlay.Current.Show(Resources.StringTable.ahr(), bp, (Resources.StringTable.ahS(), Resources.StringTable.aqJ(), Resources.StringTable.O()), (Resources.StringTable.gj(), Resources.StringTable.gS(), Resources.StringTable.bF())) == Resources.StringTable.aqJ();
+        bool choseServer = await Ui.Overlay.Current.Show(StringTable.ahr(), bp, (StringTable.ahS(), StringTable.aqJ(), StringTable.O()), (StringTable.gj(), StringTable.gS(), StringTable.bF())) == StringTable.aqJ();
 
         if (choseServer)
             await LoadServersAsync();
@@ -73,7 +74,7 @@ public sealed partial class HomePage : Page
         }
     }
 
-    private async Task RefreshDiscordOfferAsync()
+    private async Task ReloadAsync()
     {
         // The bar is drawn first with the previous offer state so it shows at once; it is redrawn
         // after the online check finishes.
@@ -82,9 +83,9 @@ public sealed partial class HomePage : Page
         RenderSignInBar(isLoaded);
     }
 
-    private async Task LoadNewsAsync()
+    private async Task RefreshServersAsync()
     {
-        newsLabel.Content = BuildLinkRow(Resources.StringTable.Hy(), [State.CanPublishNews && State.Services is not null ? BuildActionButton(Resources.StringTable.aBV(), Resources.StringTable.Cv(), OnComposeCommunity, true) : null, State.Services is not null ? BuildActionButton(Resources.StringTable.aqj(), Resources.StringTable.Gl(), OnRefreshDataRequested, false) : null]);
+        newsLabel.Content = BuildLinkRow(StringTable.Hy(), [State.CanPublishNews && State.Services is not null ? BuildActionButton(StringTable.aBV(), StringTable.Cv(), OnComposeCommunity, true) : null, State.Services is not null ? BuildActionButton(StringTable.aqj(), StringTable.Gl(), OnRefreshDataRequested, false) : null]);
         var s = State.Services;
         // Without services the news state is reset so no stale items or error remain.
         if (s is null) { newsItems = null; pendingNewsId = null; BuildServersPanel(); return; }
@@ -93,8 +94,8 @@ public sealed partial class HomePage : Page
         if (newsItems is null) BuildServersPanel();
         // A response without an array under that key yields an empty list rather than null, so the
         // panel shows no news instead of the loading state.
-        try { newsItems = (await s.CommunityAsync(Resources.StringTable.aBW(), new EmptyBody()))[Resources.StringTable.aBw()] as JN.JsonArray ?? new JN.JsonArray(); pendingNewsId = null; }
-        catch (Exception ex) { pendingNewsId = ex is ServicesException ? ex.Message : Resources.StringTable.aqK(); }
+        try { newsItems = (await s.CommunityAsync(StringTable.aBW(), new { }))[StringTable.aBw()] as JN.JsonArray ?? new JN.JsonArray(); pendingNewsId = null; }
+        catch (Exception ex) { pendingNewsId = ex is ServicesException ? ex.Message : StringTable.aqK(); }
         BuildServersPanel();
     }
 
@@ -104,21 +105,21 @@ public sealed partial class HomePage : Page
         try
         {
             var claimed = await s.ClaimDailyAsync(CancellationToken.None);
-            State.Toast($"{Resources.StringTable.hc()}{claimed.Day}{Resources.StringTable.Bz()}{claimed.Crystals}{Resources.StringTable.aqk()}{claimed.Balance.ToString(Resources.StringTable.BP())}{Resources.StringTable.fj()}", Resources.StringTable.aQ(), null);
+            State.Toast($"{StringTable.hc()}{claimed.Day}{StringTable.Bz()}{claimed.Crystals}{StringTable.aqk()}{claimed.Balance.ToString(StringTable.BP())}{StringTable.fj()}", StringTable.aQ(), null);
         }
-        catch (ServicesException ex) { State.Toast(ex.Message, Resources.StringTable.Bl(), null); }
+        catch (ServicesException ex) { State.Toast(ex.Message, StringTable.Bl(), null); }
         // Reloaded after both success and a service failure, so the reward panel reflects the
         // server's current claim state either way.
         await LoadDailyAsync();
     }
 
-    private async Task LinkDiscordAsync()
+    private async Task UpdateAsync()
     {
         await MidnightLauncher.Ui.DiscordLinking.ShowAsync(this);
         ReloadAsync();
     }
 
-    private async Task ApplySkinAsync(string? uuid)
+    private async Task LoadWornByUuidAsync(string? uuid)
     {
         if (uuid is null)
         {
@@ -142,10 +143,10 @@ public sealed partial class HomePage : Page
         try
         {
             var lookup = new AvatarLookup();
-            var rsp = await s.CommunityAsync(Resources.StringTable.aOr(), new PostIdRequest<string>(uploadFile));
+            var rsp = await s.CommunityAsync(StringTable.aOr(), new { id = uploadFile });
             // Null is returned unless the first item is a string value, which becomes the address
             // to load.
-            if (rsp[Resources.StringTable.mg()] is not JN.JsonArray items || items.Count == 0 || items[0] is not JN.JsonValue img || !img.TryGetValue<string>(out lookup.Address))
+            if (rsp[StringTable.mg()] is not JN.JsonArray items || items.Count == 0 || items[0] is not JN.JsonValue img || !img.TryGetValue<string>(out lookup.Address))
                 return null;
             return await Task.Run<Bitmap>(lookup.LoadIcon);
         }

@@ -45,6 +45,37 @@ public sealed partial class HomePage : Page {
         if (TilePicture.IsSolid(bitmap)) border.Background = null;
     }
 
+    /// <summary>
+    /// The account's worn cosmetics from the services (cape or its animation, effect, models, elytra and
+    /// shield, with their pictures), kept in the cache file and shown. Without force, a set already shown
+    /// for this account from the same services connection is kept.
+    /// </summary>
+    private async Task ReloadWornAsync(bool force) {
+        var uuid = accountUuid;
+        if (uuid is null || State.Services is not { } services) return;
+        if (!force && ReferenceEquals(services, lastServices) && appliedUuid == uuid) return;
+        lastServices = services;
+        Library library;
+        try { library = await services.LibraryAsync(); }
+        catch (Exception x) when (x is ServicesException or HttpRequestException or OperationCanceledException) { return; }
+        Cosmetic? Find(string? id) => library.Cosmetics.FirstOrDefault(c => c.Id == id);
+        async Task<string?> Picture(Cosmetic? c) => c is not null && await FetchCosmeticBytesAsync(services, c) is { } png ? Convert.ToBase64String(png) : null;
+        async Task<CapeAnimation?> Moving(Cosmetic? c) => c?.AnimationUrl is { } url ? await FetchCapeAnimationAsync(services, url) : null;
+
+        Cosmetic? cape = Find(library.Equipped.Cape), elytra = Find(library.Equipped.Elytra), shield = Find(library.Equipped.Shield);
+        var worn = new Worn {
+            Uuid = uuid, Cape = await Picture(cape), Animation = await Moving(cape), Effect = Find(library.Equipped.Effect)?.Effect,
+            Elytra = await Picture(elytra), ElytraAnimation = await Moving(elytra), Shield = await Picture(shield), ShieldAnimation = await Moving(shield),
+            Models = [], Lift = library.Equipped.Lifts.Values.FirstOrDefault(),
+        };
+        foreach (var id in library.Equipped.Models.Values)
+            if (Find(id) is { Model: { } model } item && await Picture(item) is { } png) worn.Models.Add(new WornModel { Model = model, Png = png });
+        // The account may have switched while the pictures came in; that set is not for it.
+        if (accountUuid != uuid) return;
+        SaveWorn(worn);
+        LoadWorn(uuid);
+    }
+
     private static async Task<CapeAnimation?> FetchCapeAnimationAsync(ServicesClient s, string url) {
         try {
             // Any fetch, cancel or parse failure yields null instead of throwing, so a broken

@@ -5,6 +5,7 @@ using System.Linq;
 using System.Text.Json.Nodes;
 using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Controls.Primitives;
 using Avalonia.Controls.Documents;
 using Avalonia.Input;
 using Avalonia.Interactivity;
@@ -124,7 +125,7 @@ public sealed partial class HomePage : Page
         auxButton.Bind(TemplatedControl.CornerRadiusProperty, auxButton.GetResourceObservable(StringTable.uR()));
         auxButton.Click += OnNavigateClick;
 
-        linksSection = BuildLinkRow(StringTable.ahk(), BuildActionButton(StringTable.ahL(), StringTable.Gl(), CardHandlers.Shared.NavigateToHome, false));
+        linksSection = BuildLinkRow(StringTable.ahk(), BuildActionButton(StringTable.ahL(), StringTable.Gl(), () => Nav.Go(K.Instances), false));
         newsSection = BuildLinkRow(StringTable.ahl());
 
         Content = new HomeContentPanel(this)
@@ -157,7 +158,7 @@ public sealed partial class HomePage : Page
 
     public override Control FooterControl()
     {
-        var button = Ui.Ui.Btn(StringTable.ahM(), StringTable.cN(), CardHandlers.Shared.ShowWhatsNew, new[] { StringTable.F(), StringTable.uq() });
+        var button = Ui.Ui.Btn(StringTable.ahM(), StringTable.cN(), () => _ = WhatsNew.ShowAsync(), new[] { StringTable.F(), StringTable.uq() });
         button.Height = 22;
         button.MinHeight = 0;
         button.Padding = new Thickness(6, 0);
@@ -403,5 +404,18 @@ public sealed partial class HomePage : Page
             if (picture != null)
                 headerBackdrop.Show(picture);
         }
+    }
+
+    /// <summary>The text and icon brush of a link-style button: brighter while the pointer is over it.</summary>
+    private sealed class HoverBrushHandler
+    {
+        public Action ClickAction = null!;
+        public SolidColorBrush TextBrush = null!;
+
+        internal void OnPointerEntered(object? sender, PointerEventArgs e) => TextBrush.Color = Tokens.Text;
+
+        internal void OnPointerExited(object? sender, PointerEventArgs e) => TextBrush.Color = Tokens.TextDim;
+
+        internal void OnClicked(object? sender, RoutedEventArgs e) => ClickAction();
     }
 }

@@ -113,7 +113,7 @@ namespace MidnightLauncher.Pages
                 // to the accent colour on hover and back to foreground3 on exit.
                 chip.PointerEntered += (sender, e) => arrowPath.Bind(Shape.FillProperty, chip.GetResourceObservable("en.accent"));
                 chip.PointerExited += (sender, e) => arrowPath.Bind(Shape.FillProperty, chip.GetResourceObservable("en.foreground3"));
-                chip.Click += (sender, e) => MainWindow.Instance.Push(new ContentInstallDetailsPage(instance, content.Info, content));
+                chip.Click += async (sender, e) => await ReinstallContentAsync(manager, content);
                 versionControl = chip;
             }
             else
@@ -171,26 +171,26 @@ namespace MidnightLauncher.Pages
                 widths.Add(width);
                 cells.Add(cell);
             }
-            if (selector != null) AddColumn("en.gridLeading", selector);
-            AddColumn("en.gridLeading", icon);
-            AddColumn("en.gridContent", details);
-            if (updateButton != null) AddColumn("en.gridLeading", updateButton);
-            AddColumn("en.gridLeading", versionControl);
+            if (selector != null) AddColumn("Auto", selector);
+            AddColumn("Auto", icon);
+            AddColumn("*", details);
+            if (updateButton != null) AddColumn("Auto", updateButton);
+            AddColumn("Auto", versionControl);
             // A placeholder Border fills the toggle column when there is no switch, so the
             // trailing columns keep the same widths on every row.
-            AddColumn("en.gridTrailing2", enableToggle ?? new Border());
-            AddColumn("en.gridTrailing3", menuButton);
+            AddColumn("Auto", enableToggle ?? new Border());
+            AddColumn("Auto", menuButton);
             // Widths are joined in the order they were added, so each conditional column here has
             // a matching entry in widths. For example, a row with a selector and an update button
             // gets 7 columns, and a row with neither gets 5.
-            Grid grid = new Grid { ColumnDefinitions = new ColumnDefinitions(string.Join("en.iconGap,", widths)), ColumnSpacing = 14d, Margin = new Thickness(10d, 0d) };
+            Grid grid = new Grid { ColumnDefinitions = new ColumnDefinitions(string.Join(",", widths)), ColumnSpacing = 14d, Margin = new Thickness(10d, 0d) };
             foreach (Control cell in cells)
             {
                 grid.Children.Add(cell);
             }
 
             Button row = Ui.Ui.Tip(Ui.Ui.Classes(new Button { Content = grid, Height = DefaultRowHeight, CornerRadius = new CornerRadius(Design.Tokens.Round(10d)) }, "en.card", "en.link"), "en.details");
-            row.Click += (sender, e) => MainWindow.Instance.Push(new ContentInstallDetailsPage(instance, content.Info, content));
+            row.Click += (sender, e) => _ = LoadDetailsAsync(manager, content);
             row.ContextRequested += (sender, e) =>
             {
                 ShowContextMenu(manager, content, (Control)sender, update);
@@ -206,7 +206,7 @@ namespace MidnightLauncher.Pages
             MenuFlyout menu = new MenuFlyout { Placement = PlacementMode.BottomEdgeAlignedRight };
             if (IsOrphaned(content))
             {
-                InstancesPage.AddFlyoutItem(menu, "en.update", "en.assets/arrow-curve.svg", delegate { MainWindow.Instance.Push(new ContentInstallDetailsPage(instance, content.Info, content)); }, false);
+                InstancesPage.AddFlyoutItem(menu, "en.update", "en.assets/arrow-curve.svg", delegate { _ = ReinstallContentAsync(manager, content); }, false);
             }
             if (update != null)
             {
@@ -216,14 +216,14 @@ namespace MidnightLauncher.Pages
             {
                 // The label reads content.Info.Previous, so this entry only appears when CanGoBack
                 // is true.
-                InstancesPage.AddFlyoutItem(menu, "instancePage_content.menu.rollback" + content.Info.Previous.VersionNumber, "en.assets/std.file.d.svg", delegate { ExportContentAsync(manager, content); }, false);
+                InstancesPage.AddFlyoutItem(menu, "instancePage_content.menu.rollback" + content.Info.Previous.VersionNumber, "en.assets/std.file.d.svg", new ContentActions { View = this, Manager = manager, Content = content }.RollBack, false);
             }
             InstancesPage.AddFlyoutItem(menu, "btn.changeVersion", "en.assets/repeat.svg", delegate { LoadDetailsAsync(manager, content); }, false);
             InstancesPage.AddFlyoutItem(menu, "btn.delete", "en.assets/trash2.svg", delegate { RemoveContentAsync(manager, content); }, false);
             string projectId = content.Info?.ProjectId;
             if (projectId != null)
             {
-                InstancesPage.AddFlyoutItem(menu, "instancePage_content.menu.copyUrl", "en.assets/copy.svg", delegate { Ui.Ui.Clipboard(ContentInstallDetailsPage.R(content.Type, projectId)); }, false);
+                InstancesPage.AddFlyoutItem(menu, "instancePage_content.menu.copyUrl", "en.assets/copy.svg", delegate { Ui.Ui.Clipboard(global::Resources.StringTable.aJl() + projectId); }, false);
             }
             // The folder entry and its separator are only added for unmanaged content.
             if (!content.Managed)
@@ -243,7 +243,7 @@ namespace MidnightLauncher.Pages
             {
                 try
                 {
-                    Process.Start(new ProcessStartInfo("en.explorerExe", "en.explorerArg" + path + "en.sbC") { UseShellExecute = false });
+                    Process.Start(new ProcessStartInfo("explorer.exe", "/select,\"" + path + "\"") { UseShellExecute = false });
                     return;
                 }
                 catch (Exception ex) when (ex is Win32Exception or InvalidOperationException)
@@ -269,7 +269,7 @@ namespace MidnightLauncher.Pages
                 string line = rawLine.Trim();
                 // Blank lines, lines starting with '[', and lines matching the pattern are skipped
                 // before any other processing.
-                if (line.Length == 0 || line.StartsWith('[') || Regex.IsMatch(line, "en.lessThan/.*\\>|\\(|https?://"))
+                if (line.Length == 0 || line.StartsWith('[') || Regex.IsMatch(line, "</.*\\>|\\(|https?://"))
                 {
                     continue;
                 }
@@ -277,7 +277,7 @@ namespace MidnightLauncher.Pages
                 // afterwards it can no longer be detected.
                 bool heading = line.StartsWith('#');
                 line = line.TrimStart('#').Trim();
-                if (Regex.IsMatch(line, "en.%|!\\[.*\\]"))
+                if (Regex.IsMatch(line, "%|!\\[.*\\]"))
                 {
                     // Substring(1) drops the first character of the already trimmed line before
                     // the prefix is added.
@@ -286,7 +286,7 @@ namespace MidnightLauncher.Pages
                 line = Regex.Replace(line, @"!|#|\*(\*(?<x>.+)\*|(?<x>.+))\*|(.+) \(([^)]+)\)", "");
                 line = Regex.Replace(line, @"!(?:(.+)|(?<x>.+))|#(.+)|(?<x>.+)", "en.$1$3");
                 line = Regex.Replace(line, @"_(.+)_", "");
-                line = Regex.Replace(line, "en.linkPattern", "");
+                line = Regex.Replace(line, @"\[([^\]]*)\]\([^)]*\)", "$1");
                 line = System.Net.WebUtility.HtmlDecode(line).Trim();
                 // Lines that end up empty after the replacements add no paragraph.
                 if (line.Length > 0)
@@ -299,7 +299,7 @@ namespace MidnightLauncher.Pages
 
         private void BrowseContentType(ContentType type)
         {
-            MainWindow.Instance.Navigate("en.explore", new BrowseRequest(type, instance));
+            MainWindow.Instance.Navigate(K.Browse, new BrowseRequest(type, instance));
         }
 
         private MidnightLauncher.Ui.DropZone.Offer CreateDropOffer(IReadOnlyList<string> files)
@@ -361,7 +361,23 @@ namespace MidnightLauncher.Pages
 
         private void ImportDroppedFiles(List<string> files)
         {
-            FilterFilesByType(ParseContentType(CurrentSubTab), files);
+            AddFiles(FilterFilesByType(ParseContentType(CurrentSubTab), files));
+        }
+
+        /// <summary>Copies chosen or dropped files into the folders of their kinds, then lists them.</summary>
+        private void AddFiles(List<(string Path, ContentType kind)> files)
+        {
+            ContentManager manager = Manager;
+            try
+            {
+                foreach (IGrouping<ContentType, (string Path, ContentType kind)> kind in files.GroupBy(file => file.kind))
+                    manager.AddFiles(kind.Key, kind.Select(file => file.Path));
+            }
+            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+            {
+                App.State.Toast(global::Resources.StringTable.Qw(), global::Resources.StringTable.Bl(), null);
+            }
+            ShowTab(CurrentTab, false);
         }
 
         private List<(string Path, ContentType kind)> FilterFilesByType(ContentType? tabType, IEnumerable<string> files)
@@ -371,7 +387,7 @@ namespace MidnightLauncher.Pages
             {
                 // File extensions are compared case-insensitively, so both ".JAR" and ".jar"
                 // match.
-                if (file.EndsWith("en.jarExtension", StringComparison.OrdinalIgnoreCase))
+                if (file.EndsWith(".jar", StringComparison.OrdinalIgnoreCase))
                 {
                     // A jar counts as a mod only on the mod tab, or when no tab is selected and
                     // the instance has a loader.
@@ -380,7 +396,7 @@ namespace MidnightLauncher.Pages
                         result.Add((file, ContentType.Mod));
                     }
                 }
-                else if (file.EndsWith("en.zipExtension", StringComparison.OrdinalIgnoreCase))
+                else if (file.EndsWith(".zip", StringComparison.OrdinalIgnoreCase))
                 {
                     // Zips are never accepted on the mod tab.
                     if (tabType != ContentType.Mod)

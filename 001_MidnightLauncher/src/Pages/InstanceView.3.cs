@@ -21,7 +21,7 @@ namespace MidnightLauncher.Pages;
 
 public sealed partial class InstanceView : UserControl
 {
-    private static readonly ContentType[] AllContentTypes = new ContentType[3] { ContentType.Mod, ContentType.ResourcePack, ContentType.ShaderPack };
+    private static readonly ContentType[] AllContentTypes = new ContentType[3] { ContentType.Mod, ContentType.ResourcePack, ContentType.Shader };
     private static readonly Dictionary<string, ContentType?> ContentTypeCache = new Dictionary<string, ContentType?>();
 
     private Control BuildContent()
@@ -123,39 +123,6 @@ public sealed partial class InstanceView : UserControl
         return scrollViewer;
     }
 
-    private async Task ApplyInstanceAsync(Instance target)
-    {
-        // The prompts only run when the boost is on and at least one part file is missing from the
-        // mods folder.
-        if (target.Boost && !Midnight.Launcher.Content.Boost.Parts.All(p => File.Exists(p.FilePath(Folders.Mods))))
-        {
-            if (!(await Prompts.YesNo(StringTable.RP(), StringTable.RQ())))
-            {
-                // Declining the first prompt leaves the page without refreshing the launcher.
-                BackAction();
-                return;
-            }
-
-            bool ok;
-            string text = Midnight.Launcher.Content.Boost.Parts.GetList(out ok);
-            // If the part list cannot be fetched, the error text is shown and nothing is
-            // installed.
-            if (!ok)
-            {
-                await Prompts.Error(null, StringTable.RR() + text);
-                App.State.RefreshLauncher();
-                return;
-            }
-
-            if (await Prompts.YesNo(StringTable.RT(), StringTable.RU()))
-            {
-                await App.State.Core.Content.Install(Midnight.Launcher.Content.Boost.Parts.Select(p => p.BoostVersion).ToList());
-            }
-        }
-
-        App.State.RefreshLauncher();
-    }
-
     private static string FormatMemory(double megabytes)
     {
         // Values of 1024 MB and above are shown in GB units, for example 16384 gives 16 with the
@@ -250,7 +217,7 @@ public sealed partial class InstanceView : UserControl
 
     private string GetFolderName(ContentType type)
     {
-        return Path.GetFileName(Content_.FolderOf(type));
+        return Path.GetFileName(Manager.FolderOf(type));
     }
 
     private void OpenSavesFolder()

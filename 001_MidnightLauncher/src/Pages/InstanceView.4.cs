@@ -243,7 +243,7 @@ public sealed partial class InstanceView : UserControl
         internal string GetSnapshot(ContentType type)
         {
             // The filter delegate is created once and cached, so later snapshots reuse it.
-            return FolderWatch.Snapshot(Contents.FolderOf(type), DelegateCache.ContentFileFilter ?? (DelegateCache.ContentFileFilter = DelegateCache.Shared.IsContentFile));
+            return FolderWatch.Snapshot(Contents.FolderOf(type), info => !info.Name.EndsWith(".part") && !info.Name.EndsWith(".tmp"));
         }
     }
 
@@ -500,7 +500,7 @@ public sealed partial class InstanceView : UserControl
         {
             // Contents of every type are merged and sorted by title using a case-insensitive
             // comparison in the current culture.
-            return ContentTypes.SelectMany(GetInstalledFor).OrderBy(DelegateCache.TitleSelector ?? (DelegateCache.TitleSelector = DelegateCache.Shared.GetTitle), StringComparer.CurrentCultureIgnoreCase).ToList();
+            return ContentTypes.SelectMany(GetInstalledFor).OrderBy(content => content.Title, StringComparer.CurrentCultureIgnoreCase).ToList();
         }
 
         internal IEnumerable<InstalledContent> GetInstalledFor(ContentType type)

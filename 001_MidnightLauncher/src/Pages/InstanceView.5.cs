@@ -32,14 +32,14 @@ public sealed partial class InstanceView : UserControl
 				filter.Parent = this;
 				// The loader hint is shown only for mods and shader packs on a setup without a
 				// loader; it also hides the browse button.
-				bool needsLoader = SelectedType is ContentType.Mod or ContentType.ShaderPack && View.instance.Loader == null;
+				bool needsLoader = SelectedType is ContentType.Mod or ContentType.Shader && View.instance.Loader == null;
 				string label = SelectedType.HasValue
 					? GetTabLabel(SelectedType.GetValueOrDefault(), true)
 					: View.instance.Loader == null ? StringTable.nM() : StringTable.aJF();
 				// With no tab selected, browsing defaults to mods when a loader exists and to
 				// resource packs otherwise; the footer's add button uses the same rule.
 				filter.FilterType = SelectedType ?? (View.instance.Loader != null ? ContentType.Mod : ContentType.ResourcePack);
-				string title = SelectedType.GetValueOrDefault() == ContentType.ShaderPack
+				string title = SelectedType.GetValueOrDefault() == ContentType.Shader
 					? StringTable.Ib()
 					: SelectedType.GetValueOrDefault() == ContentType.ResourcePack ? StringTable.gf() : StringTable.BF();
 				// The long message and browse button appear only when nothing is installed at all;
@@ -66,7 +66,7 @@ public sealed partial class InstanceView : UserControl
 			actions.Owner = this;
 			// Footer actions apply only to the filtered items that pass IsUnmanaged, so counts and
 			// selection ignore anything else.
-			actions.Contents = View.FilterInstalled(Installed).Where(DelegateCache.Shared.IsUnmanaged).ToList();
+			actions.Contents = View.FilterInstalled(Installed).Where(content => !content.Managed).ToList();
 			// ContentLoaded is used as the selection-mode flag: set by EnterSelectionMode, cleared
 			// by ExitSelectionMode.
 			if (View.ContentLoaded)
@@ -91,8 +91,8 @@ public sealed partial class InstanceView : UserControl
 				Button updateButton = Ui.BtnAsync(StringTable.gq(), StringTable.Er(), selection.UpdateSelected, new[] { StringTable.F(), StringTable.bD() });
 				// Enable and disable are each offered only when the selection holds at least one
 				// item they would change.
-				enableButton.IsEnabled = selection.Selected.Any(DelegateCache.Shared.IsDisabledPack);
-				disableButton.IsEnabled = selection.Selected.Any(DelegateCache.Shared.IsEnabledPack);
+				enableButton.IsEnabled = selection.Selected.Any(content => !content.Enabled);
+				disableButton.IsEnabled = selection.Selected.Any(content => content.Enabled);
 				updateButton.IsEnabled = selection.Selected.Count > 0;
 				Button doneButton = Ui.Btn(StringTable.gj(), StringTable.H(), ExitSelectionMode, new[] { StringTable.F(), StringTable.ge() });
 				DetailHost.Content = Ui.Row(8d, new Control[] { toggleAll, enableButton, disableButton, updateButton, doneButton });
@@ -287,7 +287,7 @@ public sealed partial class InstanceView : UserControl
 					else
 					{
 						App.State.Toast(
-							$"{StringTable.aSc()}{Ui.Plural(updated, StringTable.akt(), StringTable.vU())}{StringTable.aSD()}{string.Join(StringTable.kK(), failed.Select(DelegateCache.Shared.BuildLabelledRow))}{StringTable.fj()}",
+							$"{StringTable.aSc()}{Ui.Plural(updated, StringTable.akt(), StringTable.vU())}{StringTable.aSD()}{string.Join(StringTable.kK(), failed.Select(fail => fail.Item1.Title + StringTable.Bz() + fail.Item2))}{StringTable.fj()}",
 							StringTable.Bl(),
 							null);
 					}

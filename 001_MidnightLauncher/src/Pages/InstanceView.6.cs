@@ -415,13 +415,13 @@ public sealed partial class InstanceView : UserControl
             facts.Children.Add(CreateFact(string.Join(StringTable.kK(), version.Loaders.Select(Title)), StringTable.QS()));
             facts.Children.Add(CreateFact(Count(version.Downloads), StringTable.adr()));
 
-            Grid heading = Apply(
+            Grid heading = AccountSwitching.ActionExtensions.Apply(
                 Cols(StringTable.Br(), new Control[]
                 {
                     MidnightLauncher.Ui.Ui.Classes(new TextBlock { Text = version.Name.Length > 0 ? version.Name : version.VersionNumber, TextWrapping = TextWrapping.Wrap }, new[] { StringTable.b() }),
                     BuildLabelBadge(version.VersionType)
                 }),
-                DelegateCache.Shared.SetGridSpacing);
+                grid => grid.ColumnSpacing = 10);
             string published = StringTable.aJM() + version.Published.ToLocalTime().ToString(StringTable.aiX());
             StackPanel summary = Col(10, new Control[]
             {

@@ -228,8 +228,8 @@ public sealed partial class InstanceView : UserControl
         // text for the dialog.
         List<string> breaking = installed.Where(report.HasBreaks).Select(report.DescribeBreaks).ToList();
         string message = breaking.Count > 0
-            ? StringTable.aJp() + string.Join(StringTable.Dy(), breaking.Select(DelegateCache.Shared.PrefixPath))
-            : StringTable.aJP() + string.Join(StringTable.Dy(), report.Review.Together.Select(DelegateCache.Shared.PrefixName));
+            ? StringTable.aJp() + string.Join(StringTable.Dy(), breaking.Select(line => "• " + line))
+            : StringTable.aJP() + string.Join(StringTable.Dy(), report.Review.Together.Select(line => "• " + line));
         if (report.Review.Unchecked.Count > 0)
         {
             message = message + StringTable.aJQ() + string.Join(StringTable.kK(), report.Review.Unchecked) + StringTable.fj();

@@ -14,7 +14,7 @@ namespace MidnightLauncher.Pages;
 
 public sealed partial class InstanceView : UserControl
 {
-    async Task ShowDetailsAsync(ContentManager manager, InstalledContent content)
+    async Task LoadDetailsAsync(ContentManager manager, InstalledContent content)
     {
         var context = new ContentActionContext2();
         context.Content = content;
@@ -73,13 +73,13 @@ public sealed partial class InstanceView : UserControl
                     notice = DialogParts.Notice(string.Concat(StringTable.ajh(), instance.GameVersion, StringTable.ajI()), StringTable.e());
 
                 var installed = manager.InstalledProjects();
-                var ids = version.Dependencies.Where(DelegateCache.Shared.HasProject).Select(DelegateCache.Shared.GetProjectId).Distinct().ToList();
+                var ids = version.Dependencies.Where(dependency => dependency.ProjectId != null).Select(dependency => dependency.ProjectId!).Distinct().ToList();
                 // Skips the network request entirely when no dependency carries a project id.
                 var projects = ids.Count == 0 ? new List<ModrinthProject>() : await Modrinth.GetProjectsAsync(ids, CancellationToken.None);
                 // Dependencies without a project id are skipped here, the same filter that built
                 // the id list, so every name lookup below has a candidate list to search; an
                 // unmatched project falls back to showing the raw id.
-                foreach (var dependency in version.Dependencies.Where(DelegateCache.Shared.HasProjectId).OrderBy(DelegateCache.Shared.GetDependencyType))
+                foreach (var dependency in version.Dependencies.Where(dependency => dependency.ProjectId != null).OrderBy(dependency => dependency.Type))
                 {
                     var matcher = new DependencyMatcher();
                     matcher.Dependency = dependency;
@@ -152,7 +152,7 @@ public sealed partial class InstanceView : UserControl
         body.Children.Add(DialogParts.Section(StringTable.ajo()));
         // The empty-dependencies message is shown only when there was no error, so a failed lookup
         // isn't reported as having no dependencies.
-        if (dependencies.Count > 0) body.Children.Add(DialogParts.Facts(dependencies.Select(DelegateCache.Shared.BuildLabelledRow)));
+        if (dependencies.Count > 0) body.Children.Add(DialogParts.Facts(dependencies));
         else if (error == null) body.Children.Add(Ui.Ui.Text(StringTable.ajP(), StringTable.E(), StringTable.F()));
         if (error != null) body.Children.Add(Ui.Ui.Paragraph(error, StringTable.E(), StringTable.F()));
 
@@ -211,6 +211,6 @@ public sealed partial class InstanceView : UserControl
         });
         // Files without a local path are dropped before filtering; an empty selection passes an
         // empty list.
-        FilterFilesByType(type, files.Select(DelegateCache.Shared.GetLocalPath).Where(DelegateCache.Shared.HasValue).Select(DelegateCache.Shared.PassString).ToList());
+        AddFiles(FilterFilesByType(type, files.Select(file => file.TryGetLocalPath()).OfType<string>().ToList()));
     }
 }

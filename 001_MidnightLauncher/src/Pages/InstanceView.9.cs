@@ -22,7 +22,7 @@ public sealed partial class InstanceView : UserControl
     {
         // Only the first six titles are spelled out in the prompt; the rest are summarised as a
         // count, e.g. 9 items give six names plus " and 3 more".
-        string names = List(contents.Select(DelegateCache.Shared.GetDisplayTitle).Take(6).ToList());
+        string names = List(contents.Select(content => content.Title).Take(6).ToList());
         string others = contents.Count <= 6 ? "" : $" and {contents.Count - 6} more";
         if (!await Overlay.Current.Confirm("Remove " + Plural(contents.Count, "item", "items"),
                 $"Permanently remove {names}{others} from {instance.Name}?", "Remove", true))
@@ -89,15 +89,12 @@ public sealed partial class InstanceView : UserControl
                 // otherwise; plugins choose between Vanilla and Paper by loader kind.
                 targetLoader = instance.Loader != null ? instance.LoaderName : "Fabric";
                 break;
-            case ContentType.Plugin:
-                targetLoader = instance.LoaderKind == "vanilla" ? "Vanilla" : "Paper";
-                break;
             default:
                 targetLoader = "Fabric";
                 break;
         }
 
-        picker.SelectionChanged = DelegateCache.Shared.HandleStatus;
+        picker.SelectionChanged = _ => { };
         picker.Panel = Col(6);
         picker.DetailsHost = new ContentControl();
         picker.Header = new ContentControl { VerticalAlignment = VerticalAlignment.Center };
@@ -204,9 +201,9 @@ public sealed partial class InstanceView : UserControl
         ShowTab(CurrentTab, true);
     }
 
-    private async Task ApplyInstanceAsyncX(Instance target)
+    private async Task ReloadAsync()
     {
-        BoostEnsureHandler request = new() { TargetInstance = target };
+        BoostEnsureHandler request = new() { TargetInstance = instance };
         App.State.Toast("Checking performance mods...", "info");
         try
         {

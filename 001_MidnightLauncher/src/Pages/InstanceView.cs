@@ -198,7 +198,7 @@ public sealed partial class InstanceView : UserControl
     public static Size HeroPictureSize()
     {
         var Window = MainWindow.Instance;
-        var Width = Window?.PageWidth is > 0 ? Window.PageWidth.Value : 1132;
+        var Width = Window?.PageWidth is > 0 ? Window.PageWidth : 1132;
         var viewHeight = Window?.Bounds.Height is > 0 ? Window.Bounds.Height : 740;
         var Height = HeroHeight(viewHeight);
         // The rim is removed twice from each dimension because the backdrop sits inside a border
@@ -347,13 +347,13 @@ public sealed partial class InstanceView : UserControl
             Play.Phase.NeedsUpdate => (StringTable.Qo(), StringTable.h()),
             _ => (StringTable.nH(), StringTable.ll()),
         };
-        InlineCollectionHolder inlines = new() { Inlines = new InlineCollection { new Run(title) { Foreground = InstanceParts.Res(StringTable.EJ()) } } };
+        InlineCollection inlines = new() { new Run(title) { Foreground = InstanceParts.Res(StringTable.EJ()) } };
         // A null LastPlayed shows its own text instead of a relative time.
         AppendSeparatedRun(target.LastPlayed is null ? StringTable.NQ() : StringTable.nh() + InstanceParts.When(target.LastPlayed), ref inlines);
         // Play time is only shown once it reaches a full minute. Below 60 seconds the status line
         // shows just the phase and last-played parts.
         if (target.PlaySeconds >= 60) AppendSeparatedRun(Ui.Ui.Duration(target.PlaySeconds) + StringTable.QP(), ref inlines);
-        TextBlock status = new() { VerticalAlignment = VerticalAlignment.Center, FontSize = 13, FontWeight = FontWeight.Medium, Inlines = inlines.Inlines, TextTrimming = TextTrimming.CharacterEllipsis };
+        TextBlock status = new() { VerticalAlignment = VerticalAlignment.Center, FontSize = 13, FontWeight = FontWeight.Medium, Inlines = inlines, TextTrimming = TextTrimming.CharacterEllipsis };
         status.Bind(TextBlock.ForegroundProperty, status.GetResourceObservable(StringTable.fw()));
         Grid row = Ui.Ui.Cols(StringTable.BH(), new Control[] { Ui.Ui.Dot(dot, 7), status });
         row.ColumnSpacing = 8;

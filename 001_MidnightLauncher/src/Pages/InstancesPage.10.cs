@@ -13,14 +13,14 @@ using Resources;
 namespace MidnightLauncher.Pages;
 
 public sealed partial class InstancesPage : Page, IArgumentPage
-{ public void Open(object o){} 
+{
     private async Task ImportExisting()
     {
         var core = App.State.Core;
         var transfer = new InstanceTransfer(core.Instances);
         var places = OtherLaunchers.Here(core.Paths.Root);
         // The source scan runs on a worker thread so the UI stays responsive while it runs.
-        var found = await Task.Run(() => ( players: transfer.Sources(), others: places ));
+        var found = await Task.Run(() => (players: InstanceTransfer.FindOldLauncherInstances(), others: OtherLaunchers.Importable(places)));
         var playerSources = found.players;
         var others = found.others;
         var groups = new List<(string Label, List<ImportSource> Sources)>();
@@ -28,8 +28,8 @@ public sealed partial class InstancesPage : Page, IArgumentPage
             groups.Add((StringTable.ait(), playerSources));
         }
         // Launchers with no installations get no group, so an empty heading is never shown.
-        groups.AddRange(others.Where(l => l.Installations.Count > 0)
-            .Select(l => (l.Name, l.Installations)));
+        groups.AddRange(others.Where(l => l.Instances.Count > 0)
+            .Select(l => (l.Name, l.Instances.Select(i => i.ToImport()).ToList())));
 
         // Every source from this app's own player data starts ticked; sources from other launchers
         // start unticked.
@@ -154,7 +154,7 @@ public sealed partial class InstancesPage : Page, IArgumentPage
                 if (zipPath != null)
                 {
                     App.State.Toast(StringTable.arU(), StringTable.ao());
-                    var instance = await Task.Run(() => transfer.ImportZipAsync(zipPath));
+                    var instance = await Task.Run(() => transfer.ImportZipAsync(zipPath, null!, CancellationToken.None));
                     App.State.Toast(instance.Name + StringTable.aru(), StringTable.aQ());
                 }
             }
@@ -200,12 +200,13 @@ public sealed partial class InstancesPage : Page, IArgumentPage
                 : await App.State.Core.Versions.MatchLoaderAsync(
                     loaderKind,
                     source.GameVersion,
-                    source.LoaderVersion
+                    source.LoaderVersion,
+                    CancellationToken.None
                 );
         App.State.Toast(StringTable.arL() + source.Name + StringTable.du(), StringTable.ao());
         // The import runs on a worker thread; the loader lookup above stays on the calling
         // context.
-        var instance = await Task.Run(() => transfer.ImportAsync(source, sourcePath, keepCopy));
+        var instance = await Task.Run(() => transfer.ImportAsync(source, sourcePath, keepCopy, null!, CancellationToken.None));
         string arg;
         // The plain success message is used when there was no loader to find or one was found;
         // otherwise the toast names the loader and game version that found no match, and the

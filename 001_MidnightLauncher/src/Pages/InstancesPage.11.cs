@@ -15,7 +15,7 @@ namespace MidnightLauncher.Pages
 {
     public sealed partial class InstancesPage : Page, IArgumentPage
     {
-        private async Task Play(Instance instance)
+        internal static async Task RepairAsync(Instance instance)
         {
             var context = new ConfirmProgressContext { TargetInstance = instance };
             if (!await Overlay.Current.Confirm(StringTable.LaunchFailed(), StringTable.PlayConfirmStart() + context.TargetInstance.Name + StringTable.PlayConfirmEnd(), StringTable.Continue(), false)) return;
@@ -42,9 +42,9 @@ namespace MidnightLauncher.Pages
                 catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { context.OnStatus(null); Overlay.Current.Message(StringTable.LaunchFailed(), StringTable.FilesInUse()); }
             }
         }
-        private async Task Rename(Instance instance)
+        internal static async Task RenameAsync(Instance instance)
         {
-            var name = await Overlay.Current.Prompt(StringTable.RenameInstance(), StringTable.Ok(), instance.Name, StringTable.InstanceName(), 40);
+            var name = await Overlay.Current.Prompt(StringTable.RenameInstance(), StringTable.InstanceName(), instance.Name, StringTable.Ok(), 40);
             if (name is not null) App.State.Core.Instances.Rename(instance, name);
         }
 
@@ -52,7 +52,7 @@ namespace MidnightLauncher.Pages
         private async Task RenameGroup(string group)
         {
             var filter = new GroupNameFilter { GroupName = group };
-            filter.NewName = TruncateName(await Overlay.Current.Prompt(StringTable.RenameFolder(), StringTable.Ok(), filter.GroupName, StringTable.InstanceName(), 30));
+            filter.NewName = TruncateName(await Overlay.Current.Prompt(StringTable.RenameFolder(), StringTable.FolderName(), filter.GroupName, StringTable.Ok(), 30));
             // A cancelled prompt returns null, and an unchanged name means there is nothing to
             // move.
             if (filter.NewName == null || filter.NewName == filter.GroupName) return;
@@ -74,10 +74,45 @@ namespace MidnightLauncher.Pages
             Rebuild();
         }
 
+        /// <summary>The repair dialog's progress and its cancel: the game's files are checked and fetched again.</summary>
+        private sealed class ConfirmProgressContext
+        {
+            public Instance TargetInstance = null!;
+            public ProgressBar ProgressBar = null!;
+            public TextBlock StatusText3 = null!;
+            public Action<string?> OnStatus = null!;
+            public CancellationTokenSource CancelSource = null!;
+            public Progress<Step> Progress = null!;
+
+            internal void SetStatusCallback(Action<string> close) => OnStatus = close!;
+
+            internal void ReportStep(Step step)
+            {
+                StatusText3.Text = step.Status;
+                ProgressBar.IsIndeterminate = step.Fraction is null;
+                ProgressBar.Value = step.Fraction ?? 0;
+            }
+
+            internal Task RunRepair() => App.State.Core.InstallAsync(TargetInstance, Progress, CancelSource.Token);
+        }
+
+        /// <summary>A folder being renamed: the old name, the new one, and which names and instances it covers.</summary>
+        private sealed class GroupNameFilter
+        {
+            public string GroupName = null!;
+            public string? NewName;
+
+            internal string RenameIfMatch(string name) => Same(name, GroupName) ? NewName! : name;
+
+            internal bool IsGroup(string name) => Same(name, GroupName);
+
+            internal bool IsInGroup(Instance instance) => Same(instance.Group, GroupName);
+        }
+
         /// <summary>Add a folder to the instance tree.</summary>
         private async Task NewFolder()
         {
-            var name = TruncateName(await Overlay.Current.Prompt(StringTable.NewFolder(), StringTable.Ok(), "", StringTable.FolderName(), 30));
+            var name = TruncateName(await Overlay.Current.Prompt(StringTable.NewFolder(), StringTable.FolderName(), "", StringTable.Ok(), 30));
             if (name is null) return;
             var settings = State.Core.Settings;
             // The name is added only when no folder matches it case-insensitively. Either way the

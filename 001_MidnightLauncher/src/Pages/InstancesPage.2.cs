@@ -33,7 +33,7 @@ namespace MidnightLauncher.Pages
                 InstanceId = id
             };
 
-            Button options = Tip(Btn(L.SetOpt, Glyphs.Options, null, [L.Ghost, L.Square]), L.SetOpt);
+            Button options = Btn(L.SetOpt, Glyphs.Options, null, [L.Ghost, L.Square]).Tip(L.SetOpt);
             options.HorizontalAlignment = HorizontalAlignment.Right;
             options.VerticalAlignment = VerticalAlignment.Top;
             options.Margin = new(0, 16, 16, 0);
@@ -64,7 +64,7 @@ namespace MidnightLauncher.Pages
             launch.CornerRadius = new(Tokens.Round(11));
             launch.HorizontalAlignment = HorizontalAlignment.Stretch;
 
-            Button settings = Tip(Btn(L.Manage, null, play, [L.Settings]), L.Manage);
+            Button settings = Btn(L.Manage, null, play, [L.Settings]).Tip(L.Manage);
             Button bar = IconBtn(Glyphs.AddBar, Glyphs.Eye, pick, [L.Settings]);
             Button menu = IconBtn(Glyphs.More, Glyphs.Bedrock, null, [L.Settings]);
             menu.Click += (_, _) => openMenu(menu);
@@ -77,9 +77,9 @@ namespace MidnightLauncher.Pages
 
             details.Margin = new(0, 16, 0, 0);
 
-            Grid gridShots = InstanceBackgrounds.Screenshots(id, 6);
+            var gridShots = InstanceBackgrounds.Screenshots(id, 6);
 
-            Grid shotRow = Cols(Icons.PictureFLine, [Text(L.Shots, L.S), InstanceParts.Link(Glyphs.Eye, loadShots)]);
+            Grid shotRow = Cols(L.ShotRowColumns, [Text(L.Shots, L.S), InstanceParts.Link(L.AllShots, loadShots)]);
             shotRow.Height = 24;
 
             Grid shotGrid = new() { ColumnDefinitions = new ColumnDefinitions(L.ShotColumns), ColumnSpacing = 8, RowSpacing = 8 };
@@ -99,7 +99,7 @@ namespace MidnightLauncher.Pages
             side.Children.Add(wide);
             side.Children.Add(stage);
 
-            Border column = Classes(new Border
+            Border column = MidnightLauncher.Ui.Ui.Classes(new Border
             {
                 Child = side,
                 Padding = new(0),
@@ -227,9 +227,9 @@ namespace MidnightLauncher.Pages
             card.SetName(instance.Name);
             card.SetMeta(BedrockInstances.GetDetailRows(instance));
             card.SetAction(BedrockInstances.CreateStatusBadge(instance));
-            card.MenuAsked += control => BedrockInstances.Menu(instance, control);
+            card.MenuAsked += control => BedrockInstances.ShowContextMenu(instance, control, Rebuild);
             card.Picked += () => Pick(instance);
-            card.Opened += () => Play(instance);
+            card.Opened += () => Manage(instance);
 
             // Keyed by picture id, not setup id, so Pick must compare against the same id; a
             // repeated picture id keeps only the later card.
@@ -237,7 +237,7 @@ namespace MidnightLauncher.Pages
             return card;
         }
 
-        private void Play(BedrockSetup instance)
+        private void Manage(BedrockSetup instance)
         {
             // Remembered before navigating, so the panel shows this setup again when the page is
             // rebuilt.
@@ -305,8 +305,8 @@ namespace MidnightLauncher.Pages
 
             RefreshOne();
 
-            return Hero(name, instance.Name, pills, BedrockInstances.CreateInstanceButton(instance, true, 14), () => Play(instance), () => Pick(instance),
-                control => BedrockInstances.Menu(instance, control), details, () => MainWindow.Instance.Navigate(L.BedrockPage, instance));
+            return Hero(name, instance.Name, pills, BedrockInstances.CreateInstanceButton(instance, true, 14), () => Manage(instance), () => Pick(instance),
+                control => BedrockInstances.ShowContextMenu(instance, control, Rebuild), details, () => MainWindow.Instance.Navigate(L.BedrockPage, instance));
         }
 
         internal static Task ShowSettingsOverlay()
@@ -314,7 +314,7 @@ namespace MidnightLauncher.Pages
             Button? hudKey = null;
             bool capturing = false;
 
-            hudKey = Tip(new Button { MinWidth = 96, HorizontalContentAlignment = HorizontalAlignment.Center }, L.HudKeyTip);
+            hudKey = new Button { MinWidth = 96, HorizontalContentAlignment = HorizontalAlignment.Center }.Tip(L.HudKeyTip);
             UpdateLabel();
             hudKey.Click += (_, _) => { capturing = !capturing; UpdateLabel(); };
             hudKey.KeyDown += (_, e) =>

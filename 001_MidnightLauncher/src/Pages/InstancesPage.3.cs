@@ -26,7 +26,7 @@ public sealed partial class InstancesPage : Page, IArgumentPage
     private static List<string> GetGroupNames()
     {
         var folders = new List<string>();
-        foreach (var value in App.State.Core.Settings.InstanceFolders.Concat(App.State.Core.Instances.List().Select(instance => instance.Group)))
+        foreach (var value in App.State.Core.Settings.InstanceFolders.Concat(App.State.Core.Instances.List().Select(instance => instance.Group ?? "")))
         {
             if (value.Length > 0 && !folders.Contains(value, StringComparer.OrdinalIgnoreCase))
                 folders.Add(value);
@@ -55,7 +55,7 @@ public sealed partial class InstancesPage : Page, IArgumentPage
             menu.Items.Add(item);
         }
         // The reset entry is offered only when the instance already belongs to a group.
-        if (editor.Instance.Group.Length > 0)
+        if (editor.Instance.Group is { Length: > 0 })
         {
             var reset = new MenuItem { Header = StringTable.aiO(), Icon = Icons.Make(StringTable.f(), 14, null, 2) };
             reset.Click += editor.OnResetGroup;
@@ -173,7 +173,7 @@ public sealed partial class InstancesPage : Page, IArgumentPage
     /// More than four values collapse to the first three plus a count of the rest. Six values show
     /// three names and a count of 3, while four or fewer are listed in full.
     /// </summary>
-    private static string BuildInstanceGrid(IReadOnlyList<string> values)
+    private static string DescribeEntries(IReadOnlyList<string> values)
         => values.Count > 4 ? string.Join(StringTable.kK(), values.Take(3)) + StringTable.lT() + (values.Count - 3) + StringTable.aaD() : Ui.Ui.List(values);
     private static string DescribeEntries(IEnumerable<(string Name, long Size)> entries)
     {
@@ -272,10 +272,10 @@ public sealed partial class InstancesPage : Page, IArgumentPage
         // An empty search matches every setup, and matching ignores case.
         return searchText.Length is 0 || item.Name.Contains(searchText, StringComparison.OrdinalIgnoreCase);
     }
-    private InstanceGrid BuildFileSizeText(IEnumerable<BedrockSetup> list)
+    private InstanceGrid BuildSetupGrid(IEnumerable<BedrockSetup> list)
     {
         var grid = new InstanceGrid { Beside = Beside };
-        foreach (var item in list) grid.Children.Add(BuildPictureCard(item));
+        foreach (var item in list) grid.Children.Add(Card(item));
         return grid;
     }
     /// <summary>

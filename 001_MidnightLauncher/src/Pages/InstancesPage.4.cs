@@ -13,6 +13,7 @@ using Midnight.Launcher.Instances;
 using Midnight.Launcher.Midnight;
 using Midnight.Launcher.Minecraft;
 using Ui;
+using Resources;
 using Strings = Resources.StringTable;
 
 public sealed partial class InstancesPage : Page, IArgumentPage
@@ -25,6 +26,28 @@ public sealed partial class InstancesPage : Page, IArgumentPage
         internal void OnClick(object? sender, RoutedEventArgs e)
         {
             Owner.SetGroup(InstanceId);
+        }
+    }
+
+    /// <summary>The folder submenu of one instance: moving it into a folder, out of one, or into a new one.</summary>
+    private sealed class GroupEditor
+    {
+        public Instance Instance = null!;
+        public Action OnChanged = null!;
+
+        internal void SetGroup(string group)
+        {
+            Instance.Group = group;
+            App.State.Core.Instances.Save(Instance);
+            OnChanged();
+        }
+
+        internal void OnResetGroup(object? sender, RoutedEventArgs e) => SetGroup("");
+
+        internal async void OnPromptGroupAsync(object? sender, RoutedEventArgs e)
+        {
+            if (TruncateName(await Overlay.Current.Prompt(StringTable.NewFolder(), StringTable.FolderName(), "", StringTable.Ok(), 30)) is { } name)
+                SetGroup(name);
         }
     }
 
@@ -219,7 +242,7 @@ public sealed partial class InstancesPage : Page, IArgumentPage
             }
             // The first release entry is taken as the default; First() throws if the list holds no
             // release version, so the manifest must contain at least one.
-            var latest = GameVersions.Where(CachedDelegates.Shared.IsReleaseVersion).ToList().First();
+            var latest = GameVersions.Where(entry => entry.Type == Strings.aA()).ToList().First();
             if (SelectedVersionId == null)
             {
                 SelectedVersionId = latest.Id;
@@ -229,7 +252,7 @@ public sealed partial class InstancesPage : Page, IArgumentPage
             var filtered = GameVersions.Where(MatchesFilter).ToList();
             var combo = new ComboBox
             {
-                ItemsSource = filtered.Select(CachedDelegates.Shared.GetVersionLabel).ToList(),
+                ItemsSource = filtered.Select(entry => entry.Id).ToList(),
                 PlaceholderText = Strings.aqq(),
                 MaxDropDownHeight = 260,
                 HorizontalAlignment = HorizontalAlignment.Stretch

@@ -88,7 +88,7 @@ public sealed partial class InstancesPage : Page, IArgumentPage
                     // The build the client mod targets is preferred only if it is in the list.
                     // Otherwise the first recommended build is used. First throws when no build is
                     // recommended, so a non-empty list is assumed to hold at least one.
-                    string forLoader = (value2.Any((LoaderBuild aq) => aq.Version == b) ? b : value2.First(CachedDelegates.Shared.IsRecommendedBuild).Version);
+                    string forLoader = (value2.Any((LoaderBuild aq) => aq.Version == b) ? b : value2.First(build => build.Recommended).Version);
                     // A build the user picked earlier for this loader wins over the default.
                     // Writing it back means the choice survives the next refresh.
                     string key3 = (Model.LoaderNotes.GetValueOrDefault(kind) ?? forLoader);
@@ -265,7 +265,9 @@ public sealed partial class InstancesPage : Page, IArgumentPage
 
         internal OtherInstance DescribeLauncher()
         {
-            return OtherLaunchers.Describe(LauncherPath);
+            // The chosen folder is matched against the installations the other launchers list.
+            return OtherLaunchers.Find(OtherLaunchers.Here(App.State.Core.Paths.Root)).SelectMany(launcher => launcher.Instances)
+                .FirstOrDefault(found => found.GameFolder is { } game && (Same(game, LauncherPath) || Same(Path.GetDirectoryName(game), LauncherPath)));
         }
 
         internal string ReadLoader()
@@ -378,7 +380,7 @@ public sealed partial class InstancesPage : Page, IArgumentPage
                 // A checkbox that is missing from the map counts as moved. The extra suffix is
                 // added only when the mods or config part is left out.
                 bool allMoved = (!MovePartCheckBoxes.TryGetValue(MovePart.Mods, out CheckBox mods) || mods.IsChecked.GetValueOrDefault())
-                    && (!MovePartCheckBoxes.TryGetValue(MovePart.Config, out CheckBox config) || config.IsChecked.GetValueOrDefault());
+                    && (!MovePartCheckBoxes.TryGetValue(MovePart.ModSettings, out CheckBox config) || config.IsChecked.GetValueOrDefault());
                 text = StringTable.aRC() + (allMoved ? StringTable.O() : StringTable.aRc());
             }
             else
@@ -504,7 +506,7 @@ public sealed partial class InstancesPage : Page, IArgumentPage
                         // build, so this never fails on a non-empty list.
                         string fallback = picker.Builds.Any(picker.MatchesSelected)
                             ? picker.SelectedVersion
-                            : (picker.Builds.FirstOrDefault(CachedDelegates.Shared.IsLoaderRecommended) ?? picker.Builds[0]).Version;
+                            : (picker.Builds.FirstOrDefault(build => build.Recommended) ?? picker.Builds[0]).Version;
                         picker.GameVersion = JoinPath(version, loaderId);
                         // The saved choice is keyed by version and loader together, so each pair
                         // remembers its own build.

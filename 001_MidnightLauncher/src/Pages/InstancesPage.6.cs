@@ -325,7 +325,7 @@ public sealed partial class InstancesPage : Page, IArgumentPage
         }
 
         // Only release versions are offered in the picker.
-        var versions = manifest.Where(entry => entry.IsRelease).Select(entry => entry.Id).ToList();
+        var versions = manifest.Where(entry => entry.Type == StringTable.aA()).Select(entry => entry.Id).ToList();
 
         var name = new TextBox { Text = other?.Name ?? Path.GetFileName(context.LauncherPath.TrimEnd(Path.DirectorySeparatorChar)), MaxLength = 40 };
 

@@ -20,7 +20,7 @@ using Ui = MidnightLauncher.Ui.Ui;
 
 public sealed partial class InstancesPage : Page, IArgumentPage {
     /// <summary>Moves an instance to another game version or loader; false when cancelled or when the move failed.</summary>
-    private async Task<bool> MoveTo(Instance instance)
+    internal static async Task<bool> ChangeVersionAsync(Instance instance)
     {
         var editor = new InstanceEditor();
         editor.EditedInstance = instance;
@@ -60,8 +60,8 @@ public sealed partial class InstancesPage : Page, IArgumentPage {
                 MovePart.Worlds => Ui.Plural(part.Count, StringTable.CountWorld(), StringTable.CountWorlds()),
                 MovePart.ResourcePacks => Ui.Plural(part.Count, StringTable.CountPack(), StringTable.CountPacks()),
                 MovePart.Screenshots => Ui.Plural(part.Count, StringTable.CountScreenshot(), StringTable.CountScreenshots()),
-                MovePart.Backups => Ui.Plural(part.Count, StringTable.CountBackup(), StringTable.CountBackups()),
-                MovePart.MidnightSharing => Ui.Plural(part.Count, StringTable.CountSetting(), StringTable.CountSettings()),
+                MovePart.Replays => Ui.Plural(part.Count, StringTable.CountBackup(), StringTable.CountBackups()),
+                MovePart.MidnightSettings => Ui.Plural(part.Count, StringTable.CountSetting(), StringTable.CountSettings()),
                 _ => Ui.Size(part.Bytes)
             };
             TextBlock count = Ui.Text(note2, StringTable.ClassFaint(), StringTable.ClassSmall());
@@ -135,7 +135,7 @@ public sealed partial class InstancesPage : Page, IArgumentPage {
             if (loaderVersion is null) {
                 // A lookup failure is swallowed here so the message below reports it as "no loader
                 // version found" instead of a raw error.
-                try { loaderVersion = (await editor.Core.Versions.GetLoaderBuildsAsync(wanted, gameVersion, CancellationToken.None)).FirstOrDefault(v => v.IsStable)?.Version; }
+                try { loaderVersion = (await editor.Core.Versions.GetLoaderBuildsAsync(wanted, gameVersion, CancellationToken.None)).FirstOrDefault(v => v.Recommended)?.Version; }
                 catch (LauncherException) { }
             }
             if (loaderVersion is null) {

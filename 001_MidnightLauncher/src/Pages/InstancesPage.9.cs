@@ -30,15 +30,15 @@ public sealed partial class InstancesPage : Page, IArgumentPage
         var form = Col(0, context.ContentHost);
         form.Tag = 560d;
 
-        context.SelectionCallback = CachedDelegates.Shared.IgnoreText;
+        context.SelectionCallback = _ => { };
         context.SelectedVersionId = null;
         context.GameVersions = null;
         context.ShowSnapshots = false;
 
         context.SearchBox = new TextBox { Text = Msg.Default(), MaxLength = 40 };
-        context.SearchToggle = Toggle(false, CachedDelegates.Shared.IgnoreFlag);
+        context.SearchToggle = Toggle(false, _ => { });
 
-        context.SelectedLoader = Seed.Fabric;
+        context.SelectedLoader = LoaderIds.Fabric;
         context.KeepLoaderSelection = false;
         context.SearchQuery = null;
         context.LoaderBuildsByLoader = new Dictionary<string, List<LoaderBuild>>();
@@ -46,7 +46,7 @@ public sealed partial class InstancesPage : Page, IArgumentPage
         context.LoaderNotes = new Dictionary<string, string>();
         context.SubmitOnEnter = true;
 
-        context.RefreshLoaders = CachedDelegates.Shared.DoNothing;
+        context.RefreshLoaders = () => { };
 
         context.SearchBox.KeyDown += context.OnSearchKeyDown;
         context.BuildVersionPanel();
@@ -59,7 +59,7 @@ public sealed partial class InstancesPage : Page, IArgumentPage
         if (label != Msg.Ok() || context.SelectedVersionId == null) return;
 
         var b = context.SelectedLoader;
-        var boost = b == Seed.Fabric && ClientMod.Supports(context.SelectedVersionId);
+        var boost = b == LoaderIds.Fabric && ClientMod.Supports(context.SelectedVersionId);
         // Name falls back from trimmed typed text to the box's watermark, then to Msg.New(), so
         // whitespace-only input never becomes the name.
         var n = !string.IsNullOrWhiteSpace(context.SearchBox.Text) ? context.SearchBox.Text.Trim() : context.SearchBox.Watermark ?? Msg.New();
@@ -73,7 +73,7 @@ public sealed partial class InstancesPage : Page, IArgumentPage
             {
                 // Fallback: ask for the recommended build online. A LauncherException is swallowed
                 // so that failure leads to the setup message below instead of an error dialog.
-                try { build = (await context.Core.Versions.GetLoaderBuildsAsync(b, context.SelectedVersionId)).FirstOrDefault(CachedDelegates.Shared.IsRecommendedLoader)?.Version; }
+                try { build = (await context.Core.Versions.GetLoaderBuildsAsync(b, context.SelectedVersionId, CancellationToken.None)).FirstOrDefault(build => build.Recommended)?.Version; }
                 catch (LauncherException) { }
             }
             // A loader was chosen but no build could be resolved, so nothing is created rather
@@ -87,7 +87,7 @@ public sealed partial class InstancesPage : Page, IArgumentPage
         var item = context.Core.Instances.Create(n, context.SelectedVersionId, build, boost, Msg.Blocks(), b);
         // The toggle can switch boost on even when ClientMod.Supports returned false, so Boost is
         // set and saved again after Create.
-        if (b == Seed.Fabric && context.SearchToggle.IsChecked.GetValueOrDefault())
+        if (b == LoaderIds.Fabric && context.SearchToggle.IsChecked.GetValueOrDefault())
         {
             item.Boost = true;
             context.Core.Instances.Save(item);
@@ -99,7 +99,7 @@ public sealed partial class InstancesPage : Page, IArgumentPage
         MainWindow.Instance.Navigate(Names.Instances, item);
     }
 
-    static async Task<bool> RemoveAsync(Instance item)
+    internal static async Task<bool> DeleteAsync(Instance item)
     {
         var dialog = new DeleteDialog { TargetInstance = item, LauncherCore = App.State.Core };
         // A running instance is refused before any dialog is shown, so its files are never touched
@@ -120,7 +120,7 @@ public sealed partial class InstancesPage : Page, IArgumentPage
         dialog.RefreshPlan();
         var list = Row(16, dialog.KeepFilesCheck, dialog.KeepDataCheck);
         list.IsVisible = dialog.KeepFilesCheck.IsVisible || dialog.KeepDataCheck.IsVisible;
-        var combo = Col(12, P($"□{dialog.TargetInstance.Name}□ will be removed. A copy goes to the recycle bin, so it can be brought back later.", Miss.Subtle), list, Classes(new Border { Child = dialog.ListGrid, Padding = new(12, 4) }, Active.Box));
+        var combo = Col(12, P($"□{dialog.TargetInstance.Name}□ will be removed. A copy goes to the recycle bin, so it can be brought back later.", Miss.Subtle), list, new Border { Child = dialog.ListGrid, Padding = new(12, 4) }.Classes(Active.Box));
         combo.Tag = 460d;
         var label = await Overlay.Current.Show(Msg.Remove(), combo, ("Cancel", Msg.Fix(), Msg.Default()), ("Remove", Msg.Ok(), Msg.Off()));
         if (label != Msg.Ok()) return false;
@@ -174,16 +174,16 @@ public sealed partial class InstancesPage : Page, IArgumentPage
         Rebuild();
     }
 
-    static async Task DuplicateAsync(Instance item)
+    internal static async Task DuplicateAsync(Instance item)
     {
         var name = await Overlay.Current.Prompt(Pack.Name, "Choose a new name.", $"{item.Name}-copy", "duplicate", 40);
         // A null name means the prompt was cancelled.
         if (name == null) return;
-        try { App.State.Toast($"Duplicating {item.Name}…", Msg.Note()); var copy = await App.State.Core.Instances.DuplicateAsync(item, name); App.State.Toast($"{copy.Name} made.", Msg.Done()); }
+        try { App.State.Toast($"Duplicating {item.Name}…", Msg.Note()); var copy = await App.State.Core.Instances.DuplicateAsync(item, name, null, CancellationToken.None); App.State.Toast($"{copy.Name} made.", Msg.Done()); }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { Overlay.Current.Message(Pack.Name, "Couldn't duplicate this instance. Close anything using its files and try again."); }
     }
 
-    static async Task ArchiveAsync(Instance item)
+    internal static async Task ExportAsync(Instance item)
     {
         var context = new ExportContext { Instance = item };
         var include = new CheckBox { Content = "Include saves, screenshots, and logs", IsChecked = false };
@@ -205,5 +205,63 @@ public sealed partial class InstancesPage : Page, IArgumentPage
             App.State.Toast($"{context.Instance.Name} archive saved", Msg.Done());
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { Overlay.Current.Message(Msg.Share(), "Check that the destination is still available."); }
+    }
+
+    /// <summary>The delete dialog: what to keep, and the list of what goes, by kind, with its size.</summary>
+    private sealed class DeleteDialog
+    {
+        public Instance TargetInstance = null!;
+        public LauncherCore LauncherCore = null!;
+        public bool CanInspectFiles;
+        public CheckBox KeepFilesCheck = null!, KeepDataCheck = null!;
+        public Grid ListGrid = null!;
+
+        internal void HandleConfirm(object? sender, Avalonia.Interactivity.RoutedEventArgs e) => RefreshPlan();
+
+        internal void HandleCancel(object? sender, Avalonia.Interactivity.RoutedEventArgs e) => RefreshPlan();
+
+        internal bool DirectoryHasContent(string folder)
+        {
+            var path = Path.Combine(TargetInstance.GameDir, folder);
+            return CanInspectFiles && Directory.Exists(path) && Directory.EnumerateFileSystemEntries(path).Any();
+        }
+
+        internal void RefreshPlan()
+        {
+            var plan = LauncherCore.Instances.PlanDelete(TargetInstance, KeepFilesCheck.IsChecked == true, KeepDataCheck.IsChecked == true);
+            ListGrid.Children.Clear();
+            ListGrid.RowDefinitions.Clear();
+            foreach (var kind in plan.Removed.Where(entry => !IsIgnoredFile(entry)).GroupBy(entry => GetFileCategory(Path.GetFileName(entry.Path))))
+            {
+                var name = Text(kind.Key);
+                var size = BuildFileSizeText(kind);
+                Grid.SetRow(name, ListGrid.RowDefinitions.Count);
+                Grid.SetRow(size, ListGrid.RowDefinitions.Count);
+                Grid.SetColumn(size, 1);
+                ListGrid.RowDefinitions.Add(new RowDefinition(GridLength.Auto));
+                ListGrid.Children.Add(name);
+                ListGrid.Children.Add(size);
+            }
+        }
+    }
+
+    /// <summary>Where a deleted instance's kept files went, to open from its toast.</summary>
+    private sealed class DeleteResult
+    {
+        public string? Path;
+
+        internal void OpenPath() => Files.Open(Path!);
+    }
+
+    /// <summary>A folder being dissolved, and which names and instances it covers.</summary>
+    private sealed class FolderContext
+    {
+        public string GroupName = null!;
+
+        internal bool IsInGroup(Instance instance) => Same(instance.Group, GroupName);
+
+        internal bool IsGroup(string name) => Same(name, GroupName);
+
+        internal bool IsNotGroup(string name) => !Same(name, GroupName);
     }
 }

@@ -1,6 +1,7 @@
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.Primitives;
+using Midnight.Bedrock;
 using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Layout;
@@ -9,6 +10,7 @@ using Midnight.Launcher;
 using Midnight.Launcher.Instances;
 using Midnight.Launcher.Content;
 using MidnightLauncher.Design;
+using Resources;
 using MidnightLauncher.Ui;
 using System;
 using System.Collections.Generic;
@@ -19,8 +21,233 @@ using Loc = MidnightLauncher.Pages.InstancesText;
 
 namespace MidnightLauncher.Pages
 {
-    public sealed partial class InstancesPage : Page, IArgumentPage
+    /// <summary>
+    /// The instances: a grid of Java instances (pinned, folders, the rest) with a details panel beside it,
+    /// the Bedrock setups on their own tab, and an instance's or a setup's own view opened over the list.
+    /// </summary>
+    public sealed partial class InstancesPage : Page, IArgumentPage, IBackPage
     {
+        private readonly Dictionary<string, PictureCard> pictureCards = new();
+        /// <summary>The Bedrock cards by picture id.</summary>
+        private readonly Dictionary<string, PictureCard> ivi = new();
+        /// <summary>The Bedrock list's scroller, kept so a rebuild can return to its offset.</summary>
+        private ScrollViewer? ivj;
+        /// <summary>The setup the Bedrock details panel shows.</summary>
+        private string? ivo;
+        /// <summary>The setup last picked or played, kept across pages.</summary>
+        private static string? ivv;
+        private static InstanceSorting ivh;
+        private readonly ContentControl detailsHost = new() { VerticalAlignment = VerticalAlignment.Top };
+        private readonly ContentControl body = new();
+        /// <summary>The layer the background picker is anchored on; <see cref="anchorBorder"/> marks where.</summary>
+        private readonly Canvas overlayCanvas = new() { IsHitTestVisible = false };
+        private readonly Border anchorBorder = new() { Width = 1, Height = 1 };
+        private string searchText = "";
+        private string selectedGroup = StringTable.AllFolders();
+        private string? detailsSetupId;
+        private InstanceView? instanceView;
+        private BedrockAddonsView? bedrockInstanceView;
+        private bool bedrockTab;
+        /// <summary>How far the details panel is tucked away (0 shown, 1 gone), and its width when shown.</summary>
+        private double listScale, detailsWidth = 340;
+        private static DateTime lastClickTime;
+
+        private enum InstanceSorting { Recent, Az, Created }
+
+        /// <summary>Whether an instance's or a setup's view is open over the list.</summary>
+        private bool Opened => instanceView != null || bedrockInstanceView != null;
+        /// <summary>Whether the details panel sits beside the list.</summary>
+        private bool Beside => State.Core.Settings.ShowInstanceDetails;
+        /// <summary>The Bedrock list's details panel is the same host as the Java one.</summary>
+        private ContentControl ivn => detailsHost;
+        /// <summary>The Bedrock list's filter is the page's search.</summary>
+        private string ivf => searchText;
+
+        public InstancesPage()
+        {
+            listScale = Beside ? 0 : 1;
+            overlayCanvas.Children.Add(anchorBorder);
+            Content = new Panel { Children = { body, overlayCanvas } };
+            SizeChanged += OnSizeChanged;
+            AddHandler(PointerPressedEvent, OnPointerPressed, RoutingStrategies.Tunnel);
+            global::MidnightLauncher.Play.Changed += OnSearchChanged;
+            State.Core.Instances.Changed += QueueRefresh;
+        }
+
+        public override string FooterHint => instanceView?.Hint ?? "";
+
+        /// <summary>A forward visit starts at the list, not at a view left open earlier.</summary>
+        public override void Fresh()
+        {
+            instanceView?.Hidden();
+            bedrockInstanceView?.Hidden();
+            instanceView = null;
+            bedrockInstanceView = null;
+        }
+
+        public override void Shown()
+        {
+            if (instanceView != null) instanceView.Shown();
+            else Rebuild();
+        }
+
+        public override void Hidden() => instanceView?.Hidden();
+
+        /// <summary>An instance (or an OpenInstance naming its tab) opens its view; a Bedrock setup (or an OpenBedrock) opens its own.</summary>
+        public void Open(object argument)
+        {
+            switch (argument)
+            {
+                case Instance instance: OpenView(instance, null); break;
+                case OpenInstance open: OpenView(open.Instance, open.Tab); break;
+                case BedrockSetup setup: OpenSetup(setup); break;
+                case OpenBedrock open: OpenSetup(open.Setup); break;
+            }
+        }
+
+        /// <summary>Back from an open view returns to the list.</summary>
+        public bool GoBack()
+        {
+            if (instanceView != null) ResetJavaView();
+            else if (bedrockInstanceView != null) ResetBedrockView();
+            else return false;
+            return true;
+        }
+
+        private void OpenView(Instance instance, string? tab)
+        {
+            Fresh();
+            instanceView = new InstanceView(instance, ResetJavaView, tab);
+            body.Content = instanceView;
+        }
+
+        /// <summary>A setup's view: its hero over the add-on catalogue, whose installed resource packs join the setup.</summary>
+        private void OpenSetup(BedrockSetup setup)
+        {
+            Fresh();
+            bedrockInstanceView = new BedrockAddonsView(packs =>
+            {
+                setup.ResourcePacks.AddRange(packs.Where(pack => pack.Kind == PackKind.Resource).Select(pack => pack.Id));
+                BedrockInstances.Store.Save(setup);
+            });
+            Button back = Ui.Ui.Btn(Loc.Back, null, ResetBedrockView, K.Small);
+            back.HorizontalAlignment = HorizontalAlignment.Left;
+            body.Content = new ScrollViewer { Content = Ui.Ui.Col(20, back, PickerFor(setup), bedrockInstanceView) };
+        }
+
+        /// <summary>The list page: the Java/Bedrock tabs with the search and that tab's actions, over the tab's list.</summary>
+        private void Rebuild()
+        {
+            if (Opened) return;
+            TextBox search = new TextBox { Text = searchText, Watermark = Loc.Search, Width = 220 }.WithSearchIcon();
+            search.TextChanged += (_, _) => searchText = search.Text?.Trim() ?? "";
+            Control tabs = Ui.Ui.Tabs([(Loc.Java, Loc.Java, Glyphs.Game), (Loc.Bedrock, Loc.Bedrock, Glyphs.Bedrock)],
+                bedrockTab ? Loc.Bedrock : Loc.Java, tab => { bedrockTab = tab == Loc.Bedrock; Rebuild(); });
+            StackPanel actions;
+            Control list;
+            if (bedrockTab)
+            {
+                actions = Ui.Ui.Row(8, search, Ui.Ui.BtnAsync(Loc.Settings, Glyphs.Options, ShowSettingsOverlay),
+                    Ui.Ui.BtnAsync(Loc.NewSetup, StringTable.Cv(), BedrockInstances.CreateAsync, StringTable.bF()));
+                list = Cards(search);
+            }
+            else
+            {
+                Button details = Ui.Ui.IconBtn(Glyphs.Eye, Loc.DetailsToggle, null);
+                details.Click += OnRefreshRequested;
+                actions = Ui.Ui.Row(8, search, Ui.Ui.BtnAsync(Loc.NewFolder, StringTable.dH(), NewFolder), Ui.Ui.BtnAsync(Loc.Import, StringTable.EQ(), ImportExisting),
+                    details, Ui.Ui.BtnAsync(Loc.Create, StringTable.Cv(), CreateAsync, StringTable.bF()));
+                StackPanel items = new() { Spacing = 20, Margin = new Thickness(0, 0, 0, 24) };
+                search.TextChanged += (_, _) => RebuildInstanceList(items);
+                RebuildInstanceList(items);
+                list = BuildContentArea(new ScrollViewer { Content = items, HorizontalScrollBarVisibility = ScrollBarVisibility.Disabled }, SelectDefaultInstance);
+            }
+            Grid page = new() { RowDefinitions = RowDefinitions.Parse("Auto,*"), RowSpacing = 16 };
+            Grid head = Ui.Ui.Cols(K.FillAuto, tabs, actions);
+            Grid.SetRow(list, 1);
+            page.Children.Add(head);
+            page.Children.Add(list);
+            body.Content = page;
+        }
+
+        /// <summary>A list with the details panel beside it when the panel is on; <paramref name="fill"/> fills the panel.</summary>
+        private Control BuildContentArea(Control list, Action fill)
+        {
+            RemoveFromParent(detailsHost);
+            Grid area = new() { ColumnDefinitions = ColumnDefinitions.Parse(K.FillAuto), ColumnSpacing = 20 };
+            area.Children.Add(list);
+            if (Beside)
+            {
+                Grid.SetColumn(detailsHost, 1);
+                area.Children.Add(detailsHost);
+                fill();
+            }
+            ApplyPanelProgress(listScale);
+            return area;
+        }
+
+        /// <summary>Tucks the details panel away by <paramref name="progress"/>: 0 shows it whole, 1 leaves the list all the room.</summary>
+        private void ApplyPanelProgress(double progress)
+        {
+            listScale = progress;
+            detailsHost.Width = Math.Round(detailsWidth * (1 - progress));
+            detailsHost.Opacity = 1 - progress;
+        }
+
+        /// <summary>Shows or hides the details panel, and remembers the choice.</summary>
+        private void ToggleDetails()
+        {
+            State.Core.Settings.ShowInstanceDetails = !Beside;
+            State.Core.SaveSettings();
+            listScale = Beside ? 0 : 1;
+            Rebuild();
+        }
+
+        private static void BindCornerRadius(TemplatedControl control, string key) =>
+            control.Bind(TemplatedControl.CornerRadiusProperty, control.GetResourceObservable(key));
+
+        /// <summary>An empty search matches everything; otherwise the name or the version label, ignoring case.</summary>
+        private bool Matches(Instance instance) => searchText.Length == 0
+            || instance.Name.Contains(searchText, StringComparison.OrdinalIgnoreCase)
+            || instance.VersionLabel.Contains(searchText, StringComparison.OrdinalIgnoreCase);
+
+        /// <summary>Folder names compare ignoring case, with no folder the same as an empty one.</summary>
+        private static bool Same(string? a, string? b) => string.Equals(a ?? "", b ?? "", StringComparison.OrdinalIgnoreCase);
+
+        /// <summary>The order instances are shown in: by name, ignoring case.</summary>
+        private static IEnumerable<Instance> DescribeEntries(IReadOnlyList<Instance> instances) =>
+            instances.OrderBy(instance => instance.Name, StringComparer.CurrentCultureIgnoreCase);
+
+        /// <summary>Reads the instance again from disk and selects it, refreshing its card.</summary>
+        private async Task SelectInstanceIdAsync(string id)
+        {
+            if (await Task.Run(() => State.Core.Instances.Get(id)) is not { } instance) return;
+            SelectInstance(instance);
+            RefreshCard(id);
+        }
+
+        /// <summary>Fills the details panel's first value with what the instance holds, read off the UI thread.</summary>
+        private static async Task RefreshLabelAsync(TextBlock label, Instance instance) =>
+            label.Text = await Task.Run(() => DescribeContents(instance));
+
+        /// <summary>Starts the instance; a double click within the next 700 ms is not taken as another.</summary>
+        private static void Launch(Instance instance)
+        {
+            lastClickTime = DateTime.UtcNow;
+            _ = global::MidnightLauncher.Play.RunAsync(instance);
+        }
+
+        /// <summary>Picks the background picture of an instance's card.</summary>
+        private void Edit(string id) => _ = OpenBackgroundPickerAsync(id);
+
+        /// <summary>Brings the shown Bedrock setup's card up to date with its play state.</summary>
+        private void RefreshOne()
+        {
+            if (ivo is null || BedrockInstances.Store.Get(ivo) is not { } setup || !ivi.TryGetValue(BedrockInstances.PictureId(setup), out var card)) return;
+            card.SetMeta(BedrockInstances.GetDetailRows(setup));
+            card.SetAction(BedrockInstances.CreateStatusBadge(setup));
+        }
+
         private void RebuildInstanceList(Panel host)
         {
             host.Children.Clear();
@@ -47,14 +274,14 @@ namespace MidnightLauncher.Pages
             List<Instance> leftover;
             foreach (string folder in folders)
             {
-                List<Instance> items = unpinned.Where(instance => Same(instance.Folder, folder)).ToList();
+                List<Instance> items = unpinned.Where(instance => Same(instance.Group, folder)).ToList();
                 // During a search, folders with no matches are hidden; without a search every
                 // folder appears so it can still be renamed or dissolved.
                 if (items.Count > 0 || plain) host.Children.Add(BuildFolderSection(folder, items));
             }
             // Unpinned instances whose folder matches none of the known names, including those
             // with no folder, fall through to the ungrouped section.
-            leftover = unpinned.Where(instance => !folders.Exists(owned => Same(instance.Folder, owned))).ToList();
+            leftover = unpinned.Where(instance => !folders.Exists(owned => Same(instance.Group, owned))).ToList();
             // The ungrouped header is only added when something was drawn above it; if this is the
             // only content, the bare grid is shown without a heading.
             if (leftover.Count > 0) host.Children.Add(host.Children.Count > 0 ? Ui.Ui.Col(12, BuildSectionHeader(Icons.Help, Loc.Ungrouped), BuildInstanceGrid(leftover)) : BuildInstanceGrid(leftover));
@@ -62,9 +289,9 @@ namespace MidnightLauncher.Pages
 
         private static StackPanel BuildSectionHeader(string icon, string title, params Control[] after)
         {
-            Control glyph = Icons.Themed(icon, Theme.TextMuted, 15, 2);
+            Control glyph = Icons.Themed(icon, MidnightLauncher.Theme.TextMuted, 15, 2);
             glyph.VerticalAlignment = VerticalAlignment.Center;
-            TextBlock label = Ui.Ui.Text(title, Theme.TextDim);
+            TextBlock label = Ui.Ui.Text(title, MidnightLauncher.Theme.TextDim);
             label.VerticalAlignment = VerticalAlignment.Center;
             StackPanel row = new()
             {
@@ -89,7 +316,7 @@ namespace MidnightLauncher.Pages
             {
                 Background = Brushes.Transparent,
                 Cursor = new Cursor(StandardCursorType.Hand),
-                Child = BuildSectionHeader(Icons.Folder, folder, Icons.Themed(closed ? Icons.Chevron : Icons.Expand, Theme.TextMuted, 14, 2))
+                Child = BuildSectionHeader(Icons.Folder, folder, Icons.Themed(closed ? Icons.Chevron : Icons.Expand, MidnightLauncher.Theme.TextMuted, 14, 2))
             }, closed ? Loc.ExpandFolder : Loc.CollapseFolder);
             void flip(object? sender, PointerReleasedEventArgs args)
             {
@@ -101,14 +328,12 @@ namespace MidnightLauncher.Pages
                 // stored twice.
                 if (settings.FoldedInstanceFolders.RemoveAll(owned => Same(owned, folder)) == 0) settings.FoldedInstanceFolders.Add(folder);
                 State.Core.SaveSettings();
-                // The handler does not redraw this section itself; it saves the setting and relies
-                // on the change notification to rebuild the list with the new state.
-                State.NotifyChanged();
+                Rebuild();
             }
             toggle.PointerReleased += flip;
-            Button rename = Ui.Ui.IconBtn(Icons.Edit, Loc.RenameFolder, null, Tokens.FocusBtn, Theme.TextMuted);
+            Button rename = Ui.Ui.IconBtn(Icons.Edit, Loc.RenameFolder, null, Tokens.FocusBtn, MidnightLauncher.Theme.TextMuted);
             rename.Width = rename.Height = 24;
-            rename.Click += (_, _) => RenameFolder(folder, toggle);
+            rename.Click += (_, _) => _ = RenameGroup(folder);
             void onMenu(object? sender, ContextRequestedEventArgs args) => ShowContextMenu(folder, toggle);
             toggle.ContextRequested += onMenu;
             StackPanel head = new()
@@ -119,15 +344,15 @@ namespace MidnightLauncher.Pages
             };
             // A folded folder shows only its header row, with no grid and no empty-folder hint.
             if (closed) return head;
-            Control body = items.Count > 0 ? BuildInstanceGrid(items) : Ui.Ui.Text(Loc.NoInstancesInFolderHint, Theme.TextDim, Theme.TextMuted);
+            Control body = items.Count > 0 ? BuildInstanceGrid(items) : Ui.Ui.Text(Loc.NoInstancesInFolderHint, MidnightLauncher.Theme.TextDim, MidnightLauncher.Theme.TextMuted);
             return Ui.Ui.Col(12, head, body);
         }
 
         private void ShowContextMenu(string folder, Control anchor)
         {
             MenuFlyout flyout = new() { Placement = PlacementMode.BottomEdgeAlignedLeft };
-            AddFlyoutItem(flyout, Loc.RenameFolder, Icons.Edit, () => RenameFolder(folder, anchor), false);
-            AddFlyoutItem(flyout, Loc.DissolveFolder, Icons.Folder, () => Dissolve(folder), true);
+            AddFlyoutItem(flyout, Loc.RenameFolder, Icons.Edit, () => _ = RenameGroup(folder), false);
+            AddFlyoutItem(flyout, Loc.DissolveFolder, Icons.Folder, () => _ = RemoveFolderAsync(folder), true);
             flyout.ShowAt(anchor);
         }
 
@@ -148,10 +373,10 @@ namespace MidnightLauncher.Pages
             card.Picked += () => OpenInstance(instance);
             card.Opened += () => Launch(instance);
             ConfigureCard(card, instance);
-            card.AttachedToVisualTree += Watch;
-            // Each card detaches from progress tracking under its instance id when it leaves the
-            // visual tree, matching the Watch handler attached above.
-            card.DetachedFromVisualTree += (_, _) => Dev.Progress.Detach(instance.Id, card);
+            // The card follows its instance's progress only while it is in the visual tree.
+            Action<string> progress = id => { if (id == instance.Id && card.Tag is ButtonProgress bar) bar.Fraction = global::MidnightLauncher.Play.StateOf(instance).Fraction; };
+            card.AttachedToVisualTree += (_, _) => global::MidnightLauncher.Play.ProgressChanged += progress;
+            card.DetachedFromVisualTree += (_, _) => global::MidnightLauncher.Play.ProgressChanged -= progress;
             pictureCards[instance.Id] = card;
             return card;
         }
@@ -175,15 +400,15 @@ namespace MidnightLauncher.Pages
             switch (Play.PhaseOf(instance))
             {
                 case Play.Phase.Running:
-                    card.SetMeta((Loc.Playing, Theme.AccentText), (runtime, null));
+                    card.SetMeta((Loc.Playing, MidnightLauncher.Theme.AccentText), (runtime, null));
                     break;
                 case Play.Phase.Preparing:
                 case Play.Phase.Downloading:
                 case Play.Phase.Launching:
-                    card.SetMeta((Play.ActionOf(instance).Item1, Theme.AccentWarm), (runtime, null));
+                    card.SetMeta((Play.ActionOf(instance).Item1, MidnightLauncher.Theme.AccentWarm), (runtime, null));
                     break;
                 case Play.Phase.NeedsUpdate:
-                    card.SetMeta((runtime, null), (Loc.GameUpdateAvailable, Theme.AccentWarm));
+                    card.SetMeta((runtime, null), (Loc.GameUpdateAvailable, MidnightLauncher.Theme.AccentWarm));
                     break;
                 default:
                     card.SetMeta((runtime, null),
@@ -207,7 +432,7 @@ namespace MidnightLauncher.Pages
                     Height = 40,
                     CornerRadius = new CornerRadius(corner),
                     BorderThickness = new Thickness(1),
-                    Child = Icons.Themed(playing ? Icons.Play : Icons.Lock, playing ? Theme.AccentText : Theme.TextMuted, 16, 2)
+                    Child = Icons.Themed(playing ? Icons.Play : Icons.Lock, playing ? MidnightLauncher.Theme.AccentText : MidnightLauncher.Theme.TextMuted, 16, 2)
                 };
                 Border disabled = Ui.Ui.Tip(tile, label);
                 // The colours are bound to resource observables rather than set once, so the tile
@@ -310,7 +535,7 @@ namespace MidnightLauncher.Pages
             // The name label starts as a draft and is filled in asynchronously; the task is
             // discarded, so the panel appears at once.
             _ = RefreshLabelAsync(label, instance);
-            return BuildInstanceCard(
+            return Hero(
                 instance.Id,
                 instance.Name,
                 InstanceParts.Pills(instance, true),

@@ -10,6 +10,13 @@ namespace MidnightLauncher.Pages;
 /// </summary>
 public static class InstancesText
 {
+    public static string AllContent => "All content";
+    public static string ContentTab => "Content tab";
+    public static string JavaVersion => "Java version";
+    public static string LatestLog => "Latest log";
+    public static string Logs => "Logs";
+    public static string Saves => "Saves";
+    public static string SettingsTab => "Settings tab";
     public static string ActionColumns => "*,Auto,Auto,Auto";
     public static string AllShots => "All shots";
     public static string Alt => "Alt";

@@ -158,7 +158,7 @@ public sealed class PictureCard : RimBorder {
         // Measured on a detached block with the same font settings, so trying a width never
         // changes the shown text.
         var m = new TextBlock { FontSize = Meta.FontSize, FontWeight = Meta.FontWeight, FontFamily = Meta.FontFamily, Inlines = Words(n) };
-        m.Measure(Size.Infinity);
+        m.Measure(Avalonia.Size.Infinity);
         return m.DesiredSize.Width;
     }
 
@@ -234,6 +234,6 @@ public sealed class PictureCard : RimBorder {
     private void OnMenu(object? s, ContextRequestedEventArgs e) {
         e.Handled = true;
         // The menu anchors to the menu button when there is one, otherwise to the card.
-        MenuAsked?.Invoke(Menued ?? this);
+        MenuAsked?.Invoke((Control?)Menued ?? this);
     }
 }

@@ -267,7 +267,7 @@ public sealed class SettingsPage : Page
         JsonObject reply;
         try
         {
-            reply = await services.DiscordLinkAsync();
+            reply = (await services.DiscordLinkAsync()).AsObject();
         }
         catch (Exception e) when (e is ServicesException or HttpRequestException or IOException or TaskCanceledException)
         {
@@ -817,7 +817,7 @@ public sealed class SettingsPage : Page
                 (StringTable.Instances(), InstanceManager.SizeOf(paths.Instances)),
                 (StringTable.GetString4633(), InstanceManager.SizeOf(paths.Versions)
                     + InstanceManager.SizeOf(paths.Libraries) + InstanceManager.SizeOf(paths.Assets)),
-                (StringTable.Runtimes(), GameProgram.SizeOfRuntimes(paths.Runtimes)),
+                (StringTable.Runtimes(), InstanceManager.SizeOf(paths.Runtimes)),
                 (StringTable.GetString4634(), InstanceManager.SizeOf(paths.Cache)
                     + InstanceManager.SizeOf(Path.Combine(paths.Meta, StringTable.GetString4635()))),
             };
@@ -890,7 +890,7 @@ public sealed class SettingsPage : Page
                     {
                         // When the launcher is up to date, the summary reports the latest client
                         // release instead, or a fallback text when none is returned.
-                        var client = await ClientMod.LatestReleaseAsync(StringTable.ClientChannel());
+                        var client = await ClientMod.LatestReleaseAsync(StringTable.ClientChannel(), System.Threading.CancellationToken.None);
                         summary.Text = StringTable.GetString4695() + (client?.Version ?? StringTable.GetString4696()) + StringTable.GetString4697();
                         pending.IsEnabled = true;
                         return;
