@@ -351,7 +351,7 @@ public sealed partial class HomePage : Page
 
     private void OnNavigateClick(object? sender, RoutedEventArgs e)
     {
-        Page.Main.Navigate(StringTable.ET(), GetSelectedInstance());
+        Page.Main.Navigate(Nav.InstanceView, GetSelectedInstance());
     }
 
     private void RefreshVisibleSections()

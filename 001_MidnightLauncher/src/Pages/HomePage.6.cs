@@ -233,7 +233,7 @@ public sealed partial class HomePage : Page
         internal void OnClicked(object sender, RoutedEventArgs e)
         {
             if (DetailsButton != null && e.Source is Visual source && IsDescendantOf(source, DetailsButton)) return;
-            Main.Navigate(StringTable.Z(), Person.Name);
+            Main.Navigate(Nav.Friends, Person.Name);
         }
     }
 

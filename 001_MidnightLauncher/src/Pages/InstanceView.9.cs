@@ -161,7 +161,7 @@ public sealed partial class InstanceView : UserControl
 
         // Closing the dialog in any other way, or installing with nothing selected, changes
         // nothing.
-        if (await shownTask != "@Install" || picker.Selected == null)
+        if (await shownTask != global::Resources.StringTable.KC() || picker.Selected == null)
         {
             return;
         }
@@ -231,7 +231,7 @@ public sealed partial class InstanceView : UserControl
         BuildHeader();
         // Only tabs that list mods are redrawn, since only they can show the newly installed
         // files.
-        if (CurrentTab == "content" || CurrentTab == "mods")
+        if (CurrentTab == global::Resources.StringTable.QI())
         {
             ShowTab(CurrentTab, true);
         }

@@ -205,10 +205,10 @@ namespace MidnightLauncher.Pages
             if (pinned.Count > 0 && others.Count > 0)
             {
                 panel.Children.Add(Col(12,
-                    [BuildSectionHeader(L.Pinned, L.PinnedNote, []),
+                    [BuildSectionHeader(Glyphs.Star, L.Pinned, [Text(L.PinnedNote, L.Dim)]),
                     BuildSetupGrid(pinned)]));
                 panel.Children.Add(Col(12,
-                    [BuildSectionHeader(L.Others, L.OthersNote, []),
+                    [BuildSectionHeader(Glyphs.Bedrock, L.Others, [Text(L.OthersNote, L.Dim)]),
                     BuildSetupGrid(others)]));
                 return;
             }

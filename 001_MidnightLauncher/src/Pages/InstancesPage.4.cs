@@ -158,7 +158,7 @@ public sealed partial class InstancesPage : Page, IArgumentPage
 
         internal void OpenInstance()
         {
-            MainWindow.Instance.Navigate(Strings.ET(), new OpenInstance(Instance, Strings.EV()));
+            MainWindow.Instance.Navigate(Nav.InstanceView, new OpenInstance(Instance, Strings.EV()));
         }
 
         internal void Rename()

@@ -403,7 +403,7 @@ public sealed partial class InstancesPage : Page, IArgumentPage
 
         internal void ShowLocalStatus()
         {
-            Navigate.Invoke(StringTable.aCl());
+            Navigate.Invoke(StringTable.ActionMove());
         }
 
         internal void UpdateContinueButton()

@@ -191,7 +191,7 @@ public sealed partial class InstancesPage : Page, IArgumentPage {
         if (result.KeptTo is not null) summary += StringTable.OldFilesKept();
 
         App.State.Toast(summary, StringTable.ToastSuccess(), null);
-        MainWindow.Instance.Navigate(StringTable.InstancePageKey(), result.Moved);
+        MainWindow.Instance.Navigate(Nav.InstanceView, result.Moved);
         return true;
     }
 }

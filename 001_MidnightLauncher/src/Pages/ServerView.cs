@@ -161,7 +161,7 @@ public sealed class ServerView : UserControl
         StackPanel info = Ui.Col(5,
             title,
             ServersPage.StatusLine(Runner, $"{ServerSoftware.Title(Server.Kind)} {Server.GameVersion} · " +
-                $"{ServersPage.FormatMemory(Server.MemoryMb)}GB · " + (Server.RunSeconds > 0 ? Ui.Duration(Server.RunSeconds) + " online" : "")));
+                $"{ServersPage.FormatMemory(Server.MemoryMb)} · " + (Server.RunSeconds > 0 ? Ui.Duration(Server.RunSeconds) + " online" : "")));
         info.VerticalAlignment = VerticalAlignment.Center;
 
         Control action = Runner.State switch

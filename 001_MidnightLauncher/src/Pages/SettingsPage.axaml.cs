@@ -867,6 +867,8 @@ public sealed class SettingsPage : Page
 
     Control UpdatesPanel()
     {
+        // An update the background check found is the one offered here.
+        PendingUpdate ??= Notices.LauncherUpdate;
         var summary = Ui.P(PendingUpdate != null
             ? StringTable.VersionPrefix() + PendingUpdate.Version + StringTable.UpdateAvailableSuffix()
             : StringTable.Empty(),
@@ -903,9 +905,12 @@ public sealed class SettingsPage : Page
                 }
                 summary.Text = StringTable.GetString4698();
                 var progress = new Progress<double>(v => summary.Text = StringTable.GetString4637() + Percent(v * 100));
-                await LauncherUpdater.InstallAsync(PendingUpdate, State.Core.Paths, progress);
-                // The window is closed once the install finishes, so the launcher can be replaced.
-                MainWindow.Instance!.Close();
+                // The window is closed once the install finishes, so the launcher can be replaced; an
+                // update that can't be applied here leaves the button to try again.
+                if (await LauncherUpdater.InstallAsync(PendingUpdate, State.Core.Paths, progress))
+                    MainWindow.Instance!.Close();
+                else
+                    pending.IsEnabled = true;
             }
             catch (LauncherException e)
             {
