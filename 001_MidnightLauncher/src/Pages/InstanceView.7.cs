@@ -2,8 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Runtime.CompilerServices;
-using System.Runtime.InteropServices;
 using System.Threading.Tasks;
 using Avalonia;
 using Avalonia.Controls;
@@ -228,8 +226,8 @@ public sealed partial class InstanceView : UserControl
         // text for the dialog.
         List<string> breaking = installed.Where(report.HasBreaks).Select(report.DescribeBreaks).ToList();
         string message = breaking.Count > 0
-            ? StringTable.aJp() + string.Join(StringTable.Dy(), breaking.Select(DelegateCache.Shared.PrefixPath))
-            : StringTable.aJP() + string.Join(StringTable.Dy(), report.Review.Together.Select(DelegateCache.Shared.PrefixName));
+            ? StringTable.aJp() + string.Join(StringTable.Dy(), breaking.Select(line => "• " + line))
+            : StringTable.aJP() + string.Join(StringTable.Dy(), report.Review.Together.Select(line => "• " + line));
         if (report.Review.Unchecked.Count > 0)
         {
             message = message + StringTable.aJQ() + string.Join(StringTable.kK(), report.Review.Unchecked) + StringTable.fj();
@@ -291,30 +289,4 @@ public sealed partial class InstanceView : UserControl
         return await Overlay.Current.Confirm(StringTable.aJs(), string.Join(StringTable.Dy(), dependents) + StringTable.aJT(), StringTable.aJt(), true);
     }
 
-    [StructLayout(LayoutKind.Auto)]
-    private partial struct LoadDetailsMachine : IAsyncStateMachine
-    {
-        public int State;
-        public AsyncTaskMethodBuilder Builder;
-        public InstalledContent Content;
-        public ContentManager Manager;
-        private ContentActionContext2 Context;
-        public InstanceView Owner;
-        private StackPanel Body;
-        private ContentControl Header;
-        private ContentControl Footer;
-        private Task<string> Sheet;
-        private List<(string, Control)> Facts;
-        private string Description;
-        private string Authors;
-        private Control Notice;
-        private string Error;
-        private TaskAwaiter SettledAwaiter;
-        private ModrinthVersion Version;
-        private HashSet<string> InstalledIds;
-        private TaskAwaiter<ModrinthVersion> VersionAwaiter;
-        private TaskAwaiter<ModrinthProject> ProjectAwaiter;
-        private TaskAwaiter<List<ModrinthProject>> DependencyAwaiter;
-        private TaskAwaiter<string> SheetAwaiter;
-    }
 }
