@@ -584,6 +584,10 @@ public sealed class MainWindow : Window
             key = K.Skin;
             argument = null;
         }
+        // An instance's own view and the Bedrock tab are parts of the Instances page, which opens
+        // them from the argument it is handed.
+        if (key == Nav.InstanceView || key == Resources.StringTable.BedrockPage())
+            key = K.Instances;
         // Pages are built once per key and kept, so their state survives leaving them. An unknown
         // key falls back to a Home page, which is then stored under that unknown key.
         if (!_pageCache.TryGetValue(key, out var page))

@@ -129,7 +129,7 @@ public static class InstanceParts
         if (!narrow) { button.Height = 28; Ui.Ui.Tip(button, Strings.BackgroundSet); }
         button.HorizontalAlignment = HorizontalAlignment.Center; button.VerticalAlignment = VerticalAlignment.Center; button.Opacity = 0;
         button.Transitions = new Transitions { new DoubleTransition { Property = Visual.OpacityProperty, Duration = TimeSpan.FromMilliseconds(120) } };
-        button.Click += delegate { InstanceBackgrounds.Set(pictureId, new InstanceBackgroundChoice { Kind = BackdropSources.KindFile, File = file.Name }); };
+        button.Click += delegate { InstanceBackgrounds.Set(pictureId, new InstanceBackgroundChoice { Kind = InstanceBackgroundChoice.KindScreenshot, File = file.Name }); };
         RimBorder rim = new RimBorder { Child = new Panel { Children = { backdrop, button } }, CornerRadius = new CornerRadius(radius), BorderThickness = new Thickness(1), Cursor = new Cursor(StandardCursorType.Hand) };
         rim.Bind(Border.BackgroundProperty, rim.GetResourceObservable(Design.Dressing.PanelSoft));
         System.IDisposable? bindingSubscription = null;
@@ -137,7 +137,7 @@ public static class InstanceParts
         void Refresh()
         {
             InstanceBackgroundChoice choice = InstanceBackgrounds.Get(pictureId);
-            bool active = choice.Kind == BackdropSources.KindFile && string.Equals(choice.File, file.Name, System.StringComparison.OrdinalIgnoreCase);
+            bool active = choice.Kind == InstanceBackgroundChoice.KindScreenshot && string.Equals(choice.File, file.Name, System.StringComparison.OrdinalIgnoreCase);
             bindingSubscription?.Dispose();
             bindingSubscription = rim.Bind(Border.BorderBrushProperty, rim.GetResourceObservable(active ? Design.Dressing.RimEmphasis : hovered ? Design.Dressing.RimMid : Design.Dressing.RimSubtle));
             // The "set as background" button only shows and takes hits while hovered, and never on

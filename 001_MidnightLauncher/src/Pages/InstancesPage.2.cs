@@ -128,7 +128,17 @@ namespace MidnightLauncher.Pages
                 last = want;
                 lastWidth = back.Width;
 
-                InstanceBackgrounds.Show(shotGrid, 0, 6);
+                // The newest screenshots, a tile each, row by row across the grid's columns.
+                shotGrid.Children.Clear();
+                var across = Math.Max(1, shotGrid.ColumnDefinitions.Count);
+                for (var i = 0; i < gridShots.Count; i++)
+                {
+                    if (i / across >= shotGrid.RowDefinitions.Count) shotGrid.RowDefinitions.Add(new RowDefinition(GridLength.Auto));
+                    var tile = InstanceParts.ShotTile(id, gridShots[i], (back.Width - 8 * (across - 1)) / across, 8);
+                    Grid.SetColumn(tile, i % across);
+                    Grid.SetRow(tile, i / across);
+                    shotGrid.Children.Add(tile);
+                }
                 // The block stays hidden unless the grid actually received screenshots, so an
                 // empty heading is never shown.
                 shotBlock.IsVisible = shotGrid.Children.Count > 0;

@@ -438,7 +438,7 @@ namespace MidnightLauncher.Pages
                 // The colours are bound to resource observables rather than set once, so the tile
                 // follows theme changes.
                 disabled.Bind(Border.BackgroundProperty, disabled.GetResourceObservable(Tokens.BgTile));
-                disabled.Bind(Border.BorderBrushProperty, disabled.GetResourceObservable(Tokens.Border));
+                disabled.Bind(Border.BorderBrushProperty, disabled.GetResourceObservable(Tokens.BrushBorder));
                 return (disabled, null);
             }
             Control glyph = Icons.Styled(icon, 16, 2);

@@ -37,7 +37,7 @@ public abstract class Page : UserControl
 	
 	public virtual bool CanLeave() => true;
 
-    public virtual Task<bool> ConfirmLeaveAsync() => Overlay.Confirm("Unsaved Changes", "Leave without saving?", "Cancel", danger: true);
+    public virtual Task<bool> ConfirmLeaveAsync() => Overlay.Confirm("Unsaved Changes", "Leave without saving?", "Cancel", confirmDestructive: true);
 
     public virtual void DiscardChanges() { }
 

@@ -9,6 +9,16 @@ namespace Resources;
 /// </summary>
 public static class StringTable
 {
+    public static string ajZ() => "ajZ";
+    public static string aqt() => "aqt";
+    public static string aqT() => "aqT";
+    public static string aqs() => "aqs";
+    public static string aqS() => "aqS";
+    public static string GM() => "GM";
+    public static string aqr() => "aqr";
+    public static string aqR() => "aqR";
+    public static string aqQ() => "aqQ";
+    public static string aqp() => "aqp";
     public static string SaleNote => "Sale note";
     public static string SaleButton => "Sale";
     public static string PriceRange => "Price range";
@@ -2904,7 +2914,7 @@ public static class StringTable
     public static string nQ() => "nQ";
     public static string nS() => "nS";
     public static string nZ() => "nZ";
-    public static string na() => "*";
+    public static string na() => "*,*";
     public static string nc() => "nc";
     public static string ne() => "ne";
     public static string nh() => "nh";
