@@ -5,18 +5,12 @@ using Avalonia.Controls;
 using Avalonia.Input;
 using Avalonia.Layout;
 using MidnightLauncher.Ui;
-using static MidnightLauncher.Locale;
+using Resources;
 
 namespace MidnightLauncher;
 
 public sealed partial class ControlWindow : Window
 {
-    private readonly TextBlock statusText;
-    private readonly Button maximizeButton;
-    private readonly Grid headerGrid;
-
-    private string? accountLabel;
-
     private static readonly (string, string, string)[] navItems =
     [
         ("", "", ""), ("", "", ""), ("", "", ""), ("", "", ""),
@@ -62,7 +56,7 @@ public sealed partial class ControlWindow : Window
             // The button shows the action it will perform next: a restore icon while maximized, a
             // maximize icon otherwise, with the tooltip kept in step.
             maximizeButton.Content = Ui.Icons.Make(maximized ? "restore" : "maximize", 15, null, 2);
-            Ui.Ui.Tip(maximizeButton, maximized ? T("Restore") : T("Maximize"));
+            Ui.Ui.Tip(maximizeButton, maximized ? Tr.Say("Restore") : Tr.Say("Maximize"));
             return;
         }
         // Copying OffScreenMargin into Padding keeps content out of the region the platform pushes
@@ -76,7 +70,7 @@ public sealed partial class ControlWindow : Window
 
     private void ResetStatusText()
     {
-        statusText.Text = T("Midnight Control");
+        statusText.Text = Tr.Say("Midnight Control");
     }
 
     internal static string FormatCountLabel(JsonNode? node)
@@ -84,7 +78,7 @@ public sealed partial class ControlWindow : Window
         // Whichever field is present decides the form: a numeric value is shown with thousands
         // separators, otherwise the node's string is passed through as it stands.
         if (ReadString(node, "") != "")
-            return ReadLong(node, "").ToString(Comma) + "";
+            return ReadLong(node, "").ToString(StringTable.BP()) + "";
         return ReadString(node, "");
     }
 

@@ -18,7 +18,7 @@ namespace MidnightLauncher.Pages;
 public sealed partial class CosmeticsPage : Page, IArgumentPage, IBackPage
 {
     /// <summary>Marks the tile of the account's current skin as in use.</summary>
-    private async Task LoadAccountAsync(Account account)
+    private async Task ApplyAccountAsync(Account account)
     {
         var bytes = (await State.SkinAsync(account.Uuid, failClosed: true)).Item1;
         // The account can change while the skin is fetched; a result for an account that is no
@@ -80,7 +80,7 @@ public sealed partial class CosmeticsPage : Page, IArgumentPage, IBackPage
     }
 
     /// <summary>Fetches the account's cosmetic library and the textures of the equipped items.</summary>
-    private static async Task ReloadLibraryAsync()
+    internal static async Task PrefetchAsync()
     {
         var client = App.State.Services;
         // Reference equality with the last client used stops a second fetch for the same service

@@ -13,7 +13,7 @@ namespace MidnightLauncher.Pages
 {
     public sealed partial class CosmeticsPage : Page, IArgumentPage, IBackPage
     {
-        private async Task ApplyPresetAsync(Preset preset)
+        private async Task PreviewPresetAsync(Preset preset)
         {
             string presetKey = string.Concat(StringTable.aGe(), preset.Id);
             this.SelectedPresetId = presetKey;

@@ -13,7 +13,7 @@ namespace MidnightLauncher.Pages;
 
 public sealed partial class CosmeticsPage : Page, IArgumentPage, IBackPage
 {
-    async Task UpdateEquipButtons()
+    async Task InitializeAsync()
     {
         RefreshLift();
         var list = new List<(JsonObject, byte[])>();
@@ -39,14 +39,14 @@ public sealed partial class CosmeticsPage : Page, IArgumentPage, IBackPage
         skinPreview.SetModels(list);
         ApplyLiftRange();
     }
-    async Task RebuildSkinState()
+    async Task ReloadAsync()
     {
         var profile = library;
         if (profile == null) return;
         // Each rebuild takes a new generation number; only the newest one may apply animations.
         var gen = ++loadVersion;
         // Not awaited: the worn models refresh alongside the texture loads below.
-        UpdateEquipButtons();
+        InitializeAsync();
 
         var elytra = Page.State.Core.Settings.HideElytraInPreview ? null : profile.Cosmetics.FirstOrDefault(c => c.Kind == Resources.StringTable.Lz());
         var shield = Page.State.Core.Settings.HideShieldInPreview ? null : profile.Cosmetics.FirstOrDefault(c => c.Kind == Resources.StringTable.Vj());

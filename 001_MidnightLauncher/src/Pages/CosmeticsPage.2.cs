@@ -9,7 +9,7 @@ using Avalonia.Media;
 using MidnightLauncher.Ui;
 using Resources;
 using Accounts = global::Midnight.Launcher.Accounts;
-using Services = global::Midnight.Launcher.Services;
+using Midnight.Launcher.Services;
 using static MidnightLauncher.Ui.Ui;
 
 namespace MidnightLauncher.Pages;
@@ -93,7 +93,7 @@ public sealed partial class CosmeticsPage : Page, IArgumentPage, IBackPage
 			return status;
 		// The favourites view builds a filtered copy that keeps the same equipped set, so the
 		// equipped markers still match the full library.
-		context.Library = !favoritesOnly ? this.library : new Services.Library
+		context.Library = !favoritesOnly ? this.library : new Library
 		{
 			Cosmetics = library.Cosmetics.Where(IsFavorite).ToList(),
 			Equipped = library.Equipped
@@ -241,7 +241,7 @@ public sealed partial class CosmeticsPage : Page, IArgumentPage, IBackPage
 		this.ApplyCosmeticAsync(library?.Cosmetics.FirstOrDefault(IsEquippedCape), null, true);
 	}
 
-	internal void PreviewCosmetic(Services.Cosmetic cosmetic)
+	internal void PreviewCosmetic(Cosmetic cosmetic)
 	{
 		// With no trim, or no armor picture for the current selection, the armor preview is
 		// cleared. The footer then shows only the name.
@@ -273,14 +273,14 @@ public sealed partial class CosmeticsPage : Page, IArgumentPage, IBackPage
 		armorPanel.IsVisible = false;
 	}
 
-	private Services.EffectSpec? SelectedEffectSpec()
+	private EffectSpec? SelectedEffectSpec()
 	{
 		// Returns null when no library is loaded or no effect is equipped, which clears the
 		// preview effect.
 		return this.library?.Cosmetics.FirstOrDefault(IsEquippedEffect)?.Effect;
 	}
 
-	internal void SetEffectPreview(Services.EffectSpec? effect) => this.skinPreview.SetEffect(effect);
+	internal void SetEffectPreview(EffectSpec? effect) => this.skinPreview.SetEffect(effect);
 
 	internal void HandleSkinAction(string action)
 	{
@@ -307,7 +307,7 @@ public sealed partial class CosmeticsPage : Page, IArgumentPage, IBackPage
 		}
 	}
 
-	internal void PreviewEffectSpec(Services.EffectSpec? effect)
+	internal void PreviewEffectSpec(EffectSpec? effect)
 	{
 		this.skinPreview.SetEffect(effect);
 		// A null effect only clears the preview and leaves the camera where it is.
@@ -322,7 +322,7 @@ public sealed partial class CosmeticsPage : Page, IArgumentPage, IBackPage
 		this.skinPreview.ShowBack();
 	}
 
-	internal void OpenCapeEditor(MidnightLauncher.Ui.CapeDocument d, Services.Cosmetic cosmetic, string title, string location)
+	internal void OpenCapeEditor(MidnightLauncher.Ui.CapeDocument d, Cosmetic cosmetic, string title, string location)
 	{
 		this.capeEditor = new CapeEditorView(this, d, cosmetic, title, location, CloseCapeEditor);
 
@@ -363,7 +363,7 @@ public sealed partial class CosmeticsPage : Page, IArgumentPage, IBackPage
 		this.ReloadLibraryAsync();
 	}
 
-	internal void OpenEffectEditor(Services.Cosmetic cosmetic)
+	internal void OpenEffectEditor(Cosmetic cosmetic)
 	{
 		this.effectEditor = new EffectEditorView(this, cosmetic, CloseEffectEditor);
 		footerLabel.Text = StringTable.O();
@@ -391,7 +391,7 @@ public sealed partial class CosmeticsPage : Page, IArgumentPage, IBackPage
 		this.ReloadLibraryAsync();
 	}
 
-	internal void OpenTrimEditor(Services.Cosmetic cosmetic)
+	internal void OpenTrimEditor(Cosmetic cosmetic)
 	{
 		this.trimEditor = new TrimEditorView(this, cosmetic, CloseTrimEditor);
 		footerLabel.Text = StringTable.O();

@@ -24,11 +24,13 @@ using UiIcons = MidnightLauncher.Ui.Icons;
 
 namespace MidnightLauncher.Pages;
 
+using Ui = MidnightLauncher.Ui.Ui;
+
 public sealed partial class CosmeticsPage : Page, IArgumentPage, IBackPage
 {
     void BuildHeader()
     {
-        var label = Ui.Text(L.T("cosm.lift"), "Muted", "Small");
+        var label = Ui.Text(Tr.Say("cosm.lift"), "Muted", "Small");
         label.VerticalAlignment = VerticalAlignment.Center;
         liftText.VerticalAlignment = VerticalAlignment.Center;
         liftText.TextAlignment = TextAlignment.Center;
@@ -36,8 +38,8 @@ public sealed partial class CosmeticsPage : Page, IArgumentPage, IBackPage
         // Tabular figures keep every digit the same width, so the fixed 34-wide label does not
         // shift as the value changes.
         liftText.FontFeatures = new FontFeatureCollection { FontFeature.Parse("tnum") };
-        var lower = Ui.IconBtn(UiIcons.Glyph.Minus, L.T("cosm.lift.lower"), RotateLeft, "Small");
-        var raise = Ui.IconBtn(UiIcons.Glyph.Plus, L.T("cosm.lift.raise"), RotateRight, "Small");
+        var lower = Ui.IconBtn(UiIcons.Glyph.Minus, Tr.Say("cosm.lift.lower"), RotateLeft, "Small");
+        var raise = Ui.IconBtn(UiIcons.Glyph.Plus, Tr.Say("cosm.lift.raise"), RotateRight, "Small");
         liftUpButton = lower;
         liftDownButton = raise;
         var row = Ui.Row(6, label, lower, liftText, raise);
@@ -137,22 +139,23 @@ public sealed partial class CosmeticsPage : Page, IArgumentPage, IBackPage
     {
         // While any editor is open, back is consumed (true) and never leaves the page. Dirty
         // editors ask first, and clean ones close at once.
-        if (wearableEditor != null) { if (wearableEditor.Dirty) PromptUnsavedAsync(); else CloseWearableEditor(); return true; }
-        if (effectEditor != null) { if (effectEditor.Dirty) PromptUnsavedAsync(); else CloseEffectEditor(); return true; }
-        if (trimEditor != null) { if (trimEditor.Dirty) PromptUnsavedAsync(); else CloseTrimEditor(); return true; }
+        if (wearableEditor != null) { if (wearableEditor.Dirty) ConfirmLeaveAndDiscardAsync(); else CloseWearableEditor(); return true; }
+        if (effectEditor != null) { if (effectEditor.Dirty) ConfirmLeaveAndDiscardAsync(); else CloseEffectEditor(); return true; }
+        if (trimEditor != null) { if (trimEditor.Dirty) ConfirmLeaveAndDiscardAsync(); else CloseTrimEditor(); return true; }
         // With no editor open, false lets the caller handle back itself.
         if (capeEditor == null) return false;
-        if (capeEditor.Dirty) PromptUnsavedAsync(); else CloseCapeEditor();
+        if (capeEditor.Dirty) ConfirmLeaveAndDiscardAsync(); else CloseCapeEditor();
         return true;
     }
 
+#if REPEAT // Left out: the same job as ConfirmLeaveAndDiscardAsync (CosmeticsPage.8), written against a dialog layer that exists nowhere.
     async Task PromptUnsavedAsync()
     {
         var dlg = new ContentDialog
         {
-            Title = L.T("cosm.saveQ"), Content = L.T("cosm.saveBody"),
-            PrimaryButtonText = L.T("cosm.saveExit"), SecondaryButtonText = L.T("cosm.noSave"),
-            CloseButtonText = L.T("g.cancel"), DefaultButton = ContentDialogButton.Primary
+            Title = Tr.Say("cosm.saveQ"), Content = Tr.Say("cosm.saveBody"),
+            PrimaryButtonText = Tr.Say("cosm.saveExit"), SecondaryButtonText = Tr.Say("cosm.noSave"),
+            CloseButtonText = Tr.Say("g.cancel"), DefaultButton = ContentDialogButton.Primary
         };
         Loader.MarkHandled();
         // A dismissed dialog counts as None, which neither saves nor discards.
@@ -162,6 +165,7 @@ public sealed partial class CosmeticsPage : Page, IArgumentPage, IBackPage
         if (r == ContentDialogResult.Primary && (await Save())) Loader.ExitPage();
         else if (r == ContentDialogResult.Secondary) DiscardChanges();
     }
+#endif
 
     /// <summary>Headless review hook behind <c>--show skin-preview &lt;png&gt;</c>: imports a local file.</summary>
     public Task OpenArtworkForTest(string path, string name) => ImportCosmeticAsync(path, null, name, null);
@@ -193,6 +197,7 @@ public sealed partial class CosmeticsPage : Page, IArgumentPage, IBackPage
         return map != null && map.TryGetValue(capeId, out var p) && File.Exists(p) ? p : null;
     }
 
+#if REPEAT // Left out: the import job is ImportCosmeticAsync in CosmeticsPage.12; this copy leans on a drawing layer that exists nowhere.
     /// <summary>Imports or replaces a cape by redrawing it from a source file: same generator, exact colours.</summary>
     internal async Task<bool> ImportCosmeticAsync(string source, Cosmetic? editing, string? artName, CapeDocument? doc = null)
     {
@@ -203,12 +208,12 @@ public sealed partial class CosmeticsPage : Page, IArgumentPage, IBackPage
             // New capes get "cape-" plus the first 8 hex digits of a new GUID. An edit keeps the
             // cape's existing id, so its drawing and mapping are overwritten in place.
             var id = editing?.Id ?? "cape-" + Guid.NewGuid().ToString("N")[..8];
-            await State.Session.Library.Cosmetics.RecordDrawing(id, artName ?? L.T("cosm.savedCape"), png);
+            await State.Session.Library.Cosmetics.RecordDrawing(id, artName ?? Tr.Say("cosm.savedCape"), png);
             // Keep the drawing editable.
             SaveFileMapping(id, Path.Combine(App.Paths.Root, "Studio", "capes", id + ".png"));
             Loader.TaggedTestShot(ref App.DemoShot, "cape-saved");
             Loader.TestMarker("cape-saved");
-            Toast(L.T("cosm.editingElytra"));
+            Toast(Tr.Say("cosm.editingElytra"));
             return true;
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or InvalidDataException or ArgumentException)
@@ -218,10 +223,11 @@ public sealed partial class CosmeticsPage : Page, IArgumentPage, IBackPage
             return false;
         }
     }
+#endif
 
     Control BuildCapeTab()
     {
-        var header = Ui.Paragraph(L.T("cosm.yours.h"), "caption", "Small");
+        var header = Ui.Paragraph(Tr.Say("cosm.yours.h"), "caption", "Small");
         // When the status view returns a control (for example while loading), it replaces the
         // whole tab.
         if (BuildStatusView("cape", "capes") is { } gate) return gate;
@@ -229,7 +235,7 @@ public sealed partial class CosmeticsPage : Page, IArgumentPage, IBackPage
         var halls = BuildGallery("capes", mine, BuildCapeTile, 25);
         var left = Ui.Col(12, header, CreateSearchState(mine.Count) ?? halls);
         // The empty hint checks the whole library, not the filtered list.
-        if (!library.Cosmetics.Any(c => c.Type == "cape")) left.Children.Add(Ui.Paragraph(L.T("cosm.browseEmpty"), "Muted"));
+        if (!library.Cosmetics.Any(c => c.Type == "cape")) left.Children.Add(Ui.Paragraph(Tr.Say("cosm.browseEmpty"), "Muted"));
         var scroll = new ScrollViewer { Content = left };
         return scroll;
     }
@@ -238,14 +244,14 @@ public sealed partial class CosmeticsPage : Page, IArgumentPage, IBackPage
     {
         var elytra = type == "elytra";
         if (BuildStatusView(elytra ? "elytra" : "shield", elytra ? "elytras" : "shields") is { } gate) return gate;
-        var header = Ui.Paragraph(elytra ? L.T("cosm.elytra.h") : L.T("cosm.shield.h"), "caption", "Small");
+        var header = Ui.Paragraph(elytra ? Tr.Say("cosm.elytra.h") : Tr.Say("cosm.shield.h"), "caption", "Small");
         var list = SortCosmetics(library.Cosmetics.Where(c => c.Type == type));
         // The equipped tile is marked, and its equip action passes null, so clicking it unequips.
         var gallery = BuildGallery(type, list, c => MakeCapeTile(c, c.Id == EquippedIdFor(type)), 25);
         var left = Ui.Col(12, header, CreateSearchState(list.Count) ?? gallery);
         // The empty hint is skipped during a search, where an empty list only means no matches.
         if (list.Count == 0 && !Searching)
-            left.Children.Add(Ui.Paragraph(elytra ? L.T("cosm.elytra.empty") : L.T("cosm.shield.empty"), "Muted"));
+            left.Children.Add(Ui.Paragraph(elytra ? Tr.Say("cosm.elytra.empty") : Tr.Say("cosm.shield.empty"), "Muted"));
         var scroll = new ScrollViewer { Content = left };
         return scroll;
     }
@@ -270,13 +276,13 @@ public sealed partial class CosmeticsPage : Page, IArgumentPage, IBackPage
         var hasElytra = library?.Equipped.Elytra != null && capeEditor == null;
         var hideElytra = State.Core.Settings.HideElytraInPreview;
         cancelButton.IsVisible = hasElytra;
-        Ui.Tip(cancelButton, hideElytra ? L.T("cosm.showElytra") : L.T("cosm.hideElytra"));
+        Ui.Tip(cancelButton, hideElytra ? Tr.Say("cosm.showElytra") : Tr.Say("cosm.hideElytra"));
         cancelButton.Opacity = hideElytra ? 0.55 : 1;
 
         var hasShield = library?.Equipped.Shield != null && capeEditor == null;
         var hideShield = State.Core.Settings.HideShieldInPreview;
         confirmButton.IsVisible = hasShield;
-        Ui.Tip(confirmButton, hideShield ? L.T("cosm.showShield") : L.T("cosm.hideShield"));
+        Ui.Tip(confirmButton, hideShield ? Tr.Say("cosm.showShield") : Tr.Say("cosm.hideShield"));
         confirmButton.Opacity = hideShield ? 0.55 : 1;
 
         // With both an elytra and a shield worn, the alternate pair of buttons is shown instead of
@@ -286,6 +292,7 @@ public sealed partial class CosmeticsPage : Page, IArgumentPage, IBackPage
         bothElytraButton.IsVisible = backIconButton.IsVisible = editor;
     }
 
+#if REPEAT // Left out: the animation load is LoadAnimationAsync (CosmeticsPage.8) with FetchAnimationAsync (CosmeticsPage.11) through the page's services client.
     async Task<MidnightLauncher.Ui.CapeAnimation> LoadAnimationAsync(string kind)
     {
         // Without keys, no request is made and the animation is None.
@@ -307,6 +314,7 @@ public sealed partial class CosmeticsPage : Page, IArgumentPage, IBackPage
             ? MidnightLauncher.Ui.CapeAnimation.Load(animation)
             : MidnightLauncher.Ui.CapeAnimation.None;
     }
+#endif
 
     internal Task ApplyPaint(PaintKind kind, byte[] png, bool showIt = false)
     {
@@ -319,7 +327,7 @@ public sealed partial class CosmeticsPage : Page, IArgumentPage, IBackPage
             // Any kind other than elytra or shield is applied as a cape.
             default: return ApplyCosmeticAsync(null, png, true);
         }
-        if (capeEditor != null) footerLabel.Text = L.T("cosm.editingArt") + PaintKinds.Noun(kind).ToLowerInvariant() + ")";
+        if (capeEditor != null) footerLabel.Text = Tr.Say("cosm.editingArt") + PaintKinds.Noun(kind).ToLowerInvariant() + ")";
         return Task.CompletedTask;
     }
 
@@ -354,12 +362,12 @@ public sealed partial class CosmeticsPage : Page, IArgumentPage, IBackPage
 
     Control BuildWearableTab()
     {
-        var header = Ui.Paragraph(L.T("cosm.effect.browse"), "caption", "Small");
+        var header = Ui.Paragraph(Tr.Say("cosm.effect.browse"), "caption", "Small");
         if (BuildStatusView("effect", "effects") is { } gate) return gate;
         var list = SortCosmetics(library.Cosmetics.Where(c => c.Type == "effect"));
         var gallery = BuildGallery("effects", list, BuildEffectTile, 25);
         var left = Ui.Col(12, header, CreateSearchState(list.Count) ?? gallery);
-        if (!library.Cosmetics.Any(c => c.Type == "effect")) left.Children.Add(Ui.Paragraph(L.T("cosm.effect.empty"), "Muted"));
+        if (!library.Cosmetics.Any(c => c.Type == "effect")) left.Children.Add(Ui.Paragraph(Tr.Say("cosm.effect.empty"), "Muted"));
         var scroll = new ScrollViewer { Content = left };
         return scroll;
     }
@@ -375,6 +383,7 @@ public sealed partial class CosmeticsPage : Page, IArgumentPage, IBackPage
             () => Editor(it), () => Equip("effect", it.Id));
     }
 
+#if REPEAT // Left out: deleting a made effect is StudioView's job (StudioDeleteAsync); this copy leans on a dialog and library layer that exists nowhere.
     async Task ApplyEffectAsync(Cosmetic effect)
     {
         var r = await Loader.ContentHost.ShowAsync();
@@ -383,10 +392,11 @@ public sealed partial class CosmeticsPage : Page, IArgumentPage, IBackPage
         await State.Session.Library.Cosmetics.Remove(effect.Id);
         ShowPanel(BuildWearableTab());
     }
+#endif
 
     Control BuildTrimTab()
     {
-        var header = Ui.Paragraph(L.T("cosm.trim.browse"), "caption", "Small");
+        var header = Ui.Paragraph(Tr.Say("cosm.trim.browse"), "caption", "Small");
         if (BuildStatusView("trim", "trims") is { } gate) return gate;
         var list = SortCosmetics(library.Cosmetics.Where(c => c.Type == "trim"));
         // Trims are laid out directly in a wrap panel rather than a gallery, so this tab has no
@@ -394,7 +404,7 @@ public sealed partial class CosmeticsPage : Page, IArgumentPage, IBackPage
         var grid = new WrapPanel { ItemSpacing = 10, LineSpacing = 10 };
         foreach (var it in list) grid.Children.Add(TrimTile(it, it.Id == library.Equipped.Trim));
         var left = Ui.Col(12, header, CreateSearchState(list.Count) ?? grid);
-        if (!library.Cosmetics.Any(c => c.Type == "trim")) left.Children.Add(Ui.Paragraph(L.T("cosm.trim.empty"), "Muted"));
+        if (!library.Cosmetics.Any(c => c.Type == "trim")) left.Children.Add(Ui.Paragraph(Tr.Say("cosm.trim.empty"), "Muted"));
         var scroll = new ScrollViewer { Content = left };
         return scroll;
     }

@@ -287,7 +287,7 @@ public sealed partial class CosmeticsPage : Page, IArgumentPage, IBackPage
             }
             col.Children.Add(wrap);
         }
-        ApplyAccountAsync(col, account);
+        ApplyAccountAsync(account);
         return new ScrollViewer { Content = col };
     }
 

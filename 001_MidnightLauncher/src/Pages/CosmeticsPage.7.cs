@@ -59,7 +59,7 @@ namespace MidnightLauncher.Pages
 
             internal void OnEquipClick(object sender, RoutedEventArgs e)
             {
-                Owner.RemovePresetAsync(Preset);
+                Owner.PreviewPresetAsync(Preset);
             }
 
             internal void OnPresetClick(object sender, RoutedEventArgs e)
@@ -340,6 +340,12 @@ namespace MidnightLauncher.Pages
             {
                 return cape.Id == CapeId;
             }
+        }
+
+        /// <summary>The library a preset's ids are looked up in.</summary>
+        private struct CapeMatchContext
+        {
+            public Library Library;
         }
 
         private sealed class CosmeticIdMatcher

@@ -48,7 +48,7 @@ namespace MidnightLauncher.Pages {
             }
         }
 
-        private async Task<CapeAnimation> LoadCapeAnimationAsync(string capeId) {
+        private async Task<CapeAnimation> LoadAnimationAsync(string capeId) {
             ServicesClient services;
             // A null cape id or no services client yields null instead of starting a fetch.
             if (capeId == null || (services = State.Services) == null) {

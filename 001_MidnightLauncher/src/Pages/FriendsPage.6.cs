@@ -256,6 +256,7 @@ public sealed partial class FriendsPage : Page, IArgumentPage
             // SelectedIndex maps into Candidates because the combo box items were built from the
             // same list in the same order.
             Owner.Conversation = await Owner.Owner.Client.InviteAsync(Owner.Conversation.Id, Candidates[FriendSelector.SelectedIndex].Uuid, CancellationToken.None);
+            Owner.RebuildMemberList();
         }
     }
 }
