@@ -16,6 +16,7 @@ using Midnight.Launcher;
 using Midnight.Launcher.Services;
 using MidnightLauncher.Design;
 using MidnightLauncher.Ui;
+using Resources;
 
 // The cape editor: a pixel-art tool with brush sizes, a palette, grid/zoom, undo/redo and an autosaved draft;
 // it saves as a picture file or straight to the service.
@@ -425,9 +426,9 @@ namespace MidnightLauncher.Pages
               Overlay.Current.Message(Strings.T.PaintNotListedTitle, err);
               continue;
             }
-            // The type is "cosmetic" only when the priced option is picked and the shared shop
-            // choice is off; every other combination posts a "cape".
-            result = await svc.StudioCreateAsync(name, !shared.On && priced.IsChecked == true ? "cosmetic" : "cape", png, CancellationToken.None, PaintKinds.Type(Kind));
+            // The public availability is sent only when the priced option is picked and the shared
+            // shop choice is off; every other combination lists it for granted players only.
+            result = await svc.StudioCreateAsync(name, !shared.On && priced.IsChecked == true ? StringTable.pC() : StringTable.aFd(), png, CancellationToken.None, PaintKinds.Type(Kind));
             // The price is set in a second call after creation, so a failure there leaves the item
             // already created without a price.
             if (price.HasValue) result = await svc.StudioSetPriceAsync(result.Id, price, CancellationToken.None);
@@ -441,7 +442,7 @@ namespace MidnightLauncher.Pages
         // ServicesException skips this and keeps the work.
         doc.Dirty = false; DeleteDraft();
         App.State.Toast(result.Name + Strings.T.PaintSendDoneTail, Icons.Check, null);
-        page.Reload();
+        page.ResetLibrary();
         close();
       }
       catch (ServicesException ex) { Overlay.Current.Message(Strings.T.Send, ex.Message + Strings.T.PaintSendFailTail(Lower)); }
@@ -504,5 +505,134 @@ namespace MidnightLauncher.Pages
     /// Kind defaults to null so drafts saved without it still deserialize.
     /// </summary>
     public sealed record Draft(string? CosmeticId, string? Name, string? Source, string? Kind = null);
+
+    /// <summary>
+    /// The editor's words, colours and style classes, which the first commit names but does not ship. As the README's
+    /// "Stand-ins" says, each holds what its name states: a label its words (a formatted one its words and its
+    /// values), a colour the colour it names or one made from its name, a style class or resource key its name.
+    /// </summary>
+    private static class Strings
+    {
+      internal static class T
+      {
+        public const string BlankTitle = "";
+        public const string CancelAction = "Cancel action";
+        public const string CapeHd = "Cape hd";
+        public const string Colour = "Colour";
+        public const string Cosmetics = "Cosmetics";
+        public const string FreeCapeOption = "Free cape option";
+        public const string FreeCosmetic = "Free cosmetic";
+        public const string Optional = "Optional";
+        public const string PaintApplySkin = "Paint apply skin";
+        public const string PaintApplySkinHint = "Paint apply skin hint";
+        public const string PaintBrushHint = "Paint brush hint";
+        public const string PaintEachWing = "Paint each wing";
+        public const string PaintEraserHint = "Paint eraser hint";
+        public const string PaintExplainer = "Paint explainer";
+        public const string PaintFillHint = "Paint fill hint";
+        public const string PaintFitHint = "Paint fit hint";
+        public const string PaintFitHintElytra = "Paint fit hint elytra";
+        public const string PaintFitHintTail = "Paint fit hint tail";
+        public const string PaintFitWing = "Paint fit wing";
+        public const string PaintFullImage = "Paint full image";
+        public const string PaintFullImageDefault = "Paint full image default";
+        public const string PaintFullImageShield = "Paint full image shield";
+        public const string PaintGrid = "Paint grid";
+        public const string PaintHexInvalid = "Paint hex invalid";
+        public const string PaintHistory = "Paint history";
+        public const string PaintLeaveTitle = "Paint leave title";
+        public const string PaintLeaveYes = "Paint leave yes";
+        public const string PaintList = "Paint list";
+        public const string PaintListWhat = "Paint list what";
+        public const string PaintMirror = "Paint mirror";
+        public const string PaintN = "Paint n";
+        public const string PaintNoChanges = "Paint no changes";
+        public const string PaintNoSkin = "Paint no skin";
+        public const string PaintNotListedTitle = "Paint not listed title";
+        public const string PaintNotMyCosmetic = "Paint not my cosmetic";
+        public const string PaintPickerHint = "Paint picker hint";
+        public const string PaintReloadSource = "Paint reload source";
+        public const string PaintResizeSave = "Paint resize save";
+        public const string PaintSaveFail = "Paint save fail";
+        public const string PaintSaveFile = "Paint save file";
+        public const string PaintScaleHd = "Paint scale hd";
+        public const string PaintScaleMark = "Paint scale mark";
+        public const string PaintSendBodyArt = "Paint send body art";
+        public const string PaintSendDoneTail = "Paint send done tail";
+        public const string PaintSendHint = "Paint send hint";
+        public const string PaintSize128 = "Paint size128";
+        public const string PaintSize256 = "Paint size256";
+        public const string PaintSize512 = "Paint size512";
+        public const string PaintSizeDefaultHint = "Paint size default hint";
+        public const string PaintSizeEachWingHint = "Paint size each wing hint";
+        public const string PaintSizeElytraHint = "Paint size elytra hint";
+        public const string PaintSizeFor = "Paint size for";
+        public const string PaintSizeShieldHint = "Paint size shield hint";
+        public const string PaintSizeTail = "Paint size tail";
+        public const string PaintSkinUnusable = "Paint skin unusable";
+        public const string PaintStay = "Paint stay";
+        public const string PaintToFile = "Paint to file";
+        public const string PaintTooLargeTitle = "Paint too large title";
+        public const string PaintTransparent = "Paint transparent";
+        public const string PaintUse = "Paint use";
+        public const string PaintUseOnCape = "Paint use on cape";
+        public const string PaintUseOnCapeElytraHint = "Paint use on cape elytra hint";
+        public const string PaintUseOnCapeHint = "Paint use on cape hint";
+        public const string PaintUseOnCapeShieldHint = "Paint use on cape shield hint";
+        public const string PaintWingBottom = "Paint wing bottom";
+        public const string PaintWingBottomInner = "Paint wing bottom inner";
+        public const string PaintWingModeHint = "Paint wing mode hint";
+        public const string PaintZoomIn = "Paint zoom in";
+        public const string PaintZoomOut = "Paint zoom out";
+        public const string Picker = "Picker";
+        public const string Picture = "Picture";
+        public const string Redo = "Redo";
+        public const string Save = "Save";
+        public const string SaveAsCape = "Save as cape";
+        public const string SaveCapeHint = "Save cape hint";
+        public const string Send = "Send";
+        public const string Times = "×";
+        public const string Tools = "Tools";
+        public const string Undo = "Undo";
+        public const string View = "View";
+        public const string WoundFrayedRight = "Wound frayed right";
+        public const string WoundOneWing = "Wound one wing";
+        public static string PaintEditSource(string a) => Say("Paint edit source", a);
+        public static string PaintLeaveBody(string a) => Say("Paint leave body", a);
+        public static string PaintListing(string a) => Say("Paint listing", a);
+        public static string PaintMakeNotice(string a) => Say("Paint make notice", a);
+        public static string PaintMirrorFor(string a) => Say("Paint mirror for", a);
+        public static string PaintNamePrompt(string a) => Say("Paint name prompt", a);
+        public static string PaintOnline(string a) => Say("Paint online", a);
+        public static string PaintSavedFile(string a, int b, int c) => Say("Paint saved file", a, b, c);
+        public static string PaintSendBody(string a, string b) => Say("Paint send body", a, b);
+        public static string PaintSendFailTail(string a) => Say("Paint send fail tail", a);
+        public static string PaintSendTitle(string a) => Say("Paint send title", a);
+        public static string PaintSizeHint(string a, string b, string c) => Say("Paint size hint", a, b, c);
+        public static string PaintTooLargeBody(int a, int b, string c, int d, int e, int f) => Say("Paint too large body", a, b, c, d, e, f);
+        public static string PaintWingLimits(string a) => Say("Paint wing limits", a);
+        public static string PaintZoomInfo(string a, double b) => Say("Paint zoom info", a, b);
+        public static string SavePngTitle(string a) => Say("Save png title", a);
+        static string Say(string words, params object[] values) => string.Join(" ", [words, .. values]);
+      }
+    }
+
+    private static class T
+    {
+      public const string Black = "#000000", White = "#FFFFFF", Red = "#FF0000", Amber = "#FFBF00";
+      public const string RimHover = "#D30D3F", RimActive = "#D39BB6", Stroke = "Stroke", Hick600 = "Hick600";
+    }
+
+    private static class Cod
+    {
+      public const string Button = "Button", ButtonActive = "ButtonActive", Dim = "Dim", FieldHint = "FieldHint", ItemSelected = "ItemSelected",
+        OnError = "OnError", Plain = "Plain", SettingName = "SettingName", Small = "Small", TreeButton = "TreeButton";
+    }
+
+    private static class Defaults
+    {
+      /// <summary>The transparent entry of the palette.</summary>
+      public const string CtxKillsBg = "#00000000";
+    }
   }
 }

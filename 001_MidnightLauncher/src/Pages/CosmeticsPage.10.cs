@@ -12,6 +12,7 @@ using Midnight.Launcher;
 using Midnight.Launcher.Accounts;
 using Midnight.Launcher.Services;
 using MidnightLauncher.Ui;
+using Resources;
 
 namespace MidnightLauncher.Pages;
 
@@ -20,7 +21,7 @@ public sealed partial class CosmeticsPage : Page, IArgumentPage, IBackPage
     /// <summary>Marks the tile of the account's current skin as in use.</summary>
     private async Task ApplyAccountAsync(Account account)
     {
-        var bytes = (await State.SkinAsync(account.Uuid, failClosed: true)).Item1;
+        var bytes = (await State.SkinAsync(account.Uuid, urgent: true)).Item1;
         // The account can change while the skin is fetched; a result for an account that is no
         // longer current is dropped so it cannot mark the wrong tile.
         if (bytes == null || State.Account?.Uuid != account.Uuid) return;
@@ -31,18 +32,19 @@ public sealed partial class CosmeticsPage : Page, IArgumentPage, IBackPage
             // skin are marked.
             if (name != hash) continue;
             card.Classes.Add(Tc.S1); card.Classes.Remove(Tc.S2);
-            action.Content = Ui.Ui.Row(6, Icons.Themed(Ic.C, Color.Parse(Tc.L7), 12, 2), Ui.Ui.Text(Text(T.Using)));
+            action.Content = Ui.Ui.Row(6, Icons.Themed(Ic.C, Color.Parse(Tc.L7), 12, 2), Ui.Ui.Text(Tr.Say("Using")));
             // Disabling the action stops the item in use from being applied again.
             action.Classes.Remove(Tc.B3); action.IsEnabled = false;
         }
     }
 
     /// <summary>Marks every preset that matches what is currently worn.</summary>
-    private async Task UpdatePresetsAsync()
+    private async Task RefreshLibraryAsync()
     {
         var (_, cape, bytes, _) = await ReadPresetEditorAsync();
         string? hash = bytes == null ? null : SkinLibrary.Hash(bytes);
-        Dictionary<string, Preset> presets = State.Core.Presets.List().ToDictionary(preset => preset.Name);
+        // The buttons are recorded under the preset's id, so the store is keyed by id as well.
+        Dictionary<string, Preset> presets = State.Core.Presets.List().ToDictionary(preset => preset.Id);
         foreach ((string name, Button card, Button action) in presetButtons)
         {
             // A button whose preset is no longer in the store is left as it is rather than failing
@@ -50,7 +52,7 @@ public sealed partial class CosmeticsPage : Page, IArgumentPage, IBackPage
             if (presets.TryGetValue(name, out Preset? preset) && PresetLibrary.Wearing(preset, library?.Equipped, cape, hash))
             {
                 card.Classes.Add(Tc.S1); card.Classes.Remove(Tc.S2);
-                action.Content = Ui.Ui.Row(6, Icons.Themed(Ic.C, Color.Parse(Tc.L7), 12, 2), Ui.Ui.Text(Text(T.Wearing)));
+                action.Content = Ui.Ui.Row(6, Icons.Themed(Ic.C, Color.Parse(Tc.L7), 12, 2), Ui.Ui.Text(Tr.Say("Wearing")));
                 action.Classes.Remove(Tc.B3); action.IsEnabled = false;
             }
         }
@@ -107,9 +109,9 @@ public sealed partial class CosmeticsPage : Page, IArgumentPage, IBackPage
     }
 
     /// <summary>Shows a bundle on the preview: its cape, its effect and the textures of its models.</summary>
-    private async Task ApplyBundleAsync(Bundle bundle)
+    internal async Task ApplyBundleAsync(Bundle bundle)
     {
-        Cosmetic? cape = bundle.Items.FirstOrDefault(item => item.Cape != null);
+        Cosmetic? cape = bundle.Items.FirstOrDefault(item => item.Type == StringTable.ek());
         Cosmetic? effect = bundle.Items.FirstOrDefault(item => item.Effect != null);
         // The elytra is kept so a bundle that includes one does not lose it.
         if (cape != null) await ApplyCosmeticAsync(cape, null, true);
@@ -123,14 +125,14 @@ public sealed partial class CosmeticsPage : Page, IArgumentPage, IBackPage
         }
         pendingModel = null;
         modelFiles = models;
-        footerLabel.Text = Text(T.Stock) + bundle.Name;
+        footerLabel.Text = Tr.Say("Stock") + bundle.Name;
         if (cape != null) skinPreview.ShowBack();
         else skinPreview.ShowFront();
         await InitializeAsync();
     }
 
     /// <summary>Puts a cape on the preview, loading its texture when none is given.</summary>
-    private async Task ApplyCosmeticAsync(Cosmetic? cosmetic, byte[]? cape, bool keepElytra)
+    internal async Task ApplyCosmeticAsync(Cosmetic? cosmetic, byte[]? cape, bool keepElytra)
     {
         if (cape == null) cape = cosmetic == null ? null : await LoadSkinBytesAsync(cosmetic);
         skinPreview.SetCape(cape);
@@ -138,9 +140,20 @@ public sealed partial class CosmeticsPage : Page, IArgumentPage, IBackPage
         if (!keepElytra && cape != null) skinPreview.SetElytra(null);
         var animation = await LoadAnimationAsync(cosmetic?.AnimationUrl);
         if (animation != null) skinPreview.SetAnimation(animation);
-        footerLabel.Text = cosmetic == null && cape == null ? Text(T.Plain) : capeEditor != null ? Text(T.Custom) : Text(T.Stock) + (cosmetic?.Name ?? Text(T.CapeOnly));
+        footerLabel.Text = cosmetic == null && cape == null ? Tr.Say("Plain") : capeEditor != null ? Tr.Say("Custom") : Tr.Say("Stock") + (cosmetic?.Name ?? Tr.Say("Cape only"));
         // The preview turns to the back only when a cape is shown and the caller did not ask to
         // keep the elytra.
         if (cape != null && !keepElytra) skinPreview.ShowBack();
+    }
+
+    /// <summary>Style classes and the icon of the "in use" marks (README "Stand-ins": names stand for their values).</summary>
+    private static class Tc
+    {
+        public const string S1 = "S1", S2 = "S2", B3 = "B3", L7 = "#2BABBD";
+    }
+
+    private static class Ic
+    {
+        public const string C = "C";
     }
 }

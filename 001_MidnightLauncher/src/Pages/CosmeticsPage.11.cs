@@ -123,7 +123,7 @@ namespace MidnightLauncher.Pages
             }
         }
 
-        private async Task ApplyCosmeticAsync(Cosmetic cosmetic)
+        internal async Task ApplyCosmeticAsync(Cosmetic cosmetic)
         {
             // Only these two types carry their own animation; every other type goes through the
             // shared apply path.

@@ -8,6 +8,7 @@ using Avalonia.Media;
 using Avalonia.Media.Imaging;
 using MidnightLauncher.Ui;
 using Midnight.Launcher.Services;
+using Resources;
 
 namespace MidnightLauncher.Pages;
 
@@ -21,7 +22,7 @@ public sealed partial class CosmeticsPage : Page, IArgumentPage, IBackPage
         var moved = modelFiles;
         // Kinds already covered by a model file or the pending model are collected here, so the
         // equipped model of the same kind is skipped below.
-        var hats = moved.Select(static t => t.Item1[Resources.StringTable.Lz()]?.ToString()).Append(extra?.Item1[Resources.StringTable.Lz()]?.ToString()).ToHashSet();
+        var hats = moved.Select(t => t.Item1[StringTable.Lz()]?.ToString()).Append(extra?.Item1[StringTable.Lz()]?.ToString()).ToHashSet();
         if (library != null)
             foreach (var (kind, id) in library.Equipped.Models.ToList())
             {
@@ -48,8 +49,10 @@ public sealed partial class CosmeticsPage : Page, IArgumentPage, IBackPage
         // Not awaited: the worn models refresh alongside the texture loads below.
         InitializeAsync();
 
-        var elytra = Page.State.Core.Settings.HideElytraInPreview ? null : profile.Cosmetics.FirstOrDefault(c => c.Kind == Resources.StringTable.Lz());
-        var shield = Page.State.Core.Settings.HideShieldInPreview ? null : profile.Cosmetics.FirstOrDefault(c => c.Kind == Resources.StringTable.Vj());
+        // The preview shows the elytra and shield the library has equipped.
+        var worn = new CosmeticPreviewContext { Library = profile };
+        var elytra = Page.State.Core.Settings.HideElytraInPreview ? null : profile.Cosmetics.FirstOrDefault(worn.IsEquippedElytra);
+        var shield = Page.State.Core.Settings.HideShieldInPreview ? null : profile.Cosmetics.FirstOrDefault(worn.IsEquippedShield);
         var el = elytra == null ? null : await LoadSkinBytesAsync(elytra);
         var sh = shield == null ? null : await LoadSkinBytesAsync(shield);
         // Both texture loads are awaited, so the profile may have been swapped or the cape editor
@@ -71,7 +74,7 @@ public sealed partial class CosmeticsPage : Page, IArgumentPage, IBackPage
         if (shUp != null)
             skinPreview.SetShieldAnimation(shUp);
     }
-    async Task<bool> ImportCosmeticAsync(string bytePath, Cosmetic? cosmetic, string? selectedUrl, CapeDocument? document)
+    internal async Task<bool> ImportCosmeticAsync(string bytePath, Cosmetic? cosmetic, string? selectedUrl, CapeDocument? document)
     {
         var editor = new CapeEditor()
         {
@@ -86,13 +89,13 @@ public sealed partial class CosmeticsPage : Page, IArgumentPage, IBackPage
         var (cropRect, _, faceName, previousUrl) = PaintKinds.Faces(editor.Kind);
         if (editor.IsSlimModel)
         {
-            previousUrl = Resources.StringTable.aPV();
-            faceName = Resources.StringTable.aPv();
+            previousUrl = StringTable.aPV();
+            faceName = StringTable.aPv();
             cropRect = (36, 2, 20, 20);
         }
         // When the open editor has unsaved changes, importing needs the user's confirmation;
         // declining returns false with nothing changed.
-        if ((capeEditor?.Dirty ?? false) && !await Page.Overlay.Confirm(Resources.StringTable.aPW(), editor.SkipResize ? Resources.StringTable.aPY() : Resources.StringTable.aPw() + faceName + Resources.StringTable.aPX() + kindLabel + Resources.StringTable.aPx(), Resources.StringTable.aFg(), true)) return false;
+        if ((capeEditor?.Dirty ?? false) && !await Page.Overlay.Confirm(StringTable.aPW(), editor.SkipResize ? StringTable.aPY() : StringTable.aPw() + faceName + StringTable.aPX() + kindLabel + StringTable.aPx(), StringTable.aFg(), true)) return false;
 
         var imageBytes = await File.ReadAllBytesAsync(bytePath);
         editor.SkinBytes = imageBytes;
@@ -118,10 +121,10 @@ public sealed partial class CosmeticsPage : Page, IArgumentPage, IBackPage
             SelectedIndex = Math.Max(0, Array.IndexOf(editor.Indices, editor.MaxIndex)),
             Width = 270,
         };
-        var capeRadio = new RadioButton { Content = Resources.StringTable.aPy() + faceName + Resources.StringTable.aPZ(), GroupName = Resources.StringTable.aPz(), IsChecked = true };
-        editor.FitRadio = new RadioButton { Content = Resources.StringTable.apA(), GroupName = Resources.StringTable.aPz() };
+        var capeRadio = new RadioButton { Content = StringTable.aPy() + faceName + StringTable.aPZ(), GroupName = StringTable.aPz(), IsChecked = true };
+        editor.FitRadio = new RadioButton { Content = StringTable.apA(), GroupName = StringTable.aPz() };
         editor.ScaleSlider = new Slider { Minimum = -1, Maximum = 1, Value = 0, Width = 200 };
-        editor.MirrorCheck = new CheckBox { Content = Resources.StringTable.apa() + previousUrl + Resources.StringTable.apB(), IsChecked = false };
+        editor.MirrorCheck = new CheckBox { Content = StringTable.apa() + previousUrl + StringTable.apB(), IsChecked = false };
         // Shield and slim layouts get a square preview; a plain cape gets a 2:1 one.
         editor.PreviewImage = new Image { Width = 256, Height = editor.Kind == PaintKind.Shield | editor.IsSlimModel ? 256 : 128, Stretch = Stretch.Uniform };
         // Nearest-neighbour scaling keeps texture pixels sharp in the enlarged preview.
@@ -137,34 +140,34 @@ public sealed partial class CosmeticsPage : Page, IArgumentPage, IBackPage
         // The first preview is rendered before the dialog is shown, once all handlers are
         // attached.
         await editor.ApplyCapeAsync();
-        var previewBorder = Ui.Ui.Classes(new Border { Child = editor.PreviewImage, Padding = new Thickness(8), HorizontalAlignment = HorizontalAlignment.Center }, Resources.StringTable.BF());
+        var previewBorder = Ui.Ui.Classes(new Border { Child = editor.PreviewImage, Padding = new Thickness(8), HorizontalAlignment = HorizontalAlignment.Center }, StringTable.BF());
         string description;
         if (!editor.SkipResize)
         {
             if (!editor.IsSlimModel)
             {
-                description = Resources.StringTable.apb() + capeSize.Item1 + Resources.StringTable.f() + capeSize.Item2 + Resources.StringTable.apC() + faceName + Resources.StringTable.apc() + kindLabel + Resources.StringTable.TH() + cropRect.Item3 + Resources.StringTable.f() + cropRect.Item4 + Resources.StringTable.S() + kindLabel + Resources.StringTable.apD() + kindLabel + Resources.StringTable.apd();
+                description = StringTable.apb() + capeSize.Item1 + StringTable.f() + capeSize.Item2 + StringTable.apC() + faceName + StringTable.apc() + kindLabel + StringTable.TH() + cropRect.Item3 + StringTable.f() + cropRect.Item4 + StringTable.S() + kindLabel + StringTable.apD() + kindLabel + StringTable.apd();
             }
             else
             {
-                description = Resources.StringTable.apb() + capeSize.Item1 + Resources.StringTable.f() + capeSize.Item2 + Resources.StringTable.apE() + faceName + Resources.StringTable.TH() + cropRect.Item3 + Resources.StringTable.f() + cropRect.Item4 + Resources.StringTable.S() + kindLabel + Resources.StringTable.ape() + kindLabel + Resources.StringTable.apd();
+                description = StringTable.apb() + capeSize.Item1 + StringTable.f() + capeSize.Item2 + StringTable.apE() + faceName + StringTable.TH() + cropRect.Item3 + StringTable.f() + cropRect.Item4 + StringTable.S() + kindLabel + StringTable.ape() + kindLabel + StringTable.apd();
             }
         }
         else
         {
-            description = Resources.StringTable.apb() + capeSize.Item1 + Resources.StringTable.f() + capeSize.Item2 + Resources.StringTable.apF();
+            description = StringTable.apb() + capeSize.Item1 + StringTable.f() + capeSize.Item2 + StringTable.apF();
         }
         var col = Ui.Ui.Col(12,
-            Ui.Ui.Paragraph(description, Resources.StringTable.K(), Resources.StringTable.F()),
+            Ui.Ui.Paragraph(description, StringTable.K(), StringTable.F()),
             previewBorder,
-            Ui.Ui.SettingRow(Resources.StringTable.agb(), null, editor.ItemCombo),
+            Ui.Ui.SettingRow(StringTable.agb(), null, editor.ItemCombo),
             Ui.Ui.Col(4, capeRadio, editor.FitRadio),
-            Ui.Ui.SettingRow(Resources.StringTable.apf(), Resources.StringTable.apG(), editor.ScaleSlider),
+            Ui.Ui.SettingRow(StringTable.apf(), StringTable.apG(), editor.ScaleSlider),
             editor.MirrorCheck);
         // The overlay appears to read this tag as the dialog width.
         col.Tag = 520.0;
         // Anything but the apply button, or no result from the editor, counts as a cancel.
-        if (await Page.Overlay.Show(Resources.StringTable.aPW(), col, new[] { (Resources.StringTable.pM(), Resources.StringTable.zI(), Resources.StringTable.O()), (Resources.StringTable.pN() + kindName, Resources.StringTable.aCl(), Resources.StringTable.bF()) }) != Resources.StringTable.aCl() || editor.ResultDocument == null)
+        if (await Page.Overlay.Show(StringTable.aPW(), col, new[] { (StringTable.pM(), StringTable.zI(), StringTable.O()), (StringTable.pN() + kindName, StringTable.aCl(), StringTable.bF()) }) != StringTable.aCl() || editor.ResultDocument == null)
         {
             // On cancel, an edited document gets its original paint restored; with no document and
             // no open editor, the cosmetic preview is reset.

@@ -19,7 +19,7 @@ namespace MidnightLauncher.Pages;
 
 public sealed partial class CosmeticsPage : Page, IArgumentPage, IBackPage
 {
-    async Task<byte[]?> LoadTextureAsync(Cosmetic cosmetic)
+    internal async Task<byte[]?> LoadSkinBytesAsync(Cosmetic cosmetic)
     {
         if (skinCache.TryGetValue(cosmetic.TextureHash, out byte[]? cached))
             return cached;
@@ -68,7 +68,7 @@ public sealed partial class CosmeticsPage : Page, IArgumentPage, IBackPage
         isEquipping = true;
         try
         {
-            (byte[]? currentSkin, bool currentSlim) = await State.SkinAsync(account.Uuid, active: true);
+            (byte[]? currentSkin, bool currentSlim) = await State.SkinAsync(account.Uuid, urgent: true);
             // Uploading the skin already worn would change nothing, so the hashes are compared
             // first.
             if (currentSkin is not null &&
@@ -96,11 +96,11 @@ public sealed partial class CosmeticsPage : Page, IArgumentPage, IBackPage
             LoadAccountAsync(account);
         }
         finally { isEquipping = false; }
-        if (IsVisible && activeTab == StringTable.Cosmetics_Skin())
+        if (IsVisible && activeTab == SkinsTab)
             ShowContent(true);
     }
 
-    async Task RefreshPreviewAsync()
+    async Task ReloadAccountAsync()
     {
         if (library is null) return;
         Cosmetic? selectedCape = library.Cosmetics.FirstOrDefault(IsCapeSelected);
@@ -109,7 +109,7 @@ public sealed partial class CosmeticsPage : Page, IArgumentPage, IBackPage
         InitializeAsync();
         if (capeEditor == null)
             ReloadAsync();
-        await ApplyCosmeticAsync(selectedCape, null, reveal: true);
+        await ApplyCosmeticAsync(selectedCape, null, keepElytra: true);
     }
 
     async Task SetOfficialCapeAsync(Account account, OfficialCape? cape)
@@ -120,7 +120,7 @@ public sealed partial class CosmeticsPage : Page, IArgumentPage, IBackPage
             await MicrosoftAuth.SetOfficialCapeAsync(freshAccount, cape?.Id);
             State.Core.Accounts.Put(freshAccount);
             State.CosmeticsChangedNow();
-            byte[]? capeTexture = cape is null ? null : await State.Core.Skins.GetTextureAsync(cape.Url);
+            byte[]? capeTexture = cape is null ? null : await State.Core.Skins.GetTextureAsync(cape.Url, CancellationToken.None);
             // The player may have switched accounts while the request ran, so the preview is only
             // updated for the same account.
             if (State.Account?.Uuid != account.Uuid) return;

@@ -174,12 +174,12 @@ public sealed partial class CosmeticsPage : Page, IArgumentPage, IBackPage
         }
     }
 
-    private async Task<byte[]> LoadEquippedCapeBytesAsync()
+    internal async Task<byte[]> GetDefaultSkinAsync()
     {
         Library lib = library;
         // Only an owned, animated cape that matches the equipped id gives bytes. In every other
         // case, including a null library, the result is null.
-        Cosmetic cape = lib?.Cosmetics.FirstOrDefault(item => item.Owned && item.Id == lib.Equipped.Cape && item.Animated);
+        Cosmetic cape = lib?.Cosmetics.FirstOrDefault(item => item.Owned && item.Id == lib.Equipped.Cape && item.AnimationUrl != null);
         if (cape == null)
         {
             return null;
@@ -188,7 +188,7 @@ public sealed partial class CosmeticsPage : Page, IArgumentPage, IBackPage
     }
 
     // Snapshot of what is worn now: equipped cosmetics, the active official cape and the account's skin.
-    private async Task<(Equipped, string, byte[], bool)> PrepareSkinAsync()
+    private async Task<(Equipped, string, byte[], bool)> ReadPresetEditorAsync()
     {
         Account account = State.Account;
         // A copy is taken so that later applies, which change library.Equipped in place, do not

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using System.Text.Json.Nodes;
 using System.Threading.Tasks;
@@ -101,7 +102,7 @@ public sealed partial class CosmeticsPage : Page, IArgumentPage, IBackPage
 		context.Panel = Col(22);
 		var capes = SortCosmetics(context.Library.Cosmetics.Where(CosmeticFilters.Instance.IsPrimary));
 		if (capes.Count > 0)
-			context.AddSection(StringTable.pH(), this.BuildItemGrid(this.keyPrefix + StringTable.aFX(), capes, context.BuildCapeItem, 12));
+			context.AddSection(StringTable.pH(), this.BuildGallery(this.keyPrefix + StringTable.aFX(), capes, context.BuildCapeItem, 12));
 		foreach ((var group, var title) in new[]
 		{
 			(StringTable.gv(), StringTable.ph()), (StringTable.Be(), StringTable.pI())
@@ -111,11 +112,11 @@ public sealed partial class CosmeticsPage : Page, IArgumentPage, IBackPage
 			var items = SortCosmetics(context.Library.Cosmetics.Where(category.MatchesType));
 			if (items.Count == 0)
 				continue;
-			context.AddSection(title, this.BuildItemGrid(this.keyPrefix + StringTable.di() + category.Type, items, category.BuildTypeItem, 12));
+			context.AddSection(title, this.BuildGallery(this.keyPrefix + StringTable.di() + category.Type, items, category.BuildTypeItem, 12));
 		}
 		var effects = SortCosmetics(context.Library.Cosmetics.Where(CosmeticFilters.Instance.IsEffectType));
 		if (effects.Count > 0)
-			context.AddSection(StringTable.pi(), this.BuildItemGrid(this.keyPrefix + StringTable.aFx(), effects, context.BuildEffectItem, 12));
+			context.AddSection(StringTable.pi(), this.BuildGallery(this.keyPrefix + StringTable.aFx(), effects, context.BuildEffectItem, 12));
 		var trims = SortCosmetics(context.Library.Cosmetics.Where(CosmeticFilters.Instance.IsTrimType));
 		if (trims.Count > 0)
 		{
@@ -126,7 +127,7 @@ public sealed partial class CosmeticsPage : Page, IArgumentPage, IBackPage
 		}
 		if (context.Library.Cosmetics.Any(context.IsModelCosmetic))
 		{
-			context.AddSection(StringTable.pj(), this.BuildModelGrid(context.Library, null, 12));
+			context.AddSection(StringTable.pj(), this.CosmeticsPanel(context.Library, null, 12));
 		}
 		// Official capes appear only in the full view, never under favourites. They also need a
 		// Microsoft account with at least one cape.
@@ -140,7 +141,7 @@ public sealed partial class CosmeticsPage : Page, IArgumentPage, IBackPage
 				{
 					WrapPanel capePanel = new() { ItemSpacing = 10, LineSpacing = 10 };
 					foreach (var cape in officialCapes)
-						capePanel.Children.Add(this.MakeOfficialCapeTile(account, cape));
+						capePanel.Children.Add(this.OfficialCapeTile(account, cape));
 					context.AddSection(StringTable.aFr(), capePanel);
 				}
 			}
@@ -153,6 +154,19 @@ public sealed partial class CosmeticsPage : Page, IArgumentPage, IBackPage
 		if (context.Panel.Children.Count == 0)
 			return !favoritesOnly ? Ui.Ui.State(StringTable.ek(), StringTable.PY(), StringTable.aFY(), null, false) : Ui.Ui.State(StringTable.fV(), StringTable.aFy(), StringTable.aFZ(), null, false);
 		return new Avalonia.Controls.ScrollViewer { Content = context.Panel };
+	}
+
+	/// <summary>
+	/// A wrap of tiles showing the first <paramref name="count"/> items, or as many as were shown under
+	/// the same key before a rebuild, with a button that adds the next ones.
+	/// </summary>
+	private Control BuildGallery<T>(string key, IReadOnlyList<T> items, Func<T, Control> factory, int count)
+	{
+		var loader = new LazyItemLoader<T> { Items = items, ItemFactory = factory, Page = this, PageKey = key };
+		loader.ItemPanel = new WrapPanel { ItemSpacing = 10, LineSpacing = 10 };
+		loader.Host = Col(10, loader.ItemPanel);
+		loader.LoadBatch(Math.Max(count, tabIndexes.GetValueOrDefault(key)));
+		return loader.Host;
 	}
 
 	private Avalonia.Controls.Button BuildCosmeticButton(string key, Avalonia.Controls.Control preview, string label, bool active, Action onSelect, Func<Task>? onApply)
@@ -353,6 +367,28 @@ public sealed partial class CosmeticsPage : Page, IArgumentPage, IBackPage
 		FadeIn(this.capeEditor, 4, 150);
 	}
 
+	/// <summary>
+	/// The editor's "use" step: the drawing is saved to the services, over the item being edited or
+	/// as a new one for granted players only, then the editor closes and the item is worn in its slot.
+	/// </summary>
+	internal async Task SaveCapeAsync(CapeDocument doc, Cosmetic? editing, string? name)
+	{
+		if (Page.State.Services is not { } services) return;
+		try
+		{
+			var png = CapeImaging.Encode(doc);
+			var worn = editing != null
+				? await services.StudioReplaceTextureAsync(editing.Id, png)
+				: await services.StudioCreateAsync(string.IsNullOrWhiteSpace(name) ? PaintKinds.Noun(doc.Kind) : name.Trim(), StringTable.aFd(), png, default, PaintKinds.Type(doc.Kind));
+			doc.Dirty = false;
+			CapeEditorView.ForgetDraft();
+			CloseCapeEditor();
+			if (doc.Kind == PaintKind.Cape) await EquipCapeAsync(worn);
+			else await EquipGearAsync(worn.Type, worn);
+		}
+		catch (ServicesException ex) { Page.State.Toast(ex.Message, StringTable.Bl()); }
+	}
+
 	private void CloseCapeEditor()
 	{
 		this.capeEditor = null;
@@ -365,7 +401,7 @@ public sealed partial class CosmeticsPage : Page, IArgumentPage, IBackPage
 
 	internal void OpenEffectEditor(Cosmetic cosmetic)
 	{
-		this.effectEditor = new EffectEditorView(this, cosmetic, CloseEffectEditor);
+		this.effectEditor = new EffectEditorView(this, cosmetic, cosmetic?.Type ?? StringTable.Hu(), cosmetic?.Effect, CloseEffectEditor);
 		footerLabel.Text = StringTable.O();
 		this.activeTab = StringTable.oY();
 		this.RebuildTabs();

@@ -13,6 +13,7 @@ using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Media.Imaging;
 using Avalonia.Threading;
+using Resources;
 using MidnightLauncher.Design;
 using MidnightLauncher.Ui;
 using Midnight.Launcher;
@@ -60,9 +61,9 @@ public sealed partial class CosmeticsPage : Page, IArgumentPage, IBackPage
     {
         // The lift box appears only while glasses are worn. Otherwise the preview lift is reset to
         // 0.
-        var wearing = library?.Equipped.Models.GetValueOrDefault("glasses") != null;
+        var wearing = library?.Equipped.Models.GetValueOrDefault(StringTable.lB()) != null;
         focusBorder.IsVisible = wearing;
-        skinPreview.GlassesLift = wearing ? library!.Equipped.Lifts.GetValueOrDefault("glasses") : 0;
+        skinPreview.GlassesLift = wearing ? library!.Equipped.Lifts.GetValueOrDefault(StringTable.lB()) : 0;
         ApplyLiftRange();
     }
 
@@ -93,29 +94,25 @@ public sealed partial class CosmeticsPage : Page, IArgumentPage, IBackPage
 
     void NudgeLift(double step)
     {
-        if (library?.Equipped.Models.GetValueOrDefault("glasses") == null) return;
+        if (library?.Equipped.Models.GetValueOrDefault(StringTable.lB()) == null) return;
         var (min, max) = GetLiftRange();
         // The stored lift is clamped before stepping, so a value saved under a wider range moves
         // back inside the current one instead of being stuck beyond it.
-        var current = Math.Clamp(library.Equipped.Lifts.GetValueOrDefault("glasses"), min, max);
+        var current = Math.Clamp(library.Equipped.Lifts.GetValueOrDefault(StringTable.lB()), min, max);
         var lift = Math.Clamp(current + step, min, max);
         // At either end of the range the step changes nothing, so no preview update and no save
         // are scheduled.
         if (lift == current) return;
-        library.Equipped.Lifts["glasses"] = lift;
+        library.Equipped.Lifts[StringTable.lB()] = lift;
         skinPreview.GlassesLift = lift;
         ApplyLiftRange();
         liftTimer?.Stop();
         // Each nudge replaces the timer, so a run of clicks saves once, 500 ms after the last one,
         // with the value from that last click.
         liftTimer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(500) };
-        liftTimer.Tick += async (_, _) =>
-        {
-            // The timer is stopped before the await so it cannot tick again while the save is
-            // still running.
-            liftTimer?.Stop();
-            await SaveLiftAsync(lift);
-        };
+        // The handler stops the timer before it sends, so it cannot tick again while the save is
+        // still running.
+        liftTimer.Tick += new DelayedScrollHandler { Page = this, DelayMs = lift }.OnDelayedLayout;
         liftTimer.Start();
     }
 
@@ -231,18 +228,18 @@ public sealed partial class CosmeticsPage : Page, IArgumentPage, IBackPage
         // When the status view returns a control (for example while loading), it replaces the
         // whole tab.
         if (BuildStatusView("cape", "capes") is { } gate) return gate;
-        var mine = SortCosmetics(library.Cosmetics.Where(c => c.Type == "cape"));
+        var mine = SortCosmetics(library.Cosmetics.Where(c => c.Type == StringTable.ek()));
         var halls = BuildGallery("capes", mine, BuildCapeTile, 25);
         var left = Ui.Col(12, header, CreateSearchState(mine.Count) ?? halls);
         // The empty hint checks the whole library, not the filtered list.
-        if (!library.Cosmetics.Any(c => c.Type == "cape")) left.Children.Add(Ui.Paragraph(Tr.Say("cosm.browseEmpty"), "Muted"));
+        if (!library.Cosmetics.Any(c => c.Type == StringTable.ek())) left.Children.Add(Ui.Paragraph(Tr.Say("cosm.browseEmpty"), "Muted"));
         var scroll = new ScrollViewer { Content = left };
         return scroll;
     }
 
     Control BuildSlotTab(string type)
     {
-        var elytra = type == "elytra";
+        var elytra = type == StringTable.gv();
         if (BuildStatusView(elytra ? "elytra" : "shield", elytra ? "elytras" : "shields") is { } gate) return gate;
         var header = Ui.Paragraph(elytra ? Tr.Say("cosm.elytra.h") : Tr.Say("cosm.shield.h"), "caption", "Small");
         var list = SortCosmetics(library.Cosmetics.Where(c => c.Type == type));
@@ -257,7 +254,7 @@ public sealed partial class CosmeticsPage : Page, IArgumentPage, IBackPage
     }
 
     string? EquippedIdFor(string type) =>
-        type == "elytra" ? library?.Equipped.Elytra : library?.Equipped.Shield;
+        type == StringTable.gv() ? library?.Equipped.Elytra : library?.Equipped.Shield;
 
     Control MakeCapeTile(Cosmetic cosmetic, bool current)
     {
@@ -266,9 +263,12 @@ public sealed partial class CosmeticsPage : Page, IArgumentPage, IBackPage
             Width = 70, Height = 108, CornerRadius = Tokens.Radius(6), ClipToBounds = true,
             Child = Ui.Spinner(14)
         }, "DimSurface");
-        LoadCapeThumbnail(body, cosmetic);
+        _ = LoadCapeThumbnailAsync(body, cosmetic);
+        // Clicking the tile puts the elytra or shield on the preview; the button equips it, or
+        // takes it off when it is the one worn.
+        var actions = new CapeTileContext { Owner = this, Cosmetic = cosmetic, Clear2 = current };
         return BuildCosmeticButton(cosmetic.Type + "." + cosmetic.Id, body, cosmetic.Name, current,
-            () => PreviewCosmetic(cosmetic), () => EquipCosmeticAsync(cosmetic.Type, current ? null : cosmetic));
+            actions.SelectItem, actions.ApplyTypeAsync);
     }
 
     void UpdateEquipButtons()
@@ -364,10 +364,10 @@ public sealed partial class CosmeticsPage : Page, IArgumentPage, IBackPage
     {
         var header = Ui.Paragraph(Tr.Say("cosm.effect.browse"), "caption", "Small");
         if (BuildStatusView("effect", "effects") is { } gate) return gate;
-        var list = SortCosmetics(library.Cosmetics.Where(c => c.Type == "effect"));
+        var list = SortCosmetics(library.Cosmetics.Where(c => c.Type == StringTable.Hu()));
         var gallery = BuildGallery("effects", list, BuildEffectTile, 25);
         var left = Ui.Col(12, header, CreateSearchState(list.Count) ?? gallery);
-        if (!library.Cosmetics.Any(c => c.Type == "effect")) left.Children.Add(Ui.Paragraph(Tr.Say("cosm.effect.empty"), "Muted"));
+        if (!library.Cosmetics.Any(c => c.Type == StringTable.Hu())) left.Children.Add(Ui.Paragraph(Tr.Say("cosm.effect.empty"), "Muted"));
         var scroll = new ScrollViewer { Content = left };
         return scroll;
     }
@@ -379,8 +379,9 @@ public sealed partial class CosmeticsPage : Page, IArgumentPage, IBackPage
             Width = 70, Height = 108, CornerRadius = Tokens.Radius(6), ClipToBounds = true
         }, "DimSurface");
         body.Child = it.Effect == null ? UiIcons.Themed(UiIcons.Glyph.Palette, UiIcons.GlyphKey.Palette, 20, 2) : new EffectThumb(it.Effect);
+        var actions = new EffectPreviewActions { Owner = this, Cosmetic = it, Clear3 = cur };
         return BuildCosmeticButton("effect." + it.Id, body, it.Name, cur,
-            () => Editor(it), () => Equip("effect", it.Id));
+            actions.ShowEffectPreview, actions.ApplyEffectAsync);
     }
 
 #if REPEAT // Left out: deleting a made effect is StudioView's job (StudioDeleteAsync); this copy leans on a dialog and library layer that exists nowhere.
@@ -398,13 +399,13 @@ public sealed partial class CosmeticsPage : Page, IArgumentPage, IBackPage
     {
         var header = Ui.Paragraph(Tr.Say("cosm.trim.browse"), "caption", "Small");
         if (BuildStatusView("trim", "trims") is { } gate) return gate;
-        var list = SortCosmetics(library.Cosmetics.Where(c => c.Type == "trim"));
+        var list = SortCosmetics(library.Cosmetics.Where(c => c.Type == StringTable.HV()));
         // Trims are laid out directly in a wrap panel rather than a gallery, so this tab has no
         // page size.
         var grid = new WrapPanel { ItemSpacing = 10, LineSpacing = 10 };
-        foreach (var it in list) grid.Children.Add(TrimTile(it, it.Id == library.Equipped.Trim));
+        foreach (var it in list) grid.Children.Add(MakeTrimTile(it, it.Id == library.Equipped.Trim));
         var left = Ui.Col(12, header, CreateSearchState(list.Count) ?? grid);
-        if (!library.Cosmetics.Any(c => c.Type == "trim")) left.Children.Add(Ui.Paragraph(Tr.Say("cosm.trim.empty"), "Muted"));
+        if (!library.Cosmetics.Any(c => c.Type == StringTable.HV())) left.Children.Add(Ui.Paragraph(Tr.Say("cosm.trim.empty"), "Muted"));
         var scroll = new ScrollViewer { Content = left };
         return scroll;
     }

@@ -6,6 +6,7 @@ using Avalonia.Media;
 using Avalonia.Media.Imaging;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
+using Midnight.Launcher;
 using Midnight.Launcher.Accounts;
 using Midnight.Launcher.Services;
 using MidnightLauncher.Design;
@@ -37,7 +38,7 @@ public sealed partial class CosmeticsPage : Page, IArgumentPage, IBackPage
             actions.Select, actions.ApplySelectionAsync);
     }
 
-    Control Overview()
+    Control BuildModelTab()
     {
         var note = Ui.Ui.Paragraph(StringTable.CosmeticsNote, StringTable.Bodies, StringTable.Muted);
         var limited = BuildStatusView(StringTable.Cosmetics, StringTable.CosmeticsUnavailable);
@@ -74,7 +75,7 @@ public sealed partial class CosmeticsPage : Page, IArgumentPage, IBackPage
             // A slot with nothing equipped gets the default value, which presumably leaves no tile
             // in that row marked as equipped.
             factory.Id = lib.Equipped.Models.GetValueOrDefault(slot);
-            var row = Tray($"{keyPrefix}_{slot}", owned, factory.BuildSlotItem, toplevel);
+            var row = BuildGallery($"{keyPrefix}_{slot}", owned, factory.BuildSlotItem, toplevel);
             col.Children.Add(Ui.Ui.Col(8, Ui.Ui.Text(Wearables.SlotLabel(slot), StringTable.Label), row));
         }
         return col;
@@ -88,7 +89,7 @@ public sealed partial class CosmeticsPage : Page, IArgumentPage, IBackPage
             Width = 70, Height = 70, CornerRadius = Tokens.Radius(6), ClipToBounds = true,
             Child = Ui.Ui.Spinner(14),
         }, StringTable.Card);
-        LoadThumbnailAsync(host, c);
+        _ = LoadModelThumbnailAsync(host, c);
         return BuildCosmeticButton(StringTable.WearableKeyPrefix + c.Id, host, c.Name, equipped,
             actions.RefreshCosmetic, actions.SetTypeAsync);
     }
@@ -101,7 +102,7 @@ public sealed partial class CosmeticsPage : Page, IArgumentPage, IBackPage
             Width = 70, Height = 108, CornerRadius = Tokens.Radius(6), ClipToBounds = true,
             Child = Ui.Ui.Spinner(14),
         }, StringTable.Card);
-        LoadCapeThumbnailAsync(host, c);
+        _ = LoadCapeThumbnailAsync(host, c);
         return BuildCosmeticButton(StringTable.CapeKeyPrefix + c.Id, host, c.Name, equipped,
             actions.HideCosmetic, actions.ApplyCosmeticAsync);
     }
@@ -111,11 +112,12 @@ public sealed partial class CosmeticsPage : Page, IArgumentPage, IBackPage
         switch (picture)
         {
             case SkinPreview preview:
-                // Only a SkinPreview or an Image is handled; any other control, or a portrait key
-                // that matches neither case, leaves the picture unchanged.
-                if (portrait == "elytra.portrait") preview.SetElytraAnimation(motion); else preview.SetAnimation(motion);
+                // Only a SkinPreview or an Image is handled: the portrait key is the cosmetic type,
+                // elytra animate their wings and anything else the cape. The Image is the shield's
+                // flat face; any other control leaves the picture unchanged.
+                if (portrait == StringTable.gv()) preview.SetElytraAnimation(motion); else preview.SetAnimation(motion);
                 break;
-            case Image image when portrait == "cape.portrait": CapeFramesOf(image, motion); break;
+            case Image image when portrait == StringTable.Be(): CapeFramesOf(image, motion); break;
         }
     }
 
@@ -197,7 +199,7 @@ public sealed partial class CosmeticsPage : Page, IArgumentPage, IBackPage
         catch (Exception) { return Icons.Themed("cape", StringTable.CapePath, 16, 2); }
     }
 
-    Control OwnPanel()
+    Control BuildOfficialTab()
     {
         Account? account = State.Account;
         var note = Ui.Ui.Paragraph(StringTable.CosmeticsOwnSection, StringTable.Bodies, StringTable.Muted);
@@ -250,7 +252,7 @@ public sealed partial class CosmeticsPage : Page, IArgumentPage, IBackPage
         searchBox2.KeyDown += OnSearchKeyDown;
         searchBox2.TextChanged -= OnMintNameChanged;
         searchBox2.TextChanged += OnMintNameChanged;
-        var lookUp = Ui.Ui.BtnAsync(StringTable.LookUp, StringTable.LookUpIcon, InitializeAsync2, StringTable.Muted);
+        var lookUp = Ui.Ui.BtnAsync(StringTable.LookUp, StringTable.LookUpIcon, ReloadCosmeticsAsync, StringTable.Muted);
         var searchRow = Ui.Ui.Cols(StringTable.SearchColumns, searchBox2, new Control(), lookUp);
         searchRow.ColumnSpacing = 8;
         var note = Ui.Ui.Paragraph(StringTable.SkinsNote, StringTable.Bodies, StringTable.Muted);
@@ -297,6 +299,42 @@ public sealed partial class CosmeticsPage : Page, IArgumentPage, IBackPage
         loadedSkin = default;
         errorMessage = null;
         isLoading2 = false;
+    }
+
+    /// <summary>The tab key of the skins panel.</summary>
+    static string SkinsTab => StringTable.aFn();
+
+    /// <summary>Leaving the skins tab drops the looked-up skin and puts the account's own skin back on the preview.</summary>
+    void LeaveSkinsTab()
+    {
+        ResetMintForm();
+        _ = LoadAccountAsync(State.Account);
+    }
+
+    /// <summary>
+    /// Looks the typed player name up and shows that player's skin as a tile. Each lookup takes a new
+    /// request number, so an answer for older text never replaces a newer one.
+    /// </summary>
+    async Task ReloadCosmeticsAsync()
+    {
+        string name = searchBox2.Text?.Trim() ?? StringTable.Default();
+        if (name.Length == 0) return;
+        int request = ++requestId;
+        isLoading2 = true; loadedSkin = null; errorMessage = null;
+        RefreshMintFormUi();
+        (string, byte[], bool)? found = null;
+        try
+        {
+            if (await SkinLibrary.FindPlayerAsync(name, CancellationToken.None) is { } player
+                && await State.Core.Skins.GetTextureAsync(player.url, CancellationToken.None) is { } png)
+                found = (player.name, png, player.slim);
+        }
+        catch (LauncherException) { }
+        if (request != requestId) return;
+        isLoading2 = false;
+        loadedSkin = found;
+        errorMessage = found == null ? Tr.Say("cosm.skin.notFound") : null;
+        RefreshMintFormUi();
     }
 
     void OnMintNameChanged(object? sender, TextChangedEventArgs e)

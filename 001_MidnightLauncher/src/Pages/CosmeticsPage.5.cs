@@ -421,7 +421,7 @@ public sealed partial class CosmeticsPage : Page, IArgumentPage, IBackPage
     }
 
     private Control BuildCapeTile(Cosmetic cosmetic) {
-        return BuildCapeCard(cosmetic, cosmetic.Id == library!.Equipped!.Cape);
+        return LibraryCapeTile(cosmetic, cosmetic.Id == library!.Equipped!.Cape);
     }
 
     private Control BuildEffectTile(Cosmetic cosmetic) {

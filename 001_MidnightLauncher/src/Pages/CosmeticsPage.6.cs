@@ -268,7 +268,7 @@ public sealed partial class CosmeticsPage : Page, IArgumentPage, IBackPage
         {
             // When Clear2 is set, null is passed for this type, which unequips the slot instead of
             // equipping this cosmetic.
-            return Owner.EquipCosmeticAsync(Cosmetic.Type, Clear2 ? null : Cosmetic);
+            return Owner.EquipGearAsync(Cosmetic.Type, Clear2 ? null : Cosmetic);
         }
     }
 
@@ -319,7 +319,7 @@ public sealed partial class CosmeticsPage : Page, IArgumentPage, IBackPage
 
         internal Task ApplyEffectAsync()
         {
-            return Owner.ApplyEffectAsync(Clear3 ? null : Cosmetic);
+            return Owner.EquipEffectAsync(Clear3 ? null : Cosmetic);
         }
     }
 
@@ -336,7 +336,7 @@ public sealed partial class CosmeticsPage : Page, IArgumentPage, IBackPage
 
         internal Task ApplySelectionAsync()
         {
-            return Owner.EquipSelectionAsync(Remove2 ? null : Cosmetic);
+            return Owner.ApplyTrimAsync(Remove2 ? null : Cosmetic);
         }
     }
 
@@ -355,7 +355,7 @@ public sealed partial class CosmeticsPage : Page, IArgumentPage, IBackPage
 
         internal Control BuildSlotItem(Cosmetic cosmetic)
         {
-            return Filter.Owner.BuildSlotTile(Filter.SlotName, cosmetic, cosmetic.Id == Id);
+            return Filter.Owner.WearableTile(Filter.SlotName, cosmetic, cosmetic.Id == Id);
         }
     }
 
@@ -368,12 +368,12 @@ public sealed partial class CosmeticsPage : Page, IArgumentPage, IBackPage
 
         internal void RefreshCosmetic()
         {
-            Owner.PreviewTypedCosmetic(Cosmetic);
+            _ = Owner.PreviewModelAsync(Cosmetic);
         }
 
         internal Task SetTypeAsync()
         {
-            return Owner.EquipTypedAsync(Type, Clear4 ? null : Cosmetic);
+            return Owner.EquipModelAsync(Type, Clear4 ? null : Cosmetic);
         }
     }
 
@@ -390,7 +390,7 @@ public sealed partial class CosmeticsPage : Page, IArgumentPage, IBackPage
 
         internal Task ApplyCosmeticAsync()
         {
-            return Owner.EquipBackCosmeticAsync(Clear5 ? null : Cosmetic);
+            return Owner.EquipCapeAsync(Clear5 ? null : Cosmetic);
         }
     }
 
@@ -494,7 +494,7 @@ public sealed partial class CosmeticsPage : Page, IArgumentPage, IBackPage
             // The texture fetch finishes later on another thread. If the user has since selected a
             // different preset, a stale cape would overwrite the current preview, so the update is
             // dropped.
-            if (Owner.Owner.SelectedPresetId != StringTable.CapeSelectionPrefix() + Owner.Cape.Id)
+            if (Owner.Owner.SelectedPresetId != StringTable.OfficialCapeKeyPrefix + Owner.Cape.Id)
                 return;
             Owner.Owner.skinPreview.SetCape(Bytes);
             Owner.Owner.skinPreview.ShowBack();

@@ -586,7 +586,7 @@ namespace MidnightLauncher.Pages
 
             internal Control BuildCapeItem(Cosmetic cosmetic)
             {
-                return Page.BuildCapeTile(cosmetic, cosmetic.Id == Library.Equipped.Cape);
+                return Page.LibraryCapeTile(cosmetic, cosmetic.Id == Library.Equipped.Cape);
             }
 
             internal Control BuildEffectItem(Cosmetic cosmetic)

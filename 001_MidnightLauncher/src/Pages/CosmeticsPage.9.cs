@@ -38,7 +38,7 @@ public sealed partial class CosmeticsPage : Page, IArgumentPage, IBackPage
         ShowContent(true);
     }
 
-    private async Task LoadModelThumbnailAsync(Border host, Cosmetic cosmetic)
+    internal async Task LoadModelThumbnailAsync(Border host, Cosmetic cosmetic)
     {
         await WaitForLayout(host);
         var bytes = await LoadSkinBytesAsync(cosmetic);
@@ -47,7 +47,7 @@ public sealed partial class CosmeticsPage : Page, IArgumentPage, IBackPage
             : new ModelThumb(cosmetic.Model, bytes);
     }
 
-    private async Task LoadCapeThumbnailAsync(Border host, Cosmetic cosmetic)
+    internal async Task LoadCapeThumbnailAsync(Border host, Cosmetic cosmetic)
     {
         await WaitForLayout(host);
         var bytes = await LoadSkinBytesAsync(cosmetic);
@@ -80,7 +80,7 @@ public sealed partial class CosmeticsPage : Page, IArgumentPage, IBackPage
         var animation = await LoadAnimationAsync(cosmetic.AnimationUrl);
         if (animation is not null)
         {
-            AttachCapeAnimation(host.Child, cosmetic.Type, animation);
+            Spin(host.Child, cosmetic.Type, animation);
         }
     }
 
@@ -292,12 +292,12 @@ public sealed partial class CosmeticsPage : Page, IArgumentPage, IBackPage
     {
         var bytes = await LoadSkinBytesAsync(cosmetic);
         // The preview is skipped if the user picked a different preset while the bytes loaded.
-        if (bytes is null || cosmetic.Model is null || SelectedPresetId != StringTable.afp() + cosmetic.Id)
+        if (bytes is null || cosmetic.Model is null || SelectedPresetId != StringTable.WearableKeyPrefix + cosmetic.Id)
         {
             return;
         }
 
-        ShowModelPreview(cosmetic.Model, bytes);
+        ApplySkinData(cosmetic.Model, bytes);
         footerLabel.Text = StringTable.afb() + cosmetic.Name;
     }
 }

@@ -204,7 +204,7 @@ public sealed partial class CosmeticsPage : Page, IArgumentPage, IBackPage
 
     public override void Shown()
     {
-        o();
+        ResetMintForm();
         var account = State.Account;
         headerLabel.Text = account == null ? T.aFN() : account.Name + T.aFm();
         skinPreview.Animate = !App.ReduceMotion;
@@ -335,12 +335,9 @@ public sealed partial class CosmeticsPage : Page, IArgumentPage, IBackPage
                 : key == T.aFo() ? T.cX()
                 : key == T.oY() ? T.Jr()
                 : T.cN();
-            mainPanel.Children.Add(Ui.Ui.Tab(label, icon, key == activeTab, () =>
-            {
-                activeTab = key;
-                RebuildTabs();
-                ShowContent();
-            }, false));
+            // A tab click goes through LoadContentAsync, which asks before an open editor's unsaved
+            // work is dropped.
+            mainPanel.Children.Add(Ui.Ui.Tab(label, icon, key == activeTab, () => _ = LoadContentAsync(key), false));
         }
     }
 
@@ -371,7 +368,7 @@ public sealed partial class CosmeticsPage : Page, IArgumentPage, IBackPage
         else if (activeTab == T.cp())
             view = new ShopView(this);
         else if (activeTab == T.aFn())
-            view = O();
+            view = SkinsPanel();
         else if (activeTab == T.aFo())
             view = BuildPresetsView();
         else
@@ -425,7 +422,7 @@ public sealed partial class CosmeticsPage : Page, IArgumentPage, IBackPage
         var icon = Icons.Themed(T.fV(), filled ? T.h() : T.BW(), 14, 2);
         // For the filled icon, the path's fill is bound to the theme resource so it follows theme
         // changes; this runs only when the icon has the expected viewbox, canvas and path shape.
-        if (filled && icon is Viewbox { Child: Canvas canvas } && canvas.Children[0] is Path path)
+        if (filled && icon is Viewbox { Child: Canvas canvas } && canvas.Children[0] is Avalonia.Controls.Shapes.Path path)
             path.Bind(Shape.FillProperty, path.GetResourceObservable(T.h()), BindingPriority.LocalValue);
         return icon;
     }

@@ -10,6 +10,7 @@ using Avalonia.Media;
 using Midnight.Launcher.Services;
 using MidnightLauncher.Design;
 using MidnightLauncher.Ui;
+using Resources;
 
 namespace MidnightLauncher.Pages;
 
@@ -71,7 +72,7 @@ public sealed class EffectEditorView : UserControl
     content.Children.Add(_starters);
 
     _name = Ui.Ui.Input("An epic title");
-    _name.Text = initial?.Name ?? Starters[0].Name;
+    _name.Text = editing?.Name ?? Starters[0].Name;
     content.Children.Add(Ui.Ui.SettingRow("Name", "What your players see in the shop.", _name));
 
     // The first starter is marked as adopted before its chips are built, so its chip is drawn
@@ -121,21 +122,20 @@ public sealed class EffectEditorView : UserControl
     content.Children.Add(Ui.Ui.SettingRow("Who can use it", null, Ui.Ui.Row(10, _public, _premium)));
 
     // ----- sale settings (creators only) -----
-    var forSale = page.S.Studio?.ForSale == true;
-    _saleControls = Ui.Ui.SaleControls(_editing, isTitle: false, forSale);
-    // The sale card is shown only for an existing effect of this type that the player may edit.
-    // Save reads _saleControls either way.
-    if (type == TypeCatalog.Effect && _editing?.CanEdit == true)
+    _saleControls = new ShopChoice(_editing?.Price);
+    // The sale card is shown only for an existing effect of this type; the studio lists only the
+    // player's own items. Save reads _saleControls either way.
+    if (type == StringTable.Hu() && _editing != null)
     {
-      content.Children.Add(Ui.Ui.Card("How people get it", _saleControls.Panel));
+      content.Children.Add(Ui.Ui.Card("How people get it", _saleControls.Row()));
     }
 
     content.Children.Add(Ui.Ui.SpacerH(4));
 
     // ----- save / cancel -----
-    var save = Ui.Ui.Primary(_editing == null ? L10n.T("cosmetics.editor.add") : L10n.T("cosmetics.editor.save"));
+    var save = Ui.Ui.Btn(_editing == null ? Tr.Say("cosmetics.editor.add") : Tr.Say("cosmetics.editor.save"), null, null, Ui.Ui.Primary);
     save.Click += async (_, _) => await SaveAsync();
-    var cancel = Ui.Ui.Ghost(L10n.T("common.cancel"));
+    var cancel = Ui.Ui.Btn(Tr.Say("common.cancel"), null, null, Ui.Ui.Ghost);
     cancel.Click += (_, _) => LeaveAsync();
     content.Children.Add(Ui.Ui.Row(10, save, cancel));
 
@@ -205,7 +205,7 @@ public sealed class EffectEditorView : UserControl
     // This must stay after Refresh, so later edits by the player do release the starter.
     _suppressName = false;
     // The spin shape is shown from behind in the preview.
-    if (_spec.Shape == EffectSpec.Spin) _page.ShowBackPreview();
+    if (_spec.Shape == StringTable.iP()) _page.ShowBackPreview();
   }
 
   private void RebuildShapes()
@@ -221,7 +221,7 @@ public sealed class EffectEditorView : UserControl
         Refresh();
         // The spin shape is shown from behind in the preview, the same as when a starter is
         // adopted.
-        if (shape == EffectSpec.Spin) _page.ShowBackPreview();
+        if (shape == StringTable.iP()) _page.ShowBackPreview();
       };
       _shapes.Children.Add(chip);
     }
@@ -231,7 +231,7 @@ public sealed class EffectEditorView : UserControl
   private Control NumberRow(string label, string? hint, double min, double max, double tick, Func<double> get, Action<double> set, string format)
   {
     var slider = new Slider { Minimum = min, Maximum = max, Value = get(), Width = 200, TickFrequency = tick, IsSnapToTickEnabled = true };
-    var readout = Ui.Ui.Text(get().ToString(format, System.Globalization.CultureInfo.InvariantCulture), new[] { Theme.MonoFont });
+    var readout = Ui.Ui.Text(get().ToString(format, System.Globalization.CultureInfo.InvariantCulture), new[] { MidnightLauncher.Theme.MonoFont });
     readout.MinWidth = 34;
     readout.TextAlignment = Avalonia.Media.TextAlignment.Right;
     void refresh()
@@ -312,13 +312,13 @@ public sealed class EffectEditorView : UserControl
     // With no services available, nothing is saved and no message is shown.
     if (App.State.Services is not { } svc) return;
     var (price, offerError) = _saleControls.Read();
-    if (offerError != null) { Overlay.Current.Message(L10n.T("cosmetics.wizard.price.title"), offerError); return; }
+    if (offerError != null) { Overlay.Current.Message(Tr.Say("cosmetics.wizard.price.title"), offerError); return; }
     _saving = true;
     try
     {
-      // The premium type is used only when the effect is not offered for sale. A sale offer
-      // overrides the premium choice.
-      var type = !_saleControls.On && _premium.IsChecked == true ? TypeCatalog.PremiumEffect : TypeCatalog.Effect;
+      // The premium availability is used only when the effect is not offered for sale. A sale
+      // offer overrides the premium choice.
+      var type = !_saleControls.On && _premium.IsChecked == true ? StringTable.pC() : StringTable.aFd();
       Cosmetic cosmetic;
       if (_editing == null)
         cosmetic = await svc.StudioCreateEffectAsync(name, type, _spec);
@@ -334,11 +334,11 @@ public sealed class EffectEditorView : UserControl
         await svc.StudioSetPriceAsync(cosmetic.Id, price);
       // Cleared before going back so that leaving does not ask about changes that were just saved.
       Dirty = false;
-      App.State.Toast(_editing == null ? L10n.T("bespoke.toast.added") : L10n.T("bespoke.toast.saved"));
+      App.State.Toast(_editing == null ? Tr.Say("bespoke.toast.added") : Tr.Say("bespoke.toast.saved"));
       App.State.CosmeticsChangedNow();
       _goBack();
     }
-    catch (ServicesException ex) { Overlay.Current.Message(L10n.T("cosmetics.couldnt.edit"), ex.Message); }
+    catch (ServicesException ex) { Overlay.Current.Message(Tr.Say("cosmetics.couldnt.edit"), ex.Message); }
     finally { _saving = false; }
   }
 

@@ -586,7 +586,7 @@ public sealed partial class SeasonPage : Page
             if (c.AnimationUrl is not { } url) return;
             // Animation data is cached by its address; a null result leaves the thumbnail still.
             if (!Metas.TryGetValue(url, out var meta)) Metas[url] = meta = JsonSerializer.Deserialize<CapeAnimation>(await s.TextureAsync(url), Json.Options);
-            if (meta != null) CosmeticsPage.Animate(thumb.Child, c.Type, meta);
+            if (meta != null) CosmeticsPage.Spin(thumb.Child, c.Type, meta);
         }
         catch (Exception ex) when (ex is ServicesException or HttpRequestException or IOException or TaskCanceledException or JsonException) { }
     }

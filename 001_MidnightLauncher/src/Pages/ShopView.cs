@@ -424,7 +424,7 @@ public sealed class ShopView : UserControl
                 var got = await api.BuyAsync(cosmetic.Id, CancellationToken.None);
                 App.State.Toast(cosmetic.Name + StringTable.aMs(), StringTable.aQ(), null);
                 App.State.CosmeticsChangedNow();
-                page.Refresh();
+                page.ResetLibrary();
                 balance.Text = Crystals(got.Balance);
             }
             catch (ServicesException ex) { Overlay.Current.Message(StringTable.aMT(), ex.Message); }
@@ -486,9 +486,9 @@ public sealed class ShopView : UserControl
                 ? new TrimSwatch(trim) { Margin = new Thickness(4) }
                 : Icons.Themed(StringTable.f(), StringTable.BW(), 20, 2);
         else if (cosmetic.Type == StringTable.mI())
-            page.Build(thumb, cosmetic);
+            _ = page.LoadModelThumbnailAsync(thumb, cosmetic);
         else
-            page.Load(thumb, cosmetic);
+            _ = page.LoadCapeThumbnailAsync(thumb, cosmetic);
         var tag = Ui.T(cosmetic.Name, System.Array.Empty<string>());
         tag.HorizontalAlignment = HorizontalAlignment.Center;
         tag.TextTrimming = TextTrimming.CharacterEllipsis;
@@ -562,9 +562,9 @@ public sealed class ShopView : UserControl
                     ? new TrimSwatch(trim) { Margin = new Thickness(3) }
                     : Icons.Themed(StringTable.f(), StringTable.BW(), 16, 2);
             else if (cosmetic.Type == StringTable.mI())
-                page.Build(thumb, cosmetic);
+                _ = page.LoadModelThumbnailAsync(thumb, cosmetic);
             else
-                page.Load(thumb, cosmetic);
+                _ = page.LoadCapeThumbnailAsync(thumb, cosmetic);
             // Which piece it is, and a badge over the ones already owned.
             Ui.Tip(thumb, cosmetic.Owned ? cosmetic.Name + StringTable.sJ() : cosmetic.Name);
             if (!cosmetic.Owned) { spread.Children.Add(thumb); continue; }
@@ -655,7 +655,7 @@ public sealed class ShopView : UserControl
                 await api.BuyBundleAsync(bundle.Id, CancellationToken.None);
                 App.State.Toast(bundle.Name + StringTable.aMV(), StringTable.aQ(), null);
                 App.State.CosmeticsChangedNow();
-                page.Refresh();
+                page.ResetLibrary();
             }
             catch (ServicesException ex) { Overlay.Current.Message(StringTable.aMT(), ex.Message); }
 
@@ -803,7 +803,7 @@ public sealed class ShopView : UserControl
             Overlay.Current.Message(StringTable.ami(),
                 bits.Count == 0 ? StringTable.amj() : $"{StringTable.amJ()}{string.Join(StringTable.lT(), bits)}{StringTable.fj()}");
             App.State.CosmeticsChangedNow();
-            page.Refresh();
+            page.ResetLibrary();
         }
         catch (ServicesException ex)
         {

@@ -361,7 +361,7 @@ public sealed class StudioView : UserControl {
                     : Ui.Icons.Themed(StringTable.cN(), StringTable.BW(), 16, 2)
             }, StringTable.bU());
         } else if (cosmetic.Type == StringTable.HV()) {
-            preview = CosmeticsPage.A(cosmetic, 70, 108);
+            preview = CosmeticsPage.Swatch(cosmetic, 70, 108);
         } else {
             Border frame = Ui.Ui.Classes(new Border {
                 Width = cosmetic.Type == StringTable.mI() ? 96 : 70,
@@ -371,9 +371,9 @@ public sealed class StudioView : UserControl {
                 Child = Ui.Ui.Spinner(14)
             }, StringTable.bU());
             if (cosmetic.Type == StringTable.mI()) {
-                owner.A(frame, cosmetic);
+                _ = owner.LoadModelThumbnailAsync(frame, cosmetic);
             } else {
-                owner.a(frame, cosmetic);
+                _ = owner.LoadCapeThumbnailAsync(frame, cosmetic);
             }
 
             preview = frame;
@@ -556,7 +556,7 @@ public sealed class StudioView : UserControl {
             await Client.StudioUpdateAsync(cosmetic.Id, nameBox.Text?.Trim(),
                 publicOption.IsChecked.GetValueOrDefault() ? StringTable.pC() : StringTable.aFd(),
                 CancellationToken.None);
-            owner.n();
+            owner.ResetLibrary();
             await RefreshAsync();
         } catch (ServicesException ex) {
             Ui.Overlay.Current.Message(StringTable.aFe(), ex.Message);
@@ -607,7 +607,7 @@ public sealed class StudioView : UserControl {
                 publicOption.IsChecked.GetValueOrDefault() ? StringTable.pC() : StringTable.aFd(),
                 png, CancellationToken.None, StringTable.ek());
             App.State.Toast(created.Name + StringTable.aGX(), StringTable.aQ(), null);
-            owner.n();
+            owner.ResetLibrary();
             await RefreshAsync();
         } catch (ServicesException ex) {
             Ui.Overlay.Current.Message(StringTable.aFe(), ex.Message);
@@ -630,7 +630,7 @@ public sealed class StudioView : UserControl {
         try {
             await Client.StudioReplaceTextureAsync(cosmetic.Id, png, CancellationToken.None);
             App.State.CosmeticsChangedNow();
-            owner.n();
+            owner.ResetLibrary();
             await RefreshAsync();
         } catch (ServicesException ex) {
             Ui.Overlay.Current.Message(StringTable.agI(), ex.Message);
@@ -653,7 +653,7 @@ public sealed class StudioView : UserControl {
 
         try {
             await Client.StudioDeleteAsync(cosmetic.Id, CancellationToken.None);
-            owner.n();
+            owner.ResetLibrary();
             await RefreshAsync();
         } catch (ServicesException ex) {
             Ui.Overlay.Current.Message(StringTable.aGq(), ex.Message);

@@ -12,6 +12,7 @@ using Avalonia.Media;
 using Midnight.Launcher.Services;
 using MidnightLauncher.Design;
 using MidnightLauncher.Ui;
+using Resources;
 using static MidnightLauncher.Ui.Ui;
 
 namespace MidnightLauncher.Pages;
@@ -35,9 +36,9 @@ public sealed class TrimEditorView : UserControl
     private readonly Action close;
     private readonly TrimSpec spec;
 
-    private readonly TextBox nameBox = new TextBox { MaxLength = 32, Width = 220, Watermark = Loc.Tr("trim_editor.fd168195") };
-    private readonly RadioButton shopRadio = new RadioButton { Content = Loc.Tr("trim_editor.d1233db0"), GroupName = Loc.Tr("trim_editor.8413408f") };
-    private readonly RadioButton notForSaleRadio = new RadioButton { Content = Loc.Tr("trim_editor.c211539a"), GroupName = Loc.Tr("trim_editor.8413408f") };
+    private readonly TextBox nameBox = new TextBox { MaxLength = 32, Width = 220, Watermark = Tr.Say("trim_editor.fd168195") };
+    private readonly RadioButton shopRadio = new RadioButton { Content = Tr.Say("trim_editor.d1233db0"), GroupName = Tr.Say("trim_editor.8413408f") };
+    private readonly RadioButton notForSaleRadio = new RadioButton { Content = Tr.Say("trim_editor.c211539a"), GroupName = Tr.Say("trim_editor.8413408f") };
     private readonly ShopChoice shop;
     private bool bulkSwitching;  // suppress customName clearing while a whole spec is swapped in
     private bool saving;         // reentrancy guard for Save
@@ -51,14 +52,14 @@ public sealed class TrimEditorView : UserControl
         // untouched until a save. With nothing to edit, the first preset is the starting point.
         spec = (editing?.Trim?.Copy()) ?? Presets[0].Spec.Copy();
         swatch = new TrimSwatch(spec) { Width = 160, Height = 290 };
-        nameBox.Text = editing?.Name ?? Loc.Tr("trim_editor.9138a4ba");
+        nameBox.Text = editing?.Name ?? Tr.Say("trim_editor.9138a4ba");
 
         // ShopChoice starts from the existing price when editing and from null when creating.
         shop = new ShopChoice(editing?.Price);
         shop.TurnedOn += () => notForSaleRadio.IsChecked = true;
         // The shop option is selected for a new trim, and when editing it follows the stored
         // availability.
-        shopRadio.IsChecked = editing is null || editing.Availability == Cosmetic.ShopAvailability;  // on by default when creating
+        shopRadio.IsChecked = editing is null || editing.Availability == StringTable.pC();  // on by default when creating
         notForSaleRadio.IsChecked = shopRadio.IsChecked != true;
         addTwoToggle.IsChecked = spec.Color2 is not null;
         // TextChanged also fires when the code sets the text, so applying a preset marks the
@@ -70,14 +71,14 @@ public sealed class TrimEditorView : UserControl
         removeRow.Click += AddTwo;
         addTwoToggle.IsCheckedChanged += AddTwoChanged;
 
-        var cancel = Btn(Loc.Tr("trim_editor.b1401d85"), null, () => _ = CloseOrConfirmAsync(), "Ghost");
-        var saveButton = BtnAsync(editing is null ? Loc.Tr("trim_editor.61fb832f") : Loc.Tr("trim_editor.c23e1d4b"), "Primary", Save);
+        var cancel = Btn(Tr.Say("trim_editor.b1401d85"), null, () => _ = CloseOrConfirmAsync(), "Ghost");
+        var saveButton = BtnAsync(editing is null ? Tr.Say("trim_editor.61fb832f") : Tr.Say("trim_editor.c23e1d4b"), null, Save, Primary);
 
-        var titleBox = Col(2, Text(editing is null ? Loc.Tr("trim_editor.3bf89f13") : Loc.Tr("trim_editor.b1578a48") + editing.Name, "H2"), Text(Loc.Tr("trim_editor.3ce3e20d"), "Muted"));
+        var titleBox = Col(2, Text(editing is null ? Tr.Say("trim_editor.3bf89f13") : Tr.Say("trim_editor.b1578a48") + editing.Name, "H2"), Text(Tr.Say("trim_editor.3ce3e20d"), "Muted"));
         var header = Cols("*,Auto", titleBox, Row(8, cancel, saveButton));
         header.ColumnSpacing = 12;
 
-        var info = Col(2, Text(Loc.Tr("trim_editor.90b6c201")), presetLabel);
+        var info = Col(2, Text(Tr.Say("trim_editor.90b6c201")), presetLabel);
         info.VerticalAlignment = VerticalAlignment.Center;
         presetRow.HorizontalAlignment = HorizontalAlignment.Right;
         presetRow.VerticalAlignment = VerticalAlignment.Center;
@@ -91,21 +92,21 @@ public sealed class TrimEditorView : UserControl
             editing is null
                 ? MidnightLauncher.Ui.Ui.Margin(Col(8,
                     Col(2,
-                        Text(Loc.Tr("trim_editor.a2bbc617")),
-                        Text(Loc.Tr("trim_editor.8630af2a"), "Small", "Muted")),
+                        Text(Tr.Say("trim_editor.a2bbc617")),
+                        Text(Tr.Say("trim_editor.8630af2a"), "Small", "Muted")),
                     colourRow), 0, 0, 0, 8)
                 : new Control(),  // presets (shown only when creating)
-            SettingRow(Loc.Tr("trim_editor.fd168195"), null, nameBox),
-            SettingRow(Loc.Tr("trim_editor.e76dfd63"), null, Col(4, shopRadio, notForSaleRadio)),
+            SettingRow(Tr.Say("trim_editor.fd168195"), null, nameBox),
+            SettingRow(Tr.Say("trim_editor.e76dfd63"), null, Col(4, shopRadio, notForSaleRadio)),
             shop.Row(),
             presetBar,
-            SettingRow(Loc.Tr("trim_editor.8ed908e7"), null, colourSwatch),
-            SettingRow(Loc.Tr("trim_editor.8a4871eb"), Loc.Tr("trim_editor.66ec4b38"), Row(10, removeRow, addTwoToggle)),
-            Slider(Loc.Tr("trim_editor.b52639aa"), Loc.Tr("trim_editor.d2d8fd9c"), 0.1, 1, 0.05,
+            SettingRow(Tr.Say("trim_editor.8ed908e7"), null, colourSwatch),
+            SettingRow(Tr.Say("trim_editor.8a4871eb"), Tr.Say("trim_editor.66ec4b38"), Row(10, removeRow, addTwoToggle)),
+            Slider(Tr.Say("trim_editor.b52639aa"), Tr.Say("trim_editor.d2d8fd9c"), 0.1, 1, 0.05,
                 () => spec.Strength, v => spec.Strength = v, "0.00"),
-            Slider(Loc.Tr("trim_editor.90904a85"), Loc.Tr("trim_editor.ea74198d"), 0, 4, 0.1,
+            Slider(Tr.Say("trim_editor.90904a85"), Tr.Say("trim_editor.ea74198d"), 0, 4, 0.1,
                 () => spec.Speed, v => spec.Speed = v, "0.0"),
-            Slider(Loc.Tr("trim_editor.c634da08"), Loc.Tr("trim_editor.3e4e13b7"), 0.1, 1, 0.05,
+            Slider(Tr.Say("trim_editor.c634da08"), Tr.Say("trim_editor.3e4e13b7"), 0.1, 1, 0.05,
                 () => spec.Size, v => spec.Size = v, "0.00"));
 
         var previewCard = MidnightLauncher.Ui.Ui.Classes(new Border { Child = swatch, Padding = new Thickness(12), VerticalAlignment = VerticalAlignment.Top }, "Card");
@@ -131,7 +132,7 @@ public sealed class TrimEditorView : UserControl
 
     private readonly WrapPanel presetRow = new WrapPanel { ItemSpacing = 6, LineSpacing = 6 };
     private readonly WrapPanel colourRow = new WrapPanel { ItemSpacing = 6, LineSpacing = 6 };
-    private readonly TextBlock presetLabel = Paragraph(Loc.Tr("trim_editor.9138a4ba"), "Small", "Muted");
+    private readonly TextBlock presetLabel = Paragraph(Tr.Say("trim_editor.9138a4ba"), "Small", "Muted");
     private readonly Button colourSwatch = ColorSwatch();
     private readonly Switch addTwoToggle = new Switch();
     private readonly Button removeRow = ColorSwatch();
@@ -169,7 +170,7 @@ public sealed class TrimEditorView : UserControl
     }
 
     private readonly List<Action> sliderRefreshers = [];
-    private string selectedPreset = Loc.Tr("trim_editor.9138a4ba");
+    private string selectedPreset = Tr.Say("trim_editor.9138a4ba");
 
     private void RebuildPresets()
     {
@@ -177,7 +178,7 @@ public sealed class TrimEditorView : UserControl
         foreach (var style in TrimSpec.Styles)
         {
             var s = style;
-            var chip = Tip(Chip(TrimSpec.Label(s), s == spec.Style, null), PresetTip(s));
+            var chip = Chip(TrimSpec.Label(s), s == spec.Style, null).Tip(PresetTip(s));
             // A style change goes through Refresh(true), so it counts as a customisation and drops
             // any selected preset.
             chip.Click += (_, _) => { spec.Style = s; RebuildPresets(); Refresh(true); };
@@ -188,13 +189,13 @@ public sealed class TrimEditorView : UserControl
 
     private static string PresetTip(string style) => style switch
     {
-        "shimmer" => Loc.Tr("trim_editor.64250f3e"),
-        "radiant" => Loc.Tr("trim_editor.2baabedc"),
-        "waves" => Loc.Tr("trim_editor.8842c4d3"),
-        "flame" => Loc.Tr("trim_editor.1369c27f"),
-        "lightning" => Loc.Tr("trim_editor.ed58e3fd"),
-        "stars" => Loc.Tr("trim_editor.dfe4c34c"),
-        _ => Loc.Tr("trim_editor.9138a4ba"),
+        "shimmer" => Tr.Say("trim_editor.64250f3e"),
+        "radiant" => Tr.Say("trim_editor.2baabedc"),
+        "waves" => Tr.Say("trim_editor.8842c4d3"),
+        "flame" => Tr.Say("trim_editor.1369c27f"),
+        "lightning" => Tr.Say("trim_editor.ed58e3fd"),
+        "stars" => Tr.Say("trim_editor.dfe4c34c"),
+        _ => Tr.Say("trim_editor.9138a4ba"),
     };
 
     private void RebuildColours()
@@ -209,7 +210,7 @@ public sealed class TrimEditorView : UserControl
 
     private void ApplyPreset(string name, TrimSpec preset)
     {
-        var typed = nameBox.Text?.Trim() ?? Loc.Tr("trim_editor.9138a4ba");
+        var typed = nameBox.Text?.Trim() ?? Tr.Say("trim_editor.9138a4ba");
         // This is set before any field or control changes. Setting slider values and the toggle
         // below raises Refresh(true), which must not treat the preset's own values as a user
         // customisation and clear selectedPreset.
@@ -240,8 +241,8 @@ public sealed class TrimEditorView : UserControl
         // box is cleared only while it still holds the preset's name.
         if (customises && !bulkSwitching && selectedPreset.Length > 0)
         {
-            if ((nameBox.Text?.Trim() ?? Loc.Tr("trim_editor.9138a4ba")) == selectedPreset) nameBox.Text = Loc.Tr("trim_editor.9138a4ba");
-            selectedPreset = Loc.Tr("trim_editor.9138a4ba");
+            if ((nameBox.Text?.Trim() ?? Tr.Say("trim_editor.9138a4ba")) == selectedPreset) nameBox.Text = Tr.Say("trim_editor.9138a4ba");
+            selectedPreset = Tr.Say("trim_editor.9138a4ba");
             RebuildColours();
         }
         // Color.Parse throws on a malformed string, so spec colours must stay parseable hex values
@@ -261,18 +262,18 @@ public sealed class TrimEditorView : UserControl
         // A second click while a save is still awaiting the service returns here instead of
         // creating or updating twice.
         if (saving) return;
-        var name = nameBox.Text?.Trim() ?? Loc.Tr("trim_editor.9138a4ba");
-        if (name.Length == 0) { Overlay.Current.Message(Loc.Tr("trim_editor.43dab3f1"), Loc.Tr("trim_editor.e2371be3")); return; }
+        var name = nameBox.Text?.Trim() ?? Tr.Say("trim_editor.9138a4ba");
+        if (name.Length == 0) { Overlay.Current.Message(Tr.Say("trim_editor.43dab3f1"), Tr.Say("trim_editor.e2371be3")); return; }
         if (App.State.Services is not { } services) return;
         var (price, error) = shop.Read();
-        if (error is not null) { Overlay.Current.Message(Loc.Tr("trim_editor.28405de6"), error); return; }
+        if (error is not null) { Overlay.Current.Message(Tr.Say("trim_editor.28405de6"), error); return; }
 
         // The flag is raised only after validation, so the early returns need no reset. The
         // finally block clears it whether the save succeeds or throws.
         saving = true;
         try
         {
-            var availability = !shop.On && shopRadio.IsChecked == true ? Cosmetic.ShopAvailability : Cosmetic.NotForSaleAvailability;
+            var availability = !shop.On && shopRadio.IsChecked == true ? StringTable.pC() : StringTable.aFd();
             Cosmetic saved;
             if (editing is null)
                 saved = await services.StudioCreateTrimAsync(name, availability, spec);
@@ -290,7 +291,7 @@ public sealed class TrimEditorView : UserControl
             // Dirty is cleared before close so that leaving does not ask to confirm changes that
             // were just saved.
             Dirty = false;
-            App.State.Toast(editing is null ? Loc.Tr("trim_editor.ad866e56") : Loc.Tr("trim_editor.c985f41e"), Loc.Tr("trim_editor.a23c19c7"));
+            App.State.Toast(editing is null ? Tr.Say("trim_editor.ad866e56") : Tr.Say("trim_editor.c985f41e"), Tr.Say("trim_editor.a23c19c7"));
             App.State.CosmeticsChangedNow();
             close();
         }
@@ -298,7 +299,7 @@ public sealed class TrimEditorView : UserControl
         {
             // Only ServicesException is shown here. The editor stays open with its edits, so the
             // user can retry.
-            Overlay.Current.Message(Loc.Tr("trim_editor.3e38eb49"), ex.Message);
+            Overlay.Current.Message(Tr.Say("trim_editor.3e38eb49"), ex.Message);
         }
         finally { saving = false; }
     }
@@ -316,11 +317,11 @@ public sealed class TrimEditorView : UserControl
     }
 
     private void EditColour(object? _, RoutedEventArgs __) =>
-        ColorPicker.Show(spec.Color, c => SetColour(c), Loc.Tr("trim_editor.37a52ee5"));
+        ColorPicker.Show(spec.Color, c => SetColour(c), Tr.Say("trim_editor.37a52ee5"));
     private void SetColour(string c) { spec.Color = c; Refresh(); }
 
     private void AddTwo(object? _, RoutedEventArgs __) =>
-        ColorPicker.Show(spec.Color2 ?? "#ff7a1a", c => SetSecondary(c), Loc.Tr("trim_editor.8a4871eb"));
+        ColorPicker.Show(spec.Color2 ?? "#ff7a1a", c => SetSecondary(c), Tr.Say("trim_editor.8a4871eb"));
     private void SetSecondary(string c) { spec.Color2 = c; Refresh(); }
 
     private void AddTwoChanged(object? _, RoutedEventArgs __)

@@ -79,9 +79,9 @@ public sealed class WearableEditorView : UserControl
             Ui.Ui.SettingRow(Cx(), null, name),
             Ui.Ui.SettingRow(pc(), null, Ui.Ui.Col(4, premOn, premOff)),
             choice.Row(), bottomBar, starters, warn, fields);
-        var grid = new Grid { RowDefinitions = RowDefinitions.Parse(BH()), RowSpacing = 16 };
+        var grid = new Avalonia.Controls.Grid { RowDefinitions = RowDefinitions.Parse(BH()), RowSpacing = 16 };
         var scroll = new ScrollViewer { Content = body };
-        Grid.SetRow(scroll, 1);
+        Avalonia.Controls.Grid.SetRow(scroll, 1);
         grid.Children.Add(colsTop);
         grid.Children.Add(scroll);
         Content = grid;
