@@ -45,14 +45,14 @@ public sealed partial class FriendsPage : Page, IArgumentPage {
         // are rebuilt from fresh data.
         if (c.Id == conversation?.Id) button.Classes.Add(Strings.Selected());
         button.ContextRequested += (_, _) => ShowConversationMenu(c, button);
-        button.Click += (_, _) => _ = OpenConversationAsync(c);
+        button.Click += (_, _) => SetConversation(c);
         return button;
     }
 
     void ShowConversationMenu(Conversation c, Control target) {
         var menu = new MenuFlyout { Placement = PlacementMode.BottomEdgeAlignedRight };
-        Item(Strings.OpenChat(), Strings.MessageIcon(), () => _ = OpenConversationAsync(c));
-        Item(Strings.CopyPlayerId(), Strings.UserIcon(), () => App.Copy(c.Uuid));
+        Item(Strings.OpenChat(), Strings.MessageIcon(), () => SetConversation(c));
+        Item(Strings.CopyPlayerId(), Strings.UserIcon(), () => TextMenus.Copy(target, FindOtherMember(c)?.Uuid ?? Strings.Empty()));
         menu.Items.Add(new Separator());
         Item(c.Clan ? Strings.LeaveTeam() : Strings.DeleteChat(), Strings.TrashIcon(), () => _ = LeaveConversationAsync(c), true);
         menu.ShowAt(target);
@@ -78,31 +78,23 @@ public sealed partial class FriendsPage : Page, IArgumentPage {
         // Iterates over a copy so that a sync completing during the loop cannot change the
         // collection being enumerated.
         foreach (var n in State.PartyInvites.ToList()) {
-            var who = GetJsonString(n[Strings.FromUserKey()], Strings.NameKey());
+            // The invite's keys are the ones AppState reads when the invite arrives.
+            var who = GetJsonString(n[Strings.lH()], Strings.aN());
             // The started flag decides both the accept button's label and the explanatory text; a
             // missing party or flag counts as not started.
-            var started = n[Strings.PartyKey()]?[Strings.StartedKey()]?.GetValue<bool>() ?? false;
-            var decisions = Ui.Ui.BtnAsync(started ? Strings.Join() : Strings.Details(), null, async () => {
-                // Both accept and reject report any error, then resync the party, so the invite
-                // row disappears or updates whether or not the call failed.
-                var (e, _) = await Session.Party.DecideInvite(GetJsonString(n, Strings.IdKey()), "accept");
-                Notifications.NotifyError(e);
-                await State.SyncParty();
-            }, [Strings.Sm(), Strings.Solid()]);
-            var decline = Ui.Ui.BtnAsync(Strings.Decline(), null, async () => {
-                var (e, _) = await Session.Party.DecideInvite(GetJsonString(n, Strings.IdKey()), "reject");
-                Notifications.NotifyError(e);
-                await State.SyncParty();
-            }, [Strings.Sm()]);
+            var started = n[Names.Party]?[Strings.VT()]?.GetValue<bool>() ?? false;
+            // Both accept and decline report any error; the invite row goes once the answer is in.
+            var decisions = Ui.Ui.BtnAsync(started ? Strings.Join() : Strings.Details(), null, () => AnswerInviteAsync(n, true), [Strings.Sm(), Strings.Solid()]);
+            var decline = Ui.Ui.BtnAsync(Strings.Decline(), null, () => AnswerInviteAsync(n, false), [Strings.Sm()]);
             var row = Ui.Ui.Cols(Strings.RowColumns(),
-                Head(GetJsonString(n[Strings.FromUserKey()], Strings.UuidKey()), 30),
+                Head(GetJsonString(n[Strings.lH()], Strings.aK()), 30),
                 Ui.Ui.Col(2, Ui.Ui.Text(who, Strings.Strong()), Ui.Ui.Text(started ? Strings.ByYour() : Strings.WantsToJoinYourParty(), Strings.OnAccent(), Strings.Sm())),
                 Ui.Ui.Row(4, decisions, decline));
             row.ColumnSpacing = 10;
             stack.Children.Add(row);
         }
         if (State.Party is { } party) {
-            var started = party[Strings.StartedKey()]?.GetValue<bool>() ?? false;
+            var started = party[Strings.VT()]?.GetValue<bool>() ?? false;
             var leader = GetJsonString(party, Strings.LeaderKey());
             // A missing or non-array members field is treated as an empty party, so the count
             // shows zero rather than throwing.
@@ -117,24 +109,17 @@ public sealed partial class FriendsPage : Page, IArgumentPage {
                 t => t.VerticalAlignment = VerticalAlignment.Center);
             stack.Children.Add(Ui.Ui.Cols(Strings.HeaderColumns(), headTitle, action));
             foreach (var m in members) {
-                var id = GetJsonString(m, Strings.UuidKey());
-                var name = GetJsonString(m, Strings.NameKey());
+                var id = GetJsonString(m, Strings.aK());
+                var name = GetJsonString(m, Strings.aN());
                 Control? badge = id == leader ? Ui.Ui.Tag(Strings.Leader()) : null;
                 // Promote and kick controls are shown only to the leader, never on the leader's
                 // own row, and only while the party has not started; in that case they replace the
                 // leader tag.
                 if (meLeader && id != me && !started) {
+                    var member = new JoinPartyHandler { partyId = id, joiner = new FriendsViewContext { Page = this } };
                     badge = Ui.Ui.Row(4,
-                        Ui.Ui.BtnAsync(Strings.Promote(), null, async () => {
-                            var (e, _) = await Api.SetPartyLeader(id);
-                            Notifications.NotifyError(e);
-                            await State.SyncParty();
-                        }, [Strings.Sm(), Strings.Ghost()]),
-                        Ui.Ui.IconBtnAsync(Strings.XIcon(), Strings.Kick(), async () => {
-                            var (e, _) = await Api.DeletePartyMember(id);
-                            Notifications.NotifyError(e);
-                            await State.SyncParty();
-                        }, [Strings.Sm(), Strings.Ghost()]));
+                        Ui.Ui.BtnAsync(Strings.Promote(), null, member.JoinPartyAsync, [Strings.Sm(), Strings.Ghost()]),
+                        Ui.Ui.IconBtnAsync(Strings.XIcon(), Strings.Kick(), member.JoinPartyTrackedAsync, [Strings.Sm(), Strings.Ghost()]));
                 }
                 var row = Ui.Ui.Cols(Strings.RowColumns(),
                     Head(id, 24),
@@ -147,9 +132,9 @@ public sealed partial class FriendsPage : Page, IArgumentPage {
             // The join-server button is offered only to non-leaders and only when the party
             // reports a non-empty server.
             if (!meLeader) {
-                var server = GetJsonString(party, Strings.Server());
+                var server = GetJsonString(party, Strings.en());
                 if (server is { Length: > 0 }) {
-                    var joinBtn = Ui.Ui.Btn(Strings.JoinServer() + server, Strings.LogoIcon(), () => _ = Session.Game.Join(server, State.Construct), [Strings.Sm(), Strings.Primary()]);
+                    var joinBtn = Ui.Ui.Btn(Strings.JoinServer() + server, Strings.LogoIcon(), () => _ = Play.JoinAsync(server), [Strings.Sm(), Strings.Primary()]);
                     stack.Children.Add(ActionExtensions.Apply(joinBtn, b => b.HorizontalAlignment = HorizontalAlignment.Stretch));
                 }
             }
@@ -164,41 +149,32 @@ public sealed partial class FriendsPage : Page, IArgumentPage {
         var menu = new MenuFlyout { Placement = PlacementMode.BottomEdgeAlignedRight };
         // The chat opens only if creating or fetching the conversation returns data; on failure
         // nothing happens and no error is shown.
-        Item(Strings.OpenChat(), Strings.MessageIcon(), async () => { if ((await Session.Chat.CreateConversation(false, p.Uuid)).Data is { } c) await OpenConversationAsync(c); });
+        Item(Strings.OpenChat(), Strings.MessageIcon(), () => RefreshByIdAsync(p.Uuid));
 
         // Joining is offered only for a friend who is currently playing on a known, non-empty
         // server.
         if (p.Presence.Status == Strings.Playing()) {
             var server = p.Presence.Server;
-            if (server is { Length: > 0 }) Item(Strings.JoinVar() + server, Strings.LogoIcon(), async () => {
-                var (error, _) = await Session.Game.Join(server, State.Construct);
-                Notifications.NotifyError(error);
-            });
+            if (server is { Length: > 0 }) Item(Strings.JoinVar() + server, Strings.LogoIcon(), () => Play.JoinAsync(server));
         }
-        Item(Strings.AddAsFriend(), Strings.Server(), async () => { Notifications.NotifyError(await Session.Friends.SendRequest(p.Uuid)); await State.Sync(); });
+        Item(Strings.AddAsFriend(), Strings.Server(), () => RunWithStatusAsync(() => Client!.SendFriendRequestAsync(p.Uuid)));
         // The party invite and invite-code items appear only when the player is not already listed
         // in the current party's members; with no party at all, both are shown.
         if (!(State.Party?[Strings.MembersKey()] is JsonArray pm
-            && pm.Any(n => GetJsonString(n, Strings.UuidKey()) == p.Uuid))) {
+            && pm.Any(n => GetJsonString(n, Strings.aK()) == p.Uuid))) {
             Item(Strings.InviteToTheParty(), Strings.UserIcon(), async () => {
-                var (e, _) = await Api.PartyInvite(p.Uuid, "request");
-                Notifications.NotifyError(e);
+                try { State.PartyIs(await Client!.PartyInviteAsync(p.Uuid, true)); }
+                catch (ServicesException e) { State.Toast(e.Message, Strings.Bl()); }
             });
+            // The current party's id, under the key AppState reads it by.
             Item(Strings.OtherUsersCanInviteToTheParty(), Strings.FlagIcon(),
-                async () => App.Copy(State.Parties.FirstOrDefault(x => GetJsonString(x, "owner") == (State.ServicesUser?.Uuid ?? Strings.Empty()))?["_id"]?.ToString() ?? Strings.Empty()));
+                async () => TextMenus.Copy(target, State.Party?["id"]?.ToString() ?? Strings.Empty()));
         }
 
         menu.Items.Add(new Separator());
-        Item(Strings.RemoveFriend(), Strings.RemoveIcon(), async () => { await Session.Friends.Remove(p.Uuid); await State.SyncFriends(); }, true);
-        Item(Strings.Block(), Strings.BlockIcon(), async () => { Notifications.NotifyError(await Session.Friends.Block(p.Uuid)); await State.Sync(); }, true);
-        Item(Strings.ReportPlayer(), Strings.ReportIcon(), async () => {
-            var conv = (await Session.Chat.CreateConversation(false, p.Uuid)).Data;
-            // Reports are sent through a direct conversation with the player, so one is created
-            // first; failing that, a reporting error is raised and nothing is sent.
-            if (conv is null) { Notifications.NotifyError(new MidnightError(Strings.Reporting(), Strings.NoConversationFound())); return; }
-            var (e, _) = await Session.Chat.SendReport(conv.Id, Strings.GenericReport(p.Name));
-            Notifications.NotifyError(e);
-        }, true);
+        Item(Strings.RemoveFriend(), Strings.RemoveIcon(), () => RemoveFriendAsync(p.Uuid, p.Name), true);
+        Item(Strings.Block(), Strings.BlockIcon(), () => UpdateFriendAsync(p, false), true);
+        Item(Strings.ReportPlayer(), Strings.ReportIcon(), () => EditMessageAsync(p.Uuid, Strings.GenericReport(p.Name), p.Name), true);
         menu.ShowAt(target);
 
         void Item(string label, string icon, Func<Task> action, bool danger = false) {
@@ -245,14 +221,15 @@ public sealed partial class FriendsPage : Page, IArgumentPage {
         var both = State.Friends.Incoming.Count > 0 && State.Friends.Outgoing.Count > 0;
         if (both) stack.Children.Add(BuildSectionHeader(Strings.Received()));
         foreach (var r in State.Friends.Incoming) {
+            var request = new FriendRequestContext { request = r, page = this };
             var actions = Ui.Ui.Row(6,
-                Ui.Ui.IconBtn(Strings.CheckIcon(), Strings.Accept(), () => { Session.Friends.Accept(r.Request); _ = State.SyncFriends(); }, [Strings.Sm(), Strings.Primary()]),
-                Ui.Ui.IconBtn(Strings.XIcon(), Strings.Refuse(), () => { Session.Friends.Decline(r.Request); _ = State.SyncFriends(); }, [Strings.Sm()]));
+                Ui.Ui.IconBtn(Strings.CheckIcon(), Strings.Accept(), request.ConfirmAccept, [Strings.Sm(), Strings.Primary()]),
+                Ui.Ui.IconBtn(Strings.XIcon(), Strings.Refuse(), request.ConfirmDecline, [Strings.Sm()]));
             stack.Children.Add(BuildFriendRow(Head(r.Uuid, 34), r.Name, both ? Ui.Ui.Ago(r.CreatedAt) : Strings.ReceivedAgo() + Ui.Ui.Ago(r.CreatedAt), actions));
         }
         if (both) stack.Children.Add(BuildSectionHeader(Strings.Sent()));
         foreach (var r in State.Friends.Outgoing) {
-            var cancel = Ui.Ui.Btn(Strings.CancelVar(), null, async () => { await Session.Friends.Remove(r.Uuid); await State.SyncFriends(); }, [Strings.Sm()]);
+            var cancel = Ui.Ui.Btn(Strings.CancelVar(), null, new CancelRequestContext { request = r, page = this }.ConfirmCancel, [Strings.Sm()]);
             stack.Children.Add(BuildFriendRow(Head(r.Uuid, 34), r.Name, both ? Ui.Ui.Ago(r.CreatedAt) : Strings.SentAgo() + Ui.Ui.Ago(r.CreatedAt), cancel));
         }
         // The empty state is shown only when neither incoming nor outgoing requests exist.
@@ -265,7 +242,7 @@ public sealed partial class FriendsPage : Page, IArgumentPage {
     Control BuildBlockedSection() {
         var stack = Ui.Ui.Col(2);
         foreach (var u in State.Friends.Blocked) {
-            var unblock = Ui.Ui.Btn(Strings.UnlockVar(), null, async () => { Notifications.NotifyError(await Session.Friends.Unblock(u.Uuid)); await State.Sync(); }, [Strings.Sm()]);
+            var unblock = Ui.Ui.Btn(Strings.UnlockVar(), null, new BlockedUserContext { user = u, page = this }.ConfirmUnblock, [Strings.Sm()]);
             stack.Children.Add(BuildFriendRow(Head(u.Uuid, 34), u.Name, null, unblock));
         }
         if (stack.Children.Count == 0) stack.Children.Add(Ui.Ui.Margin(Ui.Ui.State(Strings.BlockIcon(), Strings.NobodyIsBlocked(), Strings.IfYouBlockSomeoneTheyLlAppearHere()), 0, 24, 0, 0));

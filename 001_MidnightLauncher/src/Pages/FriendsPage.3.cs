@@ -43,15 +43,16 @@ public sealed partial class FriendsPage : Page, IArgumentPage
         var actions = Ui.Ui.Row(6);
         if (group)
         {
-            actions.Children.Add(Ui.Ui.Btn(StringTable.agZ(), StringTable.cL(), () => _ = LeaveConversationAsync(current), []));
+            // The members button opens the group's details: roles, kicks, rename and adding.
+            actions.Children.Add(Ui.Ui.Btn(StringTable.agZ(), StringTable.cL(), () => _ = ShowGroupDetailsAsync(current), []));
         }
         else if (person is not null)
         {
             // The join button appears only when the friend's status matches and they report a
             // non-empty server.
             if (person.Presence.Status == StringTable.ags() && person.Presence.Server is { Length: > 0 } invite)
-                actions.Children.Add(Ui.Ui.Tip(Ui.Ui.Btn(StringTable.@if(), StringTable.Fj(), () => _ = JoinServer(current, invite), [StringTable.ge()]), StringTable.aAW() + invite));
-            actions.Children.Add(Ui.Ui.Btn(StringTable.aHr(), StringTable.en(), () => _ = RunWithStatusAsync(async () => State.Launcher?.Play(await State.SelectPlayVersion(null)), StringTable.aCL()), []));
+                actions.Children.Add(Ui.Ui.Tip(Ui.Ui.Btn(StringTable.@if(), StringTable.Fj(), () => _ = Play.JoinAsync(invite), [StringTable.ge()]), StringTable.aAW() + invite));
+            actions.Children.Add(Ui.Ui.Btn(StringTable.aHr(), StringTable.en(), () => _ = RunWithStatusAsync(() => Play.RunAsync(State.Core.Instances.Get(State.Core.Settings.SelectedInstance) ?? State.Core.Instances.EnsureDefault()), StringTable.aCL()), []));
             var confirmations = 0;
             var removeFriend = Ui.Ui.IconBtn(StringTable.Eq(), StringTable.nZ(), null, []);
             removeFriend.Click += async (_, _) =>
@@ -64,7 +65,7 @@ public sealed partial class FriendsPage : Page, IArgumentPage
                     removeFriend.Foreground = Ui.Ui.Theme<IBrush>(StringTable.l(), StringTable.q());
                     return;
                 }
-                await RunWithStatusAsync(() => State.Friends.RemoveFriend(person), StringTable.aCN());
+                await RunWithStatusAsync(() => Client!.RemoveFriendAsync(person.Uuid), StringTable.aCN());
             };
             actions.Children.Add(removeFriend);
         }
@@ -85,10 +86,12 @@ public sealed partial class FriendsPage : Page, IArgumentPage
         var inputBox = new TextBox { Text = draftText, IsEnabled = group || person is not null, Watermark = StringTable.aHS() + GetConversationTitle(current), MaxLength = 500, AcceptsReturn = false };
         EmojiNames.Attach(inputBox);
         var counter = Ui.Ui.Text(StringTable.O(), [StringTable.E(), StringTable.F()]);
-        inputBox.TextChanged += (_, _) => counter.Text = $"{inputBox.Text?.Length ?? 0}/500";
         var send = Ui.Ui.IconBtn(StringTable.cg(), StringTable.ra(), null, [StringTable.bF()]);
         send.IsEnabled = group || person is not null;
-        send.Click += (_, _) => _ = SendMessage();
+        // The composer keeps the draft and the counter, and sends.
+        var sending = new MessageComposer { page = this, conversation = current, member = peer, person = person, inputBox = inputBox, counterText = counter, sendButton = send };
+        inputBox.TextChanged += sending.OnInputTextChanged;
+        send.Click += sending.OnSendClick;
         inputBox.KeyDown += async (_, e) =>
         {
             // Enter sends only together with Control; plain Enter does nothing since the box takes
@@ -96,15 +99,17 @@ public sealed partial class FriendsPage : Page, IArgumentPage
             if (e.Key is Key.Return or Key.Enter && e.KeyModifiers.HasFlag(KeyModifiers.Control))
             {
                 e.Handled = true;
-                await SendMessage();
+                sending.SendMessage();
             }
             else if (e.Key is Key.Tab)
             {
                 e.Handled = true;
                 SuggestDisplayName();
             }
+#if IMAGE_PASTE // Left out: no member sends a picture and no services route takes one, so Ctrl+V pastes text only.
             else if (e.Key is Key.V && e.KeyModifiers.HasFlag(KeyModifiers.Control) && await PasteImage())
                 e.Handled = true;
+#endif
         };
         counter.VerticalAlignment = VerticalAlignment.Center;
         var composer = Ui.Ui.Cols(StringTable.Cs(), inputBox, counter, send);
@@ -203,7 +208,7 @@ public sealed partial class FriendsPage : Page, IArgumentPage
             var partyId = message.Invite!.Server;
             // The invite captures the server now, but uses whatever conversation is current when
             // clicked.
-            var join = Ui.Ui.Btn(StringTable.@if(), StringTable.Fj(), () => _ = JoinServer(conversation!, partyId), [StringTable.F(), StringTable.ge()]);
+            var join = Ui.Ui.Btn(StringTable.@if(), StringTable.Fj(), () => _ = Play.JoinAsync(partyId), [StringTable.F(), StringTable.ge()]);
             var heading = Ui.Ui.Row(8, Icons.Themed(StringTable.en(), StringTable.fx(), 15, 2), Ui.Ui.Text(own ? StringTable.aHU() : message.Sender.Name + StringTable.aHt(), [StringTable.gP()]));
             foreach (var item in heading.Children) item.VerticalAlignment = VerticalAlignment.Center;
             text = Ui.Ui.Col(8, Ui.Ui.Col(2, heading, Ui.Ui.Margin(Ui.Ui.Text(message.Invite.Server, [StringTable.K(), StringTable.F()]), 23, 0, 0, 0)),
@@ -269,7 +274,7 @@ public sealed partial class FriendsPage : Page, IArgumentPage
         // Failure details and retry appear only on the user's own failed messages.
         if (own && message.Error is not null)
         {
-            var retry = Ui.Ui.Btn(StringTable.aHv(), StringTable.bz(), () => _ = Retry(message), [StringTable.F(), StringTable.g()]);
+            var retry = Ui.Ui.Btn(StringTable.aHv(), StringTable.bz(), new InviteMessageContext { page = this, message = message }.DismissInvite, [StringTable.F(), StringTable.g()]);
             var warning = Ui.Ui.Row(6, Icons.Themed(StringTable.dv(), StringTable.dW(), 12, 2), Ui.Ui.Paragraph(StringTable.aHW() + message.Error, [StringTable.Bl(), StringTable.F()]),
                 message.Error.Contains(StringTable.aHw()) ? null : retry);
             warning.HorizontalAlignment = HorizontalAlignment.Right;
@@ -299,12 +304,12 @@ public sealed partial class FriendsPage : Page, IArgumentPage
     {
         if (conversation?.Id != channel)
             return;
-        // An id that does not parse becomes 0, so only messages with Id 0 or lower are touched.
+        // An id that does not parse becomes 0, so only messages numbered 0 or lower are touched.
         var maxNumber = long.TryParse(id, out var value) ? value : 0L;
         var changed = false;
-        // The notice covers every message up to and including the given id, not just that one
-        // message.
-        foreach (var item in messages.Where(message => message.Id <= maxNumber))
+        // The notice covers every message of the user's own up to and including the given id, not
+        // just that one message.
+        foreach (var item in messages.Where(new OwnMessageFilter { maxNumber = maxNumber }.IsOwnEarlierMessage))
         {
             // A message moves to the new state only when that state is the one checked first or
             // the message is still in the other checked state, so a later notice cannot move it

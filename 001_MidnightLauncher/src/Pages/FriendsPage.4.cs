@@ -10,14 +10,16 @@ using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Platform.Storage;
 using Midnight.Launcher.Services;
+using Resources;
 
 namespace MidnightLauncher.Pages;
 
 public sealed partial class FriendsPage : Page, IArgumentPage
 {
+    /// <summary>The invites notice's button opens the invites dialog.</summary>
     private void Refresh()
     {
-        UnloadAsync();
+        _ = LoadAsync();
     }
 
     private async Task LeavePartyAsync()
@@ -31,7 +33,7 @@ public sealed partial class FriendsPage : Page, IArgumentPage
         }
         catch (ServicesException e)
         {
-            State.Toast(e.Message, ToastKind.Error);
+            State.Toast(e.Message, StringTable.Bl());
         }
     }
 
@@ -40,7 +42,7 @@ public sealed partial class FriendsPage : Page, IArgumentPage
         // Group conversations also match when any member's name equals the search value.
         return c.Id == lastError
                || c.Name == lastError
-               || (c.Kind == ConversationKind.Group && c.Members.Any(MatchesMemberName));
+               || (c.Kind == StringTable.eV() && c.Members.Any(MatchesMemberName));
     }
 
     private bool MatchesMemberName(Member m)

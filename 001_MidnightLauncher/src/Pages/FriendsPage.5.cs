@@ -111,7 +111,7 @@ public sealed partial class FriendsPage : Page, IArgumentPage
 
         internal Task OpenChat()
         {
-            return page.ShowPersonAsync(person);
+            return page.RefreshByIdAsync(person.Uuid);
         }
 
         /// <summary>
@@ -156,7 +156,7 @@ public sealed partial class FriendsPage : Page, IArgumentPage
 
         internal Task ShowNameEditor()
         {
-            return page.JoinConversationAsync(person.Uuid, person.Name);
+            return page.OpenDirectConversationAsync(person);
         }
 
         internal Task SendDirectMessage()
@@ -280,7 +280,7 @@ public sealed partial class FriendsPage : Page, IArgumentPage
 
         internal void RemovePerson()
         {
-            page.ShowPersonAsync(person);
+            _ = page.RefreshByIdAsync(person.Uuid);
         }
 
         /// <summary>
@@ -292,7 +292,7 @@ public sealed partial class FriendsPage : Page, IArgumentPage
         {
             if (page.chatScroll.Offset.Y < 40.0 && !page.isUpdating && !page.isLoading && page.messages.Count > 0)
             {
-                page.PollMessagesAsync();
+                _ = page.LoadOlderMessagesAsync();
             }
         }
 

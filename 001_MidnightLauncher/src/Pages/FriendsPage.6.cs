@@ -185,7 +185,7 @@ public sealed partial class FriendsPage : Page, IArgumentPage
         internal async Task ReloadConversationAsync()
         {
             StatusCallback?.Invoke(StringTable.GetString4674());
-            await Owner.OpenConversationAsync(Conversation);
+            Owner.SetConversation(Conversation);
         }
 
         internal void SetStatusCallback(Action<string> callback)

@@ -65,7 +65,7 @@ public sealed partial class FriendsPage : Page, IArgumentPage
         details.Owner = this;
         // With no signed-in account, or when the account is not a member, no member matches and
         // the fallback role from the next line applies.
-        var member = details.Conversation.Members.FirstOrDefault(i => i.Uuid == State.Account?.Id);
+        var member = details.Conversation.Members.FirstOrDefault(i => i.Uuid == State.ServicesUser?.Uuid);
         details.CurrentUserRole = member?.Role ?? StringTable.apz();
         var role = details.CurrentUserRole;
         // Only these two roles may rename the group or add members; for anyone else, the button
@@ -79,7 +79,7 @@ public sealed partial class FriendsPage : Page, IArgumentPage
         var changeNameBtn = Ui.BtnAsync(StringTable.Nr(), StringTable.Jr(), details.PromptRenameAsync);
         var addMemberButton = Ui.BtnAsync(StringTable.agL(), StringTable.l(), details.ShowAddMemberAsync);
         var deleteButton = Ui.BtnAsync(details.Conversation.Clan ? StringTable.aHA() : StringTable.agz(),
-            StringTable.Jm(), details.ReloadConversationAsync, StringTable.bD());
+            StringTable.Jm(), () => LeaveConversationAsync(details.Conversation), StringTable.bD());
         var bottomRow = Ui.Row(8, details.CanManage ? changeNameBtn : null, details.CanManage ? addMemberButton : null, deleteButton);
 
         await Overlay.ShowCore(details.Conversation.Name ?? StringTable.aHo(), Ui.Col(12, 
@@ -117,7 +117,7 @@ public sealed partial class FriendsPage : Page, IArgumentPage
         removal.UserId = friendUuid;
         if (!await Page.Overlay.Confirm(StringTable.aQb() + friendName,
                 friendName + StringTable.aQC(), StringTable.aHi(), true)) return;
-        await RunWithStatusAsync(removal.BlockUserAsync, friendName + StringTable.aQc());
+        await RunWithStatusAsync(() => Client!.RemoveFriendAsync(removal.UserId), friendName + StringTable.aQc());
         // Clears the open conversation only when the removed person is its other member, so an
         // unrelated chat stays open.
         if (conversation != null && FindOtherMember(conversation)?.Uuid == removal.UserId)
@@ -127,7 +127,7 @@ public sealed partial class FriendsPage : Page, IArgumentPage
         }
     }
     
-    static async Task RunWithStatusAsync(Func<Task> action, string? okMessage = null)
+    async Task RunWithStatusAsync(Func<Task> action, string? okMessage = null)
     {
         try
         {

@@ -29,7 +29,7 @@ public sealed partial class FriendsPage : Page, IArgumentPage {
         var panel = Ui.Col(14);
         panel.Tag = 460d;
         panel.Children.Add(Ui.Paragraph($"Приглашений осталось {invitesLeft}", "TextFillColorSecondaryBrush"));
-        panel.Children.Add(Ui.Btn("Обновить", "Обновить", () => _ = LoadAsync(), "TextFillColorSecondaryBrush"));
+        panel.Children.Add(Ui.Btn("Обновить", null, () => _ = LoadAsync(), "TextFillColorSecondaryBrush"));
         // Invites are listed only when the array has entries; otherwise neither the list nor the
         // counts caption is shown.
         if (account["inviter"] is JsonArray invites && invites.Count > 0) {
@@ -82,10 +82,7 @@ public sealed partial class FriendsPage : Page, IArgumentPage {
             conversation.Clan ? "Покинуть орден?" : "Закрыть беседу?",
             $"Беседа {conversation.Name} исчезнет из вашего списка?",
             "Покинуть", true)) {
-            await RunWithStatusAsync(async () => {
-                var friends = await State.Services!.ConversationAsync(null, conversation.Id);
-                await State.Services!.ConfirmAsync(friends);
-            }, $"Беседа {conversation.Name} временно покинута.");
+            await RunWithStatusAsync(() => State.Services!.LeaveConversationAsync(conversation.Id), $"Беседа {conversation.Name} временно покинута.");
             // The open chat is closed only if it is the one just left; other open chats stay as
             // they are.
             if (this.conversation?.Id == conversation.Id) {
@@ -95,7 +92,7 @@ public sealed partial class FriendsPage : Page, IArgumentPage {
         }
     }
 
-    async Task ConversationCore(Conversation conversation) {
+    async Task ReloadConversationAsync(Conversation conversation) {
         var client = Client;
         try {
             var messages = await client.MessagesAsync(conversation.Id, null, null, 50, CancellationToken.None);

@@ -20,7 +20,7 @@ public sealed partial class FriendsPage : Page, IArgumentPage
         var nameBox = new TextBox { Watermark = StringTable.Cx(), MaxLength = 32 };
         var membersPanel = Ui.Ui.Col(4);
         // Sorting reads Name[0], so an empty name would throw here.
-        foreach (var person in Page.State.Friends.Friends.OrderBy((Person v) => v.Name[0].ToUpperInvariant()))
+        foreach (var person in Page.State.Friends.Friends.OrderBy((Person v) => char.ToUpperInvariant(v.Name[0])))
         {
             membersPanel.Children.Add(new CheckBox
             {
@@ -93,9 +93,10 @@ public sealed partial class FriendsPage : Page, IArgumentPage
     {
         try
         {
-            AppState state = Page.State;
-            JsonObject jsonObject = await this.Client.PartyInviteAsync(person.Uuid, accept);
-            state.PartyIs(jsonObject);
+            // True unblocks and false blocks the person.
+            if (accept) await this.Client.UnblockAsync(person.Uuid);
+            else await this.Client.BlockAsync(person.Uuid);
+            await Page.State.RefreshSocialAsync();
             Page.State.Toast((accept ? (StringTable.aQr() + person.Name + StringTable.fj()) : (StringTable.aQq() + person.Name + StringTable.aQR())), StringTable.aQ());
         }
         catch (ServicesException ex)
@@ -143,8 +144,7 @@ public sealed partial class FriendsPage : Page, IArgumentPage
         await this.RunWithStatusAsync(async delegate
         {
             // The details text is sent only for that one category; for the others null is passed.
-            JsonObject invite = await this.Client.PartySubjectAsync(heading, category, body, (category == StringTable.aQV()) ? detailsBox.Text : null);
-            Page.State.PartyIs(invite);
+            await this.Client.ReportAsync(heading, category, body, (category == StringTable.aQV()) ? detailsBox.Text : null);
         }, StringTable.aQZ());
     }
 

@@ -218,9 +218,9 @@ public sealed partial class FriendsPage : Page, IArgumentPage
         layout.Children.Add(hiddenHost);
         layout.Children.Add(context.Scroll);
 
-        // The load is started without awaiting; the card below is shown immediately and fills in
-        // as data arrives.
-        _ = LoadAsync();
+        // The invites notice is loaded without awaiting, once; the card below is shown immediately
+        // and the notice fills in as data arrives.
+        _ = LoadInvitesAsync();
         LeftPane.Content = Card(layout, 16, StringTable.BG());
     }
 

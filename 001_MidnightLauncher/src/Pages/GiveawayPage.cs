@@ -224,7 +224,7 @@ public sealed class GiveawayPage : Page
         {
             var result = await services.GiveawayAsync();
             if (Page.State.Services != services) return;
-            data = result;
+            data = result as JsonObject;
         }
         catch (ServicesException ex)
         {
@@ -602,7 +602,7 @@ public sealed class GiveawayPage : Page
         if (Page.State.Services is not { } services) return;
         try
         {
-            data = await services.GiveawayJoinAsync();
+            data = await services.GiveawayJoinAsync() as JsonObject;
             RenderView();
         }
         catch (ServicesException ex) when (ex.Code == StringTable.aqC())

@@ -90,7 +90,7 @@ public sealed partial class SeasonPage : Page
             // Same rule as on success: an error for a client that is no longer current is not
             // shown.
             if (!ReferenceEquals(State.Services, s)) return;
-            body.Content = Ui.Ui.StateCard(Ui.Ui.State(Icons.Warning, Strings.Shell_Offline, ex is ServicesException se ? se.Message : Strings.Season_LoadFailed, Ui.Ui.Btn(Strings.Shell_Retry, Strings.Season_RetryTooltip, () => _ = Load()), false));
+            body.Content = Ui.Ui.StateCard(Ui.Ui.State(Icons.Warning, Strings.Shell_Offline, ex is ServicesException se ? se.Message : Strings.Season_LoadFailed, Ui.Ui.Btn(Strings.Shell_Retry, null, () => _ = Load()).Tip(Strings.Season_RetryTooltip), false));
             // Set on failure too, so a later reload for the same client keeps the error card in
             // place instead of flashing the loading card.
             poller = s;
@@ -211,7 +211,7 @@ public sealed partial class SeasonPage : Page
         grid.VerticalAlignment = VerticalAlignment.Center;
         var backdrop = new InstanceBackdrop { Placement = BackdropPlacement.Hero };
         backdrop[!InstanceBackdrop.CornerRadiusProperty] = new DynamicResourceExtension(Radius.HeroShell);
-        if (InstanceBackgrounds.BuiltIn(Animations.Celebrate) is { } scene) backdrop.Show(InstanceBackgrounds.Picture(scene));
+        if (InstanceBackgrounds.BuiltIn(global::Resources.StringTable.fo()) is { } scene) backdrop.Show(InstanceBackgrounds.Picture(scene));
         // The backdrop keeps its art to the right of the text, clear of the buy card.
         var stage = new Panel { MinHeight = 196, Children = { backdrop, grid } };
         // The backdrop's text edge follows the width minus 330 and never drops below 320. A stage
@@ -220,7 +220,7 @@ public sealed partial class SeasonPage : Page
         var shell = new Border { Child = stage, ClipToBounds = true, BorderThickness = new Avalonia.Thickness(1) };
         shell[!Border.CornerRadiusProperty] = new DynamicResourceExtension(Radius.HeroShell);
         shell[!Border.BorderBrushProperty] = new DynamicResourceExtension(Tokens.BrushBorder);
-        shell[!Border.BoxShadowProperty] = new DynamicResourceExtension(Tokens.ShadowHero);
+        shell.BoxShadow = Tokens.ShadowHero;
         return shell;
     }
 
@@ -234,9 +234,9 @@ public sealed partial class SeasonPage : Page
     private static Control? WrappedPrompt(SeasonWrapped? wrapped)
     {
         if (wrapped == null) return null;
-        var row = Ui.Ui.Row(8, Ui.Ui.BtnAsync(Wrapped.ButtonLabel(wrapped), Strings.Wrapped_Tooltip, () => Wrapped.OpenAsync(null), "accent", "sm"));
+        var row = Ui.Ui.Row(8, Ui.Ui.BtnAsync(Wrapped.ButtonLabel(wrapped), null, () => Wrapped.OpenAsync(null), "accent", "sm").Tip(Strings.Wrapped_Tooltip));
         if (wrapped.Previous is { } anterior)
-            row.Children.Add(Ui.Ui.BtnAsync($"{anterior.Name}{Strings.Wrapped_ButtonSuffix}", Strings.Wrapped_Tooltip, () => Wrapped.OpenAsync(anterior.Id), "accent", "sm"));
+            row.Children.Add(Ui.Ui.BtnAsync($"{anterior.Name}{Strings.Wrapped_ButtonSuffix}", null, () => Wrapped.OpenAsync(anterior.Id), "accent", "sm").Tip(Strings.Wrapped_Tooltip));
         row.HorizontalAlignment = HorizontalAlignment.Left;
         return row;
     }
@@ -263,14 +263,14 @@ public sealed partial class SeasonPage : Page
         }
         else
         {
-            var buy = Ui.Ui.BtnAsync($"{g.Price.Crystals.ToString(Strings.Season_NumberFormat)}{Strings.Season_Crystals_Symbol}", Strings.Season_BuyPassTooltipPrefix, () => BuyPassAsync(g), "btn-primary");
+            var buy = Ui.Ui.BtnAsync($"{g.Price.Crystals.ToString(Strings.Season_NumberFormat)}{Strings.Season_Crystals_Symbol}", null, () => BuyPassAsync(g), "btn-primary").Tip(Strings.Season_BuyPassTooltipPrefix);
             buy.HorizontalAlignment = HorizontalAlignment.Stretch;
             buy.HorizontalContentAlignment = HorizontalAlignment.Center;
             // The card payment button appears beside the crystal price only while card payment is
             // open.
             if (g.PayOpen)
             {
-                var dollars = Ui.Ui.BtnAsync($"{Strings.Season_PayIn}{g.Price.Dollars}", Strings.Season_PayInTooltip, () => PassCheckoutAsync(g));
+                var dollars = Ui.Ui.BtnAsync($"{Strings.Season_PayIn}{g.Price.Dollars}", null, () => PassCheckoutAsync(g)).Tip(Strings.Season_PayInTooltip);
                 var pair = Ui.Ui.Cols(Cols.Star, buy, dollars);
                 pair.ColumnSpacing = 8;
                 stack.Children.Add(pair);
@@ -387,7 +387,7 @@ public sealed partial class SeasonPage : Page
         var headline = Ui.Ui.T(c.Name);
         headline.FontWeight = FontWeight.SemiBold;
         headline.TextTrimming = TextTrimming.CharacterEllipsis;
-        var kind = c.Type switch { CosmeticType.Skin => Strings.Caravan_KindSkin, CosmeticType.Trim => Strings.Season_Trim, CosmeticType.Head => Strings.Cosmetics_Head, CosmeticType.Elytra => Strings.Cosmetics_Elytra, CosmeticType.Shield => Strings.Season_Shield, _ => Strings.Cosmetics_Cape };
+        var kind = c.Type == CosmeticType.Skin ? Strings.Caravan_KindSkin : c.Type == CosmeticType.Trim ? Strings.Season_Trim : c.Type == CosmeticType.Head ? Strings.Cosmetics_Head : c.Type == CosmeticType.Elytra ? Strings.Cosmetics_Elytra : c.Type == CosmeticType.Shield ? Strings.Season_Shield : Strings.Cosmetics_Cape;
         var track = premium ? Strings.Cosmetics_Pass : Strings.Cosmetics_Free;
         var crystals = r.Crystals <= 0 ? Strings.Season_None_Neutral : $"{Strings.Season_Separator}{r.Crystals.ToString(Strings.Season_NumberFormat)}{Strings.Season_Crystals_Symbol}";
         var detail = Ui.Ui.T(kind + Strings.Season_Separator + track + crystals, "muted", "sm");
@@ -576,9 +576,9 @@ public sealed partial class SeasonPage : Page
             if (!Textures.TryGetValue(c.TextureHash, out var png)) Textures[c.TextureHash] = png = await s.TextureAsync(c.TextureUrl);
             thumb.Child = c.Type switch
             {
-                CosmeticType.Head => c.Model != null ? new ModelThumb(c.Model, png) : Fallback(c),
-                CosmeticType.Elytra => CosmeticsPage.ElytraOnBody(png),
-                CosmeticType.Shield => CosmeticsPage.ShieldFront(png),
+                _ when c.Type == CosmeticType.Head => c.Model != null ? new ModelThumb(c.Model, png) : Fallback(c),
+                _ when c.Type == CosmeticType.Elytra => CosmeticsPage.ElytraOnBody(png),
+                _ when c.Type == CosmeticType.Shield => CosmeticsPage.ShieldFront(png),
                 _ => CosmeticsPage.CapeOnBody(png),
             };
             // Heads, and all cosmetics while reduced motion is on, keep the still texture.
@@ -595,11 +595,11 @@ public sealed partial class SeasonPage : Page
     {
         var g = c.Type switch
         {
-            CosmeticType.Skin => Icons.Sparks,
-            CosmeticType.Trim => Icons.Sparkle,
-            CosmeticType.Head => Icons.Profiles,
-            CosmeticType.Elytra => Icons.Feather,
-            CosmeticType.Shield => CosmeticType.Shield,
+            _ when c.Type == CosmeticType.Skin => Icons.Sparks,
+            _ when c.Type == CosmeticType.Trim => Icons.Sparkle,
+            _ when c.Type == CosmeticType.Head => Icons.Profiles,
+            _ when c.Type == CosmeticType.Elytra => Icons.Feather,
+            _ when c.Type == CosmeticType.Shield => CosmeticType.Shield,
             _ => Icons.Edit,
         };
         var icon = Icons.Themed(g, Tokens.BrushText, 18, 2);

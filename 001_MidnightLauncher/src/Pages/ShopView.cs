@@ -215,7 +215,7 @@ public sealed class ShopView : UserControl
     {
         try
         {
-            cfg = await client.CrystalPacksAsync();
+            cfg = await client.CrystalPacksAsync() as JsonObject;
             // A missing or false flag keeps the top-up button hidden.
             cartBtn.IsVisible = cfg[StringTable.ay()]?.GetValue<bool>() ?? false;
         }
