@@ -22,7 +22,7 @@ namespace MidnightLauncher {
             var length = CreateTextBox(S.Mj(), 100, 7);
             var uses = CreateTextBox(S.wE(), 70, 6);
             var days = CreateTextBox(S.s(), 70, 4);
-            var (pool, poolList) = await PickCosmeticAsync(S.we(), null, false);
+            var (pool, poolList) = await PickCosmeticAsync(null, S.we(), false);
             var generate = Ui.Ui.BtnAsync(S.wF(), S.Cv(), () => CopyStudioCodeAsync(value, length, uses, days, poolList), S.F(), S.bF());
             // The uses box starts disabled to match the toggle's initial false state. The toggle
             // callback re-enables it whenever unlimited is off.

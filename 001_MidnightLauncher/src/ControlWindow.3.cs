@@ -11,14 +11,18 @@ namespace MidnightLauncher;
 
 public sealed partial class ControlWindow : Window
 {
+    // The first commit holds this table blanked; it is rebuilt from the page builders that exist: the key each page
+    // reads its data by (the overview's, the claims', the history's and the server's paths; the codes' and the
+    // notes' header titles), the icon of the overview card that opens it or of its own rows, and its header title.
     private static readonly (string, string, string)[] navItems =
     [
-        ("", "", ""), ("", "", ""), ("", "", ""), ("", "", ""),
-        ("", "", ""), ("", "", ""), ("", "", ""), ("", "", ""),
-        ("", "", ""), ("", "", ""), ("", "", ""), ("", "", ""),
-        ("", "", ""), ("", "", ""), ("", "", ""), ("", "", ""),
+        (StringTable.aY(), Ui.Icons.Home, StringTable.cJ()), (StringTable.BJ(), StringTable.cj(), StringTable.ck()),
+        (StringTable.cu(), Ui.Icons.Clock, StringTable.cv()), (StringTable.z(), StringTable.JX(), StringTable.cW()),
+        (StringTable.cP(), Ui.Icons.Gift, StringTable.cP()), (StringTable.cH(), Ui.Icons.Edit, StringTable.cH()),
     ];
 
+#if BLANKED // Left out: blanked copies whose pages (the tag editor and its swatches) are missing; the seven pairs
+            // stand in full as the claims page's types (ControlWindow.8).
     private static readonly (string, string)[] ToggleDefinitions =
     [
         ("", ""), ("", ""),
@@ -35,6 +39,7 @@ public sealed partial class ControlWindow : Window
         ("", ""), ("", ""), ("", ""), ("", ""),
         ("", ""), ("", ""), ("", ""),
     ];
+#endif
 
     private void MinimizeWindow() => WindowState = WindowState.Minimized;
     private void OnTitleBarPressed(object? s, PointerPressedEventArgs e)
@@ -73,6 +78,7 @@ public sealed partial class ControlWindow : Window
         statusText.Text = Tr.Say("Midnight Control");
     }
 
+#if BLANKED // Left out: a blanked copy (its keys are empty) that nothing calls.
     internal static string FormatCountLabel(JsonNode? node)
     {
         // Whichever field is present decides the form: a numeric value is shown with thousands
@@ -81,6 +87,7 @@ public sealed partial class ControlWindow : Window
             return ReadLong(node, "").ToString(StringTable.BP()) + "";
         return ReadString(node, "");
     }
+#endif
 
     /// <summary>True when the box is still empty or showing its own placeholder.</summary>
     internal static bool IsBlankOrPlaceholder(TextBox box, string filled)
@@ -124,6 +131,7 @@ public sealed partial class ControlWindow : Window
         return row;
     }
 
+#if BLANKED // Left out: a blanked copy (path and prompt empty) of the server's stop action, ItemActions.ConfirmAndRefreshAsync.
     private async Task RefreshAsync()
     {
         // The owner's session is deleted on the server first; content reloads only when that
@@ -131,4 +139,5 @@ public sealed partial class ControlWindow : Window
         if (await RunActionAsync(() => Client.OwnerSendAsync(HttpMethod.Delete, "", null, default), ""))
             ReloadContentAsync();
     }
+#endif
 }

@@ -163,7 +163,7 @@ public sealed partial class ControlWindow : Window
 
         internal async Task LoadAsync()
         {
-            Document = await Client.OwnerGetAsync(StringTable.vn() + Uri.EscapeDataString(Owner.Source.Id) + StringTable.anA());
+            Document = await Client.OwnerGetAsync(StringTable.vn() + Uri.EscapeDataString(Owner.Source.Id) + StringTable.anA()) as JsonObject;
         }
     }
 

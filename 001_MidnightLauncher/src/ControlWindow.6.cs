@@ -20,7 +20,7 @@ public sealed partial class ControlWindow : Window
 	{
 		internal async Task RunClaimAsync()
 		{
-			Payload = await Client.OwnerPostAsync(StringTable.vO() + Uri.EscapeDataString(Parent.Username) + StringTable.ang(), new IdsBody<string[]>(Cosmetics.Select(c => c.Id).ToArray()));
+			Payload = await Client.OwnerPostAsync(StringTable.vO() + Uri.EscapeDataString(Parent.Username) + StringTable.ang(), new IdsBody<string[]>(Cosmetics.Select(c => c.Id).ToArray())) as JsonObject;
 		}
 	}
 
@@ -31,7 +31,7 @@ public sealed partial class ControlWindow : Window
 
 		internal async Task LoadProfileAsync()
 		{
-			Profile = await Client.OwnerPostAsync(StringTable.vO() + Uri.EscapeDataString(Account.Username) + StringTable.anH(), new EmptyBody());
+			Profile = await Client.OwnerPostAsync(StringTable.vO() + Uri.EscapeDataString(Account.Username) + StringTable.anH(), new EmptyBody()) as JsonObject;
 		}
 	}
 
@@ -303,7 +303,7 @@ public sealed partial class ControlWindow : Window
 			JsonObject? response = null;
 			if (await Window.RunActionAsync(async () =>
 			{
-				response = await Client.OwnerPostAsync(StringTable.vO() + Uri.EscapeDataString(name) + StringTable.ang(), new IdsBody<string[]>(cosmetics.Select(c => c.Id).ToArray()));
+				response = await Client.OwnerPostAsync(StringTable.vO() + Uri.EscapeDataString(name) + StringTable.ang(), new IdsBody<string[]>(cosmetics.Select(c => c.Id).ToArray())) as JsonObject;
 			}, null))
 			{
 				Window.ShowStatus(DescribeReward(cosmetics, response!, name), false);

@@ -66,7 +66,7 @@ public JsonObject? Response;
 internal async Task SendToServerAsync()
 {
 // The page name is escaped because it is placed inside the URL path.
-Response = await Client.OwnerCallAsync(HttpMethod.Put, StringTable.vO() + Uri.EscapeDataString(PageName) + StringTable.vR(), new { tag = Tag }, default);
+Response = await Client.OwnerCallAsync(HttpMethod.Put, StringTable.vO() + Uri.EscapeDataString(PageName) + StringTable.vR(), new { tag = Tag }, default) as JsonObject;
 }
 }
 private sealed class StudioCodeContext
@@ -132,6 +132,8 @@ if (await Owner.Window.RunActionAsync(DeleteCallback ??= new Func<Task>(DeleteCo
 }
 internal Task DeleteCodeAsync() => Client.StudioDeleteCodeAsync(Code, CancellationToken.None);
 }
+#if TAG_EDITOR // Left out: the tag editor page that creates this state is missing, and with it the swatch, theme and
+                // save closures it calls and the swatch tables (blanked in ControlWindow.3).
 private sealed partial class HomeContext
 {
 public string? SelectedKey;
@@ -252,4 +254,5 @@ request.Swatch = item;
 return CreateAsyncButton(request.Swatch.Item1, request.Swatch.Item2, request.SendSwatch);
 }
 }
+#endif
 }

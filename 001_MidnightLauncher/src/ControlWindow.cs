@@ -124,7 +124,7 @@ public sealed partial class ControlWindow : Window
         App.State.AccountSwitched += CloseIfUnauthorized;
         Closed += OnAccountSwitched;
         RebuildNavigation();
-        ReloadContentAsync();
+        _ = ReloadContentAsync();
     }
 
     // Signing out or switching account ends the control session.
@@ -151,7 +151,7 @@ public sealed partial class ControlWindow : Window
         {
             // The count badge appears only on the Servers entry and only while the unread count is
             // positive.
-            var badge = key == "Servers" && unreadCount > 0
+            var badge = key == StringTable.BJ() && unreadCount > 0
                 ? Ui.Ui.Classes<Border>(new Border { Child = Ui.Ui.T(unreadCount.ToString()) }, StringTable.Bj())
                 : null;
             var row = Ui.Ui.Cols($"24,2*", Ui.Icons.Styled(glyph, 15, 2), Ui.Ui.T(label), badge);
@@ -165,10 +165,10 @@ public sealed partial class ControlWindow : Window
     }
 
     /// <summary>
-    /// The player is stored only for the "Page" key. Any other key leaves the previous
-    /// selectedPlayer in place.
+    /// The player is stored only for the player page's key, the one its callers pass. Any other key
+    /// leaves the previous selectedPlayer in place.
     /// </summary>
-    private void SelectPage(string key, string? player = null) { selectedPage = key; if (key == "Page") selectedPlayer = player; RebuildNavigation(); ReloadContentAsync(); }
+    private void SelectPage(string key, string? player = null) { selectedPage = key; if (key == StringTable.BL()) selectedPlayer = player; RebuildNavigation(); _ = ReloadContentAsync(); }
 
     private static List<Vector> GetScrollOffsets(Control? page)
     {
