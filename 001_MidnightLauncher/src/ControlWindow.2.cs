@@ -133,7 +133,7 @@ public sealed partial class ControlWindow : Window
             // missing flag or a value of any other type reads as not done.
             bool done = entry.Node?[StringTable.Cq()] is JsonValue flag && flag.TryGetValue(out bool value) && value;
             string note = ReadString(entry.Node, StringTable.CR());
-            string date = ReadString(ReadDate(entry.Node, StringTable.bq()), StringTable.bk());
+            string date = FormatDate(ReadDate(entry.Node, StringTable.bq()), StringTable.bk());
             entry.Id = ReadString(entry.Node, StringTable.r());
             Button remove = Ui.Ui.Tip(
                 Ui.Ui.BtnAsync(StringTable.Cr(), StringTable.f(), entry.RemoveAsync, StringTable.F(), StringTable.g()),

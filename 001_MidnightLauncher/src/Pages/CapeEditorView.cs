@@ -351,9 +351,9 @@ namespace MidnightLauncher.Pages
       try
       {
         await File.WriteAllBytesAsync(path, CapeImaging.Encode(doc));
-        App.State.Toast(Strings.T.PaintSavedFile(Path.GetFileName(path), doc.Width, doc.Height), Icons.Check, null);
+        App.State.Toast(Strings.T.PaintSavedFile(Path.GetFileName(path), doc.Width, doc.Height), StringTable.aQ(), null);
       }
-      catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { App.State.Toast(Strings.T.PaintSaveFail, Icons.Warn, null); }
+      catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { App.State.Toast(Strings.T.PaintSaveFail, StringTable.Bl(), null); }
     }
 
     // ---------- Save to the game ----------
@@ -441,7 +441,7 @@ namespace MidnightLauncher.Pages
         // Clearing Dirty and the draft happens only after every service call has succeeded; a
         // ServicesException skips this and keeps the work.
         doc.Dirty = false; DeleteDraft();
-        App.State.Toast(result.Name + Strings.T.PaintSendDoneTail, Icons.Check, null);
+        App.State.Toast(result.Name + Strings.T.PaintSendDoneTail, StringTable.aQ(), null);
         page.ResetLibrary();
         close();
       }

@@ -62,7 +62,7 @@ public sealed partial class CosmeticsPage : Page, IArgumentPage, IBackPage
         if (account is null || isEquipping) return;
         if (account.Kind != AccountKind.Microsoft)
         {
-            State.Toast(StringTable.Cosmetics_DirectLoginReadOnly(), StringTable.WordError());
+            State.Toast(StringTable.Cosmetics_DirectLoginReadOnly(), StringTable.Bl());
             return;
         }
         isEquipping = true;
@@ -86,11 +86,11 @@ public sealed partial class CosmeticsPage : Page, IArgumentPage, IBackPage
             State.SetSkin(account.Uuid, skinBytes, slim);
             State.CosmeticsChangedNow();
             if (showSuccess)
-                State.Toast(StringTable.Cosmetics_SkinApplied(), StringTable.WordOk());
+                State.Toast(StringTable.Cosmetics_SkinApplied(), StringTable.aQ());
         }
         catch (LauncherException ex)
         {
-            State.Toast(ex.Message, StringTable.WordError());
+            State.Toast(ex.Message, StringTable.Bl());
             // After a failure the account is reloaded so the page shows the skin that is really
             // active.
             LoadAccountAsync(account);
@@ -107,6 +107,8 @@ public sealed partial class CosmeticsPage : Page, IArgumentPage, IBackPage
         if (effectEditor == null)
             skinPreview.SetEffect(SelectedEffectSpec());
         InitializeAsync();
+        // The elytra and shield toggles follow what the loaded library has equipped.
+        UpdateEquipButtons();
         if (capeEditor == null)
             ReloadAsync();
         await ApplyCosmeticAsync(selectedCape, null, keepElytra: true);
@@ -130,6 +132,6 @@ public sealed partial class CosmeticsPage : Page, IArgumentPage, IBackPage
             footerLabel.Text = cape is null ? StringTable.Cosmetics_CapeRemoved() : StringTable.Cosmetics_CapeActive() + cape.Alias;
             ShowContent(true);
         }
-        catch (Exception ex) { State.Toast(ex.Message, StringTable.WordError()); }
+        catch (Exception ex) { State.Toast(ex.Message, StringTable.Bl()); }
     }
 }

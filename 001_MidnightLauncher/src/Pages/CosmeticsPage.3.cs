@@ -168,7 +168,7 @@ public sealed partial class CosmeticsPage : Page, IArgumentPage, IBackPage
     public Task OpenArtworkForTest(string path, string name) => ImportCosmeticAsync(path, null, name, null);
 
     const string CapeMap = "cape-artwork.json";
-    static string StudioFolder => Path.Combine(App.Paths.Root, "Studio");
+    static string StudioFolder => Path.Combine(App.Paths.Root, "studio");
 
     /// <summary>
     /// The mapping is read, updated and rewritten as a whole. A later call for the same cape id

@@ -211,16 +211,15 @@ public sealed partial class CosmeticsPage : Page, IArgumentPage, IBackPage
                 cachedSession = (State.Account?.Uuid, loaded, snapshot);
                 lastStatus = null;
                 // If nothing differs from what is shown and no refresh is pending, the new library
-                // is stored without reloading the account or redrawing.
-                if (library is not null && snapshot == equippedSnapshot && !refreshPending)
-                {
-                    library = loaded;
-                    return;
-                }
-
+                // is stored without reloading the account or redrawing; a follow-up pass asked for
+                // meanwhile still runs below.
+                bool unchanged = library is not null && snapshot == equippedSnapshot && !refreshPending;
                 library = loaded;
-                refreshPending = false;
-                await ReloadAccountAsync();
+                if (!unchanged)
+                {
+                    refreshPending = false;
+                    await ReloadAccountAsync();
+                }
             }
             catch (Exception ex) when (ex is ServicesException or IOException or HttpRequestException or OperationCanceledException)
             {
