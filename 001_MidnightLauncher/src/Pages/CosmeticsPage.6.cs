@@ -57,43 +57,43 @@ public sealed partial class CosmeticsPage : Page, IArgumentPage, IBackPage
 
         internal bool HasText(string text) => text != null;
 
-        internal bool IsPrimary(Cosmetic cosmetic) => cosmetic.Type == StringTable.PrimaryCosmeticType();
+        internal bool IsPrimary(Cosmetic cosmetic) => cosmetic.Type == StringTable.ek();
 
         /// <summary>
         /// Requires the effect payload too, so effect-typed entries without one are filtered out.
         /// IsHuCosmetic checks the type only.
         /// </summary>
-        internal bool IsEffectType(Cosmetic cosmetic) => cosmetic.Type == StringTable.EffectCosmeticType() && cosmetic.Effect is not null;
+        internal bool IsEffectType(Cosmetic cosmetic) => cosmetic.Type == StringTable.Hu() && cosmetic.Effect is not null;
 
-        internal bool IsTrimType(Cosmetic cosmetic) => cosmetic.Type == StringTable.TrimCosmeticType() && cosmetic.Trim is not null;
+        internal bool IsTrimType(Cosmetic cosmetic) => cosmetic.Type == StringTable.HV() && cosmetic.Trim is not null;
 
         /// <summary>
         /// Returns null when the name property is missing, rather than throwing.
         /// </summary>
         internal string ReadJsonTextValue((JsonObject, byte[]) entry) => entry.Item1[StringTable.NameProperty()]?.ToString();
 
-        internal bool IsPrimaryAlt(Cosmetic cosmetic) => cosmetic.Type == StringTable.PrimaryCosmeticType();
+        internal bool IsPrimaryAlt(Cosmetic cosmetic) => cosmetic.Type == StringTable.ek();
 
-        internal bool IsHuCosmetic(Cosmetic cosmetic) => cosmetic.Type == StringTable.EffectCosmeticType();
+        internal bool IsHuCosmetic(Cosmetic cosmetic) => cosmetic.Type == StringTable.Hu();
 
         /// <summary>
         /// Model entries count only when their Model payload is present.
         /// </summary>
-        internal bool IsModelCosmetic(Cosmetic cosmetic) => cosmetic.Type == StringTable.ModelCosmeticType() && cosmetic.Model != null;
+        internal bool IsModelCosmetic(Cosmetic cosmetic) => cosmetic.Type == StringTable.mI() && cosmetic.Model != null;
 
-        internal bool IsPrimaryBackup(Cosmetic cosmetic) => cosmetic.Type == StringTable.PrimaryCosmeticType();
+        internal bool IsPrimaryBackup(Cosmetic cosmetic) => cosmetic.Type == StringTable.ek();
 
-        internal bool IsPrimaryExtra(Cosmetic cosmetic) => cosmetic.Type == StringTable.PrimaryCosmeticType();
+        internal bool IsPrimaryExtra(Cosmetic cosmetic) => cosmetic.Type == StringTable.ek();
 
-        internal bool IsEffectExtra(Cosmetic cosmetic) => cosmetic.Type == StringTable.EffectCosmeticType() && cosmetic.Effect is not null;
+        internal bool IsEffectExtra(Cosmetic cosmetic) => cosmetic.Type == StringTable.Hu() && cosmetic.Effect is not null;
 
-        internal bool IsHuExtra(Cosmetic cosmetic) => cosmetic.Type == StringTable.EffectCosmeticType();
+        internal bool IsHuExtra(Cosmetic cosmetic) => cosmetic.Type == StringTable.Hu();
 
-        internal bool IsTrimExtra(Cosmetic cosmetic) => cosmetic.Type == StringTable.TrimCosmeticType() && cosmetic.Trim is not null;
+        internal bool IsTrimExtra(Cosmetic cosmetic) => cosmetic.Type == StringTable.HV() && cosmetic.Trim is not null;
 
-        internal bool IsHvCosmetic(Cosmetic cosmetic) => cosmetic.Type == StringTable.TrimCosmeticType();
+        internal bool IsHvCosmetic(Cosmetic cosmetic) => cosmetic.Type == StringTable.HV();
 
-        internal bool IsModelExtra(Cosmetic cosmetic) => cosmetic.Type == StringTable.ModelCosmeticType() && cosmetic.Model != null;
+        internal bool IsModelExtra(Cosmetic cosmetic) => cosmetic.Type == StringTable.mI() && cosmetic.Model != null;
 
         internal bool HasValue(KeyValuePair<string, string> pair) => pair.Value != null;
 
@@ -295,12 +295,12 @@ public sealed partial class CosmeticsPage : Page, IArgumentPage, IBackPage
         {
             // Only matches when both the type and the equipped elytra id agree. An id belonging to
             // another type is never mistaken for it.
-            return cosmetic.Type == StringTable.ElytraCosmeticType() && cosmetic.Id == Library.Equipped.Elytra;
+            return cosmetic.Type == StringTable.gv() && cosmetic.Id == Library.Equipped.Elytra;
         }
 
         internal bool IsEquippedShield(Cosmetic cosmetic)
         {
-            return cosmetic.Type == StringTable.ShieldCosmeticType() && cosmetic.Id == Library.Equipped.Shield;
+            return cosmetic.Type == StringTable.Be() && cosmetic.Id == Library.Equipped.Shield;
         }
     }
 
