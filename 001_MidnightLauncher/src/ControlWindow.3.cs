@@ -5,26 +5,24 @@ using Avalonia.Controls;
 using Avalonia.Input;
 using Avalonia.Layout;
 using MidnightLauncher.Ui;
-using static MidnightLauncher.Locale;
+using Resources;
 
 namespace MidnightLauncher;
 
 public sealed partial class ControlWindow : Window
 {
-    private readonly TextBlock statusText;
-    private readonly Button maximizeButton;
-    private readonly Grid headerGrid;
-
-    private string? accountLabel;
-
+    // The first commit holds this table blanked; it is rebuilt from the page builders that exist: the key each page
+    // reads its data by (the overview's, the claims', the history's and the server's paths; the codes' and the
+    // notes' header titles), the icon of the overview card that opens it or of its own rows, and its header title.
     private static readonly (string, string, string)[] navItems =
     [
-        ("", "", ""), ("", "", ""), ("", "", ""), ("", "", ""),
-        ("", "", ""), ("", "", ""), ("", "", ""), ("", "", ""),
-        ("", "", ""), ("", "", ""), ("", "", ""), ("", "", ""),
-        ("", "", ""), ("", "", ""), ("", "", ""), ("", "", ""),
+        (StringTable.aY(), Ui.Icons.Home, StringTable.cJ()), (StringTable.BJ(), StringTable.cj(), StringTable.ck()),
+        (StringTable.cu(), Ui.Icons.Clock, StringTable.cv()), (StringTable.z(), StringTable.JX(), StringTable.cW()),
+        (StringTable.cP(), Ui.Icons.Gift, StringTable.cP()), (StringTable.cH(), Ui.Icons.Edit, StringTable.cH()),
     ];
 
+#if BLANKED // Left out: blanked copies whose pages (the tag editor and its swatches) are missing; the seven pairs
+            // stand in full as the claims page's types (ControlWindow.8).
     private static readonly (string, string)[] ToggleDefinitions =
     [
         ("", ""), ("", ""),
@@ -41,6 +39,7 @@ public sealed partial class ControlWindow : Window
         ("", ""), ("", ""), ("", ""), ("", ""),
         ("", ""), ("", ""), ("", ""),
     ];
+#endif
 
     private void MinimizeWindow() => WindowState = WindowState.Minimized;
     private void OnTitleBarPressed(object? s, PointerPressedEventArgs e)
@@ -62,7 +61,7 @@ public sealed partial class ControlWindow : Window
             // The button shows the action it will perform next: a restore icon while maximized, a
             // maximize icon otherwise, with the tooltip kept in step.
             maximizeButton.Content = Ui.Icons.Make(maximized ? "restore" : "maximize", 15, null, 2);
-            Ui.Ui.Tip(maximizeButton, maximized ? T("Restore") : T("Maximize"));
+            Ui.Ui.Tip(maximizeButton, maximized ? Tr.Say("Restore") : Tr.Say("Maximize"));
             return;
         }
         // Copying OffScreenMargin into Padding keeps content out of the region the platform pushes
@@ -76,17 +75,19 @@ public sealed partial class ControlWindow : Window
 
     private void ResetStatusText()
     {
-        statusText.Text = T("Midnight Control");
+        statusText.Text = Tr.Say("Midnight Control");
     }
 
+#if BLANKED // Left out: a blanked copy (its keys are empty) that nothing calls.
     internal static string FormatCountLabel(JsonNode? node)
     {
         // Whichever field is present decides the form: a numeric value is shown with thousands
         // separators, otherwise the node's string is passed through as it stands.
         if (ReadString(node, "") != "")
-            return ReadLong(node, "").ToString(Comma) + "";
+            return ReadLong(node, "").ToString(StringTable.BP()) + "";
         return ReadString(node, "");
     }
+#endif
 
     /// <summary>True when the box is still empty or showing its own placeholder.</summary>
     internal static bool IsBlankOrPlaceholder(TextBox box, string filled)
@@ -130,6 +131,7 @@ public sealed partial class ControlWindow : Window
         return row;
     }
 
+#if BLANKED // Left out: a blanked copy (path and prompt empty) of the server's stop action, ItemActions.ConfirmAndRefreshAsync.
     private async Task RefreshAsync()
     {
         // The owner's session is deleted on the server first; content reloads only when that
@@ -137,4 +139,5 @@ public sealed partial class ControlWindow : Window
         if (await RunActionAsync(() => Client.OwnerSendAsync(HttpMethod.Delete, "", null, default), ""))
             ReloadContentAsync();
     }
+#endif
 }

@@ -19,7 +19,7 @@ namespace MidnightLauncher.Pages;
 
 public sealed partial class CosmeticsPage : Page, IArgumentPage, IBackPage
 {
-    async Task<byte[]?> LoadTextureAsync(Cosmetic cosmetic)
+    internal async Task<byte[]?> LoadSkinBytesAsync(Cosmetic cosmetic)
     {
         if (skinCache.TryGetValue(cosmetic.TextureHash, out byte[]? cached))
             return cached;
@@ -62,13 +62,13 @@ public sealed partial class CosmeticsPage : Page, IArgumentPage, IBackPage
         if (account is null || isEquipping) return;
         if (account.Kind != AccountKind.Microsoft)
         {
-            State.Toast(StringTable.Cosmetics_DirectLoginReadOnly(), StringTable.WordError());
+            State.Toast(StringTable.Cosmetics_DirectLoginReadOnly(), StringTable.Bl());
             return;
         }
         isEquipping = true;
         try
         {
-            (byte[]? currentSkin, bool currentSlim) = await State.SkinAsync(account.Uuid, active: true);
+            (byte[]? currentSkin, bool currentSlim) = await State.SkinAsync(account.Uuid, urgent: true);
             // Uploading the skin already worn would change nothing, so the hashes are compared
             // first.
             if (currentSkin is not null &&
@@ -86,30 +86,32 @@ public sealed partial class CosmeticsPage : Page, IArgumentPage, IBackPage
             State.SetSkin(account.Uuid, skinBytes, slim);
             State.CosmeticsChangedNow();
             if (showSuccess)
-                State.Toast(StringTable.Cosmetics_SkinApplied(), StringTable.WordOk());
+                State.Toast(StringTable.Cosmetics_SkinApplied(), StringTable.aQ());
         }
         catch (LauncherException ex)
         {
-            State.Toast(ex.Message, StringTable.WordError());
+            State.Toast(ex.Message, StringTable.Bl());
             // After a failure the account is reloaded so the page shows the skin that is really
             // active.
             LoadAccountAsync(account);
         }
         finally { isEquipping = false; }
-        if (IsVisible && activeTab == StringTable.Cosmetics_Skin())
+        if (IsVisible && activeTab == SkinsTab)
             ShowContent(true);
     }
 
-    async Task RefreshPreviewAsync()
+    async Task ReloadAccountAsync()
     {
         if (library is null) return;
         Cosmetic? selectedCape = library.Cosmetics.FirstOrDefault(IsCapeSelected);
         if (effectEditor == null)
             skinPreview.SetEffect(SelectedEffectSpec());
         InitializeAsync();
+        // The elytra and shield toggles follow what the loaded library has equipped.
+        UpdateEquipButtons();
         if (capeEditor == null)
             ReloadAsync();
-        await ApplyCosmeticAsync(selectedCape, null, reveal: true);
+        await ApplyCosmeticAsync(selectedCape, null, keepElytra: true);
     }
 
     async Task SetOfficialCapeAsync(Account account, OfficialCape? cape)
@@ -120,7 +122,7 @@ public sealed partial class CosmeticsPage : Page, IArgumentPage, IBackPage
             await MicrosoftAuth.SetOfficialCapeAsync(freshAccount, cape?.Id);
             State.Core.Accounts.Put(freshAccount);
             State.CosmeticsChangedNow();
-            byte[]? capeTexture = cape is null ? null : await State.Core.Skins.GetTextureAsync(cape.Url);
+            byte[]? capeTexture = cape is null ? null : await State.Core.Skins.GetTextureAsync(cape.Url, CancellationToken.None);
             // The player may have switched accounts while the request ran, so the preview is only
             // updated for the same account.
             if (State.Account?.Uuid != account.Uuid) return;
@@ -130,6 +132,6 @@ public sealed partial class CosmeticsPage : Page, IArgumentPage, IBackPage
             footerLabel.Text = cape is null ? StringTable.Cosmetics_CapeRemoved() : StringTable.Cosmetics_CapeActive() + cape.Alias;
             ShowContent(true);
         }
-        catch (Exception ex) { State.Toast(ex.Message, StringTable.WordError()); }
+        catch (Exception ex) { State.Toast(ex.Message, StringTable.Bl()); }
     }
 }

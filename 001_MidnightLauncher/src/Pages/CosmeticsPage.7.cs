@@ -59,7 +59,7 @@ namespace MidnightLauncher.Pages
 
             internal void OnEquipClick(object sender, RoutedEventArgs e)
             {
-                Owner.RemovePresetAsync(Preset);
+                Owner.PreviewPresetAsync(Preset);
             }
 
             internal void OnPresetClick(object sender, RoutedEventArgs e)
@@ -342,6 +342,12 @@ namespace MidnightLauncher.Pages
             }
         }
 
+        /// <summary>The library a preset's ids are looked up in.</summary>
+        private struct CapeMatchContext
+        {
+            public Library Library;
+        }
+
         private sealed class CosmeticIdMatcher
         {
             public string CosmeticId;
@@ -580,7 +586,7 @@ namespace MidnightLauncher.Pages
 
             internal Control BuildCapeItem(Cosmetic cosmetic)
             {
-                return Page.BuildCapeTile(cosmetic, cosmetic.Id == Library.Equipped.Cape);
+                return Page.LibraryCapeTile(cosmetic, cosmetic.Id == Library.Equipped.Cape);
             }
 
             internal Control BuildEffectItem(Cosmetic cosmetic)
