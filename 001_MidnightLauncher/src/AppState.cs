@@ -27,6 +27,9 @@ public sealed class AppState
 
     private static string Norm(string uuid) => uuid.Replace(StringTable.R(), StringTable.O()).ToLowerInvariant();
 
+    /// <summary>Whether two uuids name the same player, whatever their dashes and case.</summary>
+    public bool SameAccount(string a, string b) => Norm(a) == Norm(b);
+
     public bool IsOwner
     {
         get

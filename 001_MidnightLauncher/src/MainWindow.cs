@@ -586,7 +586,7 @@ public sealed class MainWindow : Window
         }
         // An instance's own view and the Bedrock tab are parts of the Instances page, which opens
         // them from the argument it is handed.
-        if (key == Nav.InstanceView || key == Resources.StringTable.BedrockPage())
+        if (key == Nav.InstanceView || key == global::Resources.StringTable.BedrockPage())
             key = K.Instances;
         // Pages are built once per key and kept, so their state survives leaving them. An unknown
         // key falls back to a Home page, which is then stored under that unknown key.

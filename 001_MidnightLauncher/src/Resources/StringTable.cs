@@ -9,6 +9,35 @@ namespace Resources;
 /// </summary>
 public static class StringTable
 {
+    public static string TL() => "TL";
+    public static string Tl() => "Tl";
+    public static string TK() => "TK";
+    public static string Tk() => "Tk";
+    public static string TJ() => "TJ";
+    public static string Tj() => "Tj";
+    public static string Ti() => "Ti";
+    public static string Th() => "Th";
+    public static string TG() => "TG";
+    public static string Tg() => "Tg";
+    public static string TF() => "TF";
+    public static string Tf() => "Tf";
+    public static string TD() => "TD";
+    public static string Td() => "Td";
+    public static string TC() => "TC";
+    public static string Tc() => "Tc";
+    public static string Tb() => "Tb";
+    public static string lI() => "lI";
+    public static string agi() => "agi";
+    public static string aKN() => "aKN";
+    public static string amQ() => "amQ";
+    public static string amP() => "amP";
+    public static string amp() => "amp";
+    public static string amo() => "amo";
+    public static string amO() => "amO";
+    public static string amN() => "amN";
+    public static string amn() => "amn";
+    public static string amM() => "amM";
+    public static string amm() => "amm";
     public static string ajZ() => "ajZ";
     public static string aqt() => "aqt";
     public static string aqT() => "aqT";

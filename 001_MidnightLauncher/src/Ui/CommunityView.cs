@@ -725,7 +725,7 @@ public static class CommunityView
 		if (texture == null || s == null || q.Type == StringTable.mI() || App.ReduceMotion) return;
 		var animation = await GetAnimation(s, q);
 		// The animation is attached to whatever preview was placed in the border above.
-		if (animation != null) CosmeticsPage.A(p.Child, q.Type, animation);
+		if (animation != null) CosmeticsPage.Spin(p.Child, q.Type, animation);
 	}
 
 	private static Task<CapeAnimation> GetAnimation(ServicesClient client, Cosmetic cosmetic)
