@@ -1000,8 +1000,8 @@ public static class StringTable
     public static string OptionsFileName() => "options.txt";
     public static string OtherUsersCanInviteToTheParty() => "Other users can invite to the party";
     public static string Oz() => "Oz";
-    public static string PD() => "PD";
-    public static string PG() => "PG";
+    public static string PD() => "#67933B";
+    public static string PG() => "#6FEDDC";
     public static string PL() => "PL";
     public static string PM() => "PM";
     public static string PN() => "PN";
@@ -1022,8 +1022,8 @@ public static class StringTable
     public static string PaneClass() => "PaneClass";
     public static string PartRowColumns() => "*";
     public static string PartyKey() => "PartyKey";
-    public static string Pd() => "Pd";
-    public static string Pe() => "Pe";
+    public static string Pd() => "#76A628";
+    public static string Pe() => "#B5034C";
     public static string PercentFormat() => "0";
     public static string PercentSuffix() => "%";
     public static string Pf() => "#40D666";
@@ -2931,7 +2931,7 @@ public static class StringTable
     public static string mr() => "mr";
     public static string ms() => "ms";
     public static string mz() => "mz";
-    public static string n() => "n";
+    public static string n() => "#D1854C";
     public static string nA() => "nA";
     public static string nC() => "nC";
     public static string nE() => "nE";
@@ -3072,10 +3072,10 @@ public static class StringTable
     public static string uC() => "0 0 0 0 #00000000";
     public static string uD() => "0 0 0 0 #00000000";
     public static string uE() => "uE";
-    public static string uF() => "uF";
+    public static string uF() => "#11BFF5";
     public static string uG() => "uG";
     public static string uH() => "uH";
-    public static string uI() => "uI";
+    public static string uI() => "#E2538A";
     public static string uR() => "uR";
     public static string uT() => "uT";
     public static string ua() => "#1589FE";
