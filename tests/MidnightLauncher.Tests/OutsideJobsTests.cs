@@ -17,7 +17,7 @@ namespace MidnightLauncher.Tests;
 public sealed class OutsideJobsTests : IDisposable
 {
     /// <summary>One stand-in for the test run, on a free loopback port that the redirect variable names.</summary>
-    private static readonly Lazy<Task> StandIn = new(async () =>
+    internal static readonly Lazy<Task> StandIn = new(async () =>
     {
         var app = OutsideStandIn.Build(["--urls", "http://127.0.0.1:0"]);
         await app.StartAsync();
