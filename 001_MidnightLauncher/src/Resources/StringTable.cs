@@ -4,7 +4,8 @@ namespace Resources;
 /// Stand-in for the app's string table, which the first commit calls (as StringTable and its aliases) but does not
 /// ship. Members with obfuscated names return their own name as a placeholder; where a caller parses the value it is
 /// the plainest value that parser takes, made from the name (a colour from the name's hash, "*" for a grid, an
-/// empty figure, an asset address). Members whose names state their value hold it: a label its words, a format
+/// empty figure, an asset address). The services' answers are read without regard to case, so the answer keys that
+/// differ from another only in case add "_" and their count of capitals (aOz_1, aOZ_2). Members whose names state their value hold it: a label its words, a format
 /// its format. None of it is the hidden text. See README "Stand-ins".
 /// </summary>
 public static class StringTable
@@ -128,7 +129,7 @@ public static class StringTable
     public static string BP() => "BP";
     public static string BQ() => "BQ";
     public static string BR() => "BR";
-    public static string BS() => "BS";
+    public static string BS() => "BS_2";
     public static string BT() => "BT";
     public static string BU() => "BU";
     public static string BV() => "BV";
@@ -172,7 +173,7 @@ public static class StringTable
     public static string Bq() => "Bq";
     public static string Br() => "*,*";
     public static string BrowserGone => "Browser gone";
-    public static string Bs() => "Bs";
+    public static string Bs() => "Bs_1";
     public static string Bt() => "Bt";
     public static string BtnCornerRadius => "BtnCornerRadius";
     public static string Bu() => "Bu";
@@ -1074,7 +1075,7 @@ public static class StringTable
     public static string Px() => "Px";
     public static string Py() => "Py";
     public static string Pz() => "Pz";
-    public static string QF() => "QF";
+    public static string QF() => ",*";
     public static string QG() => "QG";
     public static string QI() => "QI";
     public static string QJ() => "QJ";
@@ -1633,7 +1634,7 @@ public static class StringTable
     public static string aBU() => "aBU";
     public static string aBV() => "aBV";
     public static string aBW() => "aBW";
-    public static string aBX() => "aBX";
+    public static string aBX() => "aBX_2";
     public static string aBZ() => "aBZ";
     public static string aBb() => "aBb";
     public static string aBg() => "aBg";
@@ -1646,7 +1647,7 @@ public static class StringTable
     public static string aBr() => "aBr";
     public static string aBs() => "aBs";
     public static string aBw() => "aBw";
-    public static string aBx() => "aBx";
+    public static string aBx() => "aBx_1";
     public static string aBz() => "aBz";
     public static string aC() => "aC";
     public static string aCL() => "aCL";
@@ -1845,7 +1846,7 @@ public static class StringTable
     public static string aHw() => "aHw";
     public static string aI() => "aI";
     public static string aIA() => "aIA";
-    public static string aIB() => "aIB";
+    public static string aIB() => "aIB_2";
     public static string aIC() => "aIC";
     public static string aID() => "aID";
     public static string aIE() => "aIE";
@@ -1855,7 +1856,7 @@ public static class StringTable
     public static string aIK() => "aIK";
     public static string aIM() => "aIM";
     public static string aIa() => "aIa";
-    public static string aIb() => "aIb";
+    public static string aIb() => "aIb_1";
     public static string aIc() => "aIc";
     public static string aId() => "aId";
     public static string aIe() => "aIe";
@@ -1918,7 +1919,7 @@ public static class StringTable
     public static string aMT() => "aMT";
     public static string aMU() => "aMU";
     public static string aMV() => "aMV";
-    public static string aMW() => "aMW";
+    public static string aMW() => "aMW_2";
     public static string aMX() => "aMX";
     public static string aMY() => "aMY";
     public static string aMZ() => "aMZ";
@@ -1931,7 +1932,7 @@ public static class StringTable
     public static string aMt() => "aMt";
     public static string aMu() => "aMu";
     public static string aMv() => "aMv";
-    public static string aMw() => "aMw";
+    public static string aMw() => "aMw_1";
     public static string aMx() => "aMx";
     public static string aMy() => "aMy";
     public static string aMz() => "aMz";
@@ -1950,7 +1951,7 @@ public static class StringTable
     public static string aOW() => "aOW";
     public static string aOX() => "aOX";
     public static string aOY() => "aOY";
-    public static string aOZ() => "aOZ";
+    public static string aOZ() => "aOZ_2";
     public static string aOo() => "aOo";
     public static string aOp() => "aOp";
     public static string aOq() => "aOq";
@@ -1961,7 +1962,7 @@ public static class StringTable
     public static string aOv() => "aOv";
     public static string aOw() => "aOw";
     public static string aOx() => "aOx";
-    public static string aOz() => "aOz";
+    public static string aOz() => "aOz_1";
     public static string aP() => "aP";
     public static string aPA() => "aPA";
     public static string aPC() => "aPC";
@@ -2059,7 +2060,7 @@ public static class StringTable
     public static string aSM() => "aSM";
     public static string aSN() => "aSN";
     public static string aSO() => "aSO";
-    public static string aSP() => "aSP";
+    public static string aSP() => "aSP_2";
     public static string aSQ() => "aSQ";
     public static string aSR() => "aSR";
     public static string aSb() => "aSb";
@@ -2072,7 +2073,7 @@ public static class StringTable
     public static string aSm() => "aSm";
     public static string aSn() => "aSn";
     public static string aSo() => "aSo";
-    public static string aSp() => "aSp";
+    public static string aSp() => "aSp_1";
     public static string aSq() => "aSq";
     public static string aSr() => "aSr";
     public static string aT() => "aT";
@@ -3178,7 +3179,7 @@ public static class StringTable
     public static string xK() => "xK";
     public static string xL() => "xL";
     public static string xM() => "xM";
-    public static string xN() => "xN";
+    public static string xN() => "xN_1";
     public static string xO() => "xO";
     public static string xP() => "xP";
     public static string xQ() => "xQ";
@@ -3198,7 +3199,7 @@ public static class StringTable
     public static string xk() => "xk";
     public static string xl() => "xl";
     public static string xm() => "xm";
-    public static string xn() => "xn";
+    public static string xn() => "xn_0";
     public static string xo() => "xo";
     public static string xp() => "xp";
     public static string xq() => "xq";
