@@ -1,8 +1,11 @@
 // Stand-in for the game (Java edition client). The launcher's real command line starts it as the main class the
 // served version json names. It logs as the game would, writes <gameDir>/midnight/loaded.json once "loaded", stays
 // up for -Dstandin.seconds (default 3) and exits 0; a crash.flag file in the game dir (or -Dstandin.crash /
-// STANDIN_CRASH) makes it write a crash report where --crashReport says (dir/pattern, '*' = time) and fail.
+// STANDIN_CRASH) makes it write a crash report where --crashReport says (dir/pattern, '*' = time) and fail. With
+// --quickPlayMultiplayer host:port it joins that server (the server stand-in's join: a connection whose first line is
+// the player's name) and stays on it while it plays.
 import java.io.*;
+import java.net.*;
 import java.nio.file.*;
 import java.time.*;
 import java.util.*;
@@ -36,8 +39,15 @@ public class Game {
         Path midnight = dir.resolve("midnight");
         Files.createDirectories(midnight);
         Files.writeString(midnight.resolve("loaded.json"), "{\"version\":\"" + version + "\"}");
+        String join = a.get("quickPlayMultiplayer");
+        Socket server = join == null ? null : new Socket(join.substring(0, join.lastIndexOf(':')), Integer.parseInt(join.substring(join.lastIndexOf(':') + 1)));
+        if (server != null) {
+            server.getOutputStream().write((a.getOrDefault("username", "Player") + "\n").getBytes());
+            log("Render thread", "Connecting to " + join);
+        }
         log("Render thread", "Loaded, playing for " + Integer.getInteger("standin.seconds", 3) + " s");
         Thread.sleep(Integer.getInteger("standin.seconds", 3) * 1000L);
+        if (server != null) server.close();
         log("Render thread", "Stopping!");
     }
 }

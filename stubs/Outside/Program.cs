@@ -1,10 +1,10 @@
 // Stand-in for the outside web APIs the core reaches, which the MIDNIGHT_OUTSIDE redirect (Net/Http.cs) sends here as
 // /{host}/{path}: Mojang's version manifest, version jsons, assets, Java runtimes, session server and textures; Fabric,
 // Quilt, Forge and NeoForge metadata and installers; Modrinth's API and files; Paper, Purpur and Fabric server
-// downloads; the launcher's player lookup. Every answer comes from the small catalogue below: its files are made at
-// start (the game and server jars from stubs/Game and stubs/Server with the machine's javac), Modrinth's search,
-// filters and hash look-ups are worked out per request. Hidden keys and addresses come from the core's own
-// placeholder tables, so both sides agree without the hidden text.
+// downloads; the server add-on search (ServerAddons) with a plugin; the launcher's player lookup. Every answer comes
+// from the small catalogue below: its files are made at start (the game and server jars from stubs/Game and
+// stubs/Server with the machine's javac), Modrinth's search, filters and hash look-ups are worked out per request.
+// Hidden keys and addresses come from the core's own placeholder tables, so both sides agree without the hidden text.
 // Start: dotnet run --project stubs/Outside -- --urls http://127.0.0.1:5079
 using System.Diagnostics;
 using System.IO.Compression;
@@ -54,8 +54,10 @@ sealed class Catalogue
 
     sealed record Project(ModrinthProject P, string Author, string[] Categories, List<ModrinthVersion> Versions)
     {
-        /// <summary>Every facet the project answers to: its type, id, game versions, loaders and categories.</summary>
-        public HashSet<string> Facets => [L.AdmiForSearch + P.ProjectType, L.Admv + P.Id,
+        /// <summary>Every facet the project answers to: its type, id, game versions, loaders and categories; for the
+        /// server add-on search also ya's words for a plugin (a paper loader) and for a mod a server may run.</summary>
+        public HashSet<string> Facets => [L.AdmiForSearch + P.ProjectType, L.Admv + P.Id, P.ProjectType == L.Admh ? Y.Vu() : "",
+            Versions.Any(v => v.Loaders.Contains("paper")) ? Y.VT() : "",
             .. Versions.SelectMany(v => v.GameVersions).Select(g => L.Admn + g),
             .. Versions.SelectMany(v => v.Loaders).Concat(Categories).Select(l => L.Admo + l)];
     }
@@ -143,6 +145,7 @@ sealed class Catalogue
         AddProject("quickmap", "Quick Map", "A small map in the corner of the screen.", "nova", ["utility", "adventure"], 500, L.Admh, [fabricApi]);
         AddProject("lumen", "Lumen", "Smoother light at no cost.", "quill", ["optimization"], 800, L.Admh, []);
         AddProject("soft-light", "Soft Light", "Warm, soft textures.", "ember", ["realistic"], 200, L.Admc, []);
+        AddProject("sleep-vote", "Sleep Vote", "Skips the night once half the players sleep.", "ember", ["utility"], 300, L.Admh, [], ServerSoftware.ModrinthLoaders(ServerKind.Purpur));
 
         for (var i = 0; i < Players.Length; i++) Player(Players[i], Png(64, Players[i]), i % 2 == 1);
         signIn = new SignIn(this);
@@ -170,8 +173,9 @@ sealed class Catalogue
     /// <summary>A default skin for a player who has none yet.</summary>
     public static byte[] SkinFor(string name) => Png(64, name);
 
-    /// <summary>A project with a version for each game version (the newest also with a beta), each file a real jar or pack.</summary>
-    string AddProject(string slug, string title, string about, string author, string[] categories, long downloads, string type, string[] requires)
+    /// <summary>A project with a version for each game version (the newest also with a beta), each file a real jar or pack;
+    /// with plugin loaders a plugin, its file ending in the core's jar ending (ya.aeh.aa, which ServerAddons lists).</summary>
+    string AddProject(string slug, string title, string about, string author, string[] categories, long downloads, string type, string[] requires, string[]? plugin = null)
     {
         var id = Sha1(Encoding.UTF8.GetBytes(slug))[..8];
         var icon = Png(64, slug);
@@ -182,16 +186,17 @@ sealed class Catalogue
             foreach (var number in g == Games[0] ? ["1.1.0-beta.1", "1.0.0"] : new[] { "1.0.0" })
             {
                 var vid = Sha1(Encoding.UTF8.GetBytes(slug + number + g))[..8];
-                var file = $"{slug}-{number}-{g}.{(mod ? "jar" : "zip")}";
+                var file = $"{slug}-{number}-{g}{(plugin is not null ? Y.aa() : mod ? ".jar" : ".zip")}";
                 var modId = slug.Replace('-', '_');
-                var data = mod
+                var data = plugin is not null ? Zip([new("plugin.yml", Encoding.UTF8.GetBytes($"name: {title}\nversion: {number}\nauthors: [{author}]\ndescription: {about}\n"))])
+                    : mod
                     ? Zip([new("fabric.mod.json", Json(new JsonObject { ["schemaVersion"] = 1, ["id"] = modId, ["name"] = title, ["version"] = number,
                         ["description"] = about, ["authors"] = Strings([author]), ["icon"] = $"assets/{modId}/icon.png" })), new($"assets/{modId}/icon.png", icon)])
                     : Zip([new("pack.mcmeta", Json(new JsonObject { ["pack"] = new JsonObject { ["pack_format"] = 34, ["description"] = about } })), new("pack.png", icon)]);
                 versions.Add(new ModrinthVersion
                 {
                     Id = vid, ProjectId = id, Name = $"{title} {number}", VersionNumber = number, VersionType = number.Contains('-') ? "beta" : "release",
-                    Loaders = mod ? [LoaderIds.Fabric, ModLoaders.Fabric] : [L.Admd], GameVersions = [g], Downloads = downloads / 4,
+                    Loaders = plugin is not null ? [.. plugin] : mod ? [LoaderIds.Fabric, ModLoaders.Fabric] : [L.Admd], GameVersions = [g], Downloads = downloads / 4,
                     Published = new DateTime(2024, 9, 1, 0, 0, 0, DateTimeKind.Utc).AddDays(-7 * versions.Count),
                     Files = [new ModrinthFile { Url = Put($"https://cdn.modrinth.com/data/{id}/versions/{vid}/{file}", data), FileName = file, Primary = true,
                         Size = data.Length, Hashes = new() { ["sha1"] = Sha1(data), ["sha512"] = Convert.ToHexStringLower(SHA512.HashData(data)) } }],
@@ -260,6 +265,16 @@ sealed class Catalogue
             int a = s.IndexOf(L.Add + "["), y = s.LastIndexOf(L.Ady + "[");
             return a < 0 || y < a || Find(s[Prefix(L.Api).Length..a]) is not { } p ? null
                 : Fit(p, JsonSerializer.Deserialize<string[]>(s[(a + L.Add.Length)..y]), JsonSerializer.Deserialize<string[]>(s[(y + L.Ady.Length)..])).ToList();
+        }
+        if (host == new Uri(Y.qw()).Host && path.StartsWith(Prefix(Y.qw()) + Y.VW()))
+        {
+            // The server add-on search: query, sort word, offset and facets follow ya's words in the path.
+            var s = path[(Prefix(Y.qw()) + Y.VW()).Length..];
+            int f = s.LastIndexOf(Y.VY()), o = s.LastIndexOf(Y.VX(), f), w = s.LastIndexOf(Y.Vw(), o);
+            static string Facet(string x) => x == Y.Vt() ? L.AdmiForSearch + L.Admh : x.StartsWith(Y.Vs()) ? L.Admo + x[Y.Vs().Length..]
+                : x.StartsWith(Y.VV()) ? L.Admn + x[Y.VV().Length..] : x;
+            return Search(s[..w], s[(w + Y.Vw().Length)..o] == Y.FG() ? "downloads" : "", int.Parse(s[(o + Y.VX().Length)..s.LastIndexOf(Y.Vx(), f)]), 10,
+                JsonSerializer.Serialize(JsonSerializer.Deserialize<string[][]>(s[(f + Y.VY().Length)..])!.Select(g => g.Select(Facet))));
         }
         if (host == "sessionserver.mojang.com" && path.StartsWith("/session/minecraft/profile/"))
             return profiles.GetValueOrDefault(path.Split('/')[^1].Replace("-", "").ToLowerInvariant());

@@ -6,8 +6,9 @@ namespace MidnightLauncher.Pages;
 /// <summary>
 /// The server view's words and names (read there as L), none of them hidden text: a label is its own
 /// words, a tab or result tag its name, a server.properties key the key its name gives (the others their
-/// name); toast kinds point at the one table Overlay.Toast reads, and the addon file endings
-/// and the pinned file at the core's own (ServerAddons, ServerProperties).
+/// name, option values in lower case as the settings tab matches them); toast kinds point at the one table
+/// Overlay.Toast reads, and the addon file endings and the pinned file at the core's own (ServerAddons,
+/// ServerProperties).
 /// </summary>
 public static class ServerText
 {
@@ -32,13 +33,13 @@ public static class ServerText
     public static string ConsoleSend => "Console send";
     public static string ConsoleTitle => "Console title";
     public static string Copied => StringTable.aQ();
-    public static string DifficultyA => "DifficultyA";
+    public static string DifficultyA => "difficultya";
     public static string DifficultyALabel => "Difficulty a label";
-    public static string DifficultyB => "DifficultyB";
+    public static string DifficultyB => "difficultyb";
     public static string DifficultyBLabel => "Difficulty b label";
-    public static string DifficultyC => "DifficultyC";
+    public static string DifficultyC => "difficultyc";
     public static string DifficultyCLabel => "Difficulty c label";
-    public static string DifficultyD => "DifficultyD";
+    public static string DifficultyD => "difficultyd";
     public static string DifficultyDLabel => "Difficulty d label";
     public static string DropAddInto => "Drop add into";
     public static string DropAddIntoEnd => "Drop add into end";
@@ -49,13 +50,13 @@ public static class ServerText
     public static string DropNoAddonsTitle => "Drop no addons title";
     public static string DropNotAddonsHint => "Drop not addons hint";
     public static string DropNotAddonsTitle => "Drop not addons title";
-    public static string GameModeA => "GameModeA";
+    public static string GameModeA => "gamemodea";
     public static string GameModeALabel => "Game mode a label";
-    public static string GameModeB => "GameModeB";
+    public static string GameModeB => "gamemodeb";
     public static string GameModeBLabel => "Game mode b label";
-    public static string GameModeC => "GameModeC";
+    public static string GameModeC => "gamemodec";
     public static string GameModeCLabel => "Game mode c label";
-    public static string GameModeD => "GameModeD";
+    public static string GameModeD => "gamemoded";
     public static string GameModeDLabel => "Game mode d label";
     public static string PinnedFileName => Path.GetFileName(ServerProperties.PathIn(""));
     public static string PlayersOption => "Players option";

@@ -869,5 +869,6 @@ public sealed class ServersPage : Page, IArgumentPage
         view?.Hidden();
         view = null;
         ShowMenu();
+        _ = RefreshSharedAsync();
     }
 }

@@ -2360,7 +2360,7 @@ public static class StringTable
     public static string akg() => "akg";
     public static string akh() => "akh";
     public static string aki() => "aki";
-    public static string akj() => "akj";
+    public static string akj() => "D";
     public static string akt() => "akt";
     public static string al() => "al";
     public static string am() => "am";

@@ -266,7 +266,8 @@ public static class aeh
     public static string ka() => "ka";
     public static string kb() => "kb";
     public static string kz() => "kz";
-    public static string ob() => "ob";
+    /// <summary>A switched-off jar's ending: what ServerAddons.SetEnabled makes of aa() (it appends La()).</summary>
+    public static string ob() => aa() + La();
     public static string qJ() => "qJ";
     public static string qK() => "qK";
     public static string qL() => "qL";
