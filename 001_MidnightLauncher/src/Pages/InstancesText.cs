@@ -146,7 +146,7 @@ public static class InstancesText
         public static string New() => "New";
         public static string Note() => StringTable.ao();
         public static string Off() => "danger";
-        public static string Ok() => "ok";
+        public static string Ok() => StringTable.aCl();
         public static string One() => "s";
         public static string Remove() => "Remove";
         public static string Saves() => "Saves";

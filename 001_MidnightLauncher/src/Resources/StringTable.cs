@@ -157,7 +157,7 @@ public static class StringTable
     public static string Bf() => "*";
     public static string Bg0() => "#2BB662";
     public static string Bh() => "Bh";
-    public static string Bi() => "*,*,*";
+    public static string Bi() => "Auto,*,Auto";
     public static string Bj() => "Bj";
     public static string Bl() => "Bl";
     public static string Blank() => "";
@@ -480,7 +480,7 @@ public static class StringTable
     public static string GO() => "GO";
     public static string GR() => "GR";
     public static string GU() => "GU";
-    public static string GV() => "GV";
+    public static string GV() => ".gv";
     public static string GW() => "GW";
     public static string GX() => "GX";
     public static string GY() => "GY";
@@ -1228,7 +1228,7 @@ public static class StringTable
     public static string ServicesSignedOut() => "Services signed out";
     public static string ServicesUnavailable() => "Services unavailable";
     public static string ServicesUrlWatermark() => "Services url watermark";
-    public static string SettingsColumns() => "*";
+    public static string SettingsColumns() => "Auto,*";
     public static string SettingsFileType() => "*.json";
     public static string SettingsHours => "Settings hours";
     public static string SettingsTransfer() => "Settings transfer";
@@ -1590,7 +1590,7 @@ public static class StringTable
     public static string Z() => "Z";
     public static string ZT() => "ZT";
     public static string Zw() => "Zw";
-    public static string aA() => "aA";
+    public static string aA() => "release";
     public static string aAA() => "aAA";
     public static string aAB() => "aAB";
     public static string aAK() => "aAK";
@@ -2177,7 +2177,7 @@ public static class StringTable
     public static string adz() => "adz";
     public static string ae() => "ae";
     public static string aeA() => "aeA";
-    public static string aeB() => "aeB";
+    public static string aeB() => global::ya.aeh.fD();
     public static string aeC() => "aeC";
     public static string aeD() => "aeD";
     public static string aeE() => "aeE";
@@ -2268,7 +2268,7 @@ public static class StringTable
     public static string ahF() => "ahF";
     public static string ahH() => "ahH";
     public static string ahI() => "ahI";
-    public static string ahJ() => "*";
+    public static string ahJ() => "*,*,*";
     public static string ahK() => "ahK";
     public static string ahL() => "ahL";
     public static string ahM() => "ahM";

@@ -1,6 +1,7 @@
 // Stand-in for the hidden string table ya.aeh (the first commit ships only its calls).
 // Each member returns a placeholder made from its own name, never the hidden text: the name
-// itself, or https://ya.invalid/<name> where a request starts with it. See README "Stand-ins".
+// itself, or https://ya.invalid/<name> where a request starts with it; loader ids, which callers compare in lower
+// case, in lower case with their count of capitals (fD → fd_1). See README "Stand-ins".
 namespace ya;
 
 public static class aeh
@@ -174,8 +175,8 @@ public static class aeh
     public static string ez() => "ez";
     public static string fA() => "fA";
     public static string fB() => "fB";
-    public static string fD() => "fD";
-    public static string fE() => "fE";
+    public static string fD() => "fd_1";
+    public static string fE() => "fe_1";
     public static string fF() => "fF";
     public static string fG() => "fG";
     public static string fH() => "fH";
