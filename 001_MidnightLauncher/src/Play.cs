@@ -489,6 +489,8 @@ public static class Play
     static System.Progress<Step> Progress(Instance instance, State state) =>
         new(step =>
         {
+            // A report that arrives once the preparation is over (the downloader's come late) is stale.
+            if (!state.Busy) return;
             state.Status = step.Status;
             // The phase is inferred from how the core's status text begins. Only download statuses
             // carry a fraction; every other status resets it to indeterminate.

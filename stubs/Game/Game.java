@@ -1,7 +1,8 @@
 // Stand-in for the game (Java edition client). The launcher's real command line starts it as the main class the
 // served version json names. It logs as the game would, writes <gameDir>/midnight/loaded.json once "loaded", stays
 // up for -Dstandin.seconds (default 3) and exits 0; a crash.flag file in the game dir (or -Dstandin.crash /
-// STANDIN_CRASH) makes it write a crash report where --crashReport says (dir/pattern, '*' = time) and fail.
+// STANDIN_CRASH) makes it log the flag file's lines (the reason a real game would print), write a crash report
+// where --crashReport says (dir/pattern, '*' = time) and fail. --quickPlayMultiplayer is logged as the connection.
 import java.io.*;
 import java.nio.file.*;
 import java.time.*;
@@ -22,6 +23,7 @@ public class Game {
         File[] mods = dir.resolve("mods").toFile().listFiles((d, n) -> n.endsWith(".jar"));
         log("main", "Loading " + (mods == null ? 0 : mods.length) + " mods");
         if (Files.exists(dir.resolve("crash.flag")) || Boolean.getBoolean("standin.crash") || System.getenv("STANDIN_CRASH") != null) {
+            if (Files.exists(dir.resolve("crash.flag"))) for (String line : Files.readAllLines(dir.resolve("crash.flag"))) log("main", line);
             RuntimeException e = new IllegalStateException("Stand-in crash asked for by crash.flag");
             String[] report = a.getOrDefault("crashReport", "crash-reports/crash-*.txt").split("/", 2);
             Path file = dir.resolve(report[0]).resolve(report[1].replace("*", LocalDateTime.now().toString().replace(':', '.')));
@@ -33,6 +35,7 @@ public class Game {
             log("Render thread", "#@!@# Game crashed! Crash report saved to: #@!@# " + file);
             throw e;
         }
+        if (a.containsKey("quickPlayMultiplayer")) log("Render thread", "Connecting to " + a.get("quickPlayMultiplayer"));
         Path midnight = dir.resolve("midnight");
         Files.createDirectories(midnight);
         Files.writeString(midnight.resolve("loaded.json"), "{\"version\":\"" + version + "\"}");

@@ -113,6 +113,9 @@ sealed class Catalogue
             foreach (var l in Fabric) Put($"{Y.tS()}{Y.ts()}{g}{Y.FS()}{l}{Y.tT()}", Profile(VersionStore.FabricId(g, l), g));
             foreach (var l in Quilt) Put($"{Y.UF()}{Y.ts()}{g}{Y.FS()}{l}{Y.tT()}", Profile(VersionStore.QuiltId(g, l), g));
             Put(Y.tu() + g, Json(new JsonArray([.. Fabric.Select(Loader)])));
+            // The crash help asks Fabric's meta by its plain address and keys (Launch/FabricNeeds.cs).
+            Put("https://meta.fabricmc.net/v2/versions/loader/" + g, Json(new JsonArray([.. Fabric.Select(l =>
+                new JsonObject { ["loader"] = new JsonObject { ["version"] = l, ["stable"] = !l.Contains('-') } })])));
             Put(Y.tY() + g, Json(new JsonArray([.. Quilt.Select(Loader)])));
             string[] forge = [g + "-52.0.1", g + "-52.0.2"];
             forgeIndex[g] = Strings(forge);

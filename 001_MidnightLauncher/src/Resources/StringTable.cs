@@ -4,7 +4,8 @@ namespace Resources;
 /// Stand-in for the app's string table, which the first commit calls (as StringTable and its aliases) but does not
 /// ship. Members with obfuscated names return their own name as a placeholder; where a caller parses the value it is
 /// the plainest value that parser takes, made from the name (a colour from the name's hash, "*" for a grid, an
-/// empty figure, an asset address). The services' answers are read without regard to case, so the answer keys that
+/// empty figure, an asset address); where the core reads the same value in plain words (a version type, a status word
+/// or a loader id it names) it is the core's. The services' answers are read without regard to case, so the answer keys that
 /// differ from another only in case add "_" and their count of capitals (aOz_1, aOZ_2). Members whose names state their value hold it: a label its words, a format
 /// its format. None of it is the hidden text. See README "Stand-ins".
 /// </summary>
@@ -224,7 +225,7 @@ public static class StringTable
     public static string CardBg => "CardBg";
     public static string CardFootBorder => "CardFootBorder";
     public static string CarriedOver() => "Carried over";
-    public static string CauseCols() => "*";
+    public static string CauseCols() => "Auto,*";
     public static string Cb() => "Cb";
     public static string Cg() => "Cg";
     public static string CheckForUpdates() => "Check for updates";
@@ -421,14 +422,14 @@ public static class StringTable
     public static string FE() => "FE";
     public static string FG() => "FG";
     public static string FH() => "FH";
-    public static string FI() => "FI";
+    public static string FI() => "Downloading";
     public static string FJ() => "FJ";
     public static string FK() => "FK";
     public static string FL() => "FL";
     public static string FM() => "FM";
     public static string FN() => "FN";
     public static string FO() => "FO";
-    public static string FP() => "FP";
+    public static string FP() => "FP_";
     public static string FQ() => "FQ";
     public static string Fa() => "Fa";
     public static string Faint => "Faint";
@@ -833,7 +834,7 @@ public static class StringTable
     public static string LogException() => "Log exception";
     public static string LogFatal() => "Log fatal";
     public static string LogMono() => "Log mono";
-    public static string LogRows() => "*";
+    public static string LogRows() => "Auto,Auto,*";
     public static string LogThrown() => "Log thrown";
     public static string LogWarn() => "Log warn";
     public static string LogoIcon() => "LogoIcon";
@@ -940,7 +941,7 @@ public static class StringTable
     public static string Next() => "Next";
     public static string Ng() => "Ng";
     public static string Nh() => "Nh";
-    public static string Nk() => "Nk";
+    public static string Nk() => "Launching";
     public static string Nm() => "Nm";
     public static string NoAccounts() => "No accounts";
     public static string NoConversationFound() => "No conversation found";
@@ -1322,7 +1323,7 @@ public static class StringTable
     public static string TokenFg2 => "TokenFg2";
     public static string TokenFg3 => "TokenFg3";
     public static string TokenFgSecondary => "TokenFgSecondary";
-    public static string ToolbarCols() => "*";
+    public static string ToolbarCols() => "*,Auto";
     public static string Top() => "Top";
     public static string Tp() => "Tp";
     public static string Tq() => "Tq";
