@@ -4,7 +4,8 @@ namespace Resources;
 /// Stand-in for the app's string table, which the first commit calls (as StringTable and its aliases) but does not
 /// ship. Members with obfuscated names return their own name as a placeholder; where a caller parses the value it is
 /// the plainest value that parser takes, made from the name (a colour from the name's hash, "*" for a grid, an
-/// empty figure, an asset address). The services' answers are read without regard to case, so the answer keys that
+/// empty figure, an asset address); where the core reads the same value in plain words (a version type, a status word
+/// or a loader id it names) it is the core's. The services' answers are read without regard to case, so the answer keys that
 /// differ from another only in case add "_" and their count of capitals (aOz_1, aOZ_2). Members whose names state their value hold it: a label its words, a format
 /// its format. None of it is the hidden text. See README "Stand-ins".
 /// </summary>
@@ -157,7 +158,7 @@ public static class StringTable
     public static string Bf() => "*";
     public static string Bg0() => "#2BB662";
     public static string Bh() => "Bh";
-    public static string Bi() => "*,*,*";
+    public static string Bi() => "Auto,*,Auto";
     public static string Bj() => "Bj";
     public static string Bl() => "Bl";
     public static string Blank() => "";
@@ -224,7 +225,7 @@ public static class StringTable
     public static string CardBg => "CardBg";
     public static string CardFootBorder => "CardFootBorder";
     public static string CarriedOver() => "Carried over";
-    public static string CauseCols() => "*";
+    public static string CauseCols() => "Auto,*";
     public static string Cb() => "Cb";
     public static string Cg() => "Cg";
     public static string CheckForUpdates() => "Check for updates";
@@ -421,14 +422,14 @@ public static class StringTable
     public static string FE() => "FE";
     public static string FG() => "FG";
     public static string FH() => "FH";
-    public static string FI() => "FI";
+    public static string FI() => "Downloading";
     public static string FJ() => "FJ";
     public static string FK() => "FK";
     public static string FL() => "FL";
     public static string FM() => "FM";
     public static string FN() => "FN";
     public static string FO() => "FO";
-    public static string FP() => "FP";
+    public static string FP() => "FP_";
     public static string FQ() => "FQ";
     public static string Fa() => "Fa";
     public static string Faint => "Faint";
@@ -480,7 +481,7 @@ public static class StringTable
     public static string GO() => "GO";
     public static string GR() => "GR";
     public static string GU() => "GU";
-    public static string GV() => "GV";
+    public static string GV() => ".gv";
     public static string GW() => "GW";
     public static string GX() => "GX";
     public static string GY() => "GY";
@@ -833,7 +834,7 @@ public static class StringTable
     public static string LogException() => "Log exception";
     public static string LogFatal() => "Log fatal";
     public static string LogMono() => "Log mono";
-    public static string LogRows() => "*";
+    public static string LogRows() => "Auto,Auto,*";
     public static string LogThrown() => "Log thrown";
     public static string LogWarn() => "Log warn";
     public static string LogoIcon() => "LogoIcon";
@@ -940,7 +941,7 @@ public static class StringTable
     public static string Next() => "Next";
     public static string Ng() => "Ng";
     public static string Nh() => "Nh";
-    public static string Nk() => "Nk";
+    public static string Nk() => "Launching";
     public static string Nm() => "Nm";
     public static string NoAccounts() => "No accounts";
     public static string NoConversationFound() => "No conversation found";
@@ -1228,7 +1229,7 @@ public static class StringTable
     public static string ServicesSignedOut() => "Services signed out";
     public static string ServicesUnavailable() => "Services unavailable";
     public static string ServicesUrlWatermark() => "Services url watermark";
-    public static string SettingsColumns() => "*";
+    public static string SettingsColumns() => "Auto,*";
     public static string SettingsFileType() => "*.json";
     public static string SettingsHours => "Settings hours";
     public static string SettingsTransfer() => "Settings transfer";
@@ -1322,7 +1323,7 @@ public static class StringTable
     public static string TokenFg2 => "TokenFg2";
     public static string TokenFg3 => "TokenFg3";
     public static string TokenFgSecondary => "TokenFgSecondary";
-    public static string ToolbarCols() => "*";
+    public static string ToolbarCols() => "*,Auto";
     public static string Top() => "Top";
     public static string Tp() => "Tp";
     public static string Tq() => "Tq";
@@ -1590,7 +1591,7 @@ public static class StringTable
     public static string Z() => "Z";
     public static string ZT() => "ZT";
     public static string Zw() => "Zw";
-    public static string aA() => "aA";
+    public static string aA() => "release";
     public static string aAA() => "aAA";
     public static string aAB() => "aAB";
     public static string aAK() => "aAK";
@@ -2177,7 +2178,7 @@ public static class StringTable
     public static string adz() => "adz";
     public static string ae() => "ae";
     public static string aeA() => "aeA";
-    public static string aeB() => "aeB";
+    public static string aeB() => global::ya.aeh.fD();
     public static string aeC() => "aeC";
     public static string aeD() => "aeD";
     public static string aeE() => "aeE";
@@ -2268,7 +2269,7 @@ public static class StringTable
     public static string ahF() => "ahF";
     public static string ahH() => "ahH";
     public static string ahI() => "ahI";
-    public static string ahJ() => "*";
+    public static string ahJ() => "*,*,*";
     public static string ahK() => "ahK";
     public static string ahL() => "ahL";
     public static string ahM() => "ahM";
