@@ -132,7 +132,7 @@ public static class ServicesStandIn
 
         const string item = "/" + R.Studio + "/{id}";
         app.MapGet("/" + R.Studio, (HttpContext c) => { Studio(c); return s.StudioList(); });
-        app.MapPost("/" + R.Studio, (HttpContext c, JsonObject b) => { Studio(c); return s.Create(b); });
+        app.MapPost("/" + R.Studio, (HttpContext c, JsonObject b) => { var u = Studio(c); var made = s.Create(b); u.Owned.Add(made.Id); return made; });
         app.MapMethods(item, ["PATCH"], (HttpContext c, string id, JsonObject b) => { Studio(c); return s.StudioUpdate(id, b); });
         app.MapPut(item + "/texture", (HttpContext c, string id, JsonObject b) => { Studio(c); return s.StudioTexture(id, b); });
         app.MapPut(item + "/price", (HttpContext c, string id, JsonObject b) => { Studio(c); return s.StudioPrice(id, b); });

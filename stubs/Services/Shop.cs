@@ -264,7 +264,7 @@ public sealed partial class State
         if (pack is not ("small" or "medium" or "large") && cents is not (>= 100 and <= 10000)) throw new Refused(400, "amount", "Pick a pack or an amount from 1 to 100.");
         var id = Random(8);
         checkouts.Add(id);
-        return J((S.acf(), Base + "checkout/" + id), ("url", Base + "checkout/" + id));
+        return J((S.acf(), S.aSh() + "/checkout/" + id), ("url", Base + "checkout/" + id));
     }
 
     public string? CheckoutPage(string id) => checkouts.Contains(id)
@@ -407,7 +407,9 @@ public sealed partial class State
     {
         var name = Str(b, "name")?.Trim();
         if (string.IsNullOrEmpty(name) || name.Length > 40) throw new Refused(400, "name", "A name holds 1 to 40 characters.");
-        var c = new Cosmetic { Id = NextId(), Name = name, Type = Str(b, "type") ?? S.ek(), Availability = Str(b, "availability") ?? "online", CreatedAt = DateTime.UtcNow };
+        // An effect, trim or model spec makes the item of that kind; a picture takes the type sent.
+        var type = b["effect"] is not null ? S.Hu() : b["trim"] is not null ? S.HV() : b["model"] is not null ? S.mI() : Str(b, "type") ?? S.ek();
+        var c = new Cosmetic { Id = NextId(), Name = name, Type = type, Availability = Str(b, "availability") ?? "online", CreatedAt = DateTime.UtcNow };
         if (b["png"] is not null) SetTexture(c, Str(b, "png"));
         Update(c, b);
         catalogue[c.Id] = c;
@@ -421,7 +423,7 @@ public sealed partial class State
         if (b["effect"] is JsonObject effect) c.Effect = effect.Deserialize<EffectSpec>(Web);
         if (b["trim"] is JsonObject trim) c.Trim = trim.Deserialize<TrimSpec>(Web);
         if (Str(b, "model") is { } model)
-            try { c.Model = JsonNode.Parse(model) as JsonObject; }
+            try { c.Model = JsonNode.Parse(model) as JsonObject; c.Slot = Str(c.Model, "slot"); }
             catch (JsonException) { throw new Refused(400, "model", "The model is not JSON."); }
         return View(null, c);
     }

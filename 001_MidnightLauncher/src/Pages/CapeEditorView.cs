@@ -172,7 +172,7 @@ namespace MidnightLauncher.Pages
 
       var viewport = Ui.Classes(new Border { Child = canvas, ClipToBounds = true }, "cape-viewport");
       viewport.CornerRadius = Tokens.Radius(10);
-      var area = Ui.Cols("*,176", new ScrollViewer { Content = left, VerticalScrollBarVisibility = Avalonia.Controls.Primitives.ScrollBarVisibility.Auto }, viewport);
+      var area = Ui.Cols("176,*", new ScrollViewer { Content = left, VerticalScrollBarVisibility = Avalonia.Controls.Primitives.ScrollBarVisibility.Auto }, viewport);
       area.ColumnSpacing = 16;
       var root = new Grid { RowDefinitions = Avalonia.Controls.RowDefinitions.Parse("Auto,*,Auto"), RowSpacing = 16 };
       var explain = new WrapPanel { ItemSpacing = 16, LineSpacing = 2 };

@@ -267,7 +267,7 @@ public sealed partial class CosmeticsPage : Page, IArgumentPage, IBackPage
         // Clicking the tile puts the elytra or shield on the preview; the button equips it, or
         // takes it off when it is the one worn.
         var actions = new CapeTileContext { Owner = this, Cosmetic = cosmetic, Clear2 = current };
-        return BuildCosmeticButton(cosmetic.Type + "." + cosmetic.Id, body, cosmetic.Name, current,
+        return BuildCosmeticButton(cosmetic.Type + ":" + cosmetic.Id, body, cosmetic.Name, current,
             actions.SelectItem, actions.ApplyTypeAsync);
     }
 
@@ -380,7 +380,7 @@ public sealed partial class CosmeticsPage : Page, IArgumentPage, IBackPage
         }, "DimSurface");
         body.Child = it.Effect == null ? UiIcons.Themed(UiIcons.Glyph.Palette, UiIcons.GlyphKey.Palette, 20, 2) : new EffectThumb(it.Effect);
         var actions = new EffectPreviewActions { Owner = this, Cosmetic = it, Clear3 = cur };
-        return BuildCosmeticButton("effect." + it.Id, body, it.Name, cur,
+        return BuildCosmeticButton("effect:" + it.Id, body, it.Name, cur,
             actions.ShowEffectPreview, actions.ApplyEffectAsync);
     }
 

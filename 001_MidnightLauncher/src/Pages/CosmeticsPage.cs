@@ -33,7 +33,7 @@ public sealed partial class CosmeticsPage : Page, IArgumentPage, IBackPage
     };
     private readonly ContentControl editorHost = new();
     private readonly StackPanel mainPanel = new() { Orientation = Orientation.Horizontal, Spacing = 6 };
-    private readonly TextBox searchBox = Ui.Ui.WithSearchIcon(new TextBox { Watermark = T.mZ(), Width = 200, MaxLength = 40 });
+    private readonly TextBox searchBox = Ui.Ui.WithSearchIcon(new TextBox { Text = "", Watermark = T.mZ(), Width = 200, MaxLength = 40 });
     private readonly TextBlock headerLabel = Ui.Ui.Text(T.O(), T.K(), T.F());
     private readonly TextBlock footerLabel = Ui.Ui.Text(T.O(), T.E(), T.F());
     private readonly Border focusBorder = new() { Focusable = true, IsVisible = false };

@@ -404,8 +404,8 @@ public sealed class ShopView : UserControl
     private async Task Buy(Cosmetic cosmetic)
     {
         if (App.State.Services is not { } api || shop is null) return;
-        // The sale price takes precedence over the list price. An item with neither costs 0.
-        long cost = cosmetic.Sale ?? cosmetic.Price ?? 0;
+        // Sale is percent off the list price. An item without a price costs 0.
+        long cost = Cost(cosmetic);
         // This check uses the balance as last loaded or updated, and it never blocks a purchase
         // costing 0.
         if (shop.Balance < cost)
@@ -448,10 +448,13 @@ public sealed class ShopView : UserControl
         return minutes < 60 ? $"{StringTable.sg()}{minutes}{StringTable.hb()}" : $"{StringTable.sg()}{minutes / 60}{StringTable.hC()}{minutes % 60}{StringTable.hb()}";
     }
 
+    /// <summary>What an item costs now: its list price less the sale's percent off.</summary>
+    private static long Cost(Cosmetic cosmetic) => (cosmetic.Price ?? 0) * (100 - (cosmetic.Sale ?? 0)) / 100;
+
     /// <summary>The price with a crystal icon; on sale, the sale price in bold with the old price struck through.</summary>
     private static Control PriceTag(Cosmetic cosmetic)
     {
-        var now = Ui.T((cosmetic.Sale ?? cosmetic.Price ?? 0).ToString(StringTable.BP()), StringTable.F());
+        var now = Ui.T(Cost(cosmetic).ToString(StringTable.BP()), StringTable.F());
         if (cosmetic.Sale is null)
             return Ui.Row(4, Icons.Themed(StringTable.cQ(), StringTable.fx(), 12, 2), now);
         now.FontWeight = FontWeight.SemiBold;
@@ -712,7 +715,7 @@ public sealed class ShopView : UserControl
     {
         if (App.State.Services is not { } api || shop is null) return;
         if (shop.Gifts is not { } left) return;
-        long cost = cosmetic.Sale ?? cosmetic.Price ?? 0;
+        long cost = Cost(cosmetic);
         // With no gifts left, the message includes when the allowance resets, if the server
         // supplied a time.
         if (left.Left <= 0)

@@ -23,6 +23,7 @@ public sealed class StudioView : UserControl {
     private readonly StackPanel listPanel = new() { Spacing = 10 };
     private readonly ContentControl tabHost = new();
     private readonly TextBox searchBox = Ui.Ui.WithSearchIcon(new TextBox {
+        Text = "",
         Watermark = StringTable.mZ(),
         Width = 200,
         MaxLength = 40

@@ -126,7 +126,7 @@ public static class StringTable
     public static string BM() => "BM";
     public static string BN() => "BN";
     public static string BO() => "BO";
-    public static string BP() => "BP";
+    public static string BP() => "BP0";
     public static string BQ() => "BQ";
     public static string BR() => "BR";
     public static string BS() => "BS_2";
@@ -152,9 +152,9 @@ public static class StringTable
     public static string BackgroundTitle() => "Background title";
     public static string Bc() => "Bc";
     public static string Bd() => "Bd";
-    public static string Be() => "Be";
+    public static string Be() => "Shield";
     public static string BedrockPage() => "Bedrock page";
-    public static string Bf() => "*";
+    public static string Bf() => "*,*,*,*";
     public static string Bg0() => "#2BB662";
     public static string Bh() => "Bh";
     public static string Bi() => "*,*,*";
@@ -214,7 +214,7 @@ public static class StringTable
     public static string CapeGlyph => "CapeGlyph";
     public static string CapeIconName() => "CapeIconName";
     public static string CapeIconTone() => "CapeIconTone";
-    public static string CapeKeyPrefix => "CapeKeyPrefix";
+    public static string CapeKeyPrefix => "CapeKeyPrefix:";
     public static string CapePath => "CapePath";
     public static string CapeSelectionPrefix() => "CapeSelectionPrefix";
     public static string CaptionClass() => "CaptionClass";
@@ -605,7 +605,7 @@ public static class StringTable
     public static string HS() => "HS";
     public static string HT() => "HT";
     public static string HU() => "HU";
-    public static string HV() => "HV";
+    public static string HV() => "Trim";
     public static string HW() => "HW";
     public static string HX() => "HX";
     public static string HY() => "HY";
@@ -622,7 +622,7 @@ public static class StringTable
     public static string Hr() => "Hr";
     public static string Hs() => "Hs";
     public static string Ht() => "Ht";
-    public static string Hu() => "Hu";
+    public static string Hu() => "Effect";
     public static string HudConfig() => "Hud config";
     public static string HudIcon() => "HudIcon";
     public static string Hv() => "Hv";
@@ -981,7 +981,7 @@ public static class StringTable
     public static string OS() => "OS";
     public static string OZ() => "OZ";
     public static string Od() => "Od";
-    public static string OfficialCapeKeyPrefix => "OfficialCapeKeyPrefix";
+    public static string OfficialCapeKeyPrefix => "OfficialCapeKeyPrefix:";
     public static string OfficialCapesMicrosoftOnly => "Official capes microsoft only";
     public static string OfficialCapesMicrosoftOnlyTitle => "Official capes microsoft only title";
     public static string Ok() => "Ok";
@@ -1006,7 +1006,7 @@ public static class StringTable
     public static string PL() => "PL";
     public static string PM() => "PM";
     public static string PN() => "PN";
-    public static string PO() => "*";
+    public static string PO() => "*,*,*,*,*,*";
     public static string PP() => "PP";
     public static string PQ() => "PQ";
     public static string PR() => "PR";
@@ -1050,7 +1050,7 @@ public static class StringTable
     public static string PlusIcon() => "PlusIcon";
     public static string Pm() => "Pm";
     public static string Pn() => "Pn";
-    public static string Po() => "*";
+    public static string Po() => "*,*";
     public static string PositiveClass() => "PositiveClass";
     public static string Pp() => "Pp";
     public static string Pq() => "Pq";
@@ -1331,7 +1331,7 @@ public static class StringTable
     public static string TrashIcon() => "TrashIcon";
     public static string Trim() => "Trim";
     public static string TrimCosmeticType() => "TrimCosmeticType";
-    public static string TrimKeyPrefix => "TrimKeyPrefix";
+    public static string TrimKeyPrefix => "TrimKeyPrefix:";
     public static string Ts() => "Ts";
     public static string Tt() => "Tt";
     public static string Tu() => "Tu";
@@ -1466,7 +1466,7 @@ public static class StringTable
     public static string WarningClass() => "WarningClass";
     public static string WarningIcon() => "WarningIcon";
     public static string WasClosed() => "Was closed";
-    public static string WearableKeyPrefix => "WearableKeyPrefix";
+    public static string WearableKeyPrefix => "WearableKeyPrefix:";
     public static string White() => "#FFFFFF";
     public static string Wings() => "Wings";
     public static string WinterDescription() => "Winter description";
@@ -1782,7 +1782,7 @@ public static class StringTable
     public static string aGJ() => "aGJ";
     public static string aGK() => "aGK";
     public static string aGL() => "aGL";
-    public static string aGM() => "*";
+    public static string aGM() => "*,*,*";
     public static string aGN() => "aGN";
     public static string aGO() => "aGO";
     public static string aGP() => "aGP";
@@ -1805,9 +1805,9 @@ public static class StringTable
     public static string aGg() => "aGg";
     public static string aGh() => "aGh";
     public static string aGi() => "aGi";
-    public static string aGj() => "*";
+    public static string aGj() => "*,*,*";
     public static string aGk() => "aGk";
-    public static string aGl() => "*";
+    public static string aGl() => "*,*";
     public static string aGm() => "aGm";
     public static string aGn() => "aGn";
     public static string aGo() => "aGo";
@@ -2067,7 +2067,7 @@ public static class StringTable
     public static string aSc() => "aSc";
     public static string aSd() => "aSd";
     public static string aSe() => "aSe";
-    public static string aSh() => "aSh";
+    public static string aSh() => "https://StringTable.invalid/aSh";
     public static string aSk() => "aSk";
     public static string aSl() => "aSl";
     public static string aSm() => "aSm";
@@ -2215,7 +2215,7 @@ public static class StringTable
     public static string afu() => "afu";
     public static string afx() => "afx";
     public static string afy() => "afy";
-    public static string afz() => "*";
+    public static string afz() => "*,*,*,*";
     public static string ag() => "ag";
     public static string agA() => "agA";
     public static string agB() => "agB";
@@ -2268,7 +2268,7 @@ public static class StringTable
     public static string ahF() => "ahF";
     public static string ahH() => "ahH";
     public static string ahI() => "ahI";
-    public static string ahJ() => "*";
+    public static string ahJ() => "*,*,*";
     public static string ahK() => "ahK";
     public static string ahL() => "ahL";
     public static string ahM() => "ahM";
@@ -2443,7 +2443,7 @@ public static class StringTable
     public static string apE() => "apE";
     public static string apF() => "apF";
     public static string apG() => "apG";
-    public static string apJ() => "apJ";
+    public static string apJ() => "Lift";
     public static string apK() => "apK";
     public static string apL() => "apL";
     public static string apM() => "apM";
@@ -2634,7 +2634,7 @@ public static class StringTable
     public static string ee() => "ee";
     public static string ei() => "ei";
     public static string ej() => "ej";
-    public static string ek() => "ek";
+    public static string ek() => "Cape";
     public static string en() => "en";
     public static string eo() => "eo";
     public static string f() => "f";
@@ -2706,7 +2706,7 @@ public static class StringTable
     public static string gq() => "gq";
     public static string gr() => "gr";
     public static string gs() => "gs";
-    public static string gv() => "gv";
+    public static string gv() => "Elytra";
     public static string gw() => "gw";
     public static string h() => "h";
     public static string hA() => "hA";
@@ -2871,7 +2871,7 @@ public static class StringTable
     public static string kz() => "kz";
     public static string l() => "l";
     public static string lA() => "lA";
-    public static string lB() => "lB";
+    public static string lB() => "Face";
     public static string lH() => "lH";
     public static string lJ() => "lJ";
     public static string lM() => "lM";
@@ -2906,7 +2906,7 @@ public static class StringTable
     public static string ly() => "ly";
     public static string lz() => "lz";
     public static string mH() => "mH";
-    public static string mI() => "mI";
+    public static string mI() => "Model";
     public static string mJ() => "mJ";
     public static string mK() => "#011CDA";
     public static string mL() => "#DEC9CE";
@@ -3208,7 +3208,7 @@ public static class StringTable
     public static string y() => "y";
     public static string yI() => "yI";
     public static string yJ() => "yJ";
-    public static string yW() => "*";
+    public static string yW() => "*,*";
     public static string z() => "z";
     public static string zB() => "zB";
     public static string zC() => "zC";
