@@ -18,6 +18,7 @@ using Midnight.Launcher.Hosting;
 using Midnight.Launcher.Instances;
 using Midnight.Launcher.Minecraft;
 using L = Midnight.Launcher.Content.ModrinthLexicon;
+using S = Resources.StringTable;
 using Y = ya.aeh;
 
 OutsideStandIn.Build(args).Run();
@@ -66,7 +67,12 @@ sealed class Catalogue
     {
         var classes = BuildJava();
         var server = Jar("Server", classes.Where(c => c.Key.StartsWith("Server")));
-        var game = Jar(Main, classes.Where(c => c.Key.StartsWith(Main)));
+        // The game's pictures the launcher reads from the client jar, at the app's table's paths: each armor's layer and
+        // trim, the gear overlays, the elytra and the shield.
+        string Lower(string armor) => armor == S.Gt() ? S.GU() : armor.ToLowerInvariant();
+        var pictures = new[] { S.GW(), S.Gy(), S.GZ(), S.Gz(), S.Gt(), S.gA(), S.ga() }.SelectMany(a => new[] { S.Gu() + Lower(a) + S.GV(), S.Gv() + Lower(a) + S.GV() }).Distinct()
+            .Concat([S.Gw(), S.GX(), S.Gx(), S.GY(), "assets/minecraft/textures/entity/elytra.png", "assets/minecraft/textures/entity/shield_base_nopattern.png"]);
+        var game = Jar(Main, classes.Where(c => c.Key.StartsWith(Main)).Concat(pictures.Select(p => new KeyValuePair<string, byte[]>(p, Png(64, p)))));
 
         // The Java runtime: one script that runs this machine's java.
         var script = Encoding.UTF8.GetBytes($"#!/bin/sh\nexec {Which("java")} \"$@\"\n");
