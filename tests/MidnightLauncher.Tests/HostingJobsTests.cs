@@ -23,6 +23,8 @@ using MidnightLauncher.Ui;
 namespace MidnightLauncher.Tests;
 
 /// <summary>Server hosting and shared worlds (issue 13): the core's hosting classes and the server view, against the stand-ins.</summary>
+// Servers take ports from one range, so the classes that start servers run one after another.
+[Collection("Servers")]
 public sealed class HostingJobsTests : IDisposable
 {
     private static readonly Lazy<Task<string>> Services = new(async () =>

@@ -14,6 +14,7 @@ using Midnight.Launcher.Net;
 namespace MidnightLauncher.Tests;
 
 /// <summary>The jobs that reach outside hosts, run through the core's redirect against the stand-in (stubs/Outside).</summary>
+[Collection("Servers")]
 public sealed class OutsideJobsTests : IDisposable
 {
     /// <summary>One stand-in for the test run, on a free loopback port that the redirect variable names.</summary>
