@@ -4,7 +4,7 @@ namespace Resources;
 /// Stand-in for the app's string table, which the first commit calls (as StringTable and its aliases) but does not
 /// ship. Members with obfuscated names return their own name as a placeholder; where a caller parses the value it is
 /// the plainest value that parser takes, made from the name (a colour from the name's hash, "*" for a grid, an
-/// empty figure, an asset address); where the core reads the same value in plain words (a version type, a status word
+/// empty figure, an asset address; O, which every caller takes as the empty text, is empty); where the core reads the same value in plain words (a version type, a status word
 /// or a loader id it names) it is the core's. The services' answers are read without regard to case, so the answer keys that
 /// differ from another only in case add "_" and their count of capitals (aOz_1, aOZ_2). Members whose names state their value hold it: a label its words, a format
 /// its format. None of it is the hidden text. See README "Stand-ins".
@@ -976,7 +976,7 @@ public static class StringTable
     public static string Nu() => "Nu";
     public static string NullCrash => "(no details)";
     public static string Nz() => "Nz";
-    public static string O() => "O";
+    public static string O() => "";
     public static string OD() => "OD";
     public static string OQ() => "OQ";
     public static string OS() => "OS";
