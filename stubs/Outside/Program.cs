@@ -10,6 +10,7 @@ using System.Diagnostics;
 using System.IO.Compression;
 using System.Security.Cryptography;
 using System.Text;
+using System.Text.Encodings.Web;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using Microsoft.AspNetCore.WebUtilities;
@@ -18,6 +19,7 @@ using Midnight.Launcher.Hosting;
 using Midnight.Launcher.Instances;
 using Midnight.Launcher.Minecraft;
 using L = Midnight.Launcher.Content.ModrinthLexicon;
+using S = Resources.StringTable;
 using Y = ya.aeh;
 
 OutsideStandIn.Build(args).Run();
@@ -57,7 +59,7 @@ sealed class Catalogue
         /// <summary>Every facet the project answers to: its type, id, game versions, loaders and categories.</summary>
         public HashSet<string> Facets => [L.AdmiForSearch + P.ProjectType, L.Admv + P.Id,
             .. Versions.SelectMany(v => v.GameVersions).Select(g => L.Admn + g),
-            .. Versions.SelectMany(v => v.Loaders).Concat(Categories).Select(l => L.Admo + l)];
+            .. Versions.SelectMany(v => v.Loaders).Concat(Categories).Select(l => L.Admo + l), .. P.ProjectType == L.Admi ? new[] { L.Admp } : []];
     }
 
     IEnumerable<ModrinthVersion> Versions => projects.SelectMany(p => p.Versions);
@@ -110,7 +112,10 @@ sealed class Catalogue
             });
             manifest.Add(new JsonObject { [Y.I()] = g, [Y.bq()] = "release", [Y.tQ()] = time, [Y.ab()] = Put(Meta(json, g + ".json"), json), [Y.FI()] = Sha1(json) });
 
-            foreach (var l in Fabric) Put($"{Y.tS()}{Y.ts()}{g}{Y.FS()}{l}{Y.tT()}", Profile(VersionStore.FabricId(g, l), g));
+            foreach (var l in Fabric) Put($"{Y.tS()}{Y.ts()}{g}{Y.FS()}{l}{Y.tT()}", Profile(VersionStore.FabricId(g, l), g, "net.fabricmc:fabric-loader:" + l));
+            // The plain loader list the crash fixes read (FabricNeeds), newest first.
+            Put("https://meta.fabricmc.net/v2/versions/loader/" + g, Json(new JsonArray([.. Fabric.Select(l => new JsonObject
+                { ["loader"] = new JsonObject { ["version"] = l, ["stable"] = !l.Contains('-') } })])));
             foreach (var l in Quilt) Put($"{Y.UF()}{Y.ts()}{g}{Y.FS()}{l}{Y.tT()}", Profile(VersionStore.QuiltId(g, l), g));
             Put(Y.tu() + g, Json(new JsonArray([.. Fabric.Select(Loader)])));
             Put(Y.tY() + g, Json(new JsonArray([.. Quilt.Select(Loader)])));
@@ -126,6 +131,8 @@ sealed class Catalogue
             Put($"{ServerSoftware.PurpurApi}/{g}/latest/download", server);
             foreach (var l in Fabric) Put($"{ServerSoftware.FabricMeta}/loader/{g}/{l}/{FabricInstaller}/server/jar", server);
         }
+        foreach (var l in Fabric) Put("https://maven.fabricmc.net/" + Maven.PathOf("net.fabricmc:fabric-loader:" + l),
+            Jar("Loader", [new("fabric.mod.json", Json(new JsonObject { ["schemaVersion"] = 1, ["id"] = "fabricloader", ["version"] = l }))]));
         foreach (var b in Neo) Installer(Y.fd(), ModLoaders.NeoForgeGame(b)!, b, classes);
         Put(Y.UE(), Json(new JsonObject { ["latest"] = new JsonObject { ["release"] = Games[0] }, [Y.BA()] = manifest }));
         Put(Y.tR(), Json(new JsonArray([.. Games.Select(g => new JsonObject { [Y.eV()] = g, [Y.tq()] = true })])));
@@ -139,10 +146,25 @@ sealed class Catalogue
         Put(ServerSoftware.PurpurApi, versionList);
         Put(ServerSoftware.FabricMeta + "/installer", Json(new JsonArray(new JsonObject { ["version"] = FabricInstaller, ["stable"] = true })));
 
-        var fabricApi = AddProject("fabric-api", "Fabric API", "Core hooks that Fabric mods build on.", "fabric-team", ["library"], 9000, L.Admh, []);
-        AddProject("quickmap", "Quick Map", "A small map in the corner of the screen.", "nova", ["utility", "adventure"], 500, L.Admh, [fabricApi]);
-        AddProject("lumen", "Lumen", "Smoother light at no cost.", "quill", ["optimization"], 800, L.Admh, []);
-        AddProject("soft-light", "Soft Light", "Warm, soft textures.", "ember", ["realistic"], 200, L.Admc, []);
+        // Categories are the browser's own (the app's table), so its filters find them.
+        var fabricApi = AddProject("fabric-api", "Fabric API", "Core hooks that Fabric mods build on.", "fabric-team", [S.adU()], 9000, L.Admh, []);
+        AddProject("quickmap", "Quick Map", "A small map in the corner of the screen.", "nova", [S.adu(), S.adv()], 500, L.Admh, [fabricApi]);
+        AddProject("lumen", "Lumen", "Smoother light at no cost.", "quill", [S.rv()], 800, L.Admh, [], listed: false, clashes: ["AANobbMI"]);
+        AddProject("soft-light", "Soft Light", "Warm, soft textures.", "ember", [S.aEJ()], 200, L.Admc, []);
+        // The mods a shader pack loads with (ContentManager.ShaderModsFor), a shader pack, a mod on the built-in cheat
+        // list, a mod that wants a newer loader than the stable one, the boosts (Boost.Parts: three slugs, two ids)
+        // and enough resource packs for a second page.
+        AddProject("sodium", "Sodium", "A faster renderer.", "quill", [S.rv()], 7000, L.Admh, [], "AANobbMI");
+        AddProject("iris", "Iris", "Loads shader packs.", "quill", [S.rv()], 6000, L.Admh, [], ContentManager.IrisId);
+        AddProject("dusk", "Dusk", "Long shadows and warm evenings.", "ember", [S.TE()], 2500, L.Admi, []);
+        AddProject("freecam", "Freecam", "Flies the camera away from the player.", "nova", [S.adu()], 1200, L.Admh, []);
+        AddProject("new-lights", "New Lights", "Light that needs the newest loader.", "quill", [S.rv()], 300, L.Admh, [], loader: ">=" + Fabric[0], games: [Games[0]]);
+        AddProject("AmbientSounds", "Ambient Sounds", "Sounds of the world around you.", "ember", [S.adv()], 3000, L.Admh, []);
+        AddProject("xaeros-minimap", "Minimap", "A corner map that follows you.", "nova", [S.adv()], 3000, L.Admh, []);
+        AddProject("xaeros-world-map", "World Atlas", "The whole world on one page.", "nova", [S.adv()], 3000, L.Admh, []);
+        AddProject("waters", "Waters", "Clear, moving water.", "ember", [S.adv()], 3000, L.Admh, [], "P7dR8mSH");
+        AddProject("glow", "Glow", "Soft glow around lights.", "ember", [S.adv()], 3000, L.Admh, [], "1bokaNcj");
+        for (var i = 1; i <= 52; i++) AddProject($"tone-{i}", $"Tone {i}", "One plain colour over every block.", "ember", [S.aEi()], i, L.Admc, []);
 
         for (var i = 0; i < Players.Length; i++) Player(Players[i], Png(64, Players[i]), i % 2 == 1);
         signIn = new SignIn(this);
@@ -170,35 +192,44 @@ sealed class Catalogue
     /// <summary>A default skin for a player who has none yet.</summary>
     public static byte[] SkinFor(string name) => Png(64, name);
 
-    /// <summary>A project with a version for each game version (the newest also with a beta), each file a real jar or pack.</summary>
-    string AddProject(string slug, string title, string about, string author, string[] categories, long downloads, string type, string[] requires)
+    /// <summary>A project with a version for each game version (the newest also with an older release and a beta), each file a
+    /// real jar or pack; <paramref name="listed"/> false leaves the icon out of the listing, so it comes from the jar.</summary>
+    string AddProject(string slug, string title, string about, string author, string[] categories, long downloads, string type, string[] requires,
+        string? id = null, string loader = "*", string[]? games = null, bool listed = true, string[]? clashes = null)
     {
-        var id = Sha1(Encoding.UTF8.GetBytes(slug))[..8];
+        id ??= Sha1(Encoding.UTF8.GetBytes(slug))[..8];
         var icon = Png(64, slug);
         var iconUrl = Put($"https://cdn.modrinth.com/data/{id}/icon.png", icon);
         var mod = type == L.Admh;
         var versions = new List<ModrinthVersion>();
-        foreach (var g in Games)
-            foreach (var number in g == Games[0] ? ["1.1.0-beta.1", "1.0.0"] : new[] { "1.0.0" })
+        foreach (var g in games ?? Games)
+            foreach (var number in g == Games[0] ? ["1.1.0", "1.1.0-beta.1", "1.0.0"] : new[] { "1.0.0" })
             {
                 var vid = Sha1(Encoding.UTF8.GetBytes(slug + number + g))[..8];
                 var file = $"{slug}-{number}-{g}.{(mod ? "jar" : "zip")}";
-                var modId = slug.Replace('-', '_');
+                var modId = ModId(slug);
+                var depends = new JsonObject { ["fabricloader"] = loader };
+                foreach (var r in requires) depends[ModId(Find(r)!.P.Slug)] = "*";
                 var data = mod
                     ? Zip([new("fabric.mod.json", Json(new JsonObject { ["schemaVersion"] = 1, ["id"] = modId, ["name"] = title, ["version"] = number,
-                        ["description"] = about, ["authors"] = Strings([author]), ["icon"] = $"assets/{modId}/icon.png" })), new($"assets/{modId}/icon.png", icon)])
+                        ["description"] = about, ["authors"] = Strings([author]), ["icon"] = $"assets/{modId}/icon.png", ["depends"] = depends })), new($"assets/{modId}/icon.png", icon)])
+                    : type == L.Admi ? Zip([new("shaders/composite.fsh", Encoding.UTF8.GetBytes("// " + about)), new("shaders.properties", [])])
                     : Zip([new("pack.mcmeta", Json(new JsonObject { ["pack"] = new JsonObject { ["pack_format"] = 34, ["description"] = about } })), new("pack.png", icon)]);
                 versions.Add(new ModrinthVersion
                 {
                     Id = vid, ProjectId = id, Name = $"{title} {number}", VersionNumber = number, VersionType = number.Contains('-') ? "beta" : "release",
-                    Loaders = mod ? [LoaderIds.Fabric, ModLoaders.Fabric] : [L.Admd], GameVersions = [g], Downloads = downloads / 4,
+                    Loaders = mod ? [LoaderIds.Fabric, ModLoaders.Fabric] : type == L.Admi ? [L.Admt] : [L.Admd], GameVersions = [g], Downloads = downloads / 4,
                     Published = new DateTime(2024, 9, 1, 0, 0, 0, DateTimeKind.Utc).AddDays(-7 * versions.Count),
                     Files = [new ModrinthFile { Url = Put($"https://cdn.modrinth.com/data/{id}/versions/{vid}/{file}", data), FileName = file, Primary = true,
                         Size = data.Length, Hashes = new() { ["sha1"] = Sha1(data), ["sha512"] = Convert.ToHexStringLower(SHA512.HashData(data)) } }],
-                    Dependencies = [.. requires.Select(r => new ModrinthDependency { ProjectId = r, Type = "required" })],
+                    // A beta may not work with the projects it clashes with.
+                    Dependencies = [.. requires.Select(r => new ModrinthDependency { ProjectId = r, Type = "required" }),
+                        .. (number.Contains('-') ? clashes ?? [] : []).Select(c => new ModrinthDependency { ProjectId = c, Type = "incompatible" })],
                 });
             }
-        projects.Add(new(new ModrinthProject { Id = id, Slug = slug, Title = title, Description = about, Body = about, IconUrl = iconUrl,
+        projects.Add(new(new ModrinthProject { Id = id, Slug = slug, Title = title, Description = about, IconUrl = listed ? iconUrl : null,
+            Body = $"## {title}\n\n{about}\n\n- Made by **{author}**\n- For {string.Join(", ", Games)}",
+            Gallery = [new() { Url = Put($"https://cdn.modrinth.com/data/{id}/images/{slug}.png", Png(96, title)), Title = title, Featured = true }],
             Downloads = downloads, Followers = downloads / 10, Updated = versions[0].Published, ProjectType = type }, author, categories, versions));
         return id;
     }
@@ -213,8 +244,13 @@ sealed class Catalogue
             new("install_profile.json", Json(new JsonObject { ["data"] = new JsonObject(), ["processors"] = new JsonArray(), ["libraries"] = new JsonArray() }))]));
     }
 
-    static byte[] Profile(string id, string game) => Json(new JsonObject
-        { [Y.I()] = id, ["id"] = id, [Y.jm()] = game, ["inheritsFrom"] = game, ["mainClass"] = Main, ["type"] = "release", ["libraries"] = new JsonArray() });
+    /// <summary>A mod's id in its fabric.mod.json.</summary>
+    static string ModId(string slug) => slug.Replace('-', '_');
+
+    /// <summary>A loader's profile; a Fabric one names the loader library (which the game stand-in finds on its class path).</summary>
+    static byte[] Profile(string id, string game, string? library = null) => Json(new JsonObject
+        { [Y.I()] = id, ["id"] = id, [Y.jm()] = game, ["inheritsFrom"] = game, ["mainClass"] = Main, ["type"] = "release",
+          ["libraries"] = library is null ? new JsonArray() : new JsonArray(new JsonObject { ["name"] = library, ["url"] = "https://maven.fabricmc.net/" }) });
 
     static JsonObject Loader(string version) => new() { [Y.Gs()] = new JsonObject { [Y.eV()] = version, [Y.tq()] = !version.Contains('-') } };
 
@@ -306,7 +342,7 @@ sealed class Catalogue
     {
         var groups = JsonSerializer.Deserialize<string[][]>(facets) ?? [];
         var hits = projects.Where(p => groups.All(g => g.Any(p.Facets.Contains))
-                && $"{p.P.Title} {p.P.Slug} {p.P.Description} {p.Author}".Contains(query, StringComparison.OrdinalIgnoreCase))
+                && Bare($"{p.P.Title} {p.P.Slug} {p.P.Description} {p.Author}").Contains(Bare(query), StringComparison.OrdinalIgnoreCase))
             .OrderByDescending(p => sort switch
             {
                 "downloads" => p.P.Downloads, "follows" => p.P.Followers, "newest" or "updated" => p.P.Updated.Ticks,
@@ -319,6 +355,9 @@ sealed class Catalogue
             Versions = [.. p.Versions.SelectMany(v => v.GameVersions).Distinct()],
         })] };
     }
+
+    /// <summary>Text without its spaces and separators, so "fabric_api" finds "Fabric API".</summary>
+    static string Bare(string text) => new([.. text.Where(char.IsLetterOrDigit)]);
 
     string Put(string url, byte[] data)
     {
@@ -334,7 +373,8 @@ sealed class Catalogue
     static string Meta(byte[] data, string name) => $"https://piston-meta.mojang.com/v1/packages/{Sha1(data)}/{name}";
     static string Prefix(string url) => new Uri(url).AbsolutePath;
     static string Sha1(byte[] data) => Convert.ToHexStringLower(SHA1.HashData(data));
-    static byte[] Json(JsonNode node) => Encoding.UTF8.GetBytes(node.ToJsonString());
+    /// <summary>JSON as a file holds it: "&gt;=" stays as written, as in a mod's fabric.mod.json.</summary>
+    static byte[] Json(JsonNode node) => Encoding.UTF8.GetBytes(node.ToJsonString(new() { Encoder = JavaScriptEncoder.UnsafeRelaxedJsonEscaping }));
     static JsonArray Strings(IEnumerable<string> items) => new([.. items.Select(s => (JsonNode?)s)]);
 
     static string Which(string tool) => Environment.GetEnvironmentVariable("PATH")!.Split(Path.PathSeparator)

@@ -76,7 +76,7 @@ public sealed class OutsideJobsTests : IDisposable
     {
         await StandIn.Value;
         var instance = new InstanceManager(Paths).Create("Modded", "1.21.1", "0.16.10", midnight: false, icon: Instance.DefaultIcon);
-        var found = await Modrinth.SearchAsync("map", ContentType.Mod, instance.GameVersion, instance.LoaderKind, "downloads", 0, 10, null, CancellationToken.None);
+        var found = await Modrinth.SearchAsync("quick map", ContentType.Mod, instance.GameVersion, instance.LoaderKind, "downloads", 0, 10, null, CancellationToken.None);
         var hit = Assert.Single(found.Hits);
 
         var content = new ContentManager(instance);

@@ -190,7 +190,8 @@ namespace MidnightLauncher.Pages
             }
 
             Button row = Ui.Ui.Tip(Ui.Ui.Classes(new Button { Content = grid, Height = DefaultRowHeight, CornerRadius = new CornerRadius(Design.Tokens.Round(10d)) }, "en.card", "en.link"), "en.details");
-            row.Click += (sender, e) => _ = LoadDetailsAsync(manager, content);
+            // Clicks of the switch, check box and buttons inside the row bubble up to it; only the row's own opens the details.
+            row.Click += (sender, e) => { if (e.Source == row) _ = LoadDetailsAsync(manager, content); };
             row.ContextRequested += (sender, e) =>
             {
                 ShowContextMenu(manager, content, (Control)sender, update);

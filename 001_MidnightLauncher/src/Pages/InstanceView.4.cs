@@ -380,9 +380,8 @@ public sealed partial class InstanceView : UserControl
             // available width of 500 gives floor((500 - 8) / 2) = 246 px per tile.
             double tileWidth = Math.Floor((availableWidth - 8.0) / 2.0);
             // Rows are estimated from a tile aspect of 0.62 plus an 8 px gap, capped at 3 and at
-            // the rows needed to hold every screenshot two per row. With zero or one screenshot
-            // the cap is 0 or 1, and Clamp throws when its max is below its min of 1.
-            int rows = Math.Clamp((int)Math.Round((availableHeight + 8.0) / (tileWidth * 0.62 + 8.0)), 1, Math.Min(3, (Screenshots.Count + 1) / 2));
+            // the rows needed to hold every screenshot two per row, so no screenshot gives no row.
+            int rows = Math.Min(Math.Max((int)Math.Round((availableHeight + 8.0) / (tileWidth * 0.62 + 8.0)), 1), Math.Min(3, (Screenshots.Count + 1) / 2));
             // Height fills the available rows minus the gaps but never exceeds 0.8 of the width.
             // For example, width 246 with 300 px available in 2 rows gives min(146, 197) = 146.
             double tileHeight = Math.Min(Math.Floor((availableHeight - (rows - 1) * 8) / rows), Math.Round(tileWidth * 0.8));

@@ -428,7 +428,7 @@ public static class StringTable
     public static string FM() => "FM";
     public static string FN() => "FN";
     public static string FO() => "FO";
-    public static string FP() => "FP";
+    public static string FP() => "FP:";
     public static string FQ() => "FQ";
     public static string Fa() => "Fa";
     public static string Faint => "Faint";
@@ -975,7 +975,7 @@ public static class StringTable
     public static string Nu() => "Nu";
     public static string NullCrash => "(no details)";
     public static string Nz() => "Nz";
-    public static string O() => "O";
+    public static string O() => "";
     public static string OD() => "OD";
     public static string OQ() => "OQ";
     public static string OS() => "OS";
@@ -1590,7 +1590,7 @@ public static class StringTable
     public static string Z() => "Z";
     public static string ZT() => "ZT";
     public static string Zw() => "Zw";
-    public static string aA() => "aA";
+    public static string aA() => "release";
     public static string aAA() => "aAA";
     public static string aAB() => "aAB";
     public static string aAK() => "aAK";
@@ -1854,7 +1854,7 @@ public static class StringTable
     public static string aIG() => "aIG";
     public static string aIJ() => "aIJ";
     public static string aIK() => "aIK";
-    public static string aIM() => "aIM";
+    public static string aIM() => "*,";
     public static string aIa() => "aIa";
     public static string aIb() => "aIb_1";
     public static string aIc() => "aIc";
@@ -1896,7 +1896,7 @@ public static class StringTable
     public static string aJi() => "aJi";
     public static string aJj() => "aJj";
     public static string aJk() => "aJk";
-    public static string aJl() => "aJl";
+    public static string aJl() => "https://StringTable.invalid/aJl/";
     public static string aJm() => "aJm";
     public static string aJn() => "aJn";
     public static string aJo() => "aJo";
@@ -2323,7 +2323,7 @@ public static class StringTable
     public static string ajO() => "ajO";
     public static string ajP() => "ajP";
     public static string ajQ() => "ajQ";
-    public static string ajR() => "ajR";
+    public static string ajR() => "*";
     public static string ajS() => "ajS";
     public static string aje() => "aje";
     public static string ajf() => "ajf";
@@ -2338,7 +2338,7 @@ public static class StringTable
     public static string ajo() => "ajo";
     public static string ajp() => "ajp";
     public static string ajq() => "ajq";
-    public static string ajr() => "ajr";
+    public static string ajr() => "*";
     public static string ajy() => "ajy";
     public static string ak() => "ak";
     public static string akB() => "akB";
@@ -2432,7 +2432,7 @@ public static class StringTable
     public static string aou() => "aou";
     public static string aov() => "aov";
     public static string aow() => "aow";
-    public static string aox() => "aox";
+    public static string aox() => "https://StringTable.invalid/aox/";
     public static string aoy() => "aoy";
     public static string aoz() => "aoz";
     public static string ap() => "ap";

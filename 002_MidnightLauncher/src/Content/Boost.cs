@@ -47,26 +47,30 @@ public static class Boost
         var state = Read(instance);
         var onInstance = manager.InstalledProjects();
         var wroten = false;
+        // Some parts are named by slug, but the records keep project ids: each part goes by its project's id.
+        var ids = (await Modrinth.GetProjectsAsync(Parts.Select(x => x.ProjectId), ct)).ToDictionary(x => x.Slug, x => x.Id, StringComparer.OrdinalIgnoreCase);
+        string IdOf(Part part) => ids.GetValueOrDefault(part.ProjectId, part.ProjectId);
 
         foreach (var boost in Parts)
         {
+            var id = IdOf(boost);
             // A boost the player removed, or one already on the instance, is never installed again
             // here.
-            if (state.Removed.Contains(boost.ProjectId) || onInstance.Contains(boost.ProjectId)) continue;
+            if (state.Removed.Contains(id) || onInstance.Contains(id)) continue;
             // Recorded as added but now missing means the player deleted it, so it moves to
             // Removed and stays off from then on.
-            if (state.Added.Contains(boost.ProjectId))
+            if (state.Added.Contains(id))
             {
-                state.Removed.Add(boost.ProjectId);
+                state.Removed.Add(id);
                 wroten = true;
                 continue;
             }
             try
             {
                 status?.Report(string.Concat("Скачиваю буст ", boost.Name));
-                await manager.InstallAsync(boost.ProjectId, ContentType.Mod, null, null, ct);
-                manager.MarkBoost(boost.ProjectId, true);
-                state.Added.Add(boost.ProjectId);
+                await manager.InstallAsync(id, ContentType.Mod, null, null, ct);
+                manager.MarkBoost(id, true);
+                state.Added.Add(id);
                 result.Installed.Add(boost.Name);
                 wroten = true;
             }
@@ -83,7 +87,7 @@ public static class Boost
         if (updates && timeToCheck)
         {
             status?.Report("Проверяю обновления бустов");
-            var ours = Parts.Select(x => x.ProjectId).ToHashSet();
+            var ours = Parts.Select(IdOf).ToHashSet();
             await manager.IdentifyAsync(ContentType.Mod, ct);
             var found = await manager.CheckUpdatesAsync(ContentType.Mod, ct);
             foreach (var item in found)

@@ -30,12 +30,13 @@ public static class Compatibility
                 // Looks only within the given versions: by version id when the dependency has no
                 // project id, otherwise by project id.
                 var other = versions.FirstOrDefault(a => dep.ProjectId == null ? a.Id == dep.VersionId : a.ProjectId == dep.ProjectId);
-                if (dep.Type == Strings.Required && other != null && (dep.VersionId == null || other.Id == dep.VersionId))
+                // An incompatible one is a conflict when present; a required one when missing or not the version it names.
+                if (dep.Type == Strings.Incompatible && other != null && (dep.VersionId == null || other.Id == dep.VersionId))
                     conflicts.Add(name + Strings.ModRequiresDependencyFormat + other.Name + Strings.RightParenthesis);
 
-                if (dep.Type == Strings.Incompatible && other == null)
+                if (dep.Type == Strings.Required && other == null)
                     conflicts.Add(name + Strings.ModMissingIncompatibleDependencyFormat + (dep.ProjectId ?? dep.VersionId) + Strings.RightAngularBracket);
-                else if (dep.Type == Strings.Incompatible && dep.VersionId != null && other.Id != dep.VersionId)
+                else if (dep.Type == Strings.Required && dep.VersionId != null && other.Id != dep.VersionId)
                     conflicts.Add(name + Strings.ModIncompatibleDependencyFormat + other.Name + Strings.RightParenthesis);
             }
         }

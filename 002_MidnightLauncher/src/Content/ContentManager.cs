@@ -375,8 +375,8 @@ public sealed class ContentManager(Instance instance)
     /// </summary>
     public static IReadOnlyList<(string ProjectId, string Name)> ShaderModsFor(string loaderKind) => loaderKind switch
     {
-        Minecraft.ModLoaders.Forge => [(IrisId, "Iris")],
-        Minecraft.ModLoaders.Fabric => [("AANobbMI", "Sodium"), (IrisId, "Iris")],
+        _ when loaderKind == Mods.Forge => [(IrisId, "Iris")],
+        _ when loaderKind == Mods.Fabric => [("AANobbMI", "Sodium"), (IrisId, "Iris")],
         _ => [("AANobbMI", "Sodium")],
     };
 

@@ -13,7 +13,7 @@ public static class aeh
     public static string Ba() => "Ba";
     public static string Bc() => "Bc";
     public static string Bd() => "Bd";
-    public static string Br() => "Br";
+    public static string Br() => ":"; // the class path separator, which Java itself reads
     public static string Bs() => "Bs";
     public static string C() => "C";
     public static string Cv() => "Cv";
