@@ -429,7 +429,7 @@ public static class StringTable
     public static string FM() => "FM";
     public static string FN() => "FN";
     public static string FO() => "FO";
-    public static string FP() => "FP_";
+    public static string FP() => "FP:";
     public static string FQ() => "FQ";
     public static string Fa() => "Fa";
     public static string Faint => "Faint";
@@ -1855,7 +1855,7 @@ public static class StringTable
     public static string aIG() => "aIG";
     public static string aIJ() => "aIJ";
     public static string aIK() => "aIK";
-    public static string aIM() => "aIM";
+    public static string aIM() => "*,";
     public static string aIa() => "aIa";
     public static string aIb() => "aIb_1";
     public static string aIc() => "aIc";
@@ -1897,7 +1897,7 @@ public static class StringTable
     public static string aJi() => "aJi";
     public static string aJj() => "aJj";
     public static string aJk() => "aJk";
-    public static string aJl() => "aJl";
+    public static string aJl() => "https://StringTable.invalid/aJl/";
     public static string aJm() => "aJm";
     public static string aJn() => "aJn";
     public static string aJo() => "aJo";
@@ -2324,7 +2324,7 @@ public static class StringTable
     public static string ajO() => "ajO";
     public static string ajP() => "ajP";
     public static string ajQ() => "ajQ";
-    public static string ajR() => "ajR";
+    public static string ajR() => "*";
     public static string ajS() => "ajS";
     public static string aje() => "aje";
     public static string ajf() => "ajf";
@@ -2339,7 +2339,7 @@ public static class StringTable
     public static string ajo() => "ajo";
     public static string ajp() => "ajp";
     public static string ajq() => "ajq";
-    public static string ajr() => "ajr";
+    public static string ajr() => "*";
     public static string ajy() => "ajy";
     public static string ak() => "ak";
     public static string akB() => "akB";
@@ -2433,7 +2433,7 @@ public static class StringTable
     public static string aou() => "aou";
     public static string aov() => "aov";
     public static string aow() => "aow";
-    public static string aox() => "aox";
+    public static string aox() => "https://StringTable.invalid/aox/";
     public static string aoy() => "aoy";
     public static string aoz() => "aoz";
     public static string ap() => "ap";
