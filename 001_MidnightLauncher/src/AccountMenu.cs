@@ -63,8 +63,10 @@ public static class AccountMenu
 
             var remove = IconBtn(Icons.Close, Tr.Remove, classes: [Ghost, TextSmall]);
             remove.VerticalAlignment = VerticalAlignment.Center;
-            remove.Click += async (_, _) =>
+            remove.Click += async (_, e) =>
             {
+                // The click stops here, so the row's own button doesn't switch to the account being removed.
+                e.Handled = true;
                 // The menu closes before the confirm dialog so the dialog is not hidden behind the
                 // flyout.
                 close();

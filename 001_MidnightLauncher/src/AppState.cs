@@ -530,6 +530,11 @@ public sealed class AppState
         {
             SetStatus(ServicesStatus.SignedOut, e.Message);
         }
+        // Services out of reach: Offline, which the reconnect timer tries again.
+        catch (Exception e) when (e is HttpRequestException or TaskCanceledException)
+        {
+            SetStatus(ServicesStatus.Offline);
+        }
     }
 
     public static bool IsBan(ServicesException e) =>

@@ -187,10 +187,9 @@ public static class Discord
                     await socket.ConnectAsync(new UnixDomainSocketEndPoint(path));
                     stream = new NetworkStream(socket, ownsSocket: true);
                 }
-                // Opcode 0 is the handshake frame; its reply must be read before frames with
+                // Opcode 0 is the handshake frame; Send reads its one reply before frames with
                 // opcode 1 are sent.
                 await Send(stream, 0, JsonSerializer.Serialize(new { v = 1, client_id = ApplicationId }));
-                await Read(stream);
                 return stream;
             }
             catch (Exception ex) when (ex is IOException or TimeoutException or SocketException
