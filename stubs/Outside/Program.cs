@@ -39,8 +39,8 @@ sealed class Catalogue
 {
     const string Main = "Game", Component = "java-runtime-delta", AssetId = "17", FabricInstaller = "1.0.1";
     static readonly string[] Neo = ["21.1.77", "21.1.80"];
-    /// <summary>The game versions; the last is the one the NeoForge builds are for, as the core names it.</summary>
-    static readonly string[] Games = ["1.21.1", "1.20.1", ModLoaders.NeoForgeGame(Neo[0])!];
+    /// <summary>The game versions, the client mod's among them; the last is the one the NeoForge builds are for, as the core names it.</summary>
+    static readonly string[] Games = ["1.21.1", "1.20.1", Midnight.Launcher.Midnight.ClientMod.GameVersion, ModLoaders.NeoForgeGame(Neo[0])!];
     static readonly string[] Fabric = ["0.17.0-beta.1", "0.16.10"], Quilt = ["0.28.0-beta.2", "0.27.1"];
     static readonly string[] Players = ["Nova", "Quill", "Ember"];
     static readonly string Lexicon = new Uri(L.Api).Host;
@@ -145,6 +145,8 @@ sealed class Catalogue
         AddProject("soft-light", "Soft Light", "Warm, soft textures.", "ember", ["realistic"], 200, L.Admc, []);
 
         for (var i = 0; i < Players.Length; i++) Player(Players[i], Png(64, Players[i]), i % 2 == 1);
+        // Fabric API's build for the client mod's game carries the number the client pins (ClientMod.FabricApiVersion).
+        projects.First(p => p.P.Slug == "fabric-api").Versions.First(v => v.GameVersions.Contains(Games[2])).VersionNumber = Midnight.Launcher.Midnight.ClientMod.FabricApiVersion;
         signIn = new SignIn(this);
     }
 

@@ -317,7 +317,7 @@ public sealed partial class State
     // ── Discord ────────────────────────────────────────────────────────────
 
     public JsonObject DiscordLink(User u) =>
-        J(("linked", u.Discord is not null), ("enabled", true), (S.ReplyLinked(), u.Discord is not null), (S.abB(), u.Discord is not null), (S.ReplyUser(), J((S.ReplyName(), u.Discord))));
+        J(("linked", u.Discord is not null), ("enabled", true), (S.ReplyLinked(), u.Discord is not null), (S.abB(), u.Discord is not null), (S.ReplyUser(), J((S.ReplyName(), u.Discord))), (S.ReplyCanLink(), u.Discord is null));
 
     public JsonObject DiscordCode(User u)
     {

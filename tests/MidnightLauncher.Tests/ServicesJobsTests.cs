@@ -18,7 +18,7 @@ namespace MidnightLauncher.Tests;
 public sealed class ServicesJobsTests
 {
     /// <summary>One stand-in for these tests, offering a release newer than any launcher.</summary>
-    private static readonly Lazy<Task<string>> StandIn = new(async () =>
+    internal static readonly Lazy<Task<string>> StandIn = new(async () =>
     {
         var app = ServicesStandIn.Build(["--urls", "http://127.0.0.1:0", "--Release:Version=9.9.9"]);
         await app.StartAsync();
@@ -28,7 +28,7 @@ public sealed class ServicesJobsTests
     private static string Name() => "p" + Guid.NewGuid().ToString("N")[..8];
 
     /// <summary>A signed-in client for a new player, through a link code confirmed on the stand-in's route.</summary>
-    private static async Task<ServicesClient> SignIn(string url, string? name = null)
+    internal static async Task<ServicesClient> SignIn(string url, string? name = null)
     {
         var start = await new ServicesClient(url).StartLinkAsync();
         (await Http.Client.PostAsJsonAsync(url + "link/confirm", new { code = start.Code, name = name ?? Name() })).EnsureSuccessStatusCode();

@@ -376,7 +376,7 @@ public sealed class SettingsPage : Page
     ComboBox CloseBehaviorCombo()
     {
         var options = new string[] { StringTable.CloseBehaviorClose(), StringTable.CloseBehaviorHide() };
-        var value = new ComboBox { Width = 206, ItemsSource = options, SelectedIndex = S.CloseBehavior == CloseBehavior.Quit ? 0 : 1 };
+        var value = new ComboBox { Width = 206, ItemsSource = options, SelectedIndex = S.CloseBehavior == CloseBehavior.Tray ? 1 : 0 };
         value.SelectionChanged += (_, _) =>
         {
             S.CloseBehavior = value.SelectedIndex == 0 ? CloseBehavior.Quit : CloseBehavior.Tray;
@@ -471,7 +471,7 @@ public sealed class SettingsPage : Page
             Save(true);
         };
 
-        var menuStyle = Ui.Segmented(new[] { (StringTable.MenuStyleDefaultLabel(), StringTable.MenuStyleDefault()), (StringTable.MenuStyleMemphis(), StringTable.MenuStyleMemphis()) }, S.MenuStyle.ToString(),
+        var menuStyle = Ui.Segmented(new[] { (StringTable.MenuStyleDefault(), StringTable.MenuStyleDefaultLabel()), (StringTable.MenuStyleMemphis(), StringTable.MenuStyleMemphis()) }, S.MenuStyle.ToString(),
             v => { var style = Enum.Parse<MenuStyle>(v); if (style == S.MenuStyle) return; S.MenuStyle = style; if (S.LookOffer == LookOffer.Switched) S.LookOffer = LookOffer.None; Save(true); });
 
         return Block(StringTable.AppearanceTitle(), null,
@@ -892,7 +892,7 @@ public sealed class SettingsPage : Page
                     {
                         // When the launcher is up to date, the summary reports the latest client
                         // release instead, or a fallback text when none is returned.
-                        var client = await ClientMod.LatestReleaseAsync(StringTable.ClientChannel(), System.Threading.CancellationToken.None);
+                        var client = await ClientMod.LatestReleaseAsync(ClientMod.GameVersion, System.Threading.CancellationToken.None);
                         summary.Text = StringTable.GetString4695() + (client?.Version ?? StringTable.GetString4696()) + StringTable.GetString4697();
                         pending.IsEnabled = true;
                         return;
