@@ -1,7 +1,7 @@
 // Stand-in for server software (Paper, Purpur, Fabric, Vanilla servers, and the Forge/NeoForge installer that
 // "--installServer <folder>" runs). As a server it reads server.properties and eula.txt, listens on server-port,
 // logs "<name> joined the game" for each connection (its first line is the name) and "left" when it closes,
-// takes console commands on stdin (list, stop) and stops on "stop".
+// answers a server list ping with its motd and player count, takes console commands on stdin (list, stop) and stops on "stop".
 import java.io.*;
 import java.net.*;
 import java.nio.file.*;
@@ -47,7 +47,13 @@ public class Server {
             while (true) try {
                 Socket s = socket.accept();
                 new Thread(() -> {
-                    try (BufferedReader in = new BufferedReader(new InputStreamReader(s.getInputStream()))) {
+                    try (InputStream raw = new BufferedInputStream(s.getInputStream()); OutputStream out = s.getOutputStream()) {
+                        // A name starts with a letter; a server list ping starts with a packet length.
+                        raw.mark(1);
+                        int first = raw.read();
+                        raw.reset();
+                        if (first >= 0 && first < 0x20) { status(raw, out, p); return; }
+                        BufferedReader in = new BufferedReader(new InputStreamReader(raw));
                         String name = in.readLine();
                         if (name == null || !name.matches("\\w{1,16}")) return;
                         players.add(name);
@@ -74,5 +80,49 @@ public class Server {
             else if (!line.isEmpty()) log("Unknown or incomplete command, see below for error");
         }
         accept.join();
+    }
+
+    /** A server list ping: the handshake and status request get the status, the ping gets its own bytes back. */
+    static void status(InputStream in, OutputStream out, Properties p) throws IOException {
+        packet(in);
+        packet(in);
+        String json = "{\"version\":{\"name\":\"Stand-in\",\"protocol\":-1},\"players\":{\"max\":" + p.getProperty("max-players", "20").trim()
+            + ",\"online\":" + players.size() + "},\"description\":{\"text\":\"" + p.getProperty("motd", "A Minecraft Server").replace("\"", "'") + "\"}}";
+        byte[] text = json.getBytes("UTF-8");
+        ByteArrayOutputStream body = new ByteArrayOutputStream();
+        body.write(0);
+        varInt(body, text.length);
+        body.write(text);
+        send(out, body.toByteArray());
+        send(out, packet(in));
+    }
+
+    static byte[] packet(InputStream in) throws IOException {
+        byte[] body = new byte[varInt(in)];
+        new DataInputStream(in).readFully(body);
+        return body;
+    }
+
+    static int varInt(InputStream in) throws IOException {
+        int value = 0;
+        for (int shift = 0; ; shift += 7) {
+            int b = in.read();
+            if (b < 0) throw new EOFException();
+            value |= (b & 0x7F) << shift;
+            if ((b & 0x80) == 0) return value;
+        }
+    }
+
+    static void varInt(OutputStream out, int value) throws IOException {
+        for (; (value & ~0x7F) != 0; value >>>= 7) out.write((value & 0x7F) | 0x80);
+        out.write(value);
+    }
+
+    static void send(OutputStream out, byte[] body) throws IOException {
+        ByteArrayOutputStream packet = new ByteArrayOutputStream();
+        varInt(packet, body.length);
+        packet.write(body);
+        out.write(packet.toByteArray());
+        out.flush();
     }
 }

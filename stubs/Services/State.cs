@@ -396,7 +396,9 @@ public sealed partial class State
 
     Conversation View(User u, Chat c) => new()
     {
-        Id = c.Id, Kind = c.Kind, Name = c.Name, UpdatedAt = c.Updated, LastMessage = c.Messages.LastOrDefault(),
+        // A direct chat goes by the other player's name, which is how the app finds it from a name.
+        Id = c.Id, Kind = c.Kind, Name = c.Name ?? (c.Kind == S.agW() ? c.Members.Where(m => m.Uuid != u.Uuid).Select(m => Get(m.Uuid).Name).FirstOrDefault() : null),
+        UpdatedAt = c.Updated, LastMessage = c.Messages.LastOrDefault(),
         Members = [.. c.Members.Select(m => new Member { Uuid = m.Uuid, Name = Get(m.Uuid).Name, Role = m.Role })],
         Unread = c.Messages.Count(m => m.Sender.Uuid != u.Uuid && m.Number > c.Read.GetValueOrDefault(u.Uuid)),
     };
@@ -423,10 +425,10 @@ public sealed partial class State
     {
         var other = Get(uuid);
         NotBlocked(u, other);
-        var chat = chats.FirstOrDefault(c => c.Kind == "dm" && c.Members.Any(m => m.Uuid == u.Uuid) && c.Members.Any(m => m.Uuid == uuid));
+        var chat = chats.FirstOrDefault(c => c.Kind == S.agW() && c.Members.Any(m => m.Uuid == u.Uuid) && c.Members.Any(m => m.Uuid == uuid));
         if (chat is null)
         {
-            chats.Add(chat = new Chat { Id = NextId(), Kind = "dm", Members = [new() { Uuid = u.Uuid }, new() { Uuid = uuid }] });
+            chats.Add(chat = new Chat { Id = NextId(), Kind = S.agW(), Members = [new() { Uuid = u.Uuid }, new() { Uuid = uuid }] });
             Changed(chat);
         }
         return View(u, chat);
@@ -506,17 +508,18 @@ public sealed partial class State
         var c = ChatOf(u, id);
         if (u.Muted > DateTime.UtcNow) throw new Refused(403, "muted", "You are muted until " + u.Muted.Value.ToString("O"));
         if (clientId is not null && c.Messages.FirstOrDefault(m => m.ClientId == clientId && m.Sender.Uuid == u.Uuid) is { } again) return again;
-        if (c.Kind == "dm" && c.Members.FirstOrDefault(m => m.Uuid != u.Uuid) is { } other)
+        if (c.Kind == S.agW() && c.Members.FirstOrDefault(m => m.Uuid != u.Uuid) is { } other)
         {
             var to = Get(other.Uuid);
             NotBlocked(u, to);
             if (to.Privacy.Messages == FriendsOnly && !to.Friends.Contains(u.Uuid)) throw new Refused(403, "privacy", "They take messages only from friends.");
         }
-        if (string.IsNullOrWhiteSpace(body) || body.Length > 2000) throw new Refused(422, "body", "A message holds 1 to 2000 characters.");
+        // An invite to a server may come without words.
+        if (inviteServer is null && string.IsNullOrWhiteSpace(body) || body?.Length > 2000) throw new Refused(422, "body", "A message holds 1 to 2000 characters.");
         Throttle(u);
         var message = new Message
         {
-            Id = NextId(), ConversationId = c.Id, Sender = Ref(u), Body = body, ClientId = clientId ?? Random(8), CreatedAt = DateTime.UtcNow,
+            Id = NextId(), ConversationId = c.Id, Sender = Ref(u), Body = body ?? "", ClientId = clientId ?? Random(8), CreatedAt = DateTime.UtcNow,
             Kind = inviteServer is null ? S.bt() : S.eS(), Invite = inviteServer is null ? null : new Invite { Server = inviteServer },
         };
         c.Messages.Add(message);
@@ -573,7 +576,7 @@ public sealed partial class State
         var server = leader.Presence.Status == S.ags() ? leader.Presence.Server : null;
         return J(("id", p.Id), (S.IdKey(), p.Id), (S.LeaderKey(), p.Leader), (S.StartedKey(), server is not null), (S.VT(), server is not null),
             (S.Server(), server), (S.en(), server),
-            (S.MembersKey(), new JsonArray([.. p.Members.Select(m => J((S.UuidKey(), m), (S.NameKey(), Get(m).Name)))])));
+            (S.MembersKey(), new JsonArray([.. p.Members.Select(m => J((S.aK(), m), (S.aN(), Get(m).Name)))])));
     }
 
     void PartyChanged(Party p)
@@ -609,7 +612,7 @@ public sealed partial class State
         partyInvites.Add((id, p.Id, u.Uuid, uuid));
         var json = PartyJson(p);
         Push(uuid, S.ad(), J(("id", id), (S.IdKey(), u.Uuid), ("party", J(("id", p.Id), (S.StartedKey(), json[S.StartedKey()]!.DeepClone()), (S.VT(), json[S.VT()]!.DeepClone()))),
-            (S.lH(), J((S.aN(), u.Name))), (S.FromUserKey(), J((S.NameKey(), u.Name), (S.UuidKey(), u.Uuid)))));
+            (S.lH(), J((S.aN(), u.Name), (S.aK(), u.Uuid))), (S.FromUserKey(), J((S.NameKey(), u.Name), (S.UuidKey(), u.Uuid)))));
         PartyChanged(p);
         return json;
     }

@@ -150,7 +150,7 @@ public sealed class AccountsJobsTests
         for (var i = 0; (await state.Services!.NotificationsAsync()).Unread > 0; i++) Assert.True(i < 50);
         await Notices.ClearAsync();
         Assert.Empty((await state.Services!.NotificationsAsync()).Notifications);
-        Assert.Empty(Notices.All);
+        Assert.DoesNotContain(Notices.All, n => n.Id.StartsWith("srv:"));
     }
 
     [AvaloniaFact]

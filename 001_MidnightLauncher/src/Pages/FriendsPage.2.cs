@@ -255,8 +255,8 @@ public sealed partial class FriendsPage : Page, IArgumentPage {
     /// </summary>
     Member? FindOtherMember(Conversation c) => c.Members.FirstOrDefault(m => m.Uuid != State.ServicesUser?.Uuid);
     /// <summary>
-    /// Clan conversations use their own name, falling back to the team label; other conversations
+    /// Group conversations use their own name, falling back to the team label; other conversations
     /// use the other member's name, falling back to the account label.
     /// </summary>
-    string GetConversationTitle(Conversation c) => c.Kind == Strings.Clan() ? c.Name ?? Strings.Team() : FindOtherMember(c)?.Name ?? Strings.Account();
+    string GetConversationTitle(Conversation c) => c.Kind == Strings.eV() ? c.Name ?? Strings.Team() : FindOtherMember(c)?.Name ?? Strings.Account();
 }

@@ -92,6 +92,8 @@ public sealed partial class FriendsPage : Page, IArgumentPage
         var sending = new MessageComposer { page = this, conversation = current, member = peer, person = person, inputBox = inputBox, counterText = counter, sendButton = send };
         inputBox.TextChanged += sending.OnInputTextChanged;
         send.Click += sending.OnSendClick;
+        // Scrolling near the top loads older messages.
+        chatScroll.ScrollChanged += sending.OnScrollChanged;
         inputBox.KeyDown += async (_, e) =>
         {
             // Enter sends only together with Control; plain Enter does nothing since the box takes

@@ -130,7 +130,7 @@ public sealed partial class FriendsPage : Page, IArgumentPage
                 foreach (var child in memberText.Children)
                     child.VerticalAlignment = VerticalAlignment.Center;
                 memberText.VerticalAlignment = VerticalAlignment.Center;
-                var row = Cols(StringTable.Auto(), new Control[] { Head(item.Member.Uuid, 28), memberText, actions });
+                var row = Cols(StringTable.RowColumns(), new Control[] { Head(item.Member.Uuid, 28), memberText, actions });
                 row.ColumnSpacing = 12;
                 row.MinHeight = 36;
                 MembersPanel.Children.Add(row);

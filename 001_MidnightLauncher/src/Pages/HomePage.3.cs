@@ -180,7 +180,7 @@ public sealed partial class HomePage : Page
                 // each group by name.
                 var list = State.Friends.Friends
                     .Where(p => p.Name.Length > 0)
-                    .OrderBy(p => p.Presence.Status == Presence.Online ? 0 : 1)
+                    .OrderBy(p => p.Presence.Status == global::Resources.StringTable.VQ() ? 0 : 1)
                     .ThenBy(p => p.Name)
                     .ToList();
                 if (list.Count == 0)
@@ -253,7 +253,7 @@ public sealed partial class HomePage : Page
             Margin = new Thickness(0, 0, -3, -3),
         };
         context.StatusRing.Bind(Shape.FillProperty, context.StatusRing.GetResourceObservable(
-            context.Person.Presence.Status == Presence.Idle ? Key(Hues.Idle) : Key(Hues.Presence)));
+            context.Person.Presence.Status == global::Resources.StringTable.agT() ? Key(Hues.Idle) : Key(Hues.Presence)));
         context.StatusRing.Bind(Shape.StrokeProperty, context.StatusRing.GetResourceObservable(Key(Layers.Card)));
 
         var avatar = new Panel { Width = 32, Height = 32 };
@@ -267,7 +267,7 @@ public sealed partial class HomePage : Page
         // The join button exists only for online friends whose server is a non-empty string. It
         // starts hidden; the pointer handlers on the row can show it.
         context.DetailsButton = null;
-        if (context.Person.Presence.Status == Presence.Online)
+        if (context.Person.Presence.Status == global::Resources.StringTable.VQ())
         {
             context.Address = context.Person.Presence.Server;
             if (context.Address is { Length: > 0 })
@@ -312,7 +312,7 @@ public sealed partial class HomePage : Page
     static Control BuildPresenceText(Presence presence)
     {
         var text = Ui.Classes(new TextBlock { FontSize = 12, TextTrimming = TextTrimming.CharacterEllipsis }, Role.Muted);
-        if (presence.Status == Presence.Online)
+        if (presence.Status == global::Resources.StringTable.VQ())
         {
             text.Inlines!.Add(new Run(Strings.FriendsConnected));
             // The server run falls back to a generic word when the server is null or empty.
@@ -320,7 +320,7 @@ public sealed partial class HomePage : Page
             ((TextElement)server).Bind(TextElement.ForegroundProperty, text.GetResourceObservable(Key(Hues.Bluemoji)));
             text.Inlines.Add(server);
         }
-        else if (presence.Status == Presence.Idle)
+        else if (presence.Status == global::Resources.StringTable.agT())
         {
             // A missing Since reads as just gone idle. Under a minute, or a day or more, shows the
             // plain idle text; between, whole minutes or hours are shown, so 90 minutes reads as 1

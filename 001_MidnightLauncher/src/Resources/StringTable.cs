@@ -106,7 +106,6 @@ public static class StringTable
     public static string ArrowRightIcon() => "ArrowRightIcon";
     public static string ArtworkDescription() => "Artwork description";
     public static string ArtworkTitle() => "Artwork title";
-    public static string Auto() => "Auto";
     public static string AutoInstall() => "Auto install";
     public static string AutoInstallDescription() => "Auto install description";
     public static string AutoInstallNeedsChecks() => "Auto install needs checks";
@@ -126,7 +125,7 @@ public static class StringTable
     public static string BM() => "BM";
     public static string BN() => "BN";
     public static string BO() => "BO";
-    public static string BP() => "BP";
+    public static string BP() => "BP0";
     public static string BQ() => "BQ";
     public static string BR() => "BR";
     public static string BS() => "BS_2";
@@ -157,7 +156,7 @@ public static class StringTable
     public static string Bf() => "*";
     public static string Bg0() => "#2BB662";
     public static string Bh() => "Bh";
-    public static string Bi() => "*,*,*";
+    public static string Bi() => "Auto,*,Auto";
     public static string Bj() => "Bj";
     public static string Bl() => "Bl";
     public static string Blank() => "";
@@ -238,7 +237,6 @@ public static class StringTable
     public static string Cj() => "Cj";
     public static string Ck() => "Ck";
     public static string Cl() => "Cl";
-    public static string Clan() => "Clan";
     public static string ClassAccent() => "ClassAccent";
     public static string ClassFaint() => "ClassFaint";
     public static string ClassHint() => "ClassHint";
@@ -310,7 +308,7 @@ public static class StringTable
     public static string Cq() => "Cq";
     public static string Cr() => "Cr";
     public static string Create() => "Create";
-    public static string Cs() => "*";
+    public static string Cs() => "*,Auto,Auto";
     public static string Ct() => "Ct";
     public static string Cu() => "Cu";
     public static string CubeStroke => "CubeStroke";
@@ -611,7 +609,7 @@ public static class StringTable
     public static string HY() => "HY";
     public static string HZ() => "HZ";
     public static string HalloweenDescription() => "Halloween description";
-    public static string HeaderColumns() => "*";
+    public static string HeaderColumns() => "*,Auto";
     public static string HeadingClass() => "HeadingClass";
     public static string Hi() => "#94DD9E";
     public static string Hm() => "Hm";
@@ -1122,7 +1120,7 @@ public static class StringTable
     public static string RP() => "RP";
     public static string RQ() => "RQ";
     public static string RR() => "RR";
-    public static string RS() => "*";
+    public static string RS() => "Auto,Auto,Auto,*";
     public static string RT() => "RT";
     public static string RU() => "RU";
     public static string RV() => "RV";
@@ -1199,7 +1197,7 @@ public static class StringTable
     public static string Roundness() => "Roundness";
     public static string RoundnessDescription() => "Roundness description";
     public static string Row() => "Row";
-    public static string RowColumns() => "*";
+    public static string RowColumns() => "Auto,*,Auto";
     public static string RowsCopied() => "Rows copied";
     public static string Ru() => "Ru";
     public static string RunInBackground() => "Run in background";
@@ -2453,7 +2451,7 @@ public static class StringTable
     public static string apQ() => "apQ";
     public static string apR() => "apR";
     public static string apS() => "apS";
-    public static string apT() => "apT";
+    public static string apT() => RoleAdmin();
     public static string apW() => "apW";
     public static string apX() => "apX";
     public static string apY() => "apY";
@@ -2473,7 +2471,7 @@ public static class StringTable
     public static string app() => "app";
     public static string apq() => "apq";
     public static string apr() => "apr";
-    public static string aps() => "aps";
+    public static string aps() => RoleOwner();
     public static string apv() => "apv";
     public static string apw() => "apw";
     public static string apx() => "apx";
@@ -3208,7 +3206,7 @@ public static class StringTable
     public static string y() => "y";
     public static string yI() => "yI";
     public static string yJ() => "yJ";
-    public static string yW() => "*";
+    public static string yW() => "*,*";
     public static string z() => "z";
     public static string zB() => "zB";
     public static string zC() => "zC";

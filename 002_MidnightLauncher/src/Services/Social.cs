@@ -165,9 +165,6 @@ public sealed class Library
 
 public sealed class Presence
 {
-    /// <summary>The statuses a friend can show besides <see cref="T.PresenceOffline"/>.</summary>
-    public const string Online = "online", Idle = "idle";
-
     public string Status { get; set; } = T.PresenceOffline;
     public string? Server { get; set; }
     public DateTime? Since { get; set; }
