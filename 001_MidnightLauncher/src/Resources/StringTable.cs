@@ -107,7 +107,6 @@ public static class StringTable
     public static string ArrowRightIcon() => "ArrowRightIcon";
     public static string ArtworkDescription() => "Artwork description";
     public static string ArtworkTitle() => "Artwork title";
-    public static string Auto() => "Auto";
     public static string AutoInstall() => "Auto install";
     public static string AutoInstallDescription() => "Auto install description";
     public static string AutoInstallNeedsChecks() => "Auto install needs checks";
@@ -239,7 +238,6 @@ public static class StringTable
     public static string Cj() => "Cj";
     public static string Ck() => "Ck";
     public static string Cl() => "Cl";
-    public static string Clan() => "Clan";
     public static string ClassAccent() => "ClassAccent";
     public static string ClassFaint() => "ClassFaint";
     public static string ClassHint() => "ClassHint";
@@ -311,7 +309,7 @@ public static class StringTable
     public static string Cq() => "Cq";
     public static string Cr() => "Cr";
     public static string Create() => "Create";
-    public static string Cs() => "*";
+    public static string Cs() => "*,Auto,Auto";
     public static string Ct() => "Ct";
     public static string Cu() => "Cu";
     public static string CubeStroke => "CubeStroke";
@@ -612,7 +610,7 @@ public static class StringTable
     public static string HY() => "HY";
     public static string HZ() => "HZ";
     public static string HalloweenDescription() => "Halloween description";
-    public static string HeaderColumns() => "*";
+    public static string HeaderColumns() => "*,Auto";
     public static string HeadingClass() => "HeadingClass";
     public static string Hi() => "#94DD9E";
     public static string Hm() => "Hm";
@@ -1123,7 +1121,7 @@ public static class StringTable
     public static string RP() => "RP";
     public static string RQ() => "RQ";
     public static string RR() => "RR";
-    public static string RS() => "*";
+    public static string RS() => "Auto,Auto,Auto,*";
     public static string RT() => "RT";
     public static string RU() => "RU";
     public static string RV() => "RV";
@@ -1200,7 +1198,7 @@ public static class StringTable
     public static string Roundness() => "Roundness";
     public static string RoundnessDescription() => "Roundness description";
     public static string Row() => "Row";
-    public static string RowColumns() => "*";
+    public static string RowColumns() => "Auto,*,Auto";
     public static string RowsCopied() => "Rows copied";
     public static string Ru() => "Ru";
     public static string RunInBackground() => "Run in background";
@@ -2454,7 +2452,7 @@ public static class StringTable
     public static string apQ() => "apQ";
     public static string apR() => "apR";
     public static string apS() => "apS";
-    public static string apT() => "apT";
+    public static string apT() => RoleAdmin();
     public static string apW() => "apW";
     public static string apX() => "apX";
     public static string apY() => "apY";
@@ -2474,7 +2472,7 @@ public static class StringTable
     public static string app() => "app";
     public static string apq() => "apq";
     public static string apr() => "apr";
-    public static string aps() => "aps";
+    public static string aps() => RoleOwner();
     public static string apv() => "apv";
     public static string apw() => "apw";
     public static string apx() => "apx";
