@@ -134,11 +134,12 @@ public static class TKeys
 
 /// <summary>
 /// The one text lookup by key (Tr.Say; App.T and the pages' key lookups point here) and the account menu's words.
-/// No locale data ships with the first commit, so a key stands for its own text (README "Stand-ins").
+/// No locale data ships with the first commit, so a key stands for its own text (README "Stand-ins"), and a layout key
+/// for the plainest grid that parses.
 /// </summary>
 public static class Tr
 {
-    public static string Say(string key) => key;
+    public static string Say(string key) => key.EndsWith(".layout", StringComparison.Ordinal) ? "Auto,*" : key;
     public const string Accounts = "Accounts";
     public const string Active = "Active";
     public const string AddAnother = "Add another";

@@ -230,6 +230,9 @@ sealed class Catalogue
         IResult answer;
         if (c.Request.Method == "GET" && files.TryGetValue(host + path, out var data))
             answer = Results.File(data, "application/octet-stream", enableRangeProcessing: true);
+        // MCPEDL's file host: a Bedrock pack or world built from its address, /files/{module type}/{name}.mcpack or /files/world/{name}.mcworld.
+        else if (("." + host).EndsWith(".mcpedl.com") && path.Split('/') is ["", "files", var module, var file] && Path.GetExtension(file) is ".mcpack" or ".mcworld")
+            answer = Results.File(Pack(module, Path.GetFileNameWithoutExtension(file)), "application/octet-stream");
         else
         {
             var body = c.Request.Method == "POST" ? Post(host, path, (await JsonNode.ParseAsync(c.Request.Body))!) : Get(host, path, c.Request.QueryString.Value ?? "");
@@ -362,6 +365,17 @@ sealed class Catalogue
             return Directory.GetFiles(work.FullName, "*.class").ToDictionary(f => Path.GetFileName(f), File.ReadAllBytes);
         }
         finally { work.Delete(true); }
+    }
+
+    /// <summary>A pack: a manifest naming it (its uuids made from the name) and an icon; or a world: its level.dat and name.</summary>
+    static byte[] Pack(string module, string name)
+    {
+        if (module == "world") return Zip([new("level.dat", Encoding.UTF8.GetBytes(name)), new("levelname.txt", Encoding.UTF8.GetBytes(name))]);
+        JsonArray version = [1, 0, 0];
+        string Uuid(string seed) => new Guid(MD5.HashData(Encoding.UTF8.GetBytes(seed))).ToString();
+        return Zip([new("manifest.json", Json(new JsonObject { ["format_version"] = 2,
+            ["header"] = new JsonObject { ["name"] = name, ["uuid"] = Uuid(name), ["version"] = version.DeepClone() },
+            ["modules"] = new JsonArray(new JsonObject { ["type"] = module, ["uuid"] = Uuid(module + name), ["version"] = version }) })), new("pack_icon.png", Png(64, name))]);
     }
 
     static byte[] Zip(IEnumerable<KeyValuePair<string, byte[]>> entries)

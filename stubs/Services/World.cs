@@ -37,6 +37,8 @@ public sealed partial class State
     readonly Dictionary<string, ReleaseFile> release = [];
     Giveaway? giveaway;
     string releaseVersion = "0.0.0", releaseNotes = "";
+    /// <summary>The owner console's server card: set up, its list installed, running.</summary>
+    bool serverSetUp = true, serverInstalled = true, serverRunning = true;
 
     /// <summary>The cheat-list kinds the owner console names, and the list each fills.</summary>
     static readonly (Func<string> Key, Func<CheatScan.CheatList, List<string>> List)[] CheatKinds =
@@ -51,19 +53,16 @@ public sealed partial class State
         posts.Add(new Post { Id = NextId(), Author = owner.Uuid, Title = "Welcome", Content = "The services stand-in is up.", Category = S.eE(), Pinned = true });
         cheats[S.Wn()] = ["examplecheat"];
 
-        // Add-ons: real .mcpack files, each a zip of a Bedrock manifest and an icon.
+        // Add-ons: their files (.mcpack packs, .mcworld maps) are on MCPEDL's file host (the outside stand-in builds each from its address).
         var types = new[] { (1, "Add-ons", "addon"), (2, "Texture packs", "downloads"), (3, "Maps", "map") };
         foreach (var (title, type, downloads) in new[] { ("Night sky", 2, 1200L), ("Pocket pets", 1, 800L), ("Sky island", 3, 450L), ("Soft leaves", 2, 300L) })
         {
             var id = NextId();
             var icon = Png(64, 64, (uint)title.GetHashCode() & 0xffffff);
-            var file = title.Replace(' ', '-').ToLowerInvariant() + ".mcpack";
-            var manifest = J(("format_version", 2), ("header", J(("name", title), ("description", title), ("uuid", Guid.NewGuid().ToString()), ("version", new JsonArray(1, 0, 0)))),
-                ("modules", new JsonArray(J(("type", type == 2 ? "resources" : "data"), ("uuid", Guid.NewGuid().ToString()), ("version", new JsonArray(1, 0, 0))))));
-            files["addons/files/" + file] = Zip(("manifest.json", JsonSerializer.SerializeToUtf8Bytes(manifest)), ("pack_icon.png", icon));
+            var file = title.Replace(' ', '-').ToLowerInvariant() + (type == 3 ? ".mcworld" : ".mcpack");
             files["addons/icons/" + id + ".png"] = icon;
             addons.Add(J(("id", id), ("name", title), ("typeId", type), ("type", types[type - 1].Item2), ("kind", types[type - 1].Item3), ("downloads", downloads),
-                ("summary", title + ", made by the stand-in."), ("file", file)));
+                ("summary", title + ", made by the stand-in."), ("file", file), ("module", type switch { 2 => "resources", 3 => "world", _ => "data" })));
         }
 
         // The release: the launcher program for this platform with its piece list, and the client mod for its game.
@@ -150,7 +149,19 @@ public sealed partial class State
                         (S.Wn(), r["titles"]?.DeepClone()), (S.wA(), r["detail"]?.DeepClone())))])),
                     (S.aL(), new JsonArray([.. cheats.SelectMany(k => k.Value.Select(v => J((S.al(), k.Key), (S.Wu(), v))))])), (S.Wv(), new JsonArray()));
             case ("GET", var p) when p == S.z():
-                return J((S.WH(), true), (S.VQ(), true), (S.wQ(), "services stand-in"), (S.wS(), true), (S.en(), releaseVersion), (S.ww(), 0), (S.wx(), false));
+                return J((S.WH(), serverSetUp), (S.VQ(), serverRunning), (S.wQ(), "services stand-in"), (S.wS(), serverInstalled), (S.en(), releaseVersion), (S.ww(), 0), (S.wx(), false));
+            case ("POST", var p) when p.StartsWith(S.z() + "/") && p[(S.z().Length + 1)..] is var action && action is "setup" or "install" or "rescan" or "reset":
+                // Setting up and installing bring the server up; a reset takes its list away.
+                (serverSetUp, serverInstalled, serverRunning) = action == "reset" ? (true, false, false) : action == "rescan" ? (true, serverInstalled, serverRunning) : (true, true, true);
+                Audit("server", action, "", u);
+                return J((S.WH(), serverSetUp), (S.wS(), serverInstalled));
+            case ("DELETE", var p) when p == S.z():
+                serverRunning = false;
+                Audit("server", "stop", "", u);
+                return Results.NoContent();
+            case ("POST", var p) when p == S.cH():
+                Audit("note", Str(b, "name") ?? "", Str(b, "description") ?? "", u);
+                return J(("name", Str(b, "name")));
             case ("GET", var p) when p.StartsWith(S.anb()):
                 var query = Uri.UnescapeDataString(p[S.anb().Length..]);
                 return J((S.BL(), new JsonArray([.. users.Values.Where(o => o.Name.Contains(query, StringComparison.OrdinalIgnoreCase)).Take(50).Select(Account)])));
@@ -472,7 +483,7 @@ public sealed partial class State
 
     JsonObject Addon(JsonObject a) => J(("id", a["id"]!.DeepClone()), ("name", a["name"]!.DeepClone()), ("type", a["type"]!.DeepClone()), ("downloads", a["downloads"]!.DeepClone()),
         ("summary", a["summary"]!.DeepClone()), ("link", Base + "addons/" + a["id"]), ("thumbIcon", $"{Base}addons/icons/{a["id"]}.png"),
-        ("latestFile", J(("name", a["file"]!.DeepClone()), ("url", Base + "addons/files/" + a["file"]))));
+        ("latestFile", J(("name", a["file"]!.DeepClone()), ("url", $"https://mcpedl.com/files/{a["module"]}/{a["file"]}"))));
 
     public JsonObject Addons(IQueryCollection q)
     {

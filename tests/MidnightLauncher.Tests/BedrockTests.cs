@@ -4,6 +4,7 @@ using Midnight.Bedrock;
 namespace MidnightLauncher.Tests;
 
 /// <summary>The Bedrock jobs the core does alone: the setups store, pack import, the account-switch rule.</summary>
+[Collection(nameof(BedrockTests))]   // the Bedrock settings are process-wide
 public sealed class BedrockTests : IDisposable
 {
     private readonly string root = Directory.CreateTempSubdirectory("midnight-bedrock-").FullName;

@@ -19,7 +19,8 @@ public sealed class SettingsJobsTests
     {
         App.Paths = NewPaths();
         App.CreateState();
-        Assert.Single(Directory.GetFiles(RecoverySnapshots.Folder(App.Paths)));   // the start's recovery snapshot
+        var paths = App.State!.Core.Paths;
+        Assert.Single(Directory.GetFiles(RecoverySnapshots.Folder(paths)));   // the start's recovery snapshot
         var window = new MainWindow();
         window.Show();
         window.Navigate(K.Settings);
@@ -28,9 +29,9 @@ public sealed class SettingsJobsTests
         // The appearance tab's two style buttons: the one labelled with a style's name, and the default beside it.
         var nightSky = Assert.Single(window.GetVisualDescendants().OfType<Button>(), b => b.Content is TextBlock t && Enum.TryParse<MenuStyle>(t.Text, out _));
         nightSky.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
-        Assert.Equal(MenuStyle.NightSky, LauncherSettings.Load(App.Paths).MenuStyle);
+        Assert.Equal(MenuStyle.NightSky, LauncherSettings.Load(paths).MenuStyle);
         ((Panel)nightSky.Parent!).Children.OfType<Button>().First().RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
-        Assert.Equal(MenuStyle.Classic, LauncherSettings.Load(App.Paths).MenuStyle);
+        Assert.Equal(MenuStyle.Classic, LauncherSettings.Load(paths).MenuStyle);
         window.Close();
     }
 

@@ -29,7 +29,10 @@ internal static class Program
     {
         // `--hud` wanders straight to the overlay and never comes back; the launcher below never runs.
         if (Midnight.Bedrock.HudProcess.Wanted(avaloniaArgs))
+        {
+            Midnight.Bedrock.HudProcess.Overlay = MidnightLauncher.Shell.HudWindow.Show;
             return Midnight.Bedrock.HudProcess.Run(avaloniaArgs);
+        }
 
         // A marker file beside the binary turns on portable mode before anything else reads a path.
         if (File.Exists(Path.Combine(AppContext.BaseDirectory, Names.Portable)))

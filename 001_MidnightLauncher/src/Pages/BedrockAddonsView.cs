@@ -124,7 +124,7 @@ namespace MidnightLauncher.Pages
                 Chip(type?["name"]?.GetValue<string>() ?? "", type?["id"]?.GetValue<int>());
             foreach (var box in new Control[] { Search, Kind }) box.VerticalAlignment = Avalonia.Layout.VerticalAlignment.Center;
             Found.Classes.Add("dim");
-            var bar = Ui.Cols("auto,8,*,*,240,8,180,auto",
+            var bar = Ui.Cols("auto,*,240,180",
                 new ScrollViewer { Content = Tabs, HorizontalScrollBarVisibility = Avalonia.Controls.Primitives.ScrollBarVisibility.Auto, VerticalScrollBarVisibility = Avalonia.Controls.Primitives.ScrollBarVisibility.Disabled },
                 Found, Search, Kind);
             bar.ColumnSpacing = 8;
@@ -259,7 +259,7 @@ namespace MidnightLauncher.Pages
             var type = Str(pack, "type");
             var meta = Ui.T((type.Length > 0 ? type + " · " : "") + Format(downloads) + " downloads", "dim", "xs");
             meta.TextTrimming = Avalonia.Media.TextTrimming.CharacterEllipsis;
-            var head = Ui.Cols("56,12,*", icon, Ui.Col(3, title, meta));
+            var head = Ui.Cols("56,*", icon, Ui.Col(3, title, meta));
             head.ColumnSpacing = 12;
             head.Children[1].VerticalAlignment = Avalonia.Layout.VerticalAlignment.Center;
 
@@ -293,7 +293,7 @@ namespace MidnightLauncher.Pages
         {
             // Only https links on an mcpedl.com host are downloaded here. Any other URL falls back
             // to opening the pack's page in the browser instead.
-            if (!Uri.TryCreate(url, UriKind.Absolute, out var uri) || uri.Scheme != "https" || !uri.Host.EndsWith("mcpedl.com", StringComparison.OrdinalIgnoreCase))
+            if (!Uri.TryCreate(url, UriKind.Absolute, out var uri) || uri.Scheme != "https" || !("." + uri.Host).EndsWith(".mcpedl.com", StringComparison.OrdinalIgnoreCase))
             {
                 OpenLink(link);
                 return;

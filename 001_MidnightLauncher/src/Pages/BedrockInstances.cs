@@ -18,7 +18,7 @@ public static class BedrockInstances
 
     public static BedrockData Game
     {
-        get { return OperatingSystem.IsWindows() ? BedrockData.OnThisPc() : null; }
+        get { return BedrockData.OnThisPc(); }
     }
 
     public static System.Collections.Generic.List<BedrockSetup> List()
@@ -92,8 +92,8 @@ public static class BedrockInstances
         }
         try
         {
-            // Off Windows there is no game data, so only the last-played time is written; on
-            // Windows, applying the setup to the game takes the place of that save.
+            // Without the game's data (not installed, or not Windows) only the last-played time is
+            // written; with it, applying the setup to the game takes the place of that save.
             var game = Game;
             if (game != null) Store.Apply(s, game);
             else

@@ -336,8 +336,8 @@ namespace MidnightLauncher.Pages
                 e.Handled = true;
                 capturing = false;
                 // Escape cancels capture and leaves the stored key unchanged; any other key is
-                // stored as its Avalonia Key value.
-                if (e.Key != Key.Escape) BedrockPlay.HudKey = (int)e.Key;
+                // stored as its Windows virtual-key code, as the HUD reads it.
+                if (e.Key != Key.Escape) BedrockPlay.HudKey = Avalonia.Win32.Input.KeyInterop.VirtualKeyFromKey(e.Key);
                 UpdateLabel();
             };
             // Leaving the button ends capture, so a later key press elsewhere is never taken as
@@ -429,7 +429,7 @@ namespace MidnightLauncher.Pages
                 // `is Key.Back or Key.Delete` binds before &&, so clearing to 0 happens only when
                 // allowClear is set; otherwise those keys are stored like any other.
                 if (allowClear && e.Key is Key.Back or Key.Delete) setKey(0);
-                else if (e.Key != Key.Escape) setKey((int)e.Key);
+                else if (e.Key != Key.Escape) setKey(Avalonia.Win32.Input.KeyInterop.VirtualKeyFromKey(e.Key));
                 UpdateLabel();
             };
             button.LostFocus += (_, _) => { capturing = false; UpdateLabel(); };

@@ -126,7 +126,7 @@ public static class StringTable
     public static string BM() => "BM";
     public static string BN() => "BN";
     public static string BO() => "BO";
-    public static string BP() => "BP";
+    public static string BP() => "0";
     public static string BQ() => "BQ";
     public static string BR() => "BR";
     public static string BS() => "BS_2";
