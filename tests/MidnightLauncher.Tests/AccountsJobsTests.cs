@@ -163,7 +163,8 @@ public sealed class AccountsJobsTests
         var seen = Channel.CreateUnbounded<string>();
         using var stop = new CancellationTokenSource();
         _ = DiscordStandIn.ListenAsync(Path.Combine(folder, "discord-ipc-0"), a => seen.Writer.TryWrite(a), stop.Token);
-        async Task<string?> Details() => JsonNode.Parse(await seen.Reader.ReadAsync().AsTask().WaitAsync(TimeSpan.FromSeconds(15)))?["details"]?.GetValue<string>();
+        // An update made while a send is in flight is dropped and goes out with the next 20 s heartbeat.
+        async Task<string?> Details() => JsonNode.Parse(await seen.Reader.ReadAsync().AsTask().WaitAsync(TimeSpan.FromSeconds(25)))?["details"]?.GetValue<string>();
         try
         {
             Shell.Discord.Start();

@@ -8,6 +8,8 @@ using Avalonia.VisualTree;
 using Midnight.Launcher;
 
 [assembly: AvaloniaTestApplication(typeof(MidnightLauncher.Tests.AppStartTests))]
+// The app's state (App.Paths, App.State, the main window) is one per process, as in the program: tests take turns.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace MidnightLauncher.Tests;
 

@@ -61,7 +61,7 @@ public sealed class ContentJobsTests : IDisposable
         window.Navigate(K.Browse);
         _ = ((BrowsePage)window.PageOf(K.Browse)!).DetailsForTest("quickmap");
         await Until(() => window.GetVisualDescendants().OfType<ComboBox>().Any(c => c.ItemsSource is List<ModrinthVersion>));
-        Assert.Equal(5, window.GetVisualDescendants().OfType<ComboBox>().Select(c => c.ItemsSource).OfType<List<ModrinthVersion>>().Single().Count);
+        Assert.Equal(6, window.GetVisualDescendants().OfType<ComboBox>().Select(c => c.ItemsSource).OfType<List<ModrinthVersion>>().Single().Count);
 
         // Each category is a facet group of its own: a hit has to carry every one asked for.
         var quickMap = (await Modrinth.SearchAsync("quick map", ContentType.Mod, "1.21.1", instance.LoaderKind, "downloads", 0, 10, null, None)).Hits.Single();
@@ -82,11 +82,13 @@ public sealed class ContentJobsTests : IDisposable
         var lamp = Path.Combine(instance.Mods, "lamp.jar");
         CoreJobsTests.MakeModJar(lamp, "lamp", "1.0");
         window.Navigate(K.Instances, instance);
-        await Until(() => window.GetVisualDescendants().OfType<Switch>().Any(s => s.IsEffectivelyVisible && s.Bounds.Width > 0));
+        // The mod's switch sits in its row (a card button); other switches on the page are not the mod's.
+        Switch? toggle = null;
+        await Until(() => (toggle = window.GetVisualDescendants().OfType<Switch>().FirstOrDefault(s => s.IsEffectivelyVisible && s.Bounds.Width > 0
+            && s.FindAncestorOfType<Button>()?.Classes.Contains("en.card") == true)) != null);
 
         // A click on the mod's switch turns it off; the click bubbling to the row opens no details sheet.
-        var toggle = window.GetVisualDescendants().OfType<Switch>().First(s => s.IsEffectivelyVisible);
-        var at = toggle.TranslatePoint(new Point(toggle.Bounds.Width / 2, toggle.Bounds.Height / 2), window)!.Value;
+        var at = toggle!.TranslatePoint(new Point(toggle.Bounds.Width / 2, toggle.Bounds.Height / 2), window)!.Value;
         window.MouseDown(at, MouseButton.Left);
         window.MouseUp(at, MouseButton.Left);
         await Until(() => File.Exists(lamp + ".disabled"));
