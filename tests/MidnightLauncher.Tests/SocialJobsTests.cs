@@ -1,4 +1,6 @@
+using System.Net.Http.Json;
 using System.Reflection;
+using System.Text.Json.Nodes;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
@@ -125,5 +127,26 @@ public sealed class SocialJobsTests
         var status = await MinecraftServers.PingAsync("127.0.0.1:" + server.Port, CancellationToken.None);
         await runner.StopAsync();
         Assert.Equal((0, "Stand-in"), (status!.Online, status.Version));
+    }
+
+    [AvaloniaFact]
+    public async Task GiveawayTurnsAwayAnUnlinkedPlayerAndTakesThemOnceDiscordIsLinked()
+    {
+        var state = await SignedIn(Name("Gus"));
+        // A studio account starts the giveaway through the stand-in's own route.
+        var start = new HttpRequestMessage(HttpMethod.Post, await Services.Value + "giveaway/start") { Content = JsonContent.Create(new { title = "Prize", total = 1, period = 600 }) };
+        start.Headers.Authorization = new("Bearer", (await Player("Nova")).Token);
+        (await Http.Client.SendAsync(start)).EnsureSuccessStatusCode();
+
+        var page = (GiveawayPage)await Open(state, K.Giveaway);
+        var join = (Func<Task>)Delegate.CreateDelegate(typeof(Func<Task>), page, typeof(GiveawayPage).GetMethod("JoinAsync", BindingFlags.NonPublic | BindingFlags.Instance)!);
+        await join();
+        // Only linked Discord accounts take part: the refusal shows the page's linking gate.
+        Assert.True(Field<bool>(page, "spectacle"));
+
+        var code = (await state.Services!.DiscordLinkCodeAsync())["code"]!.GetValue<string>();
+        (await Http.Client.PostAsJsonAsync(await Services.Value + "discord/link/confirm", new { code, name = "gus" })).EnsureSuccessStatusCode();
+        await join();
+        Assert.True(Field<JsonObject>(page, "data")["Ga"]!["YouJoined"]!.GetValue<bool>());
     }
 }
