@@ -106,7 +106,6 @@ public static class ServicesStandIn
         app.MapGet("/" + R.Party, (HttpContext c) => s.PartyNow(U(c)));
         app.MapPost("/" + R.PartyInvite, (HttpContext c, JsonObject b) => s.PartyInvite(U(c), Str(b, "uuid"), b["accept"]?.GetValue<bool>() ?? true));
         app.MapPost("/" + R.PartyLeave, (HttpContext c) => { s.LeaveParty(U(c)); return Done(); });
-        app.MapPost("/" + R.PartySubject, (HttpContext c, JsonObject b) => s.PartySubject(U(c), b));
         app.MapPost("/" + R.Party + "/leader", (HttpContext c, JsonObject b) => s.Lead(U(c), State.Str(b, "uuid"), false));
         app.MapPost("/" + R.Party + "/kick", (HttpContext c, JsonObject b) => s.Lead(U(c), State.Str(b, "uuid"), true));
 

@@ -642,10 +642,4 @@ public sealed partial class State
         PartyChanged(p);
         return PartyJson(p);
     }
-
-    public JsonObject PartySubject(User u, JsonObject body)
-    {
-        Report(u, body);
-        return PartyOf(u) is { } p ? PartyJson(p) : [];
-    }
 }

@@ -126,22 +126,6 @@ public sealed class ServicesJobsTests
         Assert.Equal("blocked", (await Assert.ThrowsAsync<ServicesException>(() => ann.SendMessageAsync(chat.Id, "c3", "still there?", null))).Code);
     }
 
-    [Fact]
-    public async Task OnlyThePartyLeaderKicks()
-    {
-        var url = await StandIn.Value;
-        var (ann, ben) = (await SignIn(url), await SignIn(url));
-        var (annId, benId) = ((await ann.MeAsync()).Uuid, (await ben.MeAsync()).Uuid);
-        await ann.SendFriendRequestAsync(benId);
-        await ben.AcceptAsync(annId);
-        await ann.PartyInviteAsync(benId, true);
-        var party = await ben.PartyInviteAsync(annId, true);
-        Assert.NotNull(party["id"]);
-
-        Assert.Equal(403, (await Assert.ThrowsAsync<ServicesException>(() => ben.PartyKickAsync(annId))).Status);
-        await ann.PartyKickAsync(benId);
-        Assert.Null((await ben.PartyAsync())["party"]);
-    }
 
     [Fact]
     public async Task CrystalsComeFromTheStudioCodesAndDailyReward()

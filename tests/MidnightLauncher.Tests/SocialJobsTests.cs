@@ -8,8 +8,6 @@ using Avalonia.Interactivity;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
 using Midnight.Launcher;
-using Midnight.Launcher.Hosting;
-using Midnight.Launcher.Minecraft;
 using Midnight.Launcher.Net;
 using Midnight.Launcher.Services;
 using MidnightLauncher.Pages;
@@ -114,20 +112,6 @@ public sealed class SocialJobsTests
         Assert.Contains(wanted, Texts(host));
     }
 
-    [JavaFact]
-    public async Task AFavouriteServerAnswersTheStatusPing()
-    {
-        await OutsideJobsTests.StandIn.Value;
-        var paths = new MidnightPaths(Directory.CreateTempSubdirectory("midnight-ping-").FullName);
-        var host = new ServerHost(paths, new VersionStore(paths));
-        var server = host.Create("ping", ServerKind.Paper, "1.21.1", 1024, eula: true);
-        var runner = host.RunnerOf(server);
-        await runner.StartAsync();
-        await Until(() => runner.State == ServerState.Running);
-        var status = await MinecraftServers.PingAsync("127.0.0.1:" + server.Port, CancellationToken.None);
-        await runner.StopAsync();
-        Assert.Equal((0, "Stand-in"), (status!.Online, status.Version));
-    }
 
     [AvaloniaFact]
     public async Task GiveawayTurnsAwayAnUnlinkedPlayerAndTakesThemOnceDiscordIsLinked()

@@ -123,6 +123,42 @@ public sealed partial class InstanceView : UserControl
         return scrollViewer;
     }
 
+#if REPEAT // Left out: the boost install is ApplyInstanceAsync in InstanceView.9; this copy leans on a prompt and parts layer that exists nowhere.
+    private async Task ApplyInstanceAsync(Instance target)
+    {
+        // The prompts only run when the boost is on and at least one part file is missing from the
+        // mods folder.
+        if (target.Boost && !Midnight.Launcher.Content.Boost.Parts.All(p => File.Exists(p.FilePath(Folders.Mods))))
+        {
+            if (!(await Prompts.YesNo(StringTable.RP(), StringTable.RQ())))
+            {
+                // Declining the first prompt leaves the page without refreshing the launcher.
+                BackAction();
+                return;
+            }
+
+            bool ok;
+            string text = Midnight.Launcher.Content.Boost.Parts.GetList(out ok);
+            // If the part list cannot be fetched, the error text is shown and nothing is
+            // installed.
+            if (!ok)
+            {
+                await Prompts.Error(null, StringTable.RR() + text);
+                App.State.RefreshLauncher();
+                return;
+            }
+
+            if (await Prompts.YesNo(StringTable.RT(), StringTable.RU()))
+            {
+                await App.State.Core.Content.Install(Midnight.Launcher.Content.Boost.Parts.Select(p => p.BoostVersion).ToList());
+            }
+        }
+
+        App.State.RefreshLauncher();
+    }
+
+#endif
+
     private static string FormatMemory(double megabytes)
     {
         // Values of 1024 MB and above are shown in GB units, for example 16384 gives 16 with the

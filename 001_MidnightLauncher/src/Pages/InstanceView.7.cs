@@ -289,4 +289,32 @@ public sealed partial class InstanceView : UserControl
         return await Overlay.Current.Confirm(StringTable.aJs(), string.Join(StringTable.Dy(), dependents) + StringTable.aJT(), StringTable.aJt(), true);
     }
 
+#if DECOMPILER_LEFTOVER // Left out: the decompiler's state of the async details load, fields only; the load is LoadDetailsAsync (InstanceView.8), written from these fields.
+    [StructLayout(LayoutKind.Auto)]
+    private partial struct LoadDetailsMachine : IAsyncStateMachine
+    {
+        public int State;
+        public AsyncTaskMethodBuilder Builder;
+        public InstalledContent Content;
+        public ContentManager Manager;
+        private ContentActionContext2 Context;
+        public InstanceView Owner;
+        private StackPanel Body;
+        private ContentControl Header;
+        private ContentControl Footer;
+        private Task<string> Sheet;
+        private List<(string, Control)> Facts;
+        private string Description;
+        private string Authors;
+        private Control Notice;
+        private string Error;
+        private TaskAwaiter SettledAwaiter;
+        private ModrinthVersion Version;
+        private HashSet<string> InstalledIds;
+        private TaskAwaiter<ModrinthVersion> VersionAwaiter;
+        private TaskAwaiter<ModrinthProject> ProjectAwaiter;
+        private TaskAwaiter<List<ModrinthProject>> DependencyAwaiter;
+        private TaskAwaiter<string> SheetAwaiter;
+    }
+#endif
 }

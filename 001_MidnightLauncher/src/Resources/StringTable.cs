@@ -216,7 +216,6 @@ public static class StringTable
     public static string CapeIconTone() => "CapeIconTone";
     public static string CapeKeyPrefix => "CapeKeyPrefix:";
     public static string CapePath => "CapePath";
-    public static string CapeSelectionPrefix() => "CapeSelectionPrefix";
     public static string CaptionClass() => "CaptionClass";
     public static string Card => "Card";
     public static string Card1() => "Card1";
@@ -248,7 +247,6 @@ public static class StringTable
     public static string ClearCache() => "Clear cache";
     public static string ClearCacheButton() => "Clear cache button";
     public static string ClearCacheDescription() => "Clear cache description";
-    public static string ClientChannel() => "Client channel";
     public static string ClientShort => "Client short";
     public static string ClientVersionPrefix() => "ClientVersionPrefix";
     public static string Close => "Close";
@@ -289,7 +287,6 @@ public static class StringTable
     public static string Cosmetics_CapeActive() => "Cosmetics cape active";
     public static string Cosmetics_CapeRemoved() => "Cosmetics cape removed";
     public static string Cosmetics_DirectLoginReadOnly() => "Cosmetics direct login read only";
-    public static string Cosmetics_Skin() => "Cosmetics skin";
     public static string Cosmetics_SkinApplied() => "Cosmetics skin applied";
     public static string Cosmetics_SkinCaptured() => "Cosmetics skin captured";
     public static string CountBackup() => "Count backup";
@@ -388,7 +385,6 @@ public static class StringTable
     public static string EditHud() => "Edit hud";
     public static string Ee() => "Ee";
     public static string Ef() => "Ef";
-    public static string EffectCosmeticType() => "EffectCosmeticType";
     public static string Eg() => "Eg";
     public static string Eh() => "Eh";
     public static string Ei() => "Ei";
@@ -396,7 +392,6 @@ public static class StringTable
     public static string El() => "El";
     public static string Ellipsis() => "…";
     public static string EllipsisVertical() => "⋮";
-    public static string ElytraCosmeticType() => "ElytraCosmeticType";
     public static string Em() => "Em";
     public static string EmbeddedBrowserFailed => "Embedded browser failed";
     public static string Empty() => "";
@@ -666,7 +661,6 @@ public static class StringTable
     public static string Installing() => "Installing";
     public static string InstanceMove() => "Instance move";
     public static string InstanceName() => "Instance name";
-    public static string InstancePageKey() => "InstancePageKey";
     public static string InstancePrefix() => "InstancePrefix";
     public static string InstanceRunning() => "Instance running";
     public static string Instances() => "Instances";
@@ -895,7 +889,6 @@ public static class StringTable
     public static string Ml() => "avares://MidnightLauncher/Assets/Ml";
     public static string ModCopied() => "Mod copied";
     public static string Modded => "Modded";
-    public static string ModelCosmeticType() => "ModelCosmeticType";
     public static string ModernStyle() => "ModernStyle";
     public static string ModifiedPrefix() => "ModifiedPrefix";
     public static string ModsCopied() => "Mods copied";
@@ -942,7 +935,6 @@ public static class StringTable
     public static string Nk() => "Launching";
     public static string Nm() => "Nm";
     public static string NoAccounts() => "No accounts";
-    public static string NoConversationFound() => "No conversation found";
     public static string NoCosmeticsYet => "No cosmetics yet";
     public static string NoImage() => "No image";
     public static string NoLoaderNote() => "No loader note";
@@ -1021,7 +1013,6 @@ public static class StringTable
     public static string PaintIcon() => "PaintIcon";
     public static string PaneClass() => "PaneClass";
     public static string PartRowColumns() => "*";
-    public static string PartyKey() => "PartyKey";
     public static string Pd() => "#76A628";
     public static string Pe() => "#B5034C";
     public static string PercentFormat() => "0";
@@ -1058,7 +1049,6 @@ public static class StringTable
     public static string PreviewLabelPrefix() => "PreviewLabelPrefix";
     public static string Primary() => "Primary";
     public static string PrimaryButtonClass() => "PrimaryButtonClass";
-    public static string PrimaryCosmeticType() => "PrimaryCosmeticType";
     public static string PrivacyDescription() => "Privacy description";
     public static string PrivacyIcon() => "PrivacyIcon";
     public static string PrivacyTitle() => "Privacy title";
@@ -1118,11 +1108,7 @@ public static class StringTable
     public static string RM() => "RM";
     public static string RN() => "RN";
     public static string RO() => "RO";
-    public static string RP() => "RP";
-    public static string RQ() => "RQ";
-    public static string RR() => "RR";
     public static string RS() => "Auto,Auto,Auto,*";
-    public static string RT() => "RT";
     public static string RU() => "RU";
     public static string RV() => "RV";
     public static string RW() => "RW";
@@ -1233,7 +1219,6 @@ public static class StringTable
     public static string SettingsTransfer() => "Settings transfer";
     public static string ShareServer() => "Share server";
     public static string ShareServerDescription() => "Share server description";
-    public static string ShieldCosmeticType() => "ShieldCosmeticType";
     public static string Shirt => "Shirt";
     public static string ShowGameLog() => "Show game log";
     public static string ShowGameLogDescription() => "Show game log description";
@@ -1329,7 +1314,6 @@ public static class StringTable
     public static string TransparentHome() => "Transparent home";
     public static string TrashIcon() => "TrashIcon";
     public static string Trim() => "Trim";
-    public static string TrimCosmeticType() => "TrimCosmeticType";
     public static string TrimKeyPrefix => "TrimKeyPrefix:";
     public static string Ts() => "Ts";
     public static string Tt() => "Tt";
@@ -1427,7 +1411,6 @@ public static class StringTable
     public static string Vg() => "Vg";
     public static string ViewBackups() => "View backups";
     public static string ViewNotices() => "View notices";
-    public static string Vj() => "Vj";
     public static string Vq() => "Vq";
     public static string Vr() => "Vr";
     public static string VrAuto => "Auto";
@@ -1474,8 +1457,6 @@ public static class StringTable
     public static string WithLoader() => "With loader";
     public static string Wn() => "Wn";
     public static string Wo() => "Wo";
-    public static string WordError() => "Word error";
-    public static string WordOk() => "Word ok";
     public static string Wp() => "Wp";
     public static string Wq() => "Wq";
     public static string Wr() => "Wr";
@@ -2210,7 +2191,6 @@ public static class StringTable
     public static string afZ() => "afZ";
     public static string afa() => "afa";
     public static string afb() => "afb";
-    public static string afp() => "afp";
     public static string afu() => "afu";
     public static string afx() => "afx";
     public static string afy() => "afy";
@@ -2667,7 +2647,6 @@ public static class StringTable
     public static string fz() => "fz";
     public static string g() => "g";
     public static string gA() => "gA";
-    public static string gB() => "gB";
     public static string gD() => "gD";
     public static string gE() => "gE";
     public static string gF() => "gF";
@@ -2696,7 +2675,6 @@ public static class StringTable
     public static string gh() => "gh";
     public static string gi() => "gi";
     public static string gj() => "gj";
-    public static string gk() => "gk";
     public static string gl() => "gl";
     public static string gm() => "gm";
     public static string gn() => "gn";

@@ -59,7 +59,6 @@ public static class Icons
     public static string Legendary => StringTable.cQ();
     public static string Bolt => StringTable.fP();
     public static string Trophy => StringTable.y();
-    public static string PictureFLine => StringTable.gf();
     public static string Cape => StringTable.ek();
     public static string Feather => StringTable.iP();
     public static string Sparkle => StringTable.Hv();

@@ -21,7 +21,7 @@ public sealed class ServicesClient
         public const string Friends = "friends", FriendRequests = "friends/requests/", Blocks = "blocks/", Reports = "reports";
         public const string Notifications = "notifications", NotificationsRead = "notifications/read", NotificationsDelete = "notifications/delete";
         public const string Conversations = "conversations", Direct = "conversations/direct/", Invites = "invites";
-        public const string Party = "party", PartyInvite = "party/invite", PartyLeave = "party/leave", PartySubject = "party/subject";
+        public const string Party = "party", PartyInvite = "party/invite", PartyLeave = "party/leave";
         public const string Library = "cosmetics", Equip = "cosmetics/equip/", Adjust = "cosmetics/adjust";
         public const string Shop = "shop", Buy = "shop/buy", Gift = "shop/gift", Redeem = "shop/redeem", Bundles = "bundles/";
         public const string Daily = "daily", DailyClaim = "daily/claim", CrystalPacks = "crystals/packs", CrystalCheckout = "crystals/checkout";
@@ -168,8 +168,6 @@ public sealed class ServicesClient
     public Task<JsonObject> PartyInviteAsync(string uuid, bool accept, CancellationToken ct = default) =>
         PostAsync<JsonObject>(Routes.PartyInvite, new { uuid, accept }, ct);
     public Task PartyLeaveAsync(CancellationToken ct = default) => PostAsync(Routes.PartyLeave, new { }, ct);
-    public Task<JsonObject> PartySubjectAsync(string heading, string category, string body, string? details, CancellationToken ct = default) =>
-        PostAsync<JsonObject>(Routes.PartySubject, new { heading, category, body, details }, ct);
     public Task<JsonNode> PartyLeaderAsync(string uuid, CancellationToken ct = default) =>
         PostAsync<JsonNode>(Routes.Party + "/leader", new { uuid }, ct);
     public Task<JsonNode> PartyKickAsync(string uuid, CancellationToken ct = default) =>
