@@ -28,7 +28,7 @@ namespace MidnightLauncher {
             // callback re-enables it whenever unlimited is off.
             uses.IsEnabled = false;
 
-            var unlimited = Ui.Ui.Toggle(false, it => uses.IsEnabled = !it);
+            var unlimited = Ui.Ui.Toggle(false, it => new StudioCodeContext { StatusBox = uses }.SetBusy(!it));
             var rows = new[] {
                 Ui.Ui.Row(8, unlimited, Ui.Ui.Text(S.wf(), S.F()), uses, Ui.Ui.Text(S.cl(), S.K(), S.F())),
                 Ui.Ui.Row(8, Ui.Ui.Text(S.wG(), S.F()), days, Ui.Ui.Text(S.s(), S.K(), S.F()))

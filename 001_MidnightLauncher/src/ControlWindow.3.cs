@@ -12,13 +12,16 @@ namespace MidnightLauncher;
 public sealed partial class ControlWindow : Window
 {
     // The first commit holds this table blanked; it is rebuilt from the page builders that exist: the key each page
-    // reads its data by (the overview's, the claims', the history's and the server's paths; the codes' and the
-    // notes' header titles), the icon of the overview card that opens it or of its own rows, and its header title.
+    // reads its data by (the overview's, the claims', the history's and the server's paths; the players', crystals'
+    // and codes' overview cards; the tags' reload; the notes' header title), the icon of the overview card that opens
+    // it or of its own rows, and its header title.
     private static readonly (string, string, string)[] navItems =
     [
-        (StringTable.aY(), Ui.Icons.Home, StringTable.cJ()), (StringTable.BJ(), StringTable.cj(), StringTable.ck()),
+        (StringTable.aY(), Ui.Icons.Home, StringTable.cJ()), (StringTable.BL(), StringTable.cL(), StringTable.cl()),
+        (StringTable.BJ(), StringTable.cj(), StringTable.ck()), (StringTable.cM(), StringTable.cQ(), StringTable.xl()),
+        (StringTable.cs(), StringTable.Cn(), StringTable.Co()), (StringTable.cO(), StringTable.co(), StringTable.cP()),
         (StringTable.cu(), Ui.Icons.Clock, StringTable.cv()), (StringTable.z(), StringTable.JX(), StringTable.cW()),
-        (StringTable.cP(), Ui.Icons.Gift, StringTable.cP()), (StringTable.cH(), Ui.Icons.Edit, StringTable.cH()),
+        (StringTable.cH(), Ui.Icons.Edit, StringTable.cH()),
     ];
 
 #if BLANKED // Left out: blanked copies whose pages (the tag editor and its swatches) are missing; the seven pairs
@@ -112,7 +115,7 @@ public sealed partial class ControlWindow : Window
         label.VerticalAlignment = VerticalAlignment.Center;
         right.VerticalAlignment = VerticalAlignment.Center;
         right.HorizontalAlignment = HorizontalAlignment.Left;
-        return Ui.Ui.Cols("140", label, right);
+        return Ui.Ui.Cols("140,*", label, right);
     }
 
     /// <summary>An input box followed by its dim label.</summary>

@@ -29,7 +29,10 @@ public sealed partial class ControlWindow : Window
         key == StringTable.cu() ? BuildHistorySectionAsync()
         : key == StringTable.z() ? BuildServerSectionAsync()
         : key == StringTable.BJ() ? BuildPageAsync()
-        : key == StringTable.cP() ? RedeemCodesSection()
+        : key == StringTable.BL() ? selectedPlayer is { } player ? BuildPlayerAsync(player) : BuildPlayersAsync()
+        : key == StringTable.cM() ? BuildCrystalsAsync()
+        : key == StringTable.cs() ? BuildTagsAsync()
+        : key == StringTable.cO() ? RedeemCodesSection()
         : key == StringTable.cH() ? Task.FromResult(BuildNotesEditor())
         : BuildOverviewAsync();
 
@@ -219,7 +222,7 @@ public sealed partial class ControlWindow : Window
         }
     }
 
-    /// <summary>The entries list: removing one, and adding from those not on it yet.</summary>
+    /// <summary>The shop's limited collection (crystals page): removing an item, and adding from those not on it yet.</summary>
     private sealed class EntryListClosure
     {
         public ControlWindow Window;
@@ -238,12 +241,12 @@ public sealed partial class ControlWindow : Window
 
         internal async Task RemoveAsync()
         {
-            if (await Parent.Window.RunActionAsync(() => Client.OwnerSendAsync(HttpMethod.Delete, StringTable.vn() + Uri.EscapeDataString(Id), null), ReadString(Node, StringTable.aN())))
+            if (await Parent.Window.RunActionAsync(() => Client.OwnerSendAsync(HttpMethod.Delete, StringTable.cM() + "/" + Uri.EscapeDataString(Id), null), ReadString(Node, StringTable.aN())))
                 _ = Parent.Window.ReloadContentAsync();
         }
     }
 
-    /// <summary>Adds the checked entries with the note and the date, as each entry's name and value.</summary>
+    /// <summary>Adds the checked items to the limited collection named by the note, until the date.</summary>
     private sealed class DateFilterContext
     {
         public ControlWindow Window;
@@ -261,8 +264,9 @@ public sealed partial class ControlWindow : Window
             var ids = CheckPanel.Children.OfType<CheckBox>().Where(c => c.IsChecked == true).Select(c => (string)c.Tag!).ToList();
             if (ids.Count == 0) return;
             Flyout.Hide();
+            var name = NoteBox.Text?.Trim() ?? "";
             foreach (var id in ids)
-                if (!await Window.RunActionAsync(new ActionState { Id = id, Name = NoteBox.Text?.Trim() ?? "", Value = date }.SendAsync, null)) return;
+                if (!await Window.RunActionAsync(() => Client.OwnerPostAsync(StringTable.cM() + "/" + Uri.EscapeDataString(id), new { name, value = date }), null)) return;
             _ = Window.ReloadContentAsync();
         }
     }

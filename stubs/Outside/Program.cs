@@ -32,7 +32,7 @@ public static class OutsideStandIn
         var builder = WebApplication.CreateBuilder(args);
         builder.Logging.SetMinimumLevel(LogLevel.Warning);
         var app = builder.Build();
-        ((IApplicationBuilder)app).Run(new Catalogue().ServeAsync);
+        ((IApplicationBuilder)app).Run(new Catalogue(builder.Configuration["Owner"] ?? "Owner").ServeAsync);
         return app;
     }
 }
@@ -53,6 +53,7 @@ sealed class Catalogue
     readonly Dictionary<string, byte[]> files = [];
     readonly List<Project> projects = [];
     readonly Dictionary<string, JsonObject> profiles = [];
+    readonly string owner;
 
     sealed record Project(ModrinthProject P, string Author, string[] Categories, List<ModrinthVersion> Versions)
     {
@@ -66,8 +67,9 @@ sealed class Catalogue
 
     IEnumerable<ModrinthVersion> Versions => projects.SelectMany(p => p.Versions);
 
-    public Catalogue()
+    public Catalogue(string owner)
     {
+        this.owner = owner;
         var classes = BuildJava();
         var server = Jar("Server", classes.Where(c => c.Key.StartsWith("Server")));
         // The game's pictures the launcher reads from the client jar, at the app's table's paths: each armor's layer and
@@ -185,7 +187,8 @@ sealed class Catalogue
     /// <summary>Publishes a player's profile and skin on the session server; returns the profile id and the skin's address.</summary>
     public (string Id, string SkinUrl) Player(string name, byte[] skin, bool slim)
     {
-        var id = Convert.ToHexStringLower(MD5.HashData(Encoding.UTF8.GetBytes(name.ToLowerInvariant())));
+        // The owner the services stand-in names (its --Owner, the same flag here) has the app's first owner uuid.
+        var id = name.Equals(owner, StringComparison.OrdinalIgnoreCase) ? S.av() : Convert.ToHexStringLower(MD5.HashData(Encoding.UTF8.GetBytes(name.ToLowerInvariant())));
         var url = Put($"http://textures.minecraft.net/texture/{Convert.ToHexStringLower(SHA256.HashData(skin))}", skin);
         var textures = new JsonObject { ["timestamp"] = 0, ["profileId"] = id, ["profileName"] = name, ["textures"] = new JsonObject { ["SKIN"] = new JsonObject
         {

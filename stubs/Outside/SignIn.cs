@@ -19,6 +19,8 @@ sealed class SignIn(Catalogue catalogue)
         public string SkinUrl = "";
         public bool Slim;
         public string? ActiveCape;
+        /// <summary>Hex made from the name as the profile id is (the owner's id, the app's owner uuid, is no hex).</summary>
+        public string Seed => Convert.ToHexStringLower(MD5.HashData(System.Text.Encoding.UTF8.GetBytes(Name.ToLowerInvariant())));
     }
 
     readonly Dictionary<string, Player> players = new(StringComparer.OrdinalIgnoreCase);
@@ -117,8 +119,8 @@ sealed class SignIn(Catalogue catalogue)
             ? Holder(body?["Properties"]?["UserTokens"]?[0]?.GetValue<string>())
             : Holder(body?["Properties"]?["RpsTicket"]?.GetValue<string>()?.Replace("d=", ""));
         if (player is null) return Results.Unauthorized();
-        var claims = new JsonObject { ["uhs"] = "uhs" + player.Id[..8] };
-        if (sts) { claims["xid"] = Convert.ToUInt64(player.Id[..12], 16).ToString(); claims["gtg"] = player.Name; }
+        var claims = new JsonObject { ["uhs"] = "uhs" + player.Seed[..8] };
+        if (sts) { claims["xid"] = Convert.ToUInt64(player.Seed[..12], 16).ToString(); claims["gtg"] = player.Name; }
         return Results.Json(new JsonObject { ["Token"] = Issue(sts ? "xsts" : "xbl", player), ["DisplayClaims"] = new JsonObject { ["xui"] = new JsonArray(claims) } });
     }
 
@@ -169,7 +171,7 @@ sealed class SignIn(Catalogue catalogue)
     /// <summary>Every player owns one cape of their own.</summary>
     static JsonObject Cape(Player p) => new()
     {
-        ["id"] = "cape-" + p.Id[..8], ["alias"] = p.Name + "'s cape", ["url"] = $"http://textures.minecraft.net/texture/{p.Id}",
+        ["id"] = "cape-" + p.Seed[..8], ["alias"] = p.Name + "'s cape", ["url"] = $"http://textures.minecraft.net/texture/{p.Id}",
         ["state"] = p.ActiveCape is null ? "INACTIVE" : "ACTIVE",
     };
 }

@@ -138,7 +138,7 @@ public static class ServicesStandIn
         app.MapDelete(item, (HttpContext c, string id) => { Studio(c); s.StudioDelete(id); return Done(); });
         app.MapGet(item + "/grants", (HttpContext c, string id) => { Studio(c); return s.Grants(id); });
         app.MapPost(item + "/grants", (HttpContext c, string id, JsonObject b) => s.Grant(Studio(c), id, State.Str(b, "player")));
-        app.MapDelete(item + "/grants/{uuid}", (HttpContext c, string id, string uuid) => { Studio(c); s.Revoke(id, uuid); return Done(); });
+        app.MapDelete(item + "/grants/{uuid}", (HttpContext c, string id, string uuid) => { s.Revoke(Studio(c), id, uuid); return Done(); });
         app.MapGet("/" + R.StudioCodes, (HttpContext c) => { Studio(c); return s.Codes(); });
         app.MapPost("/" + R.StudioCodes, (HttpContext c, JsonObject b) => s.CreateCode(Studio(c), b));
         app.MapDelete("/" + R.StudioCodes + "/{code}", (HttpContext c, string code) => { Studio(c); s.DeleteCode(code); return Done(); });

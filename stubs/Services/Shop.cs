@@ -477,10 +477,12 @@ public sealed partial class State
         return Ref(to);
     }
 
-    public void Revoke(string id, string uuid)
+    public void Revoke(User by, string id, string player)
     {
-        if (!Get(uuid).Owned.Remove(Item(id).Id)) throw new Refused(404, "not_found", "They don't own it.");
-        Push(uuid, S.aG());
+        var from = Named(player) ?? Get(player);
+        if (!from.Owned.Remove(Item(id).Id)) throw new Refused(404, "not_found", "They don't own it.");
+        Audit(S.XR(), from.Name, catalogue[id].Name, by);
+        Push(from.Uuid, S.aG());
     }
 
     StudioCode CodeView(StudioCode c)

@@ -32,6 +32,8 @@ public sealed partial class State
     readonly Dictionary<string, List<string>> cheats = [];
     readonly List<JsonObject> cheatReports = [];
     readonly Dictionary<string, JsonNode?> lists = [];
+    /// <summary>The tags the owner console hands out (their editor is not in the app).</summary>
+    readonly List<Midnight.Launcher.Services.PlayerTag> tags = [new() { Name = "Helper", Color = "#55FF55" }, new() { Name = "Builder", Color = "#FFAA00" }];
     readonly List<JsonObject> addons = [];
     readonly Dictionary<string, byte[]> files = [];
     readonly Dictionary<string, ReleaseFile> release = [];
@@ -133,7 +135,7 @@ public sealed partial class State
             if (path.StartsWith(S.vO()) && path.EndsWith(suffix) && path.Length > S.vO().Length + suffix.Length)
             {
                 var name = Uri.UnescapeDataString(path[S.vO().Length..^suffix.Length]);
-                player = (suffix, Named(name) ?? users.GetValueOrDefault(name) ?? (suffix == S.vr() ? u : throw new Refused(404, "not_found", "No such player.")));
+                player = (suffix, Found(name));
                 break;
             }
         var ban = player?.Suffix == S.vP();
@@ -162,6 +164,25 @@ public sealed partial class State
             case ("POST", var p) when p == S.cH():
                 Audit("note", Str(b, "name") ?? "", Str(b, "description") ?? "", u);
                 return J(("name", Str(b, "name")));
+            case ("GET", var p) when p == S.BL():
+                return J((S.xK(), new JsonArray([.. Enumerable.Reverse(reports).Select(r => J((S.r(), Str(r, "id")), (S.aK(), Str(r, "uuid")), (S.aN(), users.GetValueOrDefault(Str(r, "uuid") ?? "")?.Name),
+                    (S.bt(), Str(r, "reason")), (S.XP(), Str(r, "status")), (S.bT(), r["at"]?.DeepClone())))])));
+            case ("GET", var p) when p.StartsWith(S.vO()) && player is null:
+                var shown = Account(Found(Uri.UnescapeDataString(p[S.vO().Length..])));
+                shown[S.aL()] = Priced();
+                return shown;
+            case ("GET", var p) when p == S.cs():
+                return J((S.aL(), new JsonArray([.. tags.Select(t => { var o = N(t)!; o[S.r()] = t.Name; return o; })])));
+            case ("GET", var p) when p == S.cM():
+                return J((S.BJ(), new JsonArray([.. catalogue.Values.Where(c => c.LimitedUntil is not null).Select(c => J((S.r(), c.Id), (S.aN(), c.Name), (S.CR(), c.LimitedLabel),
+                        (S.bq(), c.LimitedUntil!.Value.ToString("O")), (S.Cq(), c.LimitedUntil < DateTime.UtcNow)))])),
+                    (S.aL(), Priced()), (S.xn(), giveaway is { } g ? J((S.bd(), g.Title), (S.BO(), g.Total), (S.Bq(), g.Period)) : null));
+            case ("POST" or "DELETE", var p) when p.StartsWith(S.cM() + "/"):
+                // The shop's limited collection: a label and an end, or neither.
+                var limited = Item(Uri.UnescapeDataString(p[(S.cM().Length + 1)..]));
+                (limited.LimitedLabel, limited.LimitedUntil) = method == "POST" ? (Str(b, "name") is { Length: > 0 } label ? label : null, (DateTime?)DateTime.Parse(Str(b, "value") ?? "").ToUniversalTime()) : (null, null);
+                Audit("limited", limited.Name, limited.LimitedLabel ?? "", u);
+                return J((S.aN(), limited.Name));
             case ("GET", var p) when p.StartsWith(S.anb()):
                 var query = Uri.UnescapeDataString(p[S.anb().Length..]);
                 return J((S.BL(), new JsonArray([.. users.Values.Where(o => o.Name.Contains(query, StringComparison.OrdinalIgnoreCase)).Take(50).Select(Account)])));
@@ -172,7 +193,7 @@ public sealed partial class State
                     .SelectMany(c => c.Messages).TakeLast(50).Select(m => J((S.aN(), m.Sender.Name), (S.bt(), m.Body), (S.aNz(), m.Sender.Uuid == target)))])));
             case ("POST", var p) when p.StartsWith(S.vn()):
                 var handled = reports.FirstOrDefault(r => Str(r, "id") == p[S.vn().Length..]) ?? throw new Refused(404, "not_found", "No such report.");
-                handled[Str(b, "name") ?? "status"] = Str(b, "value");
+                (handled["status"], handled["note"]) = (Str(b, "name"), Str(b, "value"));
                 Audit("report", Str(handled, "id")!, Str(b, "value") ?? "", u);
                 return handled;
             case ("POST", var p) when p == S.aNy():
@@ -193,22 +214,29 @@ public sealed partial class State
                 Push(pl.Target.Uuid, S.Y());
                 Audit(ban ? S.bw() : S.bQ(), pl.Target.Name, method == "POST" ? until.ToString("O") : "lifted", u);
                 return Account(pl.Target);
-            case ("POST", _) when player?.Suffix == S.ang():
-                var ids = First(b) as JsonArray ?? [];
-                var granted = ids.Select(i => i?.ToString() ?? "").Where(i => catalogue.ContainsKey(i) && player.Value.Target.Owned.Add(i)).ToList();
+            case ("POST", _) when player?.Suffix == S.ang() || player?.Suffix == S.anH():
+                // The picked cosmetics, or every one they lack.
+                var ids = player.Value.Suffix == S.ang() ? (First(b) as JsonArray ?? []).Select(i => i?.ToString() ?? "") : catalogue.Keys;
+                var granted = ids.Where(i => catalogue.ContainsKey(i) && player.Value.Target.Owned.Add(i)).ToList();
                 foreach (var id in granted) Audit(S.XQ(), player.Value.Target.Name, catalogue[id].Name, u);
                 if (granted.Count > 0) Push(player.Value.Target.Uuid, S.aG());
                 return J((S.CI(), granted.Count), (S.aN(), player.Value.Target.Name), (S.aK(), player.Value.Target.Uuid));
-            case ("POST", _) when player?.Suffix == S.anH():
-                return Account(player.Value.Target);
             case ("PUT", _) when player?.Suffix == S.vR():
                 var who = player.Value.Target;
                 if (b?["tag"] is JsonObject tag) who.Tag = tag.Deserialize<Midnight.Launcher.Services.PlayerTag>(Web);
-                else if (First(b) is JsonValue value) who.Tag = new() { Name = value.ToString() };
+                else who.Tag = First(b) is JsonValue value ? tags.FirstOrDefault(t => t.Name == value.ToString()) ?? new() { Name = value.ToString() } : null;
                 Audit("tag", who.Name, who.Tag?.Name ?? "", u);
-                return J((S.aN(), who.Name), (S.Cn(), N(who.Tag)));
+                var given = N(who.Tag);
+                if (given is JsonObject named) named[S.aN()] = who.Tag!.Name;
+                return J((S.aN(), who.Name), (S.Cn(), given));
             case ("PUT", _) when player?.Suffix == S.vr():
-                lists[path] = First(b)?.DeepClone();
+                // Their whole collection: what is added is granted, what is left out revoked.
+                var wanted = (First(b) as JsonArray ?? []).Select(i => i?.ToString() ?? "").Where(catalogue.ContainsKey).ToHashSet();
+                var holder = player.Value.Target;
+                foreach (var id in wanted.Except(holder.Owned)) Audit(S.XQ(), holder.Name, catalogue[id].Name, u);
+                foreach (var id in holder.Owned.Except(wanted).Where(catalogue.ContainsKey)) Audit(S.XR(), holder.Name, catalogue[id].Name, u);
+                holder.Owned = wanted;
+                Push(holder.Uuid, S.aG());
                 return Results.NoContent();
             default:
                 throw new Refused(404, "not_found", "No such owner route.");
@@ -218,8 +246,14 @@ public sealed partial class State
     /// <summary>The first value of a body whose one field's name the console's callers leave open.</summary>
     static JsonNode? First(JsonNode? b) => (b as JsonObject)?.FirstOrDefault().Value;
 
-    JsonObject Account(User o) => J((S.aK(), o.Uuid), (S.aN(), o.Name), (S.r(), o.Name), (S.CI(), o.Owned.Count), ("studio", o.Studio), ("crystals", o.Crystals),
-        ("muted", o.Muted?.ToString("O")), ("banned", o.Banned?.ToString("O")), (S.VQ(), Online(o.Uuid)), (S.Cn(), N(o.Tag)));
+    JsonObject Account(User o) => J((S.aK(), o.Uuid), (S.aN(), o.Name), (S.r(), o.Name), (S.CI(), o.Owned.Count), ("studio", o.Studio), (S.ac(), o.Crystals),
+        (S.@as(), o.Muted?.ToString("O")), (S.W(), o.Banned?.ToString("O")), (S.VQ(), Online(o.Uuid)), (S.Cn(), N(o.Tag)), (S.aG(), new JsonArray([.. o.Owned.Select(i => (JsonNode)i)])));
+
+    /// <summary>A player the console names, by name or uuid.</summary>
+    User Found(string name) => Named(name) ?? users.GetValueOrDefault(name) ?? throw new Refused(404, "not_found", "No such player.");
+
+    /// <summary>Every cosmetic with its crystal price, for the console's lists.</summary>
+    JsonArray Priced() => new([.. catalogue.Values.Select(c => J((S.r(), c.Id), (S.aN(), c.Name), (S.Cw(), c.Price ?? 0)))]);
 
     JsonObject Overview()
     {
@@ -230,7 +264,7 @@ public sealed partial class State
             (S.CG(), reports.Count(r => r["status"] is null)), (S.BL(), users.Count), (S.xH(), sessions.Count), (S.xI(), messages.Count),
             (S.VQ(), users.Keys.Count(Online)), (S.xK(), reports.Count), (S.@as(), users.Values.Count(o => o.Muted > DateTime.UtcNow)),
             (S.W(), users.Values.Count(o => o.Banned > DateTime.UtcNow)), (S.xL(), chats.Count), (S.ac(), users.Values.Sum(o => o.Crystals)), (S.aG(), catalogue.Count),
-            (S.cO(), hosts.Count), (S.xN(), users.Values.Count(o => o.Studio)), (S.xr(), releaseVersion), (S.xs(), started.ToString("O")),
+            (S.cO(), codes.Count), (S.xN(), users.Values.Count(o => o.Studio)), (S.xr(), releaseVersion), (S.xs(), started.ToString("O")),
             (S.xO(), new JsonArray([.. days.Select(d => J((S.By(), d.ToString("O")), (S.xP(), users.Values.Count(o => o.Joined.Date == d)),
                 (S.iC(), messages.Count(m => m.CreatedAt.Date == d)), (S.xq(), -users.Values.SelectMany(o => o.Ledger).Where(c => c.At.Date == d && c.Delta < 0).Sum(c => c.Delta))))])));
     }

@@ -1,6 +1,10 @@
+extern alias services;
 using System.Diagnostics;
 using System.Reflection;
+using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Input;
+using Avalonia.LogicalTree;
 using Avalonia.Headless.XUnit;
 using Avalonia.Interactivity;
 using Avalonia.Threading;
@@ -8,6 +12,7 @@ using Midnight.Bedrock;
 using Midnight.Launcher;
 using Midnight.Launcher.Accounts;
 using MidnightLauncher.Pages;
+using S = services::Resources.StringTable;
 
 namespace MidnightLauncher.Tests;
 
@@ -94,31 +99,111 @@ public sealed class BedrockConsoleJobsTests : IDisposable
         Assert.Equal([false, true], shown);
     }
 
-    [AvaloniaFact]
-    public async Task OwnerConsolePagesLoadFromTheOwnerRoutes()
+    /// <summary>The owner console, opened by the owner signed in the ordinary way (the sign-in stand-in's Owner).</summary>
+    private async Task<ControlWindow> OwnerConsole()
     {
+        await OutsideJobsTests.StandIn.Value;
         var url = await ServicesJobsTests.StandIn.Value;
-        var client = await ServicesJobsTests.SignIn(url, "Owner");
-        var me = await client.MeAsync();
         App.Paths = new MidnightPaths(root);
         App.CreateState();
         var state = App.State!;
         state.Core.Settings.ServicesUrl = url;
-        state.Core.Accounts.Put(new Account { Uuid = me.Uuid, Name = me.Name, Kind = AccountKind.Linked, ServicesToken = client.Token, ServicesTokenExpires = DateTime.UtcNow.AddDays(1) });
+        var auth = state.Core.Microsoft;
+        var owner = await auth.RedeemAsync(auth.CreateRequest(auth.EmbeddedRedirect), "Owner", new Progress<string>(), CancellationToken.None);
+        state.Core.Accounts.Put(owner);
         new MainWindow().Show();   // the console opens from the main window's title bar
-        state.SwitchAccount(me.Uuid);
+        state.SwitchAccount(owner.Uuid);
         await Until(() => state.CanManageServices && state.Services is not null);
         ControlWindow.Open();
-        var window = (ControlWindow)typeof(ControlWindow).GetField("openWindow", BindingFlags.NonPublic | BindingFlags.Static)!.GetValue(null)!;
-        object? Field(string name) => typeof(ControlWindow).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(window);
-        var pages = ((StackPanel)Field("navPanel")!).Children.OfType<Button>().ToList();
-        Assert.Equal(6, pages.Count);
+        return (ControlWindow)typeof(ControlWindow).GetField("openWindow", BindingFlags.NonPublic | BindingFlags.Static)!.GetValue(null)!;
+    }
+
+    private static object? Field(ControlWindow window, string name) =>
+        typeof(ControlWindow).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(window);
+
+    private static async Task Shown(ControlWindow window)
+    {
+        await Until(() => (string?)Field(window, "shownPage") == (string?)Field(window, "selectedPage") && window.GetLogicalDescendants().OfType<ScrollViewer>().Any());
+        Assert.True(Field(window, "lastError") is null, $"{Field(window, "selectedPage")}: {Field(window, "lastError")}");
+    }
+
+    private static void Click(Button button) => button.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+
+    private static Button Labelled(Visual root, string label) =>
+        root.GetLogicalDescendants().OfType<Button>().First(b => b.IsEffectivelyVisible && b.GetLogicalDescendants().OfType<TextBlock>().Any(t => t.Text == label));
+
+    private static TextBox? Box(ControlWindow window, string watermark) =>
+        window.GetLogicalDescendants().OfType<TextBox>().FirstOrDefault(b => b.Watermark == watermark);
+
+    [AvaloniaFact]
+    public async Task OwnerConsolePagesLoadFromTheOwnerRoutes()
+    {
+        var window = await OwnerConsole();
+        var pages = ((StackPanel)Field(window, "navPanel")!).Children.OfType<Button>().ToList();
+        Assert.Equal(9, pages.Count);
         foreach (var page in pages)
         {
             page.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
-            await Until(() => (string?)Field("shownPage") == (string?)Field("selectedPage"));
-            Assert.True(Field("lastError") is null, $"{Field("selectedPage")}: {Field("lastError")}");
+            await Until(() => (string?)Field(window, "shownPage") == (string?)Field(window, "selectedPage"));
+            Assert.True(Field(window, "lastError") is null, $"{Field(window, "selectedPage")}: {Field(window, "lastError")}");
         }
+        window.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task PlayersPageFindsPlayersAndGivesCrystals()
+    {
+        var stem = "Quartz" + Guid.NewGuid().ToString("N")[..4];
+        var url = await ServicesJobsTests.StandIn.Value;
+        var first = await ServicesJobsTests.SignIn(url, stem + "a");
+        await ServicesJobsTests.SignIn(url, stem + "b");
+        var window = await OwnerConsole();
+        Click(Labelled((StackPanel)Field(window, "navPanel")!, S.cl()));
+        await Shown(window);
+        var search = Box(window, Tr.Say("Player name"))!;
+        search.Text = stem;
+        search.RaiseEvent(new KeyEventArgs { RoutedEvent = InputElement.KeyDownEvent, Key = Key.Enter });
+        await Until(() => window.GetLogicalDescendants().OfType<TextBlock>().Count(t => t.Text?.StartsWith(stem) == true) == 2);
+
+        Click(Labelled(window, stem + "a"));
+        await Until(() => Box(window, Tr.Say("Amount")) is not null);
+        var before = (await first.ShopAsync()).Balance;
+        foreach (var refused in new[] { "0", "abc" })
+        {
+            Box(window, Tr.Say("Amount"))!.Text = refused;
+            Click(Labelled(window, Tr.Say("Give")));
+            await Until(() => ((TextBlock)Field(window, "statusText")!).Text == S.anG());
+            ((TextBlock)Field(window, "statusText")!).Text = "";
+        }
+        Box(window, Tr.Say("Amount"))!.Text = "5";
+        Click(Labelled(window, Tr.Say("Give")));
+        await Until(() => window.GetLogicalDescendants().OfType<TextBlock>().Any(t => t.Text == (before + 5).ToString(S.BP())));
+        Assert.Equal(before + 5, (await first.ShopAsync()).Balance);
+        window.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task PlayerCosmeticsFilterAndToggleOwnership()
+    {
+        var url = await ServicesJobsTests.StandIn.Value;
+        var player = await ServicesJobsTests.SignIn(url, "Opal" + Guid.NewGuid().ToString("N")[..4]);
+        var window = await OwnerConsole();
+        var catalogue = await App.State!.Services!.StudioListAsync();
+        var item = catalogue.First(c => catalogue.Count(o => (o.Name + S.S() + o.Type).Contains(c.Name, StringComparison.OrdinalIgnoreCase)) == 1);
+        var uuid = (await player.MeAsync()).Uuid;
+        void Open() => typeof(ControlWindow).GetMethod("SelectPage", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(window, [S.BL(), uuid]);   // as a found player's card does
+        Open();
+        await Until(() => Box(window, S.wK()) is not null);
+        Box(window, S.wK())!.Text = item.Name;
+        Dispatcher.UIThread.RunJobs();
+        Assert.Single(window.GetLogicalDescendants().OfType<Ui.Switch>(), t => t.IsEffectivelyVisible).IsChecked = true;
+        await Until(() => window.GetLogicalDescendants().OfType<Button>().Any(b => b.GetLogicalDescendants().OfType<TextBlock>().Any(t => t.Text == Tr.Continue)));
+        Click(Labelled(window, Tr.Continue));
+        for (var i = 0; !(await player.LibraryAsync()).Cosmetics.Any(c => c.Id == item.Id); i++) { Assert.True(i < 100); Dispatcher.UIThread.RunJobs(); await Task.Delay(50); }
+
+        Open();   // on reload it is among theirs (a pill that revokes it), and the filter is kept
+        await Until(() => window.GetLogicalDescendants().OfType<TextBlock>().Any(t => t.Text == item.Name.ToUpperInvariant()));
+        Assert.Equal(item.Name, Box(window, S.wK())!.Text);
         window.Close();
     }
 }
