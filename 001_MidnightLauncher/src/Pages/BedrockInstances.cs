@@ -241,7 +241,7 @@ public static class BedrockInstances
         if (onHud != null) Add(StringTable.HudConfig(), StringTable.PlayIcon(), onHud);
         Add(StringTable.Focus(), StringTable.ArrowRightIcon(), onOpen ?? (() => MainWindow.Instance.Navigate(StringTable.BedrockPage(), new OpenBedrock(s, StringTable.Information()))));
         Add(StringTable.Rename(), StringTable.RenameIcon(), async () => { if (await RenameAsync(s)) changed(); });
-        Add(StringTable.Duplicate(), StringTable.CopyIcon(), () => DuplicateAsync(s));
+        Add(StringTable.Duplicate(), StringTable.CopyIcon(), async () => { await DuplicateAsync(s); changed(); });
         Add(s.Pinned ? StringTable.Unpin() : StringTable.Pin(), StringTable.PinIcon(), () => { s.Pinned = !s.Pinned; Store.Save(s); changed(); });
         if (onNote != null) Add(StringTable.Notes(), StringTable.NotesIcon(), onNote);
         Add(StringTable.EditHud(), StringTable.HudIcon(), BedrockPlay.EditHud);

@@ -72,6 +72,7 @@ namespace MidnightLauncher.Pages
             AddHandler(PointerPressedEvent, OnPointerPressed, RoutingStrategies.Tunnel);
             global::MidnightLauncher.Play.Changed += OnSearchChanged;
             State.Core.Instances.Changed += QueueRefresh;
+            State.AccountSwitched += () => instanceView?.AccountChanged();
         }
 
         public override string FooterHint => instanceView?.Hint ?? "";

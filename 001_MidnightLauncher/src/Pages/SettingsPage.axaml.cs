@@ -905,10 +905,10 @@ public sealed class SettingsPage : Page
                 }
                 summary.Text = StringTable.GetString4698();
                 var progress = new Progress<double>(v => summary.Text = StringTable.GetString4637() + Percent(v * 100));
-                // The window is closed once the install finishes, so the launcher can be replaced; an
-                // update that can't be applied here leaves the button to try again.
+                // The launcher quits (never to the tray) once the install finishes, so it can be
+                // replaced; an update that can't be applied here leaves the button to try again.
                 if (await LauncherUpdater.InstallAsync(PendingUpdate, State.Core.Paths, progress))
-                    MainWindow.Instance!.Close();
+                    MainWindow.Instance!.Quit();
                 else
                     pending.IsEnabled = true;
             }

@@ -217,12 +217,12 @@ public static class CommunityView
 		var count = Ui.T(Counter(), StringTable.E(), StringTable.F());
 		body.TextChanged += (_, _) => count.Text = Counter();
 		Button edit = null;
-		var backBtn = Ui.Btn("Edit", StringTable.ji(), () =>
+		var backBtn = Ui.Btn("Preview", StringTable.ji(), () =>
 		{
 			preview.Child = new ScrollViewer { Content = MarkdownView.Render(string.IsNullOrWhiteSpace(body.Text) ? "Nothing to preview yet" : body.Text) };
 			preview.IsVisible = true; body.IsVisible = false; edit.IsVisible = true;
 		}, StringTable.F(), StringTable.g());
-		edit = Ui.Btn("Preview", StringTable.Jr(), () => { preview.IsVisible = false; body.IsVisible = true; edit.IsVisible = false; body.Focus(); }, StringTable.F(), StringTable.g());
+		edit = Ui.Btn("Edit", StringTable.Jr(), () => { preview.IsVisible = false; body.IsVisible = true; edit.IsVisible = false; body.Focus(); }, StringTable.F(), StringTable.g());
 		edit.IsVisible = false;
 		// These extra handlers, together with the ones set in the lambdas, keep exactly one of the
 		// two toggle buttons visible at a time.
