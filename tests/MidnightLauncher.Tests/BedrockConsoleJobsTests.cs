@@ -4,6 +4,7 @@ using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
 using Avalonia.Interactivity;
 using Avalonia.Threading;
+using Avalonia.VisualTree;
 using Midnight.Bedrock;
 using Midnight.Launcher;
 using Midnight.Launcher.Accounts;
@@ -19,7 +20,7 @@ public sealed class BedrockConsoleJobsTests : IDisposable
 
     public void Dispose()
     {
-        foreach (var name in new[] { "MIDNIGHT_BEDROCK_DATA", "MIDNIGHT_BEDROCK_GAME" }) Environment.SetEnvironmentVariable(name, null);
+        foreach (var name in new[] { "MIDNIGHT_BEDROCK_DATA", "MIDNIGHT_BEDROCK_GAME", "MIDNIGHT_XBOX_ACCOUNT" }) Environment.SetEnvironmentVariable(name, null);
         Directory.Delete(root, true);
     }
 
@@ -54,6 +55,48 @@ public sealed class BedrockConsoleJobsTests : IDisposable
         finally { BedrockPlay.Starter = null; }
         Assert.True(started);
         Assert.Equal(setup.Id, BedrockInstances.Store.Applied);   // applied to the data folder the PC has, on any system
+    }
+
+    [AvaloniaFact]
+    public async Task AccountPinnedFromTheMenuAsksForTheSwitchBeforePlayUntilCleared()
+    {
+        var pc = Path.Combine(root, "xbox.txt");
+        File.WriteAllLines(pc, ["Ann", "111"]);
+        Environment.SetEnvironmentVariable("MIDNIGHT_XBOX_ACCOUNT", pc);
+        App.Paths = new MidnightPaths(root);
+        App.CreateState();
+        var window = new MainWindow();
+        window.Show();
+        var setup = BedrockInstances.Store.Create("Pinned", null);
+        void Menu(string item)
+        {
+            BedrockInstances.ShowContextMenu(setup, window, () => setup = BedrockInstances.Store.Get(setup.Id)!);
+            Dispatcher.UIThread.RunJobs();
+            window.GetVisualDescendants().OfType<MenuItem>().Last(m => (string?)m.Header == item).RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));
+        }
+        var started = 0;
+        BedrockPlay.Starter = () => { started++; return Task.CompletedTask; };
+        try
+        {
+            Menu("Pin · Ann");
+            Assert.Equal(("111", "Ann"), (setup.Xuid, setup.Gamertag));
+            File.WriteAllLines(pc, ["Ben", "222"]);
+            var play = BedrockInstances.PlayAsync(setup);
+            Dispatcher.UIThread.RunJobs();
+            Assert.Equal(0, started);   // the switch sheet comes first
+            window.GetVisualDescendants().OfType<TextBlock>().Last(t => t.Text == "Cancel").FindAncestorOfType<Button>()!.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+            await play;
+            Assert.Equal(0, started);
+            Menu("Unpin · Ann");
+            Assert.Null(setup.Xuid);
+            await BedrockInstances.PlayAsync(setup);
+            Assert.Equal(1, started);
+        }
+        finally
+        {
+            BedrockPlay.Starter = null;
+            window.Close();
+        }
     }
 
     [AvaloniaFact]

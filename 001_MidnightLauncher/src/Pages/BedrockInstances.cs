@@ -238,13 +238,16 @@ public static class BedrockInstances
         var flyout = new Avalonia.Controls.MenuFlyout { Placement = Avalonia.Controls.PlacementMode.BottomEdgeAlignedRight };
         void Add(string label, string icon, System.Action action, bool danger = false) => InstancesPage.AddFlyoutItem(flyout, label, icon, action, danger);
 
-        if (onHud != null) Add(StringTable.HudConfig(), StringTable.PlayIcon(), onHud);
+        Add(StringTable.HudConfig(), StringTable.PlayIcon(), onHud ?? (() => { s.Hud = !s.Hud; Store.Save(s); changed(); }));
         Add(StringTable.Focus(), StringTable.ArrowRightIcon(), onOpen ?? (() => MainWindow.Instance.Navigate(StringTable.BedrockPage(), new OpenBedrock(s, StringTable.Information()))));
         Add(StringTable.Rename(), StringTable.RenameIcon(), async () => { if (await RenameAsync(s)) changed(); });
         Add(StringTable.Duplicate(), StringTable.CopyIcon(), () => DuplicateAsync(s));
         Add(s.Pinned ? StringTable.Unpin() : StringTable.Pin(), StringTable.PinIcon(), () => { s.Pinned = !s.Pinned; Store.Save(s); changed(); });
         if (onNote != null) Add(StringTable.Notes(), StringTable.NotesIcon(), onNote);
         Add(StringTable.EditHud(), StringTable.HudIcon(), BedrockPlay.EditHud);
+        // The Xbox account signed in on this PC is pinned to the setup from here, and a pinned one cleared.
+        if (BedrockPlay.WantedFor(s) is { } pinned) Add(StringTable.Unpin() + StringTable.Separator() + pinned.Gamertag, StringTable.AccountsIcon(), () => { (s.Xuid, s.Gamertag, s.Follows) = (null, null, false); Store.Save(s); changed(); });
+        else if (XboxAccount.OnThisPc() is { } pc) Add(StringTable.Pin() + StringTable.Separator() + pc.Gamertag, StringTable.AccountsIcon(), () => { (s.Xuid, s.Gamertag, s.Follows) = (pc.Xuid, pc.Gamertag, false); Store.Save(s); changed(); });
         var game = Game;
         if (game != null) Add(StringTable.OpenFolder(), StringTable.FolderIcon(), () => Files.Open(ProfileOf(s, game) ?? game.PackRoot));
         // The delete entry appears only when more than one setup exists, so the last setup can't

@@ -39,7 +39,8 @@ public static class HudProcess
             }
             var ended = new CancellationTokenSource();
             _ = game.WaitForExitAsync().ContinueWith(_ => ended.Cancel(), TaskScheduler.Default);
-            Overlay?.Invoke(false, ended.Token);
+            // Followed while Keep running is on, it draws only when the HUD or its mods are on at this start.
+            if (BedrockPlay.Hud || BedrockPlay.ModsOn && BedrockMods.Available) Overlay?.Invoke(false, ended.Token);
             game.WaitForExit();
             if (!BedrockPlay.KeepRunning) return 0;
             waited = 0;
