@@ -56,7 +56,7 @@ public sealed partial class ControlWindow : Window
                 Ui.Ui.BtnAsync(StringTable.vL(), StringTable.H(), actions.RunPrimaryAsync, StringTable.F()),
                 Ui.Ui.BtnAsync(StringTable.vM(), StringTable.f(), actions.RunSecondaryAsync, StringTable.F()),
                 Ui.Ui.BtnAsync(StringTable.ay(), StringTable.cj(), actions.RunTertiaryAsync, StringTable.F()),
-                actions.Button, remind, Ui.Ui.IconBtnAsync(StringTable.iC(), Tr.Say("Chat"), chat.ToggleAsync, StringTable.F())));
+                actions.Button, remind, Ui.Ui.IconBtnAsync(Ui.Icons.Expand, Tr.Say("Chat"), chat.ToggleAsync, StringTable.F())));
         row.ColumnSpacing = 10;
         return Ui.Ui.Card(Ui.Ui.Col(6, row, chatFrame), 10, StringTable.BG());
     }
