@@ -1,8 +1,6 @@
 using System.Text.Json.Nodes;
 using Avalonia;
 using Avalonia.Controls;
-using Avalonia.Layout;
-using Midnight.Launcher.Services;
 using MidnightLauncher.Design;
 using MidnightLauncher.Ui;
 using Resources;

@@ -479,7 +479,7 @@ public sealed partial class State
 
     public void Revoke(User by, string id, string player)
     {
-        var from = Named(player) ?? Get(player);
+        var from = Found(player);
         if (!from.Owned.Remove(Item(id).Id)) throw new Refused(404, "not_found", "They don't own it.");
         Audit(S.XR(), from.Name, catalogue[id].Name, by);
         Push(from.Uuid, S.aG());
