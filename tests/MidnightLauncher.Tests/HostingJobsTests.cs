@@ -7,6 +7,7 @@ using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
 using Avalonia.Input;
 using Avalonia.Input.Raw;
+using Avalonia.LogicalTree;
 using Avalonia.Platform.Storage;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
@@ -113,6 +114,9 @@ public sealed class HostingJobsTests : IDisposable
         window.DragDrop(at, RawDragEventType.DragEnter, data, DragDropEffects.Copy, RawInputModifiers.None);
         window.DragDrop(at, RawDragEventType.Drop, data, DragDropEffects.Copy, RawInputModifiers.None);
         await Until(() => File.Exists(Path.Combine(ServerAddons.FolderOf(server), Path.GetFileName(file))));
+        // One copied in from outside is listed through the folder's watch.
+        File.WriteAllText(Path.Combine(ServerAddons.FolderOf(server), "extra" + ServerText.AddonFileSuffix), "plugin");
+        await Until(() => view.GetLogicalDescendants().OfType<TextBlock>().Any(t => t.Text == "extra" + ServerText.AddonFileSuffix));
     }
 
     [JavaFact]

@@ -1,7 +1,9 @@
+using Avalonia.Threading;
+
 namespace MidnightLauncher.Pages;
 
 /// <summary>
-/// Watches folders that exist (and everything under them) and calls back on any change, from a pool
+/// Watches folders that exist (and everything under them) and calls back on any change, on the UI
 /// thread. <see cref="Snapshot"/> gives a folder's state as text, so
 /// callers can tell a real change from a repeat of the same one.
 /// </summary>
@@ -14,10 +16,11 @@ public sealed class FolderWatch : IDisposable
         foreach (string folder in folders.Where(Directory.Exists))
         {
             FileSystemWatcher watcher = new(folder) { IncludeSubdirectories = true };
-            watcher.Changed += (_, _) => changed();
-            watcher.Created += (_, _) => changed();
-            watcher.Deleted += (_, _) => changed();
-            watcher.Renamed += (_, _) => changed();
+            // The watcher raises its events on a pool thread; the callers redraw views.
+            watcher.Changed += (_, _) => Dispatcher.UIThread.Post(changed);
+            watcher.Created += (_, _) => Dispatcher.UIThread.Post(changed);
+            watcher.Deleted += (_, _) => Dispatcher.UIThread.Post(changed);
+            watcher.Renamed += (_, _) => Dispatcher.UIThread.Post(changed);
             watcher.EnableRaisingEvents = true;
             watchers.Add(watcher);
         }
