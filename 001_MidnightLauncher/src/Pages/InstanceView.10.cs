@@ -83,7 +83,7 @@ public sealed partial class InstanceView : UserControl
         builder.RebuildList();
         _ = new ContentUpdater { SubTab = CurrentSubTab, Builder = builder }.LoadAsync();
         ContentFolder = BuildContentSignature();
-        FolderWatcher = new FolderWatch(AllContentTypes.Select(Manager.FolderOf), () => Dispatcher.UIThread.Post(RefreshIfVisible));
+        FolderWatcher = new FolderWatch(AllContentTypes.Select(Manager.FolderOf), RefreshIfVisible);
 
         WrapPanel chips = new() { ItemSpacing = 6, LineSpacing = 6 };
         foreach (string sub in new[] { StringTable.PL(), StringTable.Qi(), StringTable.NZ(), StringTable.QJ() })
