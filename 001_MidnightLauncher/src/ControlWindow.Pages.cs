@@ -107,6 +107,8 @@ public sealed partial class ControlWindow : Window
         var pills = CreateWrapPanel(cosmetics.Where(c => owned.Contains(c.Id)).Select(c =>
             CreateAsyncButton(c.Name, Tokens.ColorDefault, new RevokeContext { RevokeCode = c.Id, Label = c.Name, Parent = actions }.ConfirmRevokeAsync)));
         var selection = new PutSelectionRequest { Window = this, ItemId = name, Selected = [.. owned], BasePath = name };
+        // A switch's change reloads the page, as the other actions here do, so the pills and "Edit all" show it.
+        selection.ApplyCallback = async () => { await selection.PutSelectionAsync(); _ = ReloadContentAsync(); };
         var (filterView, filterBox) = Ui.Ui.Search(StringTable.wK(), 320);
         var filter = new CosmeticFilter { FilterInput = filterBox, EmptyNotice = Ui.Ui.Text(StringTable.wL(), StringTable.K(), StringTable.F()), Parent = actions };
         var rows = Ui.Ui.Col(2);

@@ -516,7 +516,7 @@ public sealed partial class State
     {
         var crystals = Num(b, "crystals") ?? 0;
         if (Math.Abs(crystals) is < 1 or > 1_000_000) throw new Refused(400, "crystals", "Give or take 1 to 1,000,000 crystals.");
-        var to = Player(Str(b, "player")?.Trim() is { Length: > 0 } name ? name : throw new Refused(400, "player", "Name a player."));
+        var to = Found(Str(b, "player")?.Trim() is { Length: > 0 } name ? name : throw new Refused(400, "player", "Name a player."));
         Charge(to, crystals, Str(b, "note") ?? "from " + by.Name);
         if (crystals > 0)
         {

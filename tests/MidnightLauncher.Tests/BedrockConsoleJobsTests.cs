@@ -244,9 +244,17 @@ public sealed class BedrockConsoleJobsTests : IDisposable
         Click(Labelled(window, Tr.Continue));
         for (var i = 0; !(await player.LibraryAsync()).Cosmetics.Any(c => c.Id == item.Id); i++) { Assert.True(i < 100); Dispatcher.UIThread.RunJobs(); await Task.Delay(50); }
 
-        Open();   // on reload it is among theirs (a pill that revokes it), and the filter is kept
+        // The page shows it at once among theirs (a pill that revokes it), keeps the filter, and "Edit all" keeps it with one more.
         await Until(() => window.GetLogicalDescendants().OfType<TextBlock>().Any(t => t.Text == item.Name.ToUpperInvariant()));
         Assert.Equal(item.Name, Box(window, S.wK())!.Text);
+        Click(Labelled(window, Tr.Say("Edit all")));
+        await Until(() => window.GetVisualDescendants().OfType<CheckBox>().Any(c => c.Tag is string));
+        var ticks = window.GetVisualDescendants().OfType<CheckBox>().Where(c => c.Tag is string).ToList();
+        Assert.True(ticks.Single(c => (string)c.Tag! == item.Id).IsChecked);
+        var more = ticks.First(c => (string)c.Tag! != item.Id);
+        more.IsChecked = true;
+        Click(window.GetVisualDescendants().OfType<Button>().First(b => b.GetVisualDescendants().OfType<TextBlock>().Any(t => t.Text == S.Cy())));
+        for (var i = 0; (await player.LibraryAsync()).Cosmetics.Count(c => c.Id == item.Id || c.Id == (string)more.Tag!) < 2; i++) { Assert.True(i < 100); Dispatcher.UIThread.RunJobs(); await Task.Delay(50); }
         window.Close();
     }
 }

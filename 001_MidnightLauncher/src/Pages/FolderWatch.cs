@@ -3,7 +3,7 @@ using Avalonia.Threading;
 namespace MidnightLauncher.Pages;
 
 /// <summary>
-/// Watches folders that exist (and everything under them) and calls back on any change, on the UI
+/// Watches folders, made when missing, and everything under them, and calls back on any change, on the UI
 /// thread. <see cref="Snapshot"/> gives a folder's state as text, so
 /// callers can tell a real change from a repeat of the same one.
 /// </summary>
@@ -13,8 +13,10 @@ public sealed class FolderWatch : IDisposable
 
     public FolderWatch(IEnumerable<string> folders, Action changed)
     {
-        foreach (string folder in folders.Where(Directory.Exists))
+        foreach (string folder in folders)
         {
+            // A folder that isn't there yet is made, so what is put in it later is seen.
+            Directory.CreateDirectory(folder);
             FileSystemWatcher watcher = new(folder) { IncludeSubdirectories = true };
             // The watcher raises its events on a pool thread; the callers redraw views.
             watcher.Changed += (_, _) => Dispatcher.UIThread.Post(changed);

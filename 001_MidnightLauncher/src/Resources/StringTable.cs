@@ -2518,7 +2518,7 @@ public static class StringTable
     public static string bG() => "bG";
     public static string bM() => "bM";
     public static string bQ() => "bQ";
-    public static string bT() => "bT";
+    public static string bT() => "bT_1";
     public static string bU() => "bU";
     public static string ba() => "ba";
     public static string bb() => "bb";
@@ -2530,7 +2530,7 @@ public static class StringTable
     public static string bm() => "bm";
     public static string bq() => "bq";
     public static string br() => "br";
-    public static string bt() => "bt";
+    public static string bt() => "bt_0";
     public static string bv() => "bv";
     public static string bw() => "bw";
     public static string bx() => "bx";

@@ -11,7 +11,7 @@ namespace MidnightLauncher.Shell;
 
 /// <summary>
 /// The HUD over Bedrock that the --hud process draws (<see cref="HudProcess.Overlay"/>): a small panel kept on top with the
-/// HUD's key and the mods that are on, with their keys. Over the game it shows until the game closes; in edit mode it is a
+/// HUD's key (while the HUD is on, or edited) and the mods that are on, with their keys. Over the game it shows until the game closes; in edit mode it is a
 /// plain window that shows until it is closed.
 /// </summary>
 public static class HudWindow
@@ -26,7 +26,7 @@ public static class HudWindow
         var rows = new StackPanel { Spacing = 4, Margin = new Thickness(12, 8) };
         void Row(string name, int key, string extra = "") =>
             rows.Children.Add(new TextBlock { Text = name + StringTable.Separator() + InstancesPage.KeyLabel(key) + extra, Foreground = Brushes.White });
-        Row(L.Ax, BedrockPlay.HudKey);
+        if (edit || BedrockPlay.Hud) Row(L.Ax, BedrockPlay.HudKey);
         var mods = BedrockPlay.Mods.Load();
         if (BedrockPlay.ModsOn && BedrockMods.Available)
         {
