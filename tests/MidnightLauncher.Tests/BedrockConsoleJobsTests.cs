@@ -234,8 +234,7 @@ public sealed class BedrockConsoleJobsTests : IDisposable
         var catalogue = await App.State!.Services!.StudioListAsync();
         var item = catalogue.First(c => catalogue.Count(o => (o.Name + S.S() + o.Type).Contains(c.Name, StringComparison.OrdinalIgnoreCase)) == 1);
         var uuid = (await player.MeAsync()).Uuid;
-        void Open() => typeof(ControlWindow).GetMethod("SelectPage", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(window, [S.BL(), uuid]);   // as a found player's card does
-        Open();
+        typeof(ControlWindow).GetMethod("SelectPage", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(window, [S.BL(), uuid]);   // as a found player's card does
         await Until(() => Box(window, S.wK()) is not null);
         Box(window, S.wK())!.Text = item.Name;
         Dispatcher.UIThread.RunJobs();
