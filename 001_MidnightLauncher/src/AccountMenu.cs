@@ -96,7 +96,7 @@ public static class AccountMenu
 
             var avatar = Avatars.Head(account.Uuid, 32, Round(6));
             avatar.VerticalAlignment = VerticalAlignment.Center;
-            var row = Cols("*,Auto,Auto,Auto", avatar, text, checkmark, remove);
+            var row = Cols("Auto,*,Auto,Auto", avatar, text, checkmark, remove);
             row.ColumnSpacing = 10;
             row.Margin = new Avalonia.Thickness(4, 4);
 
