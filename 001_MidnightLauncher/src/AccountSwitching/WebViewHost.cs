@@ -251,11 +251,13 @@ internal sealed class WebViewHost : NativeControlHost
         Avalonia.Size result = base.ArrangeOverride(finalSize);
         // Each layout pass resizes the WebView to fit. Before the WebView exists, SyncBounds
         // returns early, and InitWebView2 calls it once the WebView is ready.
-        SyncBounds();
+        SyncBounds(result);
         return result;
     }
 
-    private void SyncBounds()
+    private void SyncBounds() => SyncBounds(Bounds.Size);
+
+    private void SyncBounds(Avalonia.Size size)
     {
         if (webView == null)
             return;
@@ -266,15 +268,15 @@ internal sealed class WebViewHost : NativeControlHost
         // correct physical pixel size for the current DPI.
         webView.Bounds = new System.Drawing.Rectangle(
             0, 0,
-            (int)(Bounds.Width  * renderScaling),
-            (int)(Bounds.Height * renderScaling));
+            (int)(size.Width  * renderScaling),
+            (int)(size.Height * renderScaling));
 
         // The child HWND is resized to the same pixel size, so the WebView surface and its window
         // stay the same size.
         if (hwnd != IntPtr.Zero)
             _ = MoveWindow(hwnd, 0, 0,
-                (int)(Bounds.Width  * renderScaling),
-                (int)(Bounds.Height * renderScaling),
+                (int)(size.Width  * renderScaling),
+                (int)(size.Height * renderScaling),
                 true);
     }
 
