@@ -24,9 +24,9 @@ namespace MidnightLauncher {
             var days = CreateTextBox(S.s(), 70, 4);
             var (pool, poolList) = await PickCosmeticAsync(null, S.we(), false);
             var generate = Ui.Ui.BtnAsync(S.wF(), S.Cv(), () => CopyStudioCodeAsync(value, length, uses, days, poolList), S.F(), S.bF());
-            // The uses box starts disabled to match the toggle's initial false state. The toggle
+            // The uses box starts enabled to match the toggle's initial false state. The toggle
             // callback re-enables it whenever unlimited is off.
-            uses.IsEnabled = false;
+            uses.IsEnabled = true;
 
             var unlimited = Ui.Ui.Toggle(false, it => new StudioCodeContext { StatusBox = uses }.SetBusy(!it));
             var rows = new[] {
