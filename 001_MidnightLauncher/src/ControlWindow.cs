@@ -154,7 +154,7 @@ public sealed partial class ControlWindow : Window
             var badge = key == StringTable.BJ() && unreadCount > 0
                 ? Ui.Ui.Classes<Border>(new Border { Child = Ui.Ui.T(unreadCount.ToString()) }, StringTable.Bj())
                 : null;
-            var row = Ui.Ui.Cols($"24,2*", Ui.Icons.Styled(glyph, 15, 2), Ui.Ui.T(label), badge);
+            var row = Ui.Ui.Cols("24,2*,Auto", Ui.Icons.Styled(glyph, 15, 2), Ui.Ui.T(label), badge);
             row.ColumnSpacing = 10;
             var btn = Ui.Ui.Classes<Button>(new Button { Content = row, HorizontalContentAlignment = HorizontalAlignment.Stretch, VerticalContentAlignment = VerticalAlignment.Center }, "Nav");
             if (key == selectedPage) btn.Classes.Add("Active");
