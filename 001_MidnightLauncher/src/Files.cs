@@ -24,12 +24,15 @@ public static class Files
     {
         try
         {
-            // && binds tighter than ||, so anything that is not an absolute file or https URI is
-            // treated as a local path, and a path that names nothing yet is created as a folder
-            // first.
-            if (!Uri.TryCreate(path, UriKind.Absolute, out var uri) || uri.Scheme != Uri.UriSchemeFile && uri.Scheme != Uri.UriSchemeHttps)
-                if (!Directory.Exists(path) && !File.Exists(path))
-                    Directory.CreateDirectory(path);
+            // Anything that is not an absolute URI, or is a file URI (absolute local paths parse as
+            // such), is treated as a local path, and a path that names nothing yet is created as a
+            // folder first.
+            if (!Uri.TryCreate(path, UriKind.Absolute, out var uri) || uri.IsFile)
+            {
+                var local = uri is { IsFile: true } ? uri.LocalPath : path;
+                if (!Directory.Exists(local) && !File.Exists(local))
+                    Directory.CreateDirectory(local);
+            }
             // UseShellExecute hands the target to the OS's default handler; without it
             // Process.Start would try to run a document, folder or URL as an executable.
             _ = Process.Start(new ProcessStartInfo(path) { UseShellExecute = true });
