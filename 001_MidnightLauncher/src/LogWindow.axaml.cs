@@ -209,7 +209,8 @@ public sealed class LogWindow : Window
             // Reuse a window left over from a finished session of the same instance, even under
             // another key, and move it to the new key so one instance does not collect a pile of
             // windows.
-            var orphan = OpenWindows.FirstOrDefault(pair => pair.Value._session is null && pair.Value._instance.Id == session.Instance.Id);
+            var orphan = OpenWindows.FirstOrDefault(pair => pair.Value._session is null && pair.Value._instance.Id == session.Instance.Id
+                && !pair.Key.StartsWith(StringTable.FileKeyPrefix(), StringComparison.Ordinal));
             if (orphan.Value is not null)
             {
                 OpenWindows.Remove(orphan.Key);
