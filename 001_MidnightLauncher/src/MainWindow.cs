@@ -195,8 +195,12 @@ public sealed class MainWindow : Window
         RefreshUpdateButton();
         UpdateFooter();
         Navigate(K.Home);
+        var opened = false;
         Opened += async (_, _) =>
         {
+            if (opened)
+                return;
+            opened = true;
             await _background.FirstFrame;
             scene.IsVisible = true;
             // Bounds are restored only after the window has opened, because Screens and scaling
