@@ -564,7 +564,7 @@ public static class Notices
                 {
                     // A notification the user already dismissed stays dismissed — and the server
                     // is asked to forget it too.
-                    if (dismissed.ContainsKey(account + ":anno:" + n.Id))
+                    if (dismissed.ContainsKey(account + ":srv:" + n.Id))
                     {
                         dismissedDead.Add(n.Id);
                         continue;
