@@ -156,7 +156,7 @@ public sealed partial class CosmeticsPage : Page, IArgumentPage, IBackPage
         };
         Loader.MarkHandled();
         // A dismissed dialog counts as None, which neither saves nor discards.
-        var r = (capeEditor != null || wearableEditor != null ? await Loader.ContentHost.ShowAsync(true) : await dlg.ShowAsync()) ?? ContentDialogResult.None;
+        var r = (await dlg.ShowAsync()) ?? ContentDialogResult.None;
         // The page is left only after a save that reports success. A failed save keeps the user on
         // the page with the edits.
         if (r == ContentDialogResult.Primary && (await Save())) Loader.ExitPage();
@@ -207,7 +207,7 @@ public sealed partial class CosmeticsPage : Page, IArgumentPage, IBackPage
             var id = editing?.Id ?? "cape-" + Guid.NewGuid().ToString("N")[..8];
             await State.Session.Library.Cosmetics.RecordDrawing(id, artName ?? Tr.Say("cosm.savedCape"), png);
             // Keep the drawing editable.
-            SaveFileMapping(id, Path.Combine(App.Paths.Root, "Studio", "capes", id + ".png"));
+            SaveFileMapping(id, source);
             Loader.TaggedTestShot(ref App.DemoShot, "cape-saved");
             Loader.TestMarker("cape-saved");
             Toast(Tr.Say("cosm.editingElytra"));
