@@ -31,9 +31,15 @@ public sealed partial class FriendsPage : Page, IArgumentPage
             {
                 await userContext.searchContext.page.Client.SendFriendRequestAsync(userContext.user.Uuid, CancellationToken.None);
                 actionButton.Content = Text(StringTable.RequestSent());
-                // If this refresh throws after a successful send, the catch enables the button
-                // again even though the label already reads as sent.
-                await Page.State.RefreshSocialAsync();
+                // A failed refresh after a successful send is ignored, so the button stays
+                // disabled and the label still reads as sent.
+                try
+                {
+                    await Page.State.RefreshSocialAsync();
+                }
+                catch (Exception)
+                {
+                }
             }
             catch (Exception ex)
             {
