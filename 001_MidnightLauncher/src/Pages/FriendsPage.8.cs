@@ -134,9 +134,11 @@ public sealed partial class FriendsPage : Page, IArgumentPage {
                     DispatcherPriority.Render);
             }
             // A batch shorter than 50 means the start of the conversation has been reached; this
-            // is set even when the conversation changed meanwhile.
-            isLoading = older.Count < 50;
-        } catch (ServicesException) {
+            // is set only when the same conversation is still open.
+            if (this.conversation?.Id == conversation.Id)
+                isLoading = older.Count < 50;
+        } catch (ServicesException error) {
+            State.Toast(error.Message, "", null);
         } finally {
             isUpdating = false;
         }
