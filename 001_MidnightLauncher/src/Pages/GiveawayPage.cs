@@ -44,6 +44,7 @@ public sealed class GiveawayPage : Page
     /// presence ping every 20, reload every 3 after the round end passes.
     /// </summary>
     private int tick;
+    private bool sending;
 
     private TextBlock? countdownText, claimingText;
     private Canvas? wheel;
@@ -226,7 +227,7 @@ public sealed class GiveawayPage : Page
             if (Page.State.Services != services) return;
             data = result as JsonObject;
         }
-        catch (ServicesException ex)
+        catch (Exception ex) when (ex is ServicesException or HttpRequestException or IOException or TaskCanceledException)
         {
             if (Page.State.Services != services) return;
             body.Content = StateCard(Ui.Ui.State(StringTable.dv(), "Can't reach the prize service", ex.Message,
@@ -618,7 +619,8 @@ public sealed class GiveawayPage : Page
     private async Task SendAsync()
     {
         var text = (chatInput.Text ?? "").Trim();
-        if (text.Length == 0 || Page.State.Services is not { } services) return;
+        if (sending || text.Length == 0 || Page.State.Services is not { } services) return;
+        sending = true;
         try
         {
             await services.GiveawayChatAsync(text);
@@ -632,6 +634,10 @@ public sealed class GiveawayPage : Page
         catch (ServicesException ex)
         {
             App.State.Toast(ex.Message, StringTable.Bl(), null);
+        }
+        finally
+        {
+            sending = false;
         }
     }
 
