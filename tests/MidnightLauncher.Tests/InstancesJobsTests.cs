@@ -1,8 +1,11 @@
 using System.Collections;
 using System.Text.Json.Nodes;
+using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.Primitives;
+using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
+using Avalonia.Input;
 using Avalonia.Input.Platform;
 using Avalonia.Interactivity;
 using Avalonia.Threading;
@@ -89,6 +92,26 @@ public sealed class InstancesJobsTests
         var shot = Assert.Single(InstanceBackgrounds.Screenshots(instance.Id));
         InstanceBackgrounds.Set(instance.Id, new InstanceBackgroundChoice { Kind = InstanceBackgroundChoice.KindScreenshot, File = shot.Name });
         Assert.Equal(shot.Name, InstanceBackgrounds.Get(instance.Id).File);
+    }
+
+    [AvaloniaFact]
+    public async Task OneClickOnAnInstanceCardSelectsItAndKeepsTheList()
+    {
+        var window = Open();
+        Core.Instances.Create("First", "1.21.1", null, false, Instance.DefaultIcon);
+        var second = Core.Instances.Create("Second", "1.21.1", null, false, Instance.DefaultIcon);
+        window.Navigate(K.Instances);
+        PictureCard? card = null;
+        await Until(() => (card = window.GetVisualDescendants().OfType<PictureCard>().FirstOrDefault(c => c.Bounds.Width > 0
+            && c.GetVisualDescendants().OfType<TextBlock>().Any(t => t.Text == "Second"))) != null);
+
+        var at = card!.TranslatePoint(new Point(12, 12), window)!.Value;
+        window.MouseDown(at, MouseButton.Left);
+        window.MouseUp(at, MouseButton.Left);
+        Dispatcher.UIThread.RunJobs();
+        window.UpdateLayout();
+        Assert.Equal(second.Id, Core.Settings.SelectedInstance);
+        Assert.True(card.IsEffectivelyVisible && card.GetVisualRoot() == window);
     }
 
     [Fact]

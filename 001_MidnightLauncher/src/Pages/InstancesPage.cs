@@ -371,7 +371,7 @@ namespace MidnightLauncher.Pages
                 Selected = State.Core.Settings.SelectedInstance == instance.Id
             };
             card.MenuAsked += anchor => ShowInstanceMenu(instance, anchor);
-            card.Picked += () => OpenInstance(instance);
+            card.Picked += () => SelectInstance(instance);
             card.Opened += () => Launch(instance);
             ConfigureCard(card, instance);
             // The card follows its instance's progress only while it is in the visual tree.
