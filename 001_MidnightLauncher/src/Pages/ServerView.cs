@@ -89,17 +89,23 @@ public sealed class ServerView : UserControl
         root.Children.Add(drop);
         Content = root;
 
-        // Anything that could change what is shown is only noted here; the next tick redraws,
-        // so however chatty the process is, the UI work is throttled.
-        Runner.Changed += () => Dirty = true;
-        Runner.Line += _ => LinesDirty = true;
         Ticker = new(TimeSpan.FromMilliseconds(250), DispatcherPriority.Background, Pulse);
     }
+
+    // Anything that could change what is shown is only noted here; the next tick redraws,
+    // so however chatty the process is, the UI work is throttled.
+    private void OnRunnerChanged() => Dirty = true;
+
+    private void OnRunnerLine(string _) => LinesDirty = true;
 
     /// Redraws only while on screen; the runner keeps the console lines meanwhile.
     public void Shown()
     {
         Alive = true;
+        Runner.Changed -= OnRunnerChanged;
+        Runner.Line -= OnRunnerLine;
+        Runner.Changed += OnRunnerChanged;
+        Runner.Line += OnRunnerLine;
         UpdateHeader();
         UpdateTabs();
         Show(Key);
@@ -109,6 +115,8 @@ public sealed class ServerView : UserControl
     public void Hidden()
     {
         Alive = false;
+        Runner.Changed -= OnRunnerChanged;
+        Runner.Line -= OnRunnerLine;
         Ticker.Stop();
         FlushEdit();
         CloseWatch();
@@ -772,9 +780,14 @@ public sealed class ServerView : UserControl
         // Saved as you type, once the typing has paused for a moment.
         box.TextChanged += (_, _) =>
         {
-            // Events from an editor that has been replaced, and edits that bring the text back to
-            // the saved version, are ignored.
-            if (box != Editor || box.Text == SavedText) return;
+            // Events from an editor that has been replaced are ignored; edits that bring the text
+            // back to the saved version mark it saved again.
+            if (box != Editor) return;
+            if (box.Text == SavedText)
+            {
+                EditStatus!.Text = L.ServerFilesSaved;
+                return;
+            }
             EditStatus!.Text = L.ServerFilesUnsaved;
             // Each keystroke takes a new token, and only the last one within 600 ms saves, so a
             // burst of typing produces a single write.
