@@ -691,11 +691,13 @@ public sealed class ServersPage : Page, IArgumentPage
                 // field is not marked red.
                 nameStatus.Text = wanted.Length == 0 ? StringTable.O() : problem;
                 nameStatus.Classes.Set(StringTable.Bl(), wanted.Length > 0);
+                nameStatus.Classes.Set(StringTable.aQ(), false);
                 return;
             }
 
             nameStatus.Text = StringTable.ahU();
             nameStatus.Classes.Set(StringTable.Bl(), false);
+            nameStatus.Classes.Set(StringTable.aQ(), false);
 
             // Typing restarts the 350 ms pause. Only text left alone that long reaches the
             // service, which keeps one request per pause rather than one per key.
