@@ -683,13 +683,18 @@ public sealed class SettingsPage : Page
             // The copy always gets the same base name, keeping only the source's extension in
             // lower case, e.g. "Photo.PNG" is stored with ".png".
             var saved = Path.Combine(folder, StringTable.BackgroundFileName() + Path.GetExtension(path).ToLowerInvariant());
-            // Every file matching the pattern is deleted before the copy; if a delete fails, the
-            // catch shows the error and the setting is not changed.
+            // Every file matching the pattern other than the chosen picture is deleted before the
+            // copy; if a delete fails, the catch shows the error and the setting is not changed.
+            var source = Path.GetFullPath(path);
             foreach (var old in Directory.GetFiles(folder, StringTable.GetString4641()))
-                File.Delete(old);
+                if (!string.Equals(Path.GetFullPath(old), source, StringComparison.OrdinalIgnoreCase))
+                    File.Delete(old);
             // The picture is copied into the launcher folder, so moving or deleting the original
             // file does not affect the background.
-            File.Copy(path, saved, true);
+            if (string.Equals(Path.GetFullPath(saved), source, StringComparison.OrdinalIgnoreCase))
+                saved = path;
+            else
+                File.Copy(path, saved, true);
             S.BackgroundImage = saved;
             S.Background = BackgroundMode.Custom;
             Save();
@@ -792,7 +797,7 @@ public sealed class SettingsPage : Page
                     catch (ServicesException e) { State.Toast(e.Message, StringTable.WarningClass()); }
                 }
             }
-            catch (ServicesException e)
+            catch (Exception e) when (e is ServicesException or HttpRequestException or IOException or TaskCanceledException)
             {
                 AppState.Post(() =>
                 {
