@@ -104,7 +104,7 @@ public sealed class ShopView : UserControl
             // The new layout is built only after any running animation has settled.
             await Motion.SettledAsync();
         }
-        catch (ServicesException ex)
+        catch (Exception ex) when (ex is ServicesException or HttpRequestException or IOException or TaskCanceledException)
         {
             list.Children.Clear();
             list.Children.Add(Ui.State(StringTable.dv(), StringTable.amH(), ex.Message,
