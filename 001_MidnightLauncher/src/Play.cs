@@ -472,7 +472,8 @@ public static class Play
             state.Step = Phase.Ready;
             MidnightLauncher.Ui.Overlay.Current.Message(StringTable.aah() + instance.Name, ex.Message);
         }
-        catch (Exception ex) when (ex is System.IO.IOException or System.UnauthorizedAccessException)
+        catch (Exception ex) when (ex is System.IO.IOException or System.UnauthorizedAccessException
+            or System.Net.Http.HttpRequestException or System.Text.Json.JsonException)
         {
             state.Step = Phase.Ready;
             MidnightLauncher.Ui.Overlay.Current.Message(StringTable.aah() + instance.Name, StringTable.aaN());
@@ -726,7 +727,8 @@ public static class Play
             close(null);
             MidnightLauncher.Ui.Overlay.Current.Message(StringTable.aah() + instance.Name, ex.Message);
         }
-        catch (Exception ex) when (ex is System.IO.IOException or System.UnauthorizedAccessException)
+        catch (Exception ex) when (ex is System.IO.IOException or System.UnauthorizedAccessException
+            or System.Net.Http.HttpRequestException or System.Text.Json.JsonException)
         {
             close(null);
             MidnightLauncher.Ui.Overlay.Current.Message(StringTable.aah() + instance.Name, StringTable.aaI());

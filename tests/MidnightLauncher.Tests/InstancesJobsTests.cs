@@ -161,6 +161,21 @@ public sealed class InstancesJobsTests
         Assert.Equal(Play.Phase.Ready, Play.PhaseOf(instance));
     }
 
+    [JavaAvaloniaFact]
+    public async Task PlayWithABrokenLoaderFileSaysSoAndStopsBeingBusy()
+    {
+        Open();
+        await SignInAsync("Nova");
+        var instance = Core.Instances.Create("Broken", "1.21.1", "0.16.10", false, Instance.DefaultIcon);
+        var loaderFile = new VersionStore(App.Paths).VersionJsonPath(VersionStore.FabricId("1.21.1", "0.16.10"));
+        Directory.CreateDirectory(Path.GetDirectoryName(loaderFile)!);
+        File.WriteAllText(loaderFile, "{ not json");
+
+        await Play.RunAsync(instance, null);
+        Assert.False(Play.StateOf(instance).Busy);
+        Assert.True(Overlay.Current.HasDialog);
+    }
+
     [AvaloniaFact]
     public async Task LogWindowShowsAFileAndCopiesItsRows()
     {
