@@ -74,6 +74,7 @@ public static class Discord
         _started = false;
         Heartbeat?.Dispose();
         Heartbeat = null;
+        Gate.Wait();
         try
         {
             if (_pipe is not null)
@@ -85,7 +86,11 @@ public static class Discord
             }
         }
         catch { }
-        _pipe = null;
+        finally
+        {
+            _pipe = null;
+            Gate.Release();
+        }
     }
 
     private static async Task SyncAsync()
@@ -95,6 +100,7 @@ public static class Discord
         if (!await Gate.WaitAsync(0)) return;
         try
         {
+            if (!_started) return;
             if (!App.State.Core.Settings.DiscordPresence)
             {
                 if (_pipe is not null)
@@ -120,7 +126,7 @@ public static class Discord
             await Send(_pipe, 1, Payload(_activity));
         }
         catch (Exception ex) when (ex is IOException or ObjectDisposedException
-            or SocketException or TimeoutException)
+            or SocketException or TimeoutException or OperationCanceledException)
         {
             _pipe?.Dispose();
             _pipe = null;
@@ -166,6 +172,7 @@ public static class Discord
         // Tries endpoint suffixes 0 through 9 and keeps the first that completes the handshake.
         for (var index = 0; index < 10; index++)
         {
+            IDisposable? opened = null;
             try
             {
                 Stream stream;
@@ -173,6 +180,7 @@ public static class Discord
                 {
                     var pipe = new NamedPipeClientStream(".", $@"{Text.IpcPipePrefix()}{index}",
                         PipeDirection.InOut, PipeOptions.Asynchronous);
+                    opened = pipe;
                     await pipe.ConnectAsync(150);
                     stream = pipe;
                 }
@@ -184,8 +192,10 @@ public static class Discord
                     // Skipping absent socket files avoids a connect exception per missing slot.
                     if (!File.Exists(path)) continue;
                     var socket = new Socket(AddressFamily.Unix, SocketType.Stream, ProtocolType.IP);
+                    opened = socket;
                     await socket.ConnectAsync(new UnixDomainSocketEndPoint(path));
                     stream = new NetworkStream(socket, ownsSocket: true);
+                    opened = stream;
                 }
                 // Opcode 0 is the handshake frame; Send reads its one reply before frames with
                 // opcode 1 are sent.
@@ -193,7 +203,7 @@ public static class Discord
                 return stream;
             }
             catch (Exception ex) when (ex is IOException or TimeoutException or SocketException
-                or UnauthorizedAccessException) { }
+                or UnauthorizedAccessException or OperationCanceledException) { opened?.Dispose(); }
         }
         return null;
     }
