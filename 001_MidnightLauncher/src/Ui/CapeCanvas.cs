@@ -33,6 +33,8 @@ public sealed class CapeCanvas : Control
             // can't repaint this canvas.
             if (document is not null) document.Changed -= Repaint;
 
+            bitmap?.Dispose();
+            bitmap = null;
             document = value;
 
             // The copy kept for the eraser is taken when the document arrives, not lazily on the first erase
