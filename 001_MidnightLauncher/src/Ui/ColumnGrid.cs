@@ -45,7 +45,7 @@ public sealed class ColumnGrid : Panel
         // A partial last row adds its height. If the last row was full, the extra trailing gap is
         // taken back off, and an empty panel stays at 0.
         height += rowHeight > 0 ? rowHeight : Children.Count > 0 ? -Spacing : 0;
-        return new Size(double.IsInfinity(available.Width) ? cell * columns : available.Width, Math.Max(0, height));
+        return new Size(double.IsInfinity(available.Width) ? cell * columns + Spacing * (columns - 1) : available.Width, Math.Max(0, height));
     }
 
     protected override Size ArrangeOverride(Size final)
