@@ -102,7 +102,7 @@ public sealed class DailyReward : UserControl
         }
         else
         {
-            button = Ui.Text($"Ziua {done + 1} ✓ · {CountdownText(d.NextAt)}", "muted", "strong");
+            button = Ui.Text($"Ziua {(done + days - 1) % days + 1} ✓ · {CountdownText(d.NextAt)}", "muted", "strong");
         }
         button.VerticalAlignment = VerticalAlignment.Center;
 
