@@ -196,7 +196,7 @@ public sealed class EffectThumb : Control
         if (n <= 1) // a single orbit: the circle alone
         {
             double h = a * 1.3;
-            return (Math.Cos(h) * rd, Math.Sin(a * .6 + i * 1.7) * sz * .35, Math.Sin(h), -Math.Sin(h), 0, Math.Cos(h));
+            return (Math.Cos(h) * rd, Math.Sin(a * .6 + i * 1.7) * sz * .35, Math.Sin(h) * rd, -Math.Sin(h), 0, Math.Cos(h));
         }
         // Orbits come in pairs that turn in opposite directions; with an odd count the last one
         // (pend) runs flat at t = 0 with a quarter turn head start.
