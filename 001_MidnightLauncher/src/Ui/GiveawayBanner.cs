@@ -69,9 +69,9 @@ public sealed class GiveawayBanner : Border
 	{
 		var g = App.State.Giveaway;
 		var active = g?[GiveawaySlot.Active] as JsonObject;
-		// An active giveaway the user can no longer claim is treated as absent, so the banner
-		// falls back to the ready card or hides.
-		active = active != null && Has(active, "canClaim") ? active : null;
+		// An active giveaway the user can neither claim now nor has a claim start for is treated
+		// as absent, so the banner falls back to the ready card or hides.
+		active = active != null && (Has(active, "canClaim") || Date(active, ClaimStart) != null) ? active : null;
 		var ready = g?[Ready] as JsonObject;
 		var show = App.State.Services != null && (active != null || ready != null);
 		// Timer state belongs to the card being replaced. It is cleared before the new card is
