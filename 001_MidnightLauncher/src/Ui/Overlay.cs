@@ -337,10 +337,11 @@ public sealed class Overlay
 		card.SizeChanged += (_, _) => place();
 		void place()
 		{
-			// The card keeps its own width (560 when unset), capped by the layer; height is free.
-			var w = !double.IsNaN(card.Width) ? card.Width : 560;
-			w = System.Math.Min(w, dialogLayer.Bounds.Width - 32);
-			card.Width = w;
+			// The card keeps its own width (560 when unset); MaxWidth caps it by the layer, so the
+			// width comes back when the layer widens again. Height is free.
+			if (double.IsNaN(card.Width)) card.Width = 560;
+			card.MaxWidth = dialogLayer.Bounds.Width - 32;
+			var w = System.Math.Min(card.Width, card.MaxWidth);
 			// DesiredSize includes the margin set by the previous placement, so that margin is
 			// subtracted to get the card's own height.
 			var h = System.Math.Max(0, card.DesiredSize.Height - card.Margin.Top - card.Margin.Bottom);
