@@ -46,18 +46,18 @@ public class RimBorder : Decorator
         {
             context.DrawRectangle(Background, null, new RoundedRect(bounds, CornerRadius), BoxShadow);
         }
-        // Only the left thickness is drawn as the ring width, although layout reserves all four
-        // sides of BorderThickness.
-        Draw(context, bounds, CornerRadius, BorderThickness.Left, BorderBrush);
+        // Each side of BorderThickness is drawn at its own width, matching what layout reserves.
+        Draw(context, bounds, CornerRadius, BorderThickness, BorderBrush);
     }
 
     /// <summary>
-    /// Draws nothing when the brush is null, the thickness is zero or negative, or the inset would
+    /// Draws nothing when the brush is null, no side is thicker than zero, or the inset would
     /// leave no inner rect; a 10-wide box with thickness 5 is skipped.
     /// </summary>
-    public static void Draw(DrawingContext context, Rect box, CornerRadius radius, double thickness, IBrush? brush)
+    public static void Draw(DrawingContext context, Rect box, CornerRadius radius, Thickness thickness, IBrush? brush)
     {
-        if (brush is null || thickness <= 0 || box.Width <= 2 * thickness || box.Height <= 2 * thickness)
+        if (brush is null || thickness is { Left: <= 0, Top: <= 0, Right: <= 0, Bottom: <= 0 }
+            || box.Width <= thickness.Left + thickness.Right || box.Height <= thickness.Top + thickness.Bottom)
         {
             return;
         }
