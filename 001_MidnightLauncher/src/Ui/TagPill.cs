@@ -102,7 +102,7 @@ public static class TagPill
         {
             Tokens.FrameAngle   => (Tokens.AngleL, Tokens.AngleR),
             Tokens.FrameBadgeSq => (Tokens.SqL, Tokens.SqR),
-            Tokens.FrameBadgeCu => (Tokens.CurlyMark, Tokens.CurlyMark),
+            Tokens.FrameBadgeCu => (Tokens.CurlyL, Tokens.CurlyR),
             _ => ("", ""),
         };
         t.FontWeight = look.Bold ? FontWeight.Bold : FontWeight.SemiBold;
