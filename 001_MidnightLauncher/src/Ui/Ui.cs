@@ -605,7 +605,9 @@ public static class Ui
         // The transform must be in place before the animation runs, because the keyframes target
         // RotateTransform.Angle.
         arc.RenderTransform = new RotateTransform();
-        arc.AttachedToVisualTree += (_, _) => animation.RunAsync(arc);
+        System.Threading.CancellationTokenSource? cancellation = null;
+        arc.AttachedToVisualTree += (_, _) => { cancellation = new System.Threading.CancellationTokenSource(); animation.RunAsync(arc, cancellation.Token); };
+        arc.DetachedFromVisualTree += (_, _) => cancellation?.Cancel();
         return arc;
     }
 
