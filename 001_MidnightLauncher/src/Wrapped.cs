@@ -430,7 +430,7 @@ public static class Wrapped
         FitText name = new FitText(20, 14, 1) { Text = w.Player.Name, FontWeight = FontWeight.Bold }.WithDynamicResource(TextBlock.ForegroundProperty, S.TokenFg);
         List<string> tags = [];
         if (w.Player.Level > 0) tags.Add("Lv " + Count(w.Player.Level));
-        if (w.Player.Clan is { Name: { Length: > 0 } } clan) tags.Add("[" + clan.Name);
+        if (w.Player.Clan is { Name: { Length: > 0 } } clan) tags.Add("[" + clan.Name + "]");
         StackPanel who = new() { VerticalAlignment = VerticalAlignment.Center };
         who.Children.Add(name);
         if (tags.Count > 0)
