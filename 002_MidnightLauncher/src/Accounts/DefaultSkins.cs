@@ -7,7 +7,7 @@ namespace Midnight.Launcher.Accounts;
 // halves of the UUID are folded together and taken modulo the eighteen wide and slim variants.
 public static class DefaultSkins
 {
-    private static readonly string[] classic = [ "steve", "alex", "ari", "efe", "kai", "makena", "noor", "sunny", "zuri" ];
+    private static readonly string[] classic = [ "alex", "ari", "efe", "kai", "makena", "noor", "steve", "sunny", "zuri" ];
 
     public static string? FileFor(string uuid)
     {
@@ -22,9 +22,9 @@ public static class DefaultSkins
         // C# % keeps the sign of a negative left side, so adding 18 and taking % 18 again keeps
         // the index in 0..17. For example, -5 % 18 is -5, which becomes 13.
         var index = (((int)(mixed >> 32) ^ (int)mixed) % 18 + 18) % 18;
-        // Indexes 0–8 are the wide variants and 9–17 the slim ones, with the same name order in
+        // Indexes 0–8 are the slim variants and 9–17 the wide ones, with the same name order in
         // each half.
-        return $"assets/minecraft/textures/entity/player/{(index < 9 ? "wide" : "slim")}/{classic[index % 9]}.png";
+        return $"assets/minecraft/textures/entity/player/{(index < 9 ? "slim" : "wide")}/{classic[index % 9]}.png";
     }
 
     // Reads the skin out of the most recently changed version jar in the library that
