@@ -63,5 +63,7 @@ public static class SecureStore
         // Unreadable (another user's file, a corrupt blob): treat as not signed in rather than
         // crashing the launcher over it.
         catch (CryptographicException) { return null; }
+        catch (UnauthorizedAccessException) { return null; }
+        catch (IOException) { return null; }
     }
 }
