@@ -127,10 +127,15 @@ public sealed class ContentJobsTests : IDisposable
         var instance = Fabric();
         CoreJobsTests.MakeModJar(Path.Combine(instance.Mods, "helper.jar"), "examplecheat", "1");
         CoreJobsTests.MakeModJar(Path.Combine(instance.Mods, "lamp.jar"), "lamp", "1");
+        // A jar is also known by a listed package among its classes.
+        CoreJobsTests.MakeModJar(Path.Combine(instance.Mods, "tools.jar"), "tools", "1");
+        using (var zip = ZipFile.Open(Path.Combine(instance.Mods, "tools.jar"), ZipArchiveMode.Update))
+            zip.CreateEntry("net/auoeke/tpbypass/Main.class");
 
         var player = await ServicesJobsTests.SignIn(url);
         var told = await Assert.ThrowsAsync<CheatsRemovedException>(() => CheatScan.CheckBeforePlayAsync(instance, player, new MidnightPaths(root), None));
-        Assert.Equal(["examplecheat mod"], told.Names);
+        Assert.Equal(2, told.Names.Count);
+        Assert.Contains("examplecheat mod", told.Names);
         Assert.Equal(["lamp.jar"], Directory.GetFiles(instance.Mods).Select(Path.GetFileName));
         var owner = await ServicesJobsTests.SignIn(url, "Owner");
         Assert.Contains("examplecheat mod", (await owner.OwnerGetAsync(services::Resources.StringTable.WN())).ToJsonString());

@@ -267,7 +267,7 @@ public static partial class CheatScan
                     // Each entry path is prefix-matched against the packages in list order, and
                     // the first match wins. A display name, when one exists, replaces the
                     // manifest-based reason.
-                    var package = list.Packages.FirstOrDefault(p => e.FullName.StartsWith(p, StringComparison.Ordinal));
+                    var package = list.Packages.FirstOrDefault(p => e.FullName.StartsWith(p.Replace('.', '/'), StringComparison.Ordinal));
                     if (package != null) return Display(package) ?? reason;
                 }
             }
