@@ -175,7 +175,12 @@ public sealed class ContentJobsTests : IDisposable
         var versions = await Modrinth.GetVersionsAsync(lumen, Modrinth.LoadersFor(ContentType.Mod, instance), "1.21.1", None);
         await content.InstallAsync(await IdOf("sodium"), ContentType.Mod, null, null, None);
         await content.InstallAsync(lumen, ContentType.Mod, versions.Single(v => v.VersionNumber == "1.0.0"), null, None);
+        // A switched-off second copy of a mod shares its record: the check still runs, and offers the update to the copy in use.
+        var jar = content.List(ContentType.Mod).Single(m => m.Info?.ProjectId == lumen).Path;
+        File.Copy(jar, jar + ".disabled");
         var item = Assert.Single(await content.CheckUpdatesAsync([ContentType.Mod], None));
+        Assert.True(item.Enabled);
+        File.Delete(jar + ".disabled");
         Assert.Equal("1.1.0", item.Update!.VersionNumber);
 
         // The check before a version is swapped in: Lumen's beta does not work with the Sodium already there.

@@ -315,7 +315,8 @@ public sealed class ContentManager(Instance instance)
     {
         Dictionary<string, InstalledContent> byHash = List(type)
             .Where(l => !l.Managed && l.Info?.ProjectId != null && !Directory.Exists(l.Path))
-            .ToDictionary(l => l.Info!.Sha1 ?? Sha1Of(l.Path));
+            .GroupBy(l => l.Info!.Sha1 ?? Sha1Of(l.Path))
+            .ToDictionary(g => g.Key, g => g.FirstOrDefault(l => l.Enabled) ?? g.First());
         Dictionary<string, ModrinthVersion> latest = await Modrinth.LatestForAsync(byHash.Keys, Modrinth.LoadersFor(type, instance), instance.GameVersion, ct);
         List<InstalledContent> updates = [];
         foreach ((string hash, ModrinthVersion version) in latest)
@@ -355,14 +356,17 @@ public sealed class ContentManager(Instance instance)
 
     public void MarkBoost(string projectId, bool boost = true)
     {
-        Dictionary<string, ContentInfo> map = ReadInfo();
-        bool changed = false;
-        foreach (ContentInfo info in map.Values.Where(l => l.ProjectId == projectId && l.Boost != boost))
+        lock (Gate)
         {
-            info.Boost = boost;
-            changed = true;
+            Dictionary<string, ContentInfo> map = ReadInfo();
+            bool changed = false;
+            foreach (ContentInfo info in map.Values.Where(l => l.ProjectId == projectId && l.Boost != boost))
+            {
+                info.Boost = boost;
+                changed = true;
+            }
+            if (changed) WriteInfo(map);
         }
-        if (changed) WriteInfo(map);
     }
 
     /// <summary>Every project that has a file recorded for this instance.</summary>
@@ -807,22 +811,25 @@ public sealed class ContentManager(Instance instance)
         File.Move(item.Path, target, true);
         try
         {
-            Dictionary<string, ContentInfo> map = ReadInfo();
-            string key = KeyOf(item.Type, item.FileName);
-            map.TryGetValue(key, out ContentInfo? info);
-            if (!enabled && because != null)
+            lock (Gate)
             {
-                // A reason is recorded even for an item that nothing else is known about.
-                if (info == null) info = map[key] = new ContentInfo();
-                info.OffBecause = because;
-                info.OffAt = DateTime.UtcNow;
-                WriteInfo(map);
-            }
-            else if (info?.OffBecause != null)
-            {
-                info.OffBecause = null;
-                info.OffAt = null;
-                WriteInfo(map);
+                Dictionary<string, ContentInfo> map = ReadInfo();
+                string key = KeyOf(item.Type, item.FileName);
+                map.TryGetValue(key, out ContentInfo? info);
+                if (!enabled && because != null)
+                {
+                    // A reason is recorded even for an item that nothing else is known about.
+                    if (info == null) info = map[key] = new ContentInfo();
+                    info.OffBecause = because;
+                    info.OffAt = DateTime.UtcNow;
+                    WriteInfo(map);
+                }
+                else if (info?.OffBecause != null)
+                {
+                    info.OffBecause = null;
+                    info.OffAt = null;
+                    WriteInfo(map);
+                }
             }
         }
         catch (IOException) { }
