@@ -199,7 +199,7 @@ public static partial class JarInfo
         {
             foreach (Match match in Assignment().Matches(sourceText))
             {
-                // The three alternatives in Assignment capture triple-quoted, double-quoted and
+                // The alternatives in Assignment capture triple-quoted, double-quoted and
                 // single-quoted values; bare values never match.
                 var value = match.Groups["long"].Success ? match.Groups["long"].Value
                     : match.Groups["plain"].Success ? match.Groups["plain"].Value
@@ -267,7 +267,7 @@ public static partial class JarInfo
         var authors = Field("authors");
         // A YAML list such as [a, b] becomes "a, b" by dropping the brackets; authors takes
         // precedence over author.
-        var author = authors is null ? Field("author") : authors.Trim('[', ']').Replace("\\\"", string.Empty).Replace("\\'", string.Empty);
+        var author = authors is null ? Field("author") : string.Join(", ", authors.Trim('[', ']').Replace("\\\"", string.Empty).Replace("\\'", string.Empty).Split(',').Select(a => a.Trim().Trim('"', '\'')));
         // Without a name the descriptor counts as absent; this format never yields an icon.
         return Field("name") is null
             ? null
@@ -320,9 +320,9 @@ public static partial class JarInfo
 
     /// <summary>
     /// Multiline makes ^ match at each line start; group 1 is the key, which may hold only ASCII
-    /// letters.
+    /// letters and underscores.
     /// </summary>
-    [System.Text.RegularExpressions.GeneratedRegex("^\\s*([A-Za-z]+)\\s*=\\s*(?:\"\"\"(?<long>[\\s\\S]*?)\"\"\"|\"(?<plain>(?:[^\"\\\\]|\\\\.)*)\"|'(?<single>[^']*)')", RegexOptions.Multiline)]
+    [System.Text.RegularExpressions.GeneratedRegex("^\\s*([A-Za-z_]+)\\s*=\\s*(?:\"\"\"(?<long>[\\s\\S]*?)\"\"\"|'''(?<long>[\\s\\S]*?)'''|\"(?<plain>(?:[^\"\\\\]|\\\\.)*)\"|'(?<single>[^']*)')", RegexOptions.Multiline)]
     private static partial System.Text.RegularExpressions.Regex Assignment();
 
     /// <summary>The text parsed as JSON, allowing trailing commas and comments, or null when there
