@@ -59,7 +59,7 @@ public static class ModFix
 
     // The release's own version, stripped of anything naming the game: modern tags carry the Minecraft version that
     // built them ("0.130.0+26.1.1") and classic ones append it ("lithium-fabric-0.12.8-mc1.21.8"). Null when no
-    // version number leads what is left. Requirements are matched against this.
+    // version number leads what is left, after any leading mod name. Requirements are matched against this.
     public static string? OwnVersion(string versionNumber, string gameVersion)
     {
         // The game version has to follow a separator or a letter, so "0.130.0+26.1.1" with game
@@ -67,9 +67,9 @@ public static class ModFix
         var stripped = Regex.Replace(versionNumber,
             @"([-+.]|(?<=[a-zA-Z]))" + Regex.Escape(gameVersion) + @"[-+]?",
             "", RegexOptions.IgnoreCase);
-        // Only the leading dotted number is kept, so any suffix after it is dropped.
-        var match = Regex.Match(stripped, @"^v?[0-9]+(\.[0-9]+)*");
-        return match.Success ? match.Value : null;
+        // A leading mod name is skipped and only the first dotted number is kept, so any suffix after it is dropped.
+        var match = Regex.Match(stripped, @"^(?:[^0-9]*[-_ ])?(?<v>v?[0-9]+(\.[0-9]+)*)");
+        return match.Success ? match.Groups["v"].Value : null;
     }
 
     // A project's slug for a display name, e.g. "better-foliage" -> "Better Foliage".
