@@ -426,9 +426,15 @@ public sealed class HostTunnel
             // not echoed back, and a Close is sent at most once per id.
             if (streams.TryRemove(id, out _))
             {
-                // TryWrite can fail when the outbox is full or completed; in that case the Close
-                // frame is lost.
-                outbox.TryWrite(Frame(Close, id, ReadOnlySpan<byte>.Empty));
+                // Waits for room in the outbox; the Close frame is lost only when the connection
+                // itself is ending and the outbox is cancelled or completed.
+                try
+                {
+                    await outbox.WriteAsync(Frame(Close, id, ReadOnlySpan<byte>.Empty), cancel);
+                }
+                catch (Exception)
+                {
+                }
             }
 
             _changed?.Invoke();
