@@ -255,9 +255,10 @@ public sealed partial class ServerHost
     {
         var marker = Json.Read<RunningMarker>(RunningFile(server));
         if (marker is null) return null;
+        Process? p = null;
         try
         {
-            var p = Process.GetProcessById(marker.Pid);
+            p = Process.GetProcessById(marker.Pid);
             // Pids get reused, so a live process only counts when its start time is within two
             // seconds of the recorded one. The gap allows for rounding when the time is written
             // and read back.
@@ -265,7 +266,7 @@ public sealed partial class ServerHost
                 return p;
             p.Dispose();
         }
-        catch (Exception) { /* gone, or not ours to read now */ }
+        catch (Exception) { p?.Dispose(); /* gone, or not ours to read now */ }
         // When there's no marker match, the process has exited or can't be read, and the marker is
         // deleted so the next check starts clean.
         MarkRunning(server, null);
