@@ -214,5 +214,13 @@ public sealed class HostingJobsTests : IDisposable
         Assert.Empty((await SharedWorldSetup.PrepareAsync(instances, instance, world, false, null, CancellationToken.None)).Missing);
         Assert.True(File.Exists(Path.Combine(instance.GameDir, "mods", file.FileName)));
         Assert.Equal(("1.21.1", "0.16.10"), (instance.GameVersion, instance.Loader));
+
+        // A jar the player put there is not the launcher's to take out: a later world without it leaves it, and takes the launcher's own jar out.
+        var mods = Path.Combine(instance.GameDir, "mods");
+        File.Copy(Path.Combine(mods, file.FileName), Path.Combine(mods, "own.jar"));
+        await SharedWorldSetup.PrepareAsync(instances, instance, world with { Mods = [.. world.Mods, world.Mods[0] with { File = "own.jar" }] }, false, null, CancellationToken.None);
+        await SharedWorldSetup.PrepareAsync(instances, instance, world with { Mods = [] }, false, null, CancellationToken.None);
+        Assert.False(File.Exists(Path.Combine(mods, file.FileName)));
+        Assert.True(File.Exists(Path.Combine(mods, "own.jar")));
     }
 }

@@ -99,6 +99,7 @@ public static class SharedWorldSetup
         // Case-insensitive so that a jar listed as Foo.jar protects an earlier foo.jar from
         // removal.
         HashSet<string> needed = new(StringComparer.OrdinalIgnoreCase);
+        HashSet<string> installed = new(StringComparer.OrdinalIgnoreCase);
         List<Mod> add = [];
         List<Mod> missing = [];
         foreach (Mod m in world.Mods)
@@ -117,8 +118,8 @@ public static class SharedWorldSetup
         }
 
         // The list only ever names files this code put there, so jars the player added by hand are
-        // never deleted.
-        if (!mine && File.Exists(listPath))
+        // never deleted. Names still needed stay listed, in the host's own instance too.
+        if (File.Exists(listPath))
         {
             JsonArray? earlier = null;
             // An unreadable list is ignored rather than failing the join; nothing is removed in
@@ -131,11 +132,16 @@ public static class SharedWorldSetup
                 {
                     string name = n is JsonValue v && v.TryGetValue(out string? s)
                         ? Path.GetFileName(s) : "";
-                    // Names still needed are skipped even if their hash was wrong, since they are
+                    // Names still needed stay listed even if their hash was wrong, since they are
                     // about to be replaced.
-                    if (name.Length == 0 || needed.Contains(name)) continue;
+                    if (name.Length == 0) continue;
+                    if (needed.Contains(name))
+                    {
+                        installed.Add(name);
+                        continue;
+                    }
                     string old = Path.Combine(modsDir, name);
-                    if (File.Exists(old)) File.Delete(old);
+                    if (!mine && File.Exists(old)) File.Delete(old);
                 }
             }
         }
@@ -191,12 +197,13 @@ public static class SharedWorldSetup
                 // Overwrite replaces a stale jar of the same name that failed the hash check
                 // earlier.
                 File.Move(part, target, overwrite: true);
+                installed.Add(m.File);
             }
         }
 
         // Written after every mod is handled, so a cancelled run keeps the previous list and its
         // removals still apply next time.
-        var list = new JsonArray(needed.Select(s => (JsonNode?)s).ToArray());
+        var list = new JsonArray(installed.Select(s => (JsonNode?)s).ToArray());
         await File.WriteAllTextAsync(listPath, list.ToJsonString(), ct).ConfigureAwait(false);
         return new Result(instance, missing);
     }
