@@ -24,6 +24,9 @@ public sealed class SqliteFile : IDisposable
     // SQLITE_DONE.
     private const int SqliteDone = 101;
 
+    // SQLITE_OPEN_READONLY.
+    private const int OpenReadOnly = 1;
+
     // SQLITE_OPEN_READWRITE.
     private const int OpenReadWrite = 2;
 
@@ -176,9 +179,9 @@ public sealed class SqliteFile : IDisposable
 
     private static nint OpenHandle(NativeApi api, string file)
     {
-        // Flags 6 are OpenReadWrite (2) combined with OpenCreate (4), so a missing path creates an
-        // empty database rather than failing.
-        int status = api.Open(Utf8Z(file), out nint connection, 6, System.IntPtr.Zero);
+        // The database is opened read-only and without OpenCreate, so a missing path fails rather
+        // than creating an empty database.
+        int status = api.Open(Utf8Z(file), out nint connection, OpenReadOnly, System.IntPtr.Zero);
         if (status != 0)
         {
             // The library's own message is used when a connection exists; otherwise the raw status
