@@ -22,7 +22,7 @@ namespace Midnight.Launcher.Launch
 			: $"{ModName} wants {DepName} {Pretty(Requirement)}, which is where you have {Present}.";
 
 		private static string Pretty(string r) => r.StartsWith("[>=", StringComparison.Ordinal)
-			? r[8..] : r;
+			? r[3..] : r;
 	}
 
 	/// <summary>Pure pieces of the Fabric-log dependency check; wiring lives in Instance.cs.</summary>
@@ -138,11 +138,11 @@ namespace Midnight.Launcher.Launch
 			var bare = Regex.Match(words, @"^(0\.\d+(?:\.\d+)?)$");
 			if (bare.Success) return ">=" + bare.Groups[1].Value;
 			var tilde = Regex.Match(words, @"^~(0\.\d+)$");
-			if (tilde.Success) return "<=" + tilde.Groups[1].Value;
+			if (tilde.Success) return words;
 			var bounds = Regex.Match(words, @"^>=0\.(.+?) <(\d+\.\d+)$");
-			if (bounds.Success) return ">" + bounds.Groups[1].Value;
+			if (bounds.Success) return words;
 			var tail = Regex.Match(words, @"^\(,0\.([^)]+)\)$");
-			if (tail.Success) return "<" + tail.Groups[1].Value;
+			if (tail.Success) return "<0." + tail.Groups[1].Value;
 			var early = Regex.Match(words, @"^0\.([^)]+)\)$");
 			if (early.Success) return early.Groups[1].Value;
 			var wildcard = Regex.Match(words, @"^(\d+(?:\.\d+)*\.)[xX]$");
