@@ -68,9 +68,9 @@ public static partial class LaunchCommand
         // Agent and auth-library options typed by the user are dropped here; other extra options
         // go before the version's own JVM arguments.
         if (!string.IsNullOrWhiteSpace(extraJvm)) args.AddRange(SplitArgs(extraJvm).Where(a => !IsAgent(a)));
-        // Added before version arguments are known, so this line holds the unexpanded
-        // ${natives_directory} text; the version or fallback lines add the expanded path.
-        args.Add("-Djava.library.path=${natives_directory}");
+        // Added before version arguments are known; a library path set by the version or
+        // fallback lines comes later and takes precedence.
+        args.Add("-Djava.library.path=" + vars["natives_directory"]);
 
         // Versions without their own JVM arguments get the library path and classpath from the
         // fallback branch.
