@@ -112,10 +112,12 @@ public sealed class LauncherSettings
             return new LauncherSettings { Version = CurrentVersion };
         }
 
-        // Normalize runs before the version check, so current files are clamped too.
-        settings.Normalize();
+        // Current files are clamped here; older files are clamped after migration.
        if (settings.Version >= CurrentVersion)
+        {
+            settings.Normalize();
             return settings;
+        }
 
         try
         {
@@ -130,6 +132,7 @@ public sealed class LauncherSettings
         // MenuStyle from an explicit Classic.
         settings.Migrate(
             NamesMenuStyle(ReadNonBlank(paths.SettingsFile), "MenuStyle"));
+        settings.Normalize();
         // Saving right away means the migration runs only once.
         settings.Save(paths);
         return settings;

@@ -35,6 +35,9 @@ public sealed class CoreJobsTests : IDisposable
         Assert.Equal(MenuStyle.NightSky, settings.MenuStyle);   // named in the file, so kept
         Assert.Equal(1024, settings.MemoryMb);                   // clamped
         Assert.True(File.Exists(Path.Combine(root, "settings.v1.json")));
+        // Migration turns a version 1 file's non-positive roundness into 1 before anything is clamped.
+        File.WriteAllText(Paths.SettingsFile, """{"Version":1,"Roundness":0}""");
+        Assert.Equal(1.0, LauncherSettings.Load(Paths).Roundness);
 
         settings.Accent = "#123456";
         settings.Save(Paths);
