@@ -90,4 +90,16 @@ public sealed class SettingsJobsTests
         GameOffers.Publish(settings, [client]);
         Assert.NotEqual(yes, File.ReadAllText(GameOffers.PathOf(client)));
     }
+
+    [Fact]
+    public void AppearanceEditedInTheGameIsTakenAtLaunchDespiteAWronglyTypedValue()
+    {
+        var instances = new InstanceManager(NewPaths());
+        var client = instances.Create("Client", ClientMod.GameVersion, LoaderIds.Vanilla, midnight: true, icon: Instance.DefaultIcon);
+        Directory.CreateDirectory(client.MidnightDir);
+        File.WriteAllText(AppearanceSync.PathOf(client), """{"revision":5,"rainbow":true,"roundness":"1.2"}""");
+        var settings = new LauncherSettings();
+        Assert.True(AppearanceSync.PrepareForLaunch(settings, client));
+        Assert.True(settings.Rainbow);
+    }
 }

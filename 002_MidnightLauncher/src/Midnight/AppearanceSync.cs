@@ -44,25 +44,25 @@ public static class AppearanceSync
             return false;
         // A file without a revision counts as 0, so it is never adopted over any revision of 0 or
         // more.
-        var revision = root["revision"]?.GetValue<long>() ?? 0;
+        var revision = Value<long>(root, "revision") ?? 0;
         if (revision <= s.AppearanceRevision)
             return false;
         s.AppearanceRevision = revision;
-        var accent = root["accent"]?.GetValue<string>();
+        var accent = Text(root, "accent");
         // Only a seven-character value starting with '#' is taken, such as "#a1b2c3", which is
         // stored as "#A1B2C3"; anything else keeps the current accent.
         if (accent is { Length: 7 } && accent[0] == '#')
             s.Accent = accent.ToUpperInvariant();
-        s.Rainbow = root["rainbow"]?.GetValue<bool>() ?? s.Rainbow;
-        s.WinterTheme = root["winterTheme"]?.GetValue<bool>() ?? s.WinterTheme;
-        s.Rounded = root["rounded"]?.GetValue<bool>() ?? s.Rounded;
+        s.Rainbow = Value<bool>(root, "rainbow") ?? s.Rainbow;
+        s.WinterTheme = Value<bool>(root, "winterTheme") ?? s.WinterTheme;
+        s.Rounded = Value<bool>(root, "rounded") ?? s.Rounded;
         // Out-of-range values are pulled into range: a roundness of 3 becomes 2 and 0.1 becomes
         // 0.4.
-        s.Roundness = Math.Clamp(root["roundness"]?.GetValue<double>() ?? s.Roundness, .4, 2);
-        s.PanelOpacity = Math.Clamp(root["panelOpacity"]?.GetValue<double>() ?? s.PanelOpacity, 0, 1);
-        s.PixelGlass = root["pixelGlass"]?.GetValue<bool>() ?? s.PixelGlass;
+        s.Roundness = Math.Clamp(Value<double>(root, "roundness") ?? s.Roundness, .4, 2);
+        s.PanelOpacity = Math.Clamp(Value<double>(root, "panelOpacity") ?? s.PanelOpacity, 0, 1);
+        s.PixelGlass = Value<bool>(root, "pixelGlass") ?? s.PixelGlass;
         // The glass key, when present, decides the glass style and turns the Halloween buttons off.
-        if (root["glass"]?.GetValue<string>() is {} state)
+        if (Text(root, "glass") is {} state)
         {
             // Any glass value other than "pixel" or "pixelated", including "halloween", turns
             // pixel glass off.
@@ -82,11 +82,17 @@ public static class AppearanceSync
         }
         catch (Exception e) when (e is IOException or JsonException or InvalidOperationException or FormatException)
         {
-            // A file with a wrong value type fails here too, since GetValue runs after Read
-            // returns.
+            // A value of the wrong type is skipped in Adopt instead, since values are read after
+            // Read returns.
             return null; // A locked/malformed optional file must not prevent launch.
         }
     }
+
+    private static T? Value<T>(JsonObject root, string key) where T : struct =>
+        root[key] is JsonValue v && v.TryGetValue(out T x) ? x : null;
+
+    private static string? Text(JsonObject root, string key) =>
+        root[key] is JsonValue v && v.TryGetValue(out string? x) ? x : null;
 
     /// Writes the current appearance settings into a client instance's file.
     public static void Write(Instance instance, LauncherSettings s)
