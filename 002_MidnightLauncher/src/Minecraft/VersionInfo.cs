@@ -88,7 +88,7 @@ public sealed class VersionInfo {
             Id = GetValue(json, "id"),
             GameVersion = GetValue(parent, "id") ?? GetValue(json, "id"),
             MainClass = GetValue(json, "mainClass") ?? GetValue(parent, "mainClass"),
-            Type      = GetValue(parent, "type") ?? GetValue(json, "type") ?? "release",
+            Type      = GetValue(json, "type") ?? GetValue(parent, "type") ?? "release",
             AssetIndex = GetReq("assetIndex"),
             ClientDownload = (downloads?["client"] as JsonObject)?.DeepClone() as JsonObject ?? throw new LauncherException("mod loader metadata carries no client download of its own"),
             Libraries          = list, GameArguments = list2, JvmArguments = list3, LegacyArguments = GetValue(json, "minecraftArguments") ?? GetValue(parent, "minecraftArguments"), JavaComponent = GetValue(jsonObject4, "component") ?? "jre-legacy", JavaMajor = (int?)jsonObject4?["majorVersion"]?.GetValue<int>() ?? 8, Logging = ((logging as JsonObject)?["client"]?.DeepClone() as JsonObject)
