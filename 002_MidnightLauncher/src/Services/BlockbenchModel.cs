@@ -189,7 +189,11 @@ public sealed class BlockbenchModel
                 group = merged;
             }
             // An unexported group drops its whole subtree, and it gets no Group index.
-            if (group["export"] is JsonValue export && export.TryGetValue(out bool exported) && !exported) return;
+            if (group["export"] is JsonValue export && export.TryGetValue(out bool exported) && !exported)
+            {
+                Drop(group);
+                return;
+            }
 
             int index = model.Groups.Count;
             model.Groups.Add(new Group { Name = Title(Str(group["name"]) ?? "group") });
@@ -197,6 +201,14 @@ public sealed class BlockbenchModel
             if (group["children"] is JsonArray children)
                 foreach (JsonNode? child in children)
                     Visit(child, inner);
+        }
+
+        // Marks every element under an unexported group as placed, so it is never baked.
+        void Drop(JsonNode? node)
+        {
+            if (node is JsonValue leaf && leaf.TryGetValue(out string? uuid)) placed.Add(uuid);
+            else if (node is JsonObject g && g["children"] is JsonArray children)
+                foreach (JsonNode? child in children) Drop(child);
         }
 
         void Bake(JsonObject e, List<(JsonObject Node, int Index)> chain)
