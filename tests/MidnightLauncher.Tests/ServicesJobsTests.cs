@@ -74,7 +74,7 @@ public sealed class ServicesJobsTests
         var app = ServicesStandIn.Build(args, state);
         await app.StartAsync();
         var url = $"http://127.0.0.1:{port}/";
-        var (ann, ben) = (await SignIn(url), await SignIn(url));
+        var (ann, ben, cy) = (await SignIn(url), await SignIn(url), await SignIn(url));
 
         using (var raw = new ClientWebSocket())
         {
@@ -90,9 +90,13 @@ public sealed class ServicesJobsTests
         await using var stream = new EventStream(ann);
         stream.ConnectionChanged += up => connected.Writer.TryWrite(up);
         stream.Event += (type, _) => events.Writer.TryWrite(type);
+        // A listener that throws costs only its own call: the next event still arrives.
+        stream.Event += (_, _) => throw new InvalidOperationException("a listener's fault");
         stream.Start();
         Assert.True(await Soon(connected.Reader));
         await ben.SendFriendRequestAsync((await ann.MeAsync()).Uuid);
+        Assert.NotNull(await Soon(events.Reader));
+        await cy.SendFriendRequestAsync((await ann.MeAsync()).Uuid);
         Assert.NotNull(await Soon(events.Reader));
 
         await app.StopAsync();

@@ -106,11 +106,17 @@ public sealed class EventStream : IAsyncDisposable
                     // The heartbeat gets its own linked token so it can be stopped when this
                     // socket ends without stopping the whole stream.
                     Task heartbeat = Heartbeat(attempted.Token);
-                    await Pump(_socket, _stopping.Token);
-                    attempted.Cancel();
-                    // Waits for the heartbeat to finish, swallowing its cancellation, before the
-                    // socket is disposed.
-                    await heartbeat.ContinueWith(static _ => { });
+                    try
+                    {
+                        await Pump(_socket, _stopping.Token);
+                    }
+                    finally
+                    {
+                        attempted.Cancel();
+                        // Waits for the heartbeat to finish, swallowing its cancellation, before the
+                        // socket is disposed.
+                        await heartbeat.ContinueWith(static _ => { });
+                    }
                 }
                 catch (Exception e) when (e is WebSocketException or OperationCanceledException or IOException)
                 {
@@ -179,7 +185,7 @@ public sealed class EventStream : IAsyncDisposable
                 if (type is null || type == "pong") continue;
                 _onEvent?.Invoke(type, parsed!["body"]);
             }
-            catch (JsonException)
+            catch (Exception)
             {
             }
         }
