@@ -40,6 +40,7 @@ namespace MidnightLauncher.Pages
                 catch (OperationCanceledException) { context.OnStatus(null); App.State.Toast(StringTable.LaunchCanceled(), "warning", null); }
                 catch (LauncherException ex) { context.OnStatus(null); Overlay.Current.Message(StringTable.LaunchFailed(), ex.Message); }
                 catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { context.OnStatus(null); Overlay.Current.Message(StringTable.LaunchFailed(), StringTable.FilesInUse()); }
+                catch (Exception ex) when (ex is System.Net.Http.HttpRequestException or System.Text.Json.JsonException) { context.OnStatus(null); Overlay.Current.Message(StringTable.LaunchFailed(), ex.Message); }
             }
         }
         internal static async Task RenameAsync(Instance instance)
