@@ -133,7 +133,7 @@ if (await Owner.Window.RunActionAsync(DeleteCallback ??= new Func<Task>(DeleteCo
 internal Task DeleteCodeAsync() => Client.StudioDeleteCodeAsync(Code, CancellationToken.None);
 }
 #if TAG_EDITOR // Left out: the tag editor page that creates this state is missing, and with it the swatch, theme and
-                // save closures it calls and the swatch tables (blanked in ControlWindow.3).
+                // save closures it calls and the swatch tables (blanked in ControlWindow.WindowChrome).
 private sealed partial class HomeContext
 {
 public string? SelectedKey;

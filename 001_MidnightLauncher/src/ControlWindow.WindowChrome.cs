@@ -25,7 +25,7 @@ public sealed partial class ControlWindow : Window
     ];
 
 #if BLANKED // Left out: blanked copies whose pages (the tag editor and its swatches) are missing; the seven pairs
-            // stand in full as the claims page's types (ControlWindow.8).
+            // stand in full as the claims page's types (ControlWindow.ClaimsPage).
     private static readonly (string, string)[] ToggleDefinitions =
     [
         ("", ""), ("", ""),
