@@ -145,7 +145,7 @@ public sealed partial class CosmeticsPage : Page, IArgumentPage, IBackPage
         return true;
     }
 
-#if REPEAT // Left out: the same job as ConfirmLeaveAndDiscardAsync (CosmeticsPage.8), written against a dialog layer that exists nowhere.
+#if REPEAT // Left out: the same job as ConfirmLeaveAndDiscardAsync (CosmeticsPage.Equipping), written against a dialog layer that exists nowhere.
     async Task PromptUnsavedAsync()
     {
         var dlg = new ContentDialog
@@ -194,7 +194,7 @@ public sealed partial class CosmeticsPage : Page, IArgumentPage, IBackPage
         return map != null && map.TryGetValue(capeId, out var p) && File.Exists(p) ? p : null;
     }
 
-#if REPEAT // Left out: the import job is ImportCosmeticAsync in CosmeticsPage.12; this copy leans on a drawing layer that exists nowhere.
+#if REPEAT // Left out: the import job is ImportCosmeticAsync in CosmeticsPage.ArtworkImport; this copy leans on a drawing layer that exists nowhere.
     /// <summary>Imports or replaces a cape by redrawing it from a source file: same generator, exact colours.</summary>
     internal async Task<bool> ImportCosmeticAsync(string source, Cosmetic? editing, string? artName, CapeDocument? doc = null)
     {
@@ -292,7 +292,7 @@ public sealed partial class CosmeticsPage : Page, IArgumentPage, IBackPage
         bothElytraButton.IsVisible = backIconButton.IsVisible = editor;
     }
 
-#if REPEAT // Left out: the animation load is LoadAnimationAsync (CosmeticsPage.8) with FetchAnimationAsync (CosmeticsPage.11) through the page's services client.
+#if REPEAT // Left out: the animation load is LoadAnimationAsync (CosmeticsPage.Equipping) with FetchAnimationAsync (CosmeticsPage.PresetPreview) through the page's services client.
     async Task<MidnightLauncher.Ui.CapeAnimation> LoadAnimationAsync(string kind)
     {
         // Without keys, no request is made and the animation is None.
