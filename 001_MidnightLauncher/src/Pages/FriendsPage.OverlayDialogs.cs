@@ -16,7 +16,7 @@ using Ui = MidnightLauncher.Ui.Ui;
 
 public sealed partial class FriendsPage : Page, IArgumentPage
 {
-#if REPEAT // Left out: adding a member is AddMemberContext.PrepareAsync in FriendsPage.6 (invite, then the open member list is rebuilt).
+#if REPEAT // Left out: adding a member is AddMemberContext.PrepareAsync in FriendsPage.GroupMembers (invite, then the open member list is rebuilt).
     private sealed partial class AddMemberContext
     {
         internal async Task PrepareAsync()
