@@ -123,7 +123,7 @@ public sealed partial class InstanceView : UserControl
         return scrollViewer;
     }
 
-#if REPEAT // Left out: the boost install is ApplyInstanceAsync in InstanceView.9; this copy leans on a prompt and parts layer that exists nowhere.
+#if REPEAT // Left out: the boost install is ApplyInstanceAsync in InstanceView.VersionPicker; this copy leans on a prompt and parts layer that exists nowhere.
     private async Task ApplyInstanceAsync(Instance target)
     {
         // The prompts only run when the boost is on and at least one part file is missing from the

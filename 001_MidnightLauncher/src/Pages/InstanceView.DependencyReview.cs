@@ -289,7 +289,7 @@ public sealed partial class InstanceView : UserControl
         return await Overlay.Current.Confirm(StringTable.aJs(), string.Join(StringTable.Dy(), dependents) + StringTable.aJT(), StringTable.aJt(), true);
     }
 
-#if DECOMPILER_LEFTOVER // Left out: the decompiler's state of the async details load, fields only; the load is LoadDetailsAsync (InstanceView.8), written from these fields.
+#if DECOMPILER_LEFTOVER // Left out: the decompiler's state of the async details load, fields only; the load is LoadDetailsAsync (InstanceView.DetailsSheet), written from these fields.
     [StructLayout(LayoutKind.Auto)]
     private partial struct LoadDetailsMachine : IAsyncStateMachine
     {
