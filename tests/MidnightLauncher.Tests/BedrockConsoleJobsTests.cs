@@ -17,7 +17,7 @@ using S = services::Resources.StringTable;
 
 namespace MidnightLauncher.Tests;
 
-/// <summary>Issue 15's jobs: playing a Bedrock setup, installing an add-on, the HUD process, the owner console.</summary>
+/// <summary>The Bedrock jobs: playing a Bedrock setup, installing an add-on, the HUD process, the owner console.</summary>
 [Collection(nameof(BedrockTests))]
 public sealed class BedrockConsoleJobsTests : IDisposable
 {

@@ -23,7 +23,7 @@ using MidnightLauncher.Ui;
 
 namespace MidnightLauncher.Tests;
 
-/// <summary>Server hosting and shared worlds (issue 13): the core's hosting classes and the server view, against the stand-ins.</summary>
+/// <summary>Server hosting and shared worlds: the core's hosting classes and the server view, against the stand-ins.</summary>
 // Servers take ports from one range, so the classes that start servers run one after another.
 [Collection("Servers")]
 public sealed class HostingJobsTests : IDisposable

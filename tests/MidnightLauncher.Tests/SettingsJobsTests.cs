@@ -9,7 +9,7 @@ using Midnight.Launcher.Midnight;
 
 namespace MidnightLauncher.Tests;
 
-/// <summary>Issue 14's jobs: the settings page, the launcher's and the client mod's updates, snapshots, the offers' answers.</summary>
+/// <summary>The settings jobs: the settings page, the launcher's and the client mod's updates, snapshots, the offers' answers.</summary>
 public sealed class SettingsJobsTests
 {
     private static MidnightPaths NewPaths() => new(Directory.CreateTempSubdirectory("midnight-settings-").FullName);
