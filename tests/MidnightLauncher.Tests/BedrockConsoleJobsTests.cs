@@ -246,6 +246,8 @@ public sealed class BedrockConsoleJobsTests : IDisposable
         // The page shows it at once among theirs (a pill that revokes it), keeps the filter, and "Edit all" keeps it with one more.
         await Until(() => window.GetLogicalDescendants().OfType<TextBlock>().Any(t => t.Text == item.Name.ToUpperInvariant()));
         Assert.Equal(item.Name, Box(window, S.wK())!.Text);
+        // The reloaded page is clicked once it is on screen: a flyout asked for before that never opens.
+        await Until(() => Labelled(window, Tr.Say("Edit all")).GetVisualRoot() is not null);
         Click(Labelled(window, Tr.Say("Edit all")));
         await Until(() => window.GetVisualDescendants().OfType<CheckBox>().Any(c => c.Tag is string));
         var ticks = window.GetVisualDescendants().OfType<CheckBox>().Where(c => c.Tag is string).ToList();
