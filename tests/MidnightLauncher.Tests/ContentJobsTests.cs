@@ -134,8 +134,7 @@ public sealed class ContentJobsTests : IDisposable
 
         var player = await ServicesJobsTests.SignIn(url);
         var told = await Assert.ThrowsAsync<CheatsRemovedException>(() => CheatScan.CheckBeforePlayAsync(instance, player, new MidnightPaths(root), None));
-        Assert.Equal(2, told.Names.Count);
-        Assert.Contains("examplecheat mod", told.Names);
+        Assert.Equal(["TP-Bypass", "examplecheat mod"], told.Names.Order(StringComparer.Ordinal));
         Assert.Equal(["lamp.jar"], Directory.GetFiles(instance.Mods).Select(Path.GetFileName));
         var owner = await ServicesJobsTests.SignIn(url, "Owner");
         Assert.Contains("examplecheat mod", (await owner.OwnerGetAsync(services::Resources.StringTable.WN())).ToJsonString());
