@@ -123,6 +123,11 @@ public sealed class SocialJobsTests
         (await Http.Client.SendAsync(start)).EnsureSuccessStatusCode();
 
         var page = (GiveawayPage)await Open(state, K.Giveaway);
+        // Before joining, the home banner shows the running giveaway as upcoming, with the time until claims open.
+        await state.LoadGiveawayAsync();
+        var banner = new MidnightLauncher.Ui.GiveawayBanner();
+        Assert.True(banner.IsVisible);
+        Assert.Contains(Texts(banner), t => t?.StartsWith("Claim opens") == true);
         var join = (Func<Task>)Delegate.CreateDelegate(typeof(Func<Task>), page, typeof(GiveawayPage).GetMethod("JoinAsync", BindingFlags.NonPublic | BindingFlags.Instance)!);
         await join();
         // Only linked Discord accounts take part: the refusal shows the page's linking gate.
