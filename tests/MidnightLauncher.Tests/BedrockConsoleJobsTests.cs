@@ -1,5 +1,7 @@
 extern alias services;
 using System.Diagnostics;
+using System.Net;
+using System.Net.Sockets;
 using System.Reflection;
 using Avalonia;
 using Avalonia.Controls;
@@ -12,7 +14,9 @@ using Avalonia.VisualTree;
 using Midnight.Bedrock;
 using Midnight.Launcher;
 using Midnight.Launcher.Accounts;
+using Midnight.Launcher.Net;
 using MidnightLauncher.Pages;
+using MidnightLauncher.Ui;
 using S = services::Resources.StringTable;
 
 namespace MidnightLauncher.Tests;
@@ -120,6 +124,18 @@ public sealed class BedrockConsoleJobsTests : IDisposable
         Assert.Null(added);
         await Install("https://mcpedl.com/files/resources/glow.mcpack");
         Assert.Equal(PackKind.Resource, Assert.Single(added!).Kind);
+
+        // A host that never takes the connection: its full queue drops the handshake until the connect times out.
+        using var silent = new Socket(SocketType.Stream, ProtocolType.Tcp);
+        silent.Bind(new IPEndPoint(IPAddress.Loopback, 0));
+        silent.Listen(0);
+        using var waiting = new TcpClient("127.0.0.1", ((IPEndPoint)silent.LocalEndPoint!).Port);
+        var outside = Environment.GetEnvironmentVariable(Http.OutsideVariable);
+        Environment.SetEnvironmentVariable(Http.OutsideVariable, "http://" + silent.LocalEndPoint);
+        Overlay.Current = new Overlay(new Panel(), new StackPanel());
+        try { await Install("https://mcpedl.com/files/resources/dusk.mcpack"); }
+        finally { Environment.SetEnvironmentVariable(Http.OutsideVariable, outside); }
+        Assert.True(Overlay.Current.HasDialog);
     }
 
     [Fact]

@@ -21,6 +21,10 @@ public sealed class SettingsJobsTests
         App.CreateState();
         var paths = App.State!.Core.Paths;
         Assert.Single(Directory.GetFiles(RecoverySnapshots.Folder(paths)));   // the start's recovery snapshot
+        // A picture of one's own shows only while it is allowed; with no owner signed in, the sky stands instead.
+        var picture = new LauncherSettings { Background = BackgroundMode.Custom, BackgroundImage = Directory.GetFiles(RecoverySnapshots.Folder(paths))[0] };
+        Assert.Equal(BackgroundMode.Off, Shell.Background.Effective(picture, App.State.CanUseCustomBackground));
+        Assert.Equal(BackgroundMode.Custom, Shell.Background.Effective(picture, true));
         var window = new MainWindow();
         window.Show();
         window.Navigate(K.Settings);

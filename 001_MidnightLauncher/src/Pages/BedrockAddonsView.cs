@@ -371,7 +371,7 @@ namespace MidnightLauncher.Pages
                 foreach (var pack in found) Process.Start(new ProcessStartInfo(pack) { UseShellExecute = true });
                 if (found.Count > 0) App.State.Toast(title + " — is opening, check the first dialog", "success");
             }
-            catch (Exception e) when (e is HttpRequestException or IOException or InvalidDataException or Win32Exception or UnauthorizedAccessException)
+            catch (Exception e) when (e is HttpRequestException or TaskCanceledException or IOException or InvalidDataException or Win32Exception or UnauthorizedAccessException)
             {
                 Overlay.Current.Message("Couldn't install " + title, e.Message);
             }

@@ -91,12 +91,12 @@ public sealed class Background : Panel
     public static bool Paused { get; set; }
 
     /// <summary>
-    /// The mode that actually renders: an Image background that fails to resolve
-    /// degrades to the sky rather than a flat void.
+    /// The mode that actually renders: an Image background that is not allowed or
+    /// fails to resolve degrades to the sky rather than a flat void.
     /// </summary>
     public static BackgroundMode Effective(LauncherSettings s, bool allowed)
         => (s.Background == BackgroundMode.Custom &&
-            (s.BackgroundImage == null || !File.Exists(s.BackgroundImage)))
+            (!allowed || s.BackgroundImage == null || !File.Exists(s.BackgroundImage)))
             ? BackgroundMode.Off
             : s.Background;
 
